@@ -1,0 +1,10 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace NovaLauncher.App.ViewModels;
+
+/// <summary>
+/// Shared base so every view model gets ObservableObject change notification.
+/// </summary>
+public abstract class ViewModelBase : ObservableObject
+{
+}
