@@ -96,7 +96,7 @@ public sealed class DownloadsViewModel : PageViewModelBase
                 return Text("DownloadsQueueEmpty");
             }
 
-            var active = Downloads.Count(download => download.Status == NovaLauncher.Domain.Enums.DownloadStatus.Running);
+            var active = Downloads.Count(download => download.Status == NovaLauncher.Domain.Enums.DownloadStatus.Downloading);
             var queued = Downloads.Count(download => download.Status == NovaLauncher.Domain.Enums.DownloadStatus.Queued);
             var failed = Downloads.Count(download => download.Status == NovaLauncher.Domain.Enums.DownloadStatus.Failed);
             return Format("DownloadsQueueStatusFormat", Downloads.Count, active, queued, failed);
@@ -116,7 +116,7 @@ public sealed class DownloadsViewModel : PageViewModelBase
 
             // Averages only queued and running items while there are any, so old finished entries
             // do not drag the bar; otherwise it averages everything, e.g. 0, 50 and 100 give 50.
-            var active = Downloads.Where(download => download.Status is NovaLauncher.Domain.Enums.DownloadStatus.Queued or NovaLauncher.Domain.Enums.DownloadStatus.Running).ToList();
+            var active = Downloads.Where(download => download.Status is NovaLauncher.Domain.Enums.DownloadStatus.Queued or NovaLauncher.Domain.Enums.DownloadStatus.Downloading).ToList();
             return (active.Count > 0 ? active : Downloads.ToList()).Average(download => download.ProgressPercent);
         }
     }

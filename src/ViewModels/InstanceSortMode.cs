@@ -11,4 +11,5 @@ public enum InstanceSortMode
     Name,
     RecentlyPlayed,
     CreatedDate,
+    FavoritesFirst,
 }

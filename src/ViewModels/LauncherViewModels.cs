@@ -4,10 +4,6 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using NovaLauncher.Application;
-using NovaLauncher.Application.Abstractions;
-using NovaLauncher.Domain.Launching;
-using NovaLauncher.Domain.Modpacks;
-using NovaLauncher.Infrastructure.Modpacks;
 
 namespace NovaLauncher.App.ViewModels;
 

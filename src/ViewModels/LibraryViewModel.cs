@@ -46,6 +46,22 @@ public sealed partial class LibraryViewModel : PageViewModelBase
     private InstanceUpdateRequest? pendingChangeRequest;
     private Task? _initializationTask;
 
+    public LibraryViewModel(
+        IInstanceWorkflowService instanceWorkflowService,
+        IJavaRuntimeRepository javaRuntimeRepository,
+        IMinecraftVersionCatalogService versionCatalogService,
+        IModLoaderCatalogService modLoaderCatalogService,
+        ILocalizationService localizationService)
+        : base("Library", "Create, select and edit Minecraft instances.")
+    {
+        _instanceWorkflowService = instanceWorkflowService;
+        _javaRuntimeRepository = javaRuntimeRepository;
+        _versionCatalogService = versionCatalogService;
+        _modLoaderCatalogService = modLoaderCatalogService;
+        _localizationService = localizationService;
+        _localizationService.LanguageChanged += OnLanguageChanged;
+    }
+
     [ObservableProperty]
     public partial string SearchText { get; set; } = string.Empty;
 

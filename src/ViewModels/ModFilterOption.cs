@@ -4,13 +4,12 @@ using System.Windows;
 using System.Windows.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using NovaLauncher.Application.Abstractions;
 using NovaLauncher.Application.Models;
 using NovaLauncher.Domain.Enums;
 
 namespace NovaLauncher.App.ViewModels;
 
-public sealed record ModFilterOption(string Name, string Value)
+public sealed record ModFilterOption(string Name, string? Value)
 {
     /// <summary>
     /// Any UI culture whose name starts with "vi" (for example "vi-VN") gets Vietnamese labels,

@@ -5,11 +5,9 @@ using System.Windows.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
-using NovaLauncher.Application.Abstractions;
 using NovaLauncher.Application.Models;
 using NovaLauncher.Domain.Entities;
 using NovaLauncher.Domain.Enums;
-using NovaLauncher.Domain.ValueObjects;
 
 namespace NovaLauncher.App.ViewModels;
 
@@ -57,7 +55,15 @@ public sealed record ModLibraryDetailsRequest(
             typeLabel,
             result.IsInstalled,
             string.Empty,
-            installAsync,
+            installAsync is null ? null : async ct =>
+            {
+                await installAsync(ct);
+                ct.ThrowIfCancellationRequested();
+                if (!result.IsInstalled || result.HasInstallError)
+                {
+                    throw new InvalidOperationException("The install did not complete; the list page shows why.");
+                }
+            },
             allowReinstall);
 
     /// <summary>

@@ -553,9 +553,11 @@ public sealed partial class ModLibraryItemDetailsViewModel : PageViewModelBase, 
             {
                 // Each image is copied before its title and description are replaced, so the
                 // images held by the original version keep their untranslated text.
-                var translatedImage = image with { };
-                translatedImage.Title = await TranslateIfNotBlankAsync(image.Title, targetLanguage, cancellationToken);
-                translatedImage.Description = await TranslateIfNotBlankAsync(image.Description, targetLanguage, cancellationToken);
+                var translatedImage = image with
+                {
+                    Title = await TranslateIfNotBlankAsync(image.Title, targetLanguage, cancellationToken) ?? string.Empty,
+                    Description = await TranslateIfNotBlankAsync(image.Description, targetLanguage, cancellationToken) ?? string.Empty
+                };
                 translatedGallery.Add(translatedImage);
             }
 

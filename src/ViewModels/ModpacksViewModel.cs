@@ -345,7 +345,7 @@ public sealed partial class ModpacksViewModel : PageViewModelBase
             var searchResult = await _communitySearchService.SearchAsync(
                 new CommunityProjectSearchRequest(
                     SearchQuery.Trim(),
-                    ModProjectType.ModPack,
+                    ModProjectType.Modpack,
                     null,
                     null,
                     SelectedSortOption?.Value ?? "downloads",
@@ -1365,7 +1365,7 @@ public sealed partial class ModpacksViewModel : PageViewModelBase
         catch (Exception exception)
         {
             StatusMessage = exception.Message;
-            _notificationService.ShowModpackInstallFailure(item.Name, exception.Message, canContinue: true);
+            _notificationService.ShowModpackInstallFailure(item.Name, exception.Message, canResume: true);
         }
         finally
         {

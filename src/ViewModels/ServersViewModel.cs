@@ -315,16 +315,17 @@ public sealed partial class ServersViewModel : PageViewModelBase
         IsBusy = true;
         try
         {
-            StatusMessage = $"Pinging {SelectedServer.Name}...";
+            var serverName = SelectedServer.Name;
+            StatusMessage = $"Pinging {serverName}...";
             var result = await _serverProfileService.PingAsync(
                     SelectedServer.Id,
                     TimeSpan.FromSeconds(3),
                     cancellationToken)
                 .ConfigureAwait(true);
             ApplyStatus(result);
-            // Read after ApplyStatus because a re-filter there may set SelectedServer to null if
-            // the server no longer matches; the name is read after that point.
-            StatusMessage = FormatPingStatus(SelectedServer.Name, result.Status);
+            // The name was read before the await because a re-filter in ApplyStatus may set
+            // SelectedServer to null when the server no longer matches the search.
+            StatusMessage = FormatPingStatus(serverName, result.Status);
         }
         catch (Exception exception)
         {

@@ -40,7 +40,7 @@ public sealed partial class ShaderPacksViewModel : PageViewModelBase
     ];
     public IReadOnlyList<ModFilterOption> CategoryOptions { get; } =
     [
-        new("All"),
+        new("All", null),
         new("Iris", "iris"),
         new("OptiFine", "optifine"),
         new("Vanilla", "vanilla"),
@@ -240,7 +240,7 @@ public sealed partial class ShaderPacksViewModel : PageViewModelBase
             var result = await _modrinthClient.SearchProjectsAsync(
                 new ModrinthSearchRequest(
                     SearchQuery.Trim(),
-                    ModProjectType.Shader,
+                    ModProjectType.ShaderPack,
                     _selectedInstance.MinecraftVersion,
                     Sort: SelectedSortOption?.Value ?? "downloads",
                     Category: SelectedCategoryOption?.Value,

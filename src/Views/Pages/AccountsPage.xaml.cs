@@ -10,5 +10,6 @@ public partial class AccountsPage : UserControl
     public AccountsPage()
     {
         InitializeComponent();
+        Loaded += async (_, _) => { if (DataContext is NovaLauncher.App.ViewModels.AccountsViewModel vm) await vm.RefreshCommand.ExecuteAsync(null); };
     }
 }

@@ -10,5 +10,6 @@ public partial class SettingsPage : UserControl
     public SettingsPage()
     {
         InitializeComponent();
+        Loaded += async (_, _) => { if (DataContext is NovaLauncher.App.ViewModels.SettingsViewModel vm) await vm.LoadCommand.ExecuteAsync(null); };
     }
 }

@@ -1,0 +1,8 @@
+using NovaLauncher.Application.Models;
+
+namespace NovaLauncher.Application.Interfaces;
+
+public interface IAppDataService
+{
+    AppPaths Paths { get; }
+}

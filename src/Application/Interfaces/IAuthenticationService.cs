@@ -1,0 +1,8 @@
+using NovaLauncher.Domain.Entities;
+
+namespace NovaLauncher.Application.Interfaces;
+
+public interface IAuthenticationService
+{
+    Task<IReadOnlyList<MinecraftAccount>> GetAccountsAsync(CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,8 @@
+using NovaLauncher.Application.Models;
+
+namespace NovaLauncher.Application.Interfaces;
+
+public interface ICommunityProjectSearchService
+{
+    Task<CommunityProjectSearchResult> SearchAsync(CommunityProjectSearchRequest request, CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,6 @@
+namespace NovaLauncher.Application.Interfaces;
+
+public interface IContentTranslationService
+{
+    Task<string> TranslateAsync(string text, string targetLanguage, CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,7 @@
+namespace NovaLauncher.Application.Models;
+
+public sealed record InstalledShaderPackUpdateSummary(
+    string FileName,
+    string? CurrentVersionId,
+    string? LatestVersionId,
+    string? LatestVersionNumber);

@@ -1,0 +1,7 @@
+namespace NovaLauncher.Application.Models;
+
+public enum LauncherThemeMode
+{
+    HuTaoDark,
+    Light
+}

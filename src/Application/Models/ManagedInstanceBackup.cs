@@ -1,0 +1,3 @@
+namespace NovaLauncher.Application.Models;
+
+public sealed record ManagedInstanceBackup(string FilePath, string Reason, long Size, DateTimeOffset CreatedAt);

@@ -1,0 +1,6 @@
+namespace NovaLauncher.Application.Models;
+
+public sealed record MinecraftVersionOption(string Id, string ReleaseType)
+{
+    public string DisplayName => Id;
+}

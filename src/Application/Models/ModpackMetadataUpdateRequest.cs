@@ -1,0 +1,3 @@
+namespace NovaLauncher.Application.Models;
+
+public sealed record ModpackMetadataUpdateRequest(Guid ModpackId, string Name, string Version, string Summary);

@@ -1,0 +1,3 @@
+namespace NovaLauncher.Application.Models;
+
+public sealed record ModrinthGalleryImage(string Url, bool Featured, string? Title, string? Description);

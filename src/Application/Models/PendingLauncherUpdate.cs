@@ -1,0 +1,3 @@
+namespace NovaLauncher.Application.Models;
+
+public sealed record PendingLauncherUpdate(string Version, string CurrentVersion, string ReleaseNotes, string ReleaseNotesUrl);

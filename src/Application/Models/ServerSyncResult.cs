@@ -1,0 +1,3 @@
+namespace NovaLauncher.Application.Models;
+
+public sealed record ServerSyncResult(int SyncedCount, string ServersDatPath);

@@ -1,0 +1,24 @@
+using NovaLauncher.Domain.Enums;
+
+namespace NovaLauncher.Domain.Entities;
+
+public sealed class MinecraftAccount
+{
+    public Guid Id { get; set; } = Guid.NewGuid();
+
+    public AccountType AccountType { get; set; }
+
+    public string Username { get; set; } = string.Empty;
+
+    public string? MinecraftUuid { get; set; }
+
+    public string? SkinUrl { get; set; }
+
+    public string? SkinVariant { get; set; }
+
+    public bool IsDefault { get; set; }
+
+    public bool IsValid { get; set; } = true;
+
+    public DateTimeOffset? TokenExpiresAt { get; set; }
+}

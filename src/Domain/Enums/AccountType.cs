@@ -1,0 +1,7 @@
+namespace NovaLauncher.Domain.Enums;
+
+public enum AccountType
+{
+    Offline,
+    Microsoft
+}

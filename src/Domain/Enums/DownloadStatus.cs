@@ -1,0 +1,11 @@
+namespace NovaLauncher.Domain.Enums;
+
+public enum DownloadStatus
+{
+    Queued,
+    Downloading,
+    Paused,
+    Completed,
+    Failed,
+    Canceled
+}

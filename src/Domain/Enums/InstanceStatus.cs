@@ -1,0 +1,8 @@
+namespace NovaLauncher.Domain.Enums;
+
+public enum InstanceStatus
+{
+    NotInstalled,
+    Installed,
+    NeedsRepair
+}

@@ -1,0 +1,10 @@
+namespace NovaLauncher.Domain.Enums;
+
+public enum LoaderType
+{
+    Vanilla,
+    Fabric,
+    Forge,
+    NeoForge,
+    Quilt
+}

@@ -1,0 +1,9 @@
+namespace NovaLauncher.Domain.Enums;
+
+public enum ModProjectType
+{
+    Mod,
+    ResourcePack,
+    ShaderPack,
+    Modpack
+}

@@ -1,0 +1,31 @@
+using Microsoft.Extensions.DependencyInjection;
+using NovaLauncher.Application.Interfaces;
+using NovaLauncher.Infrastructure.Accounts;
+using NovaLauncher.Infrastructure.Catalog;
+using NovaLauncher.Infrastructure.Files;
+using NovaLauncher.Infrastructure.Gpu;
+using NovaLauncher.Infrastructure.Instances;
+using NovaLauncher.Infrastructure.Java;
+using NovaLauncher.Infrastructure.Settings;
+
+namespace NovaLauncher.Infrastructure;
+
+public static class InfrastructureServiceCollectionExtensions
+{
+    public static IServiceCollection AddNovaLauncherInfrastructure(this IServiceCollection services)
+    {
+        services.AddSingleton<HttpClient>();
+        services.AddSingleton<IAppDataService, AppDataService>();
+        services.AddSingleton<ISettingsService, SettingsService>();
+        services.AddSingleton<IAuthenticationService, AuthenticationService>();
+        services.AddSingleton<JavaRuntimeService>();
+        services.AddSingleton<IJavaRuntimeService>(provider => provider.GetRequiredService<JavaRuntimeService>());
+        services.AddSingleton<IJavaRuntimeRepository>(provider => provider.GetRequiredService<JavaRuntimeService>());
+        services.AddSingleton<IGpuPreferenceService, GpuPreferenceService>();
+        services.AddSingleton<IInstanceBackupService, InstanceBackupService>();
+        services.AddSingleton<IInstanceWorkflowService, InstanceWorkflowService>();
+        services.AddSingleton<IMinecraftVersionCatalogService, MinecraftVersionCatalogService>();
+        services.AddSingleton<IModLoaderCatalogService, ModLoaderCatalogService>();
+        return services;
+    }
+}

@@ -1,0 +1,13 @@
+namespace NovaLauncher.Infrastructure.Updates;
+
+/// <summary>
+/// The apply host restarts the launcher with <see cref="ConfirmationFlag" /> after it replaced the
+/// install folder, so the new build can confirm that it started.
+/// </summary>
+public static class LauncherUpdateHealth
+{
+    public const string ConfirmationFlag = "--update-confirmation";
+
+    public static bool IsUpdateConfirmationLaunch(IReadOnlyList<string> startupArguments) =>
+        startupArguments.Any(argument => string.Equals(argument, ConfirmationFlag, StringComparison.OrdinalIgnoreCase));
+}

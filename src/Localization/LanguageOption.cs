@@ -1,0 +1,3 @@
+namespace NovaLauncher.App.Localization;
+
+public sealed record LanguageOption(string Code, string DisplayName);

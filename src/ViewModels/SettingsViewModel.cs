@@ -1,0 +1,148 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using NovaLauncher.App.Localization;
+using NovaLauncher.Application.Interfaces;
+using NovaLauncher.Application.Models;
+
+namespace NovaLauncher.App.ViewModels;
+
+/// <summary>
+/// Settings page: language, theme, colour scheme and mod-library scroll lines. Save stores the
+/// values and applies them at once.
+/// </summary>
+public sealed partial class SettingsViewModel : PageViewModelBase
+{
+    private const int MinScrollLines = 1;
+    private const int MaxScrollLines = 20;
+
+    private readonly ISettingsService _settingsService;
+    private readonly ILocalizationService _localizationService;
+    private readonly IThemeService _themeService;
+
+    /// <summary>
+    /// Null until LoadAsync has read the stored settings; Save stays disabled until then so the
+    /// defaults shown before loading never overwrite the user's settings.
+    /// </summary>
+    private LauncherSettings? _loadedSettings;
+
+    public SettingsViewModel(
+        ISettingsService settingsService,
+        ILocalizationService localizationService,
+        IThemeService themeService)
+        : base("Settings", "Language, theme, colours and scrolling.")
+    {
+        _settingsService = settingsService;
+        _localizationService = localizationService;
+        _themeService = themeService;
+        Languages = _localizationService.SupportedLanguages;
+    }
+
+    public IReadOnlyList<LanguageOption> Languages { get; }
+
+    public IReadOnlyList<LauncherThemeMode> ThemeModes { get; } = Enum.GetValues<LauncherThemeMode>();
+
+    /// <summary>
+    /// The palette names known to the theme service.
+    /// </summary>
+    public IReadOnlyList<string> ColorSchemes { get; } =
+    [
+        "hutao",
+        "windows-blue",
+        "discord",
+        "emerald",
+        "ocean",
+        "amber",
+        "rose",
+        "graphite"
+    ];
+
+    [ObservableProperty]
+    private LanguageOption? selectedLanguage;
+
+    [ObservableProperty]
+    private LauncherThemeMode selectedThemeMode;
+
+    [ObservableProperty]
+    private string selectedColorScheme = "hutao";
+
+    [ObservableProperty]
+    private int modLibraryScrollLines = 3;
+
+    [ObservableProperty]
+    private string statusMessage = string.Empty;
+
+    [RelayCommand]
+    private async Task LoadAsync(CancellationToken cancellationToken)
+    {
+        try
+        {
+            var settings = await _settingsService.GetAsync(cancellationToken).ConfigureAwait(true);
+
+            SelectedLanguage =
+                Languages.FirstOrDefault(language => string.Equals(language.Code, settings.Language, StringComparison.OrdinalIgnoreCase)) ??
+                Languages.FirstOrDefault();
+            SelectedThemeMode = settings.ThemeMode;
+            // An unknown stored name shows the default palette, as the theme service applies it.
+            SelectedColorScheme =
+                ColorSchemes.FirstOrDefault(scheme => string.Equals(scheme, settings.ColorScheme?.Trim(), StringComparison.OrdinalIgnoreCase)) ??
+                ColorSchemes[0];
+            ModLibraryScrollLines = settings.ModLibraryScrollLines;
+
+            _loadedSettings = settings;
+            SaveCommand.NotifyCanExecuteChanged();
+            StatusMessage = string.Empty;
+        }
+        catch (OperationCanceledException)
+        {
+            StatusMessage = "Loading settings was canceled.";
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = $"Settings could not be loaded: {ex.Message}";
+        }
+    }
+
+    private bool CanSave() => _loadedSettings is not null;
+
+    [RelayCommand(CanExecute = nameof(CanSave))]
+    private async Task SaveAsync(CancellationToken cancellationToken)
+    {
+        try
+        {
+            // Read again so fields this page does not edit keep their latest stored values.
+            var current = await _settingsService.GetAsync(cancellationToken).ConfigureAwait(true);
+            var settings = current with
+            {
+                Language = SelectedLanguage?.Code ?? current.Language,
+                ThemeMode = SelectedThemeMode,
+                ColorScheme = string.IsNullOrWhiteSpace(SelectedColorScheme) ? current.ColorScheme : SelectedColorScheme,
+                ModLibraryScrollLines = Math.Clamp(ModLibraryScrollLines, MinScrollLines, MaxScrollLines)
+            };
+
+            await _settingsService.SaveAsync(settings, cancellationToken).ConfigureAwait(true);
+            _loadedSettings = settings;
+
+            _localizationService.ApplyLanguage(settings.Language);
+            await _themeService.ApplyThemeAsync(settings.ThemeMode, cancellationToken).ConfigureAwait(true);
+            await _themeService.ApplyColorSchemeAsync(settings.ColorScheme, cancellationToken).ConfigureAwait(true);
+            StatusMessage = "Settings saved.";
+        }
+        catch (OperationCanceledException)
+        {
+            StatusMessage = "Saving settings was canceled.";
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = $"Settings could not be saved: {ex.Message}";
+        }
+    }
+
+    partial void OnModLibraryScrollLinesChanged(int value)
+    {
+        var clamped = Math.Clamp(value, MinScrollLines, MaxScrollLines);
+        if (clamped != value)
+        {
+            ModLibraryScrollLines = clamped;
+        }
+    }
+}

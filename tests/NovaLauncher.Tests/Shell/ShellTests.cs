@@ -1,0 +1,45 @@
+using System.Globalization;
+using Microsoft.Extensions.DependencyInjection;
+using NovaLauncher.App.ViewModels;
+using NovaLauncher.Application.Interfaces;
+using NovaLauncher.Application.Models;
+
+namespace NovaLauncher.Tests.Shell;
+
+public sealed class ShellTests
+{
+    [Fact]
+    public async Task InitializeAsync_AppliesSavedSettings_OpensHome_AndBackReturns()
+    {
+        var theme = new RecordingThemeService();
+        using var services = new TestServices(configure: s => s.AddSingleton<IThemeService>(theme));
+        var settings = services.Get<ISettingsService>();
+        await settings.SaveAsync(new LauncherSettings { Language = "vi", ThemeMode = LauncherThemeMode.Light, ColorScheme = "ocean" });
+        var shell = services.Get<MainWindowViewModel>();
+        try
+        {
+            await shell.InitializeAsync();
+
+            Assert.Equal("vi", services.Get<NovaLauncher.App.Localization.ILocalizationService>().CurrentLanguage);
+            Assert.Equal("vi-VN", CultureInfo.CurrentUICulture.Name);
+            Assert.Equal(["theme:Light", "scheme:ocean"], theme.Applied);
+            var home = Assert.IsType<HomeViewModel>(shell.CurrentViewModel);
+            Assert.False(shell.IsHeaderVisible);
+            Assert.Same(shell.NavigationItems[0], shell.SelectedNavigationItem);
+            Assert.False(shell.GoBackCommand.CanExecute(null));
+
+            shell.NavigateCommand.Execute(shell.NavigationItems.Single(item => item.ViewModelType == typeof(SettingsViewModel)));
+            Assert.IsType<SettingsViewModel>(shell.CurrentViewModel);
+            Assert.True(shell.IsHeaderVisible);
+            Assert.True(shell.GoBackCommand.CanExecute(null));
+
+            shell.GoBackCommand.Execute(null);
+            Assert.Same(home, shell.CurrentViewModel);
+            Assert.False(shell.GoBackCommand.CanExecute(null));
+        }
+        finally
+        {
+            services.Get<NovaLauncher.App.Localization.ILocalizationService>().ApplyLanguage("en");
+        }
+    }
+}

@@ -1,0 +1,81 @@
+using Microsoft.Extensions.DependencyInjection;
+using NovaLauncher.App.Localization;
+using NovaLauncher.App.Navigation;
+using NovaLauncher.App.Services;
+using NovaLauncher.App.ViewModels;
+using NovaLauncher.Application.Interfaces;
+using NovaLauncher.Infrastructure;
+using NovaLauncher.Infrastructure.Configuration;
+using NovaLauncher.Infrastructure.Files;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace NovaLauncher.Tests;
+
+/// <summary>
+/// The program's own registrations (AddNovaLauncherInfrastructure and the App services that run
+/// without WPF) over a data root of its own in the temp folder.
+/// </summary>
+internal sealed class TestServices : IDisposable
+{
+    public TestServices(Action<LauncherOptions>? configureOptions = null, Action<IServiceCollection>? configure = null)
+    {
+        Root = Path.Combine(Path.GetTempPath(), "nova-launcher-tests", Guid.NewGuid().ToString("N"));
+        var services = new ServiceCollection();
+        services.AddLogging();
+        services.AddOptions<LauncherOptions>().Configure(options => configureOptions?.Invoke(options));
+        services.AddNovaLauncherInfrastructure();
+        services.AddSingleton<IAppDataService>(new AppDataService(AppDataService.CreatePaths(Root)));
+        services.AddSingleton<ILocalizationService, WpfLocalizationService>();
+        services.AddSingleton<INavigationService, NavigationService>();
+        services.AddSingleton<ILauncherTaskService, LauncherTaskService>();
+        services.AddSingleton<LauncherUpdateStatusService>();
+        services.AddSingleton<MainWindowViewModel>();
+        services.AddTransient<FirstRunViewModel>();
+        services.AddSingleton<HomeViewModel>();
+        services.AddTransient<LibraryViewModel>();
+        services.AddTransient<SettingsViewModel>();
+        services.AddTransient<AccountsViewModel>();
+        configure?.Invoke(services);
+        Provider = services.BuildServiceProvider();
+    }
+
+    public string Root { get; }
+
+    public ServiceProvider Provider { get; }
+
+    public T Get<T>() where T : notnull => Provider.GetRequiredService<T>();
+
+    public void Dispose()
+    {
+        Provider.Dispose();
+        try
+        {
+            Directory.Delete(Root, recursive: true);
+        }
+        catch (IOException)
+        {
+        }
+    }
+}
+
+/// <summary>
+/// Records the theme calls; the real theme service swaps WPF resource dictionaries, which do not
+/// load on Linux.
+/// </summary>
+internal sealed class RecordingThemeService : IThemeService
+{
+    public List<string> Applied { get; } = [];
+
+    public Task ApplyThemeAsync(NovaLauncher.Application.Models.LauncherThemeMode themeMode, CancellationToken cancellationToken = default)
+    {
+        Applied.Add("theme:" + themeMode);
+        return Task.CompletedTask;
+    }
+
+    public Task ApplyColorSchemeAsync(string colorScheme, CancellationToken cancellationToken = default)
+    {
+        Applied.Add("scheme:" + colorScheme);
+        return Task.CompletedTask;
+    }
+}
