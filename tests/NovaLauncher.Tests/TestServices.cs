@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using NovaLauncher.App.Localization;
 using NovaLauncher.App.Navigation;
@@ -7,6 +8,7 @@ using NovaLauncher.Application.Interfaces;
 using NovaLauncher.Infrastructure;
 using NovaLauncher.Infrastructure.Configuration;
 using NovaLauncher.Infrastructure.Files;
+using NovaLauncher.Stubs;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -18,12 +20,17 @@ namespace NovaLauncher.Tests;
 /// </summary>
 internal sealed class TestServices : IDisposable
 {
-    public TestServices(Action<LauncherOptions>? configureOptions = null, Action<IServiceCollection>? configure = null)
+    public TestServices(StubServer? stub = null, Action<IServiceCollection>? configure = null)
     {
         Root = Path.Combine(Path.GetTempPath(), "nova-launcher-tests", Guid.NewGuid().ToString("N"));
         var services = new ServiceCollection();
         services.AddLogging();
-        services.AddOptions<LauncherOptions>().Configure(options => configureOptions?.Invoke(options));
+        // Bound as ApplicationHost binds it: the Launcher section, here pointed at the stub.
+        var configuration = new ConfigurationBuilder()
+            .AddInMemoryCollection((stub is null ? [] : StubServer.LauncherSettings(stub.BaseUrl))
+                .Select(setting => new KeyValuePair<string, string?>("Launcher:" + setting.Name, setting.Value)))
+            .Build();
+        services.Configure<LauncherOptions>(configuration.GetSection("Launcher"));
         services.AddNovaLauncherInfrastructure();
         services.AddSingleton<IAppDataService>(new AppDataService(AppDataService.CreatePaths(Root)));
         services.AddSingleton<ILocalizationService, WpfLocalizationService>();
@@ -45,6 +52,18 @@ internal sealed class TestServices : IDisposable
     public ServiceProvider Provider { get; }
 
     public T Get<T>() where T : notnull => Provider.GetRequiredService<T>();
+
+    /// <summary>
+    /// View models start some loads without awaiting them; this waits for their outcome.
+    /// </summary>
+    public static async Task WaitUntilAsync(Func<bool> condition)
+    {
+        for (var attempt = 0; !condition(); attempt++)
+        {
+            Assert.True(attempt < 500, "The condition was not met in time.");
+            await Task.Delay(10);
+        }
+    }
 
     public void Dispose()
     {
