@@ -2,6 +2,7 @@ using Microsoft.Extensions.DependencyInjection;
 using NovaLauncher.Application.Interfaces;
 using NovaLauncher.Infrastructure.Accounts;
 using NovaLauncher.Infrastructure.Catalog;
+using NovaLauncher.Infrastructure.Downloads;
 using NovaLauncher.Infrastructure.Files;
 using NovaLauncher.Infrastructure.Gpu;
 using NovaLauncher.Infrastructure.Instances;
@@ -26,6 +27,8 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddSingleton<IInstanceWorkflowService, InstanceWorkflowService>();
         services.AddSingleton<IMinecraftVersionCatalogService, MinecraftVersionCatalogService>();
         services.AddSingleton<IModLoaderCatalogService, ModLoaderCatalogService>();
+        services.AddSingleton<DownloadQueueService>();
+        services.AddSingleton<IDownloadQueueService>(provider => provider.GetRequiredService<DownloadQueueService>());
         return services;
     }
 }
