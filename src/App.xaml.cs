@@ -9,6 +9,7 @@ using NovaLauncher.App.ViewModels;
 using NovaLauncher.App.Views;
 using NovaLauncher.Application.Interfaces;
 using NovaLauncher.Infrastructure.Files;
+using NovaLauncher.Infrastructure.Updates;
 using Serilog;
 
 namespace NovaLauncher.App;
@@ -23,6 +24,13 @@ public partial class App : System.Windows.Application
 
     protected override async void OnStartup(StartupEventArgs e)
     {
+        // A copy started by LauncherSelfUpdateService applies the update without any UI and exits.
+        if (LauncherUpdateApplicator.TryRunApplyMode(e.Args))
+        {
+            Shutdown();
+            return;
+        }
+
         base.OnStartup(e);
 
         // The first-run dialog must not end the app when it closes, so shutdown is explicit until
@@ -75,6 +83,7 @@ public partial class App : System.Windows.Application
 
             await services.GetRequiredService<MainWindowViewModel>().InitializeAsync();
             Log.Information("Launcher started.");
+            _ = RunLauncherUpdateAsync(services, e.Args);
         }
         catch (Exception exception)
         {
@@ -111,6 +120,37 @@ public partial class App : System.Windows.Application
         Log.Information("Launcher exited with code {ExitCode}.", e.ApplicationExitCode);
         Log.CloseAndFlush();
         base.OnExit(e);
+    }
+
+    /// <summary>
+    /// Confirms a just-applied update (success alert and the health file the apply host waits
+    /// for), then checks for the next one. Failures are logged only.
+    /// </summary>
+    private static async Task RunLauncherUpdateAsync(IServiceProvider services, string[] args)
+    {
+        try
+        {
+            var updates = services.GetRequiredService<LauncherUpdateService>();
+            // Marked first, so a failing success alert cannot make the apply host roll back.
+            if (LauncherUpdateHealth.IsUpdateConfirmationLaunch(args))
+            {
+                LauncherUpdateHealth.MarkHealthy(updates.HealthFilePath);
+            }
+
+            var completion = await services.GetRequiredService<LauncherUpdateCompletionService>()
+                .TryConsumeAsync(args, LauncherUpdateService.CurrentVersion);
+            if (completion is not null)
+            {
+                services.GetRequiredService<ILauncherNotificationService>()
+                    .ShowLauncherUpdateSuccess(completion.PreviousVersion, completion.Version, completion.ReleaseNotes);
+            }
+
+            await updates.CheckAndApplyAsync();
+        }
+        catch (Exception exception)
+        {
+            Log.Error(exception, "Launcher update failed.");
+        }
     }
 
     private void HookUnhandledExceptions()

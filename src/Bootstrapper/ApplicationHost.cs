@@ -55,6 +55,7 @@ public static class ApplicationHost
                 services.AddSingleton<StartupMaintenanceService>();
                 services.AddSingleton<LauncherSelfUpdateService>();
                 services.AddSingleton<LauncherUpdateCompletionService>();
+                services.AddSingleton<LauncherUpdateService>();
                 // The main window and its view model are single shared instances, while the
                 // first-run window and most page view models are created fresh on each resolve.
                 services.AddSingleton<MainWindow>();

@@ -8,6 +8,7 @@ using NovaLauncher.Infrastructure.Gpu;
 using NovaLauncher.Infrastructure.Instances;
 using NovaLauncher.Infrastructure.Java;
 using NovaLauncher.Infrastructure.Settings;
+using NovaLauncher.Infrastructure.Updates;
 
 namespace NovaLauncher.Infrastructure;
 
@@ -29,6 +30,22 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddSingleton<IModLoaderCatalogService, ModLoaderCatalogService>();
         services.AddSingleton<DownloadQueueService>();
         services.AddSingleton<IDownloadQueueService>(provider => provider.GetRequiredService<DownloadQueueService>());
+        services.AddSingleton<IModrinthClient, Community.ModrinthClient>();
+        services.AddSingleton<ICurseForgeClient, Community.CurseForgeClient>();
+        services.AddSingleton<ICommunityProjectSearchService, Community.CommunityProjectSearchService>();
+        services.AddSingleton<IContentTranslationService, Community.ContentTranslationService>();
+        services.AddSingleton<LauncherUpdateFeedClient>();
+        services.AddSingleton<IWorldManagerService, Worlds.WorldManagerService>();
+        services.AddSingleton<IServerProfileService, Servers.ServerProfileService>();
+        services.AddSingleton<ICrashRecoveryService, CrashRecovery.CrashRecoveryService>();
+        services.AddSingleton<IModInstallationService, Content.ModInstallationService>();
+        services.AddSingleton<IResourcePackInstallationService, Content.ResourcePackInstallationService>();
+        services.AddSingleton<IShaderPackInstallationService, Content.ShaderPackInstallationService>();
+        services.AddSingleton<Launching.GameInstallService>();
+        services.AddSingleton<IPlayWorkflowService, Launching.PlayWorkflowService>();
+        services.AddSingleton<Modpacks.ModpackService>();
+        services.AddSingleton<IModpackService>(provider => provider.GetRequiredService<Modpacks.ModpackService>());
+        services.AddSingleton<ICommunityModpackInstallationService, Modpacks.CommunityModpackInstallationService>();
         return services;
     }
 }

@@ -1,15 +1,18 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using NovaLauncher.App.Services;
 using NovaLauncher.Application.Interfaces;
 using NovaLauncher.Application.Models;
 using NovaLauncher.Domain.Entities;
+using NovaLauncher.Domain.Enums;
 
 namespace NovaLauncher.App.ViewModels;
 
 /// <summary>
-/// Home page: the profile, version and account pickers. The page reloads the three lists through
-/// RefreshHomeBackgroundCommand every time it is shown.
+/// Home page: the profile, version and account pickers, and Install, Repair and Play for the picked
+/// profile (a "(New Vanilla)" version first becomes a new profile). The page reloads the three
+/// lists through RefreshHomeBackgroundCommand every time it is shown.
 /// </summary>
 public sealed partial class HomeViewModel : PageViewModelBase
 {
@@ -17,6 +20,15 @@ public sealed partial class HomeViewModel : PageViewModelBase
     private readonly IMinecraftVersionCatalogService _versionCatalogService;
     private readonly IAuthenticationService _authenticationService;
     private readonly INavigationService _navigationService;
+    private readonly IPlayWorkflowService _playWorkflowService;
+    private readonly ILauncherTaskService _launcherTaskService;
+    private readonly ILauncherWindowService? _launcherWindowService;
+
+    /// <summary>1 while the launcher window is hidden for a running game.</summary>
+    private int _isHiddenForGame;
+
+    /// <summary>Set when a game exits, so a Play that finishes later does not hide the outcome.</summary>
+    private string? _gameExitMessage;
 
     /// <summary>
     /// Set while a refresh or a picker sync assigns selections, so those assignments do not store a
@@ -28,13 +40,21 @@ public sealed partial class HomeViewModel : PageViewModelBase
         IInstanceWorkflowService instanceWorkflowService,
         IMinecraftVersionCatalogService versionCatalogService,
         IAuthenticationService authenticationService,
-        INavigationService navigationService)
+        INavigationService navigationService,
+        IPlayWorkflowService playWorkflowService,
+        ILauncherTaskService launcherTaskService,
+        // Optional so the view model also runs where no window exists (tests).
+        ILauncherWindowService? launcherWindowService = null)
         : base("Home", "Pick a profile, a version and an account.")
     {
         _instanceWorkflowService = instanceWorkflowService;
         _versionCatalogService = versionCatalogService;
         _authenticationService = authenticationService;
         _navigationService = navigationService;
+        _playWorkflowService = playWorkflowService;
+        _launcherTaskService = launcherTaskService;
+        _launcherWindowService = launcherWindowService;
+        _playWorkflowService.GameExited += OnGameExited;
     }
 
     /// <summary>
@@ -54,13 +74,20 @@ public sealed partial class HomeViewModel : PageViewModelBase
     public ObservableCollection<HomeAccountOption> Accounts { get; } = [];
 
     [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(InstallCommand), nameof(RepairCommand), nameof(PlayCommand))]
     private HomeProfileOption? selectedProfile;
 
     [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(InstallCommand), nameof(RepairCommand), nameof(PlayCommand))]
     private HomeVersionOption? selectedVersion;
 
     [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(PlayCommand))]
     private HomeAccountOption? selectedAccount;
+
+    [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(InstallCommand), nameof(RepairCommand), nameof(PlayCommand))]
+    private bool isBusy;
 
     [ObservableProperty]
     private string statusMessage = string.Empty;
@@ -198,6 +225,148 @@ public sealed partial class HomeViewModel : PageViewModelBase
         return profile is null
             ? null
             : Versions.FirstOrDefault(version => version.IsInstance && version.InstanceId == profile.Id);
+    }
+
+    private bool CanInstall() => !IsBusy && (SelectedVersion is not null || SelectedProfile is not null);
+
+    // A "(New Vanilla)" entry has nothing installed to repair yet.
+    private bool CanRepair() => !IsBusy && (SelectedVersion?.IsInstance ?? SelectedProfile is not null);
+
+    private bool CanPlay() => CanInstall() && SelectedAccount is not null;
+
+    [RelayCommand(CanExecute = nameof(CanInstall))]
+    private Task InstallAsync() => RunOperationAsync("Install", async (instance, progress, cancellationToken) =>
+    {
+        await _playWorkflowService.InstallSelectedAsync(progress, cancellationToken).ConfigureAwait(true);
+        return $"{instance.Name} is installed.";
+    });
+
+    [RelayCommand(CanExecute = nameof(CanRepair))]
+    private Task RepairAsync() => RunOperationAsync("Repair", async (instance, progress, cancellationToken) =>
+    {
+        await _playWorkflowService.RepairSelectedAsync(progress, cancellationToken).ConfigureAwait(true);
+        return $"{instance.Name} is repaired.";
+    });
+
+    [RelayCommand(CanExecute = nameof(CanPlay))]
+    private async Task PlayAsync()
+    {
+        var accountId = SelectedAccount?.Id;
+        _gameExitMessage = null;
+        await RunOperationAsync("Play", async (instance, progress, cancellationToken) =>
+        {
+            if (instance.Status != InstanceStatus.Installed)
+            {
+                await _playWorkflowService.InstallSelectedAsync(progress, cancellationToken).ConfigureAwait(true);
+            }
+
+            var step = 0;
+            var launchProgress = new Progress<LaunchProgress>(value =>
+            {
+                step++;
+                StatusMessage = $"{value.Stage}: {value.Message}";
+                progress.Report(new InstallProgress(value.Stage, value.Message, step, 5, step * 20));
+            });
+
+            // Hidden before the start, so a game that exits at once still finds the window hidden.
+            Interlocked.Exchange(ref _isHiddenForGame, 1);
+            _launcherWindowService?.Hide();
+            try
+            {
+                await _playWorkflowService.LaunchSelectedAsync(launchProgress, new MinecraftLaunchOptions(AccountId: accountId), cancellationToken).ConfigureAwait(true);
+            }
+            catch
+            {
+                ShowWindowAfterGame();
+                throw;
+            }
+
+            return $"{instance.Name} is running.";
+        }).ConfigureAwait(true);
+
+        if (_gameExitMessage is { } exitMessage)
+        {
+            StatusMessage = exitMessage;
+        }
+    }
+
+    /// <summary>
+    /// Makes the picked version the selected profile (creating one for a new vanilla version), runs
+    /// the operation in the operation bar, then reloads the lists and shows the outcome.
+    /// </summary>
+    private async Task RunOperationAsync(string title, Func<MinecraftInstance, IProgress<InstallProgress>, CancellationToken, Task<string>> operation)
+    {
+        IsBusy = true;
+        string message;
+        try
+        {
+            var result = string.Empty;
+            await _launcherTaskService.RunAsync(title, async (progress, cancellationToken) =>
+            {
+                var instance = await PrepareInstanceAsync(cancellationToken).ConfigureAwait(true);
+                result = await operation(instance, progress, cancellationToken).ConfigureAwait(true);
+            }).ConfigureAwait(true);
+            message = result;
+        }
+        catch (OperationCanceledException)
+        {
+            message = $"{title} was canceled.";
+        }
+        catch (Exception ex)
+        {
+            message = $"{title} failed: {ex.Message}";
+        }
+        finally
+        {
+            IsBusy = false;
+        }
+
+        await RefreshHomeBackgroundAsync(CancellationToken.None).ConfigureAwait(true);
+        StatusMessage = message;
+    }
+
+    private async Task<MinecraftInstance> PrepareInstanceAsync(CancellationToken cancellationToken)
+    {
+        Guid instanceId;
+        if (SelectedVersion is { IsInstance: false } newVersion)
+        {
+            var created = await _instanceWorkflowService.CreateAsync(
+                    new InstanceCreateRequest($"Vanilla {newVersion.MinecraftVersion}", newVersion.MinecraftVersion, LoaderType.Vanilla, null, string.Empty),
+                    cancellationToken)
+                .ConfigureAwait(true);
+            await _instanceWorkflowService.SelectAsync(created.Id, cancellationToken).ConfigureAwait(true);
+            await RefreshHomeBackgroundAsync(cancellationToken).ConfigureAwait(true);
+            // The new profile's own entry replaces the "(New Vanilla)" one, so the next click does
+            // not create another profile.
+            SelectedVersion = FindProfileVersion(SelectedProfile);
+            instanceId = created.Id;
+        }
+        else
+        {
+            instanceId = SelectedVersion?.InstanceId ?? SelectedProfile?.Id
+                ?? throw new InvalidOperationException("Pick a profile or a version first.");
+            await _instanceWorkflowService.SelectAsync(instanceId, cancellationToken).ConfigureAwait(true);
+        }
+
+        return await _instanceWorkflowService.GetByIdAsync(instanceId, cancellationToken).ConfigureAwait(true)
+            ?? throw new InvalidOperationException("The profile no longer exists.");
+    }
+
+    private void OnGameExited(object? sender, int exitCode)
+    {
+        ShowWindowAfterGame();
+        _gameExitMessage = exitCode == 0
+            ? "The game has closed."
+            : $"The game exited with code {exitCode}. Crash recovery in the instance tools shows the crash report.";
+        StatusMessage = _gameExitMessage;
+    }
+
+    private void ShowWindowAfterGame()
+    {
+        if (Interlocked.Exchange(ref _isHiddenForGame, 0) == 1)
+        {
+            _launcherWindowService?.Show();
+        }
     }
 
     private async Task SelectProfileAsync(HomeProfileOption profile)

@@ -1,5 +1,4 @@
-// Stand-in for the public version manifest and loader metadata services (and, later, the other
-// outside services the launcher calls): starts StubServer on 127.0.0.1 and serves until stopped.
+// Stand-in for the outside web services the launcher calls (see the *Routes classes): starts StubServer on 127.0.0.1 and serves until stopped.
 using System.Globalization;
 using NovaLauncher.Stubs;
 

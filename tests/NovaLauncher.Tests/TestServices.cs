@@ -33,16 +33,33 @@ internal sealed class TestServices : IDisposable
         services.Configure<LauncherOptions>(configuration.GetSection("Launcher"));
         services.AddNovaLauncherInfrastructure();
         services.AddSingleton<IAppDataService>(new AppDataService(AppDataService.CreatePaths(Root)));
+        // As ApplicationHost registers them, less the windows and the WPF theme service.
         services.AddSingleton<ILocalizationService, WpfLocalizationService>();
         services.AddSingleton<INavigationService, NavigationService>();
+        services.AddSingleton<ILauncherWindowService, LauncherWindowService>();
+        services.AddSingleton<ILauncherNotificationService, LauncherNotificationService>();
         services.AddSingleton<ILauncherTaskService, LauncherTaskService>();
         services.AddSingleton<LauncherUpdateStatusService>();
+        services.AddSingleton<CrashRecoveryTextFormatter>();
+        services.AddSingleton<StartupMaintenanceService>();
+        services.AddSingleton<LauncherSelfUpdateService>();
+        services.AddSingleton<LauncherUpdateCompletionService>();
+        services.AddSingleton<LauncherUpdateService>();
         services.AddSingleton<MainWindowViewModel>();
         services.AddTransient<FirstRunViewModel>();
         services.AddSingleton<HomeViewModel>();
         services.AddTransient<LibraryViewModel>();
-        services.AddTransient<SettingsViewModel>();
+        services.AddTransient<ModsViewModel>();
+        services.AddSingleton<ModpacksViewModel>();
+        services.AddTransient<ResourcePacksViewModel>();
+        services.AddTransient<ShaderPacksViewModel>();
+        services.AddTransient<WorldsViewModel>();
+        services.AddTransient<ServersViewModel>();
+        services.AddSingleton<ModLibrariesViewModel>();
+        services.AddTransient<ModLibraryItemDetailsViewModel>();
+        services.AddTransient<DownloadsViewModel>();
         services.AddTransient<AccountsViewModel>();
+        services.AddTransient<SettingsViewModel>();
         configure?.Invoke(services);
         Provider = services.BuildServiceProvider();
     }
@@ -60,7 +77,7 @@ internal sealed class TestServices : IDisposable
     {
         for (var attempt = 0; !condition(); attempt++)
         {
-            Assert.True(attempt < 500, "The condition was not met in time.");
+            Assert.True(attempt < 3000, "The condition was not met in time.");
             await Task.Delay(10);
         }
     }

@@ -21,4 +21,9 @@ public interface IInstanceWorkflowService
     Task DeleteConfigurationAsync(Guid instanceId, CancellationToken cancellationToken = default);
 
     Task<MinecraftInstance?> GetByIdAsync(Guid instanceId, CancellationToken cancellationToken = default);
+
+    Task SetStatusAsync(Guid instanceId, InstanceStatus status, CancellationToken cancellationToken = default);
+
+    /// <summary>Records now as the instance's LastPlayedAt.</summary>
+    Task MarkPlayedAsync(Guid instanceId, CancellationToken cancellationToken = default);
 }

@@ -21,4 +21,10 @@ public sealed class MinecraftAccount
     public bool IsValid { get; set; } = true;
 
     public DateTimeOffset? TokenExpiresAt { get; set; }
+
+    /// <summary>The Minecraft access token given to the game (Microsoft accounts only).</summary>
+    public string? AccessToken { get; set; }
+
+    /// <summary>The Microsoft refresh token that renews <see cref="AccessToken" />.</summary>
+    public string? RefreshToken { get; set; }
 }

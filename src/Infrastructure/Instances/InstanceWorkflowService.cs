@@ -247,6 +247,27 @@ public sealed class InstanceWorkflowService(IAppDataService appDataService, IIns
         }
     }
 
+    public Task SetStatusAsync(Guid instanceId, InstanceStatus status, CancellationToken cancellationToken = default) =>
+        ChangeAsync(instanceId, instance => instance.Status = status, cancellationToken);
+
+    public Task MarkPlayedAsync(Guid instanceId, CancellationToken cancellationToken = default) =>
+        ChangeAsync(instanceId, instance => instance.LastPlayedAt = DateTimeOffset.UtcNow, cancellationToken);
+
+    private async Task ChangeAsync(Guid instanceId, Action<MinecraftInstance> change, CancellationToken cancellationToken)
+    {
+        await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            var document = await ReadDocumentAsync(cancellationToken).ConfigureAwait(false);
+            change(FindOrThrow(document, instanceId));
+            await _store.WriteAsync(document, cancellationToken).ConfigureAwait(false);
+        }
+        finally
+        {
+            _gate.Release();
+        }
+    }
+
     private async Task<InstanceStoreDocument> ReadDocumentAsync(CancellationToken cancellationToken)
     {
         var document = await _store.ReadAsync(cancellationToken).ConfigureAwait(false) ?? new InstanceStoreDocument();

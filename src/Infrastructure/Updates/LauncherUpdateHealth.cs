@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace NovaLauncher.Infrastructure.Updates;
 
 /// <summary>
@@ -10,4 +12,13 @@ public static class LauncherUpdateHealth
 
     public static bool IsUpdateConfirmationLaunch(IReadOnlyList<string> startupArguments) =>
         startupArguments.Any(argument => string.Equals(argument, ConfirmationFlag, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>
+    /// Writes the health file the apply host waits for; without it the host rolls the update back.
+    /// </summary>
+    public static void MarkHealthy(string healthFile)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(healthFile))!);
+        File.WriteAllText(healthFile, DateTimeOffset.UtcNow.ToString("O", CultureInfo.InvariantCulture));
+    }
 }

@@ -36,6 +36,7 @@ public sealed class LibraryTests
         library.SearchText = "sky";
         await TestServices.WaitUntilAsync(() => library.Instances.Count == 1);
         library.SearchText = string.Empty;
+        await TestServices.WaitUntilAsync(() => library.Instances.Count == 2);
         library.SelectedLoaderFilter = library.LoaderFilters.Single(filter => filter.LoaderType == LoaderType.Vanilla);
         await TestServices.WaitUntilAsync(() => library.Instances.Count == 1 && library.Instances[0].Name == "Creative");
         library.SelectedLoaderFilter = library.LoaderFilters[0];

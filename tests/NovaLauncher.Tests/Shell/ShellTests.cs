@@ -42,4 +42,22 @@ public sealed class ShellTests
             services.Get<NovaLauncher.App.Localization.ILocalizationService>().ApplyLanguage("en");
         }
     }
+
+    [Fact]
+    public async Task EverySidebarPage_AndTheModLibrariesPage_Open()
+    {
+        using var services = new TestServices(configure: s => s.AddSingleton<IThemeService>(new RecordingThemeService()));
+        var shell = services.Get<MainWindowViewModel>();
+        await shell.InitializeAsync();
+
+        foreach (var item in shell.NavigationItems)
+        {
+            shell.NavigateCommand.Execute(item);
+            Assert.IsType(item.ViewModelType, shell.CurrentViewModel);
+        }
+
+        shell.HomeCommand.Execute(null);
+        services.Get<HomeViewModel>().OpenModLibrariesCommand.Execute(null);
+        Assert.IsType<ModLibrariesViewModel>(shell.CurrentViewModel);
+    }
 }

@@ -1,0 +1,3 @@
+namespace NovaLauncher.Application.Models;
+
+public sealed record CurseForgeFileDependency(int ModId, int RelationType);

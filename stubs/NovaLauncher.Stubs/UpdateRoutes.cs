@@ -1,0 +1,57 @@
+// Stand-in for the launcher's own update server: the feed naming the latest launcher build and
+// the package download (a zip of an install folder, made here in code).
+using System.IO.Compression;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace NovaLauncher.Stubs;
+
+public static class UpdateRoutes
+{
+    public const string FeedPath = "/launcher/latest.json";
+
+    /// <summary>The version the feed offers; tests set a newer one to serve an update.</summary>
+    public static string LatestVersion { get; set; } = "1.0.0";
+
+    public static void Register(RouteTable routes)
+    {
+        routes.MapGet(FeedPath, request =>
+        {
+            var version = LatestVersion;
+            var package = CreatePackage(version);
+            return StubResponse.Json(new
+            {
+                version,
+                packageUrl = $"packages/{Uri.EscapeDataString(version)}.zip",
+                sha256 = Convert.ToHexStringLower(SHA256.HashData(package)),
+                size = package.Length,
+                releaseNotes = $"Changes in {version}.",
+                releaseNotesUrl = $"{request.BaseUrl}/launcher/notes/{Uri.EscapeDataString(version)}"
+            });
+        });
+        routes.MapGet("/launcher/packages/{file}", request => request["file"].EndsWith(".zip", StringComparison.Ordinal)
+            ? StubResponse.Bytes(CreatePackage(request["file"][..^4]), "application/zip")
+            : StubResponse.NotFound(request.Path));
+    }
+
+    /// <summary>
+    /// The install folder of build <paramref name="version" />: an executable stand-in and a
+    /// version file. Fixed entry times keep the bytes (and so the checksum) the same on each call.
+    /// </summary>
+    public static byte[] CreatePackage(string version)
+    {
+        using var buffer = new MemoryStream();
+        using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create))
+        {
+            foreach (var (name, content) in new[] { ("NovaLauncher.App.exe", "launcher build " + version), ("version.txt", version) })
+            {
+                var entry = zip.CreateEntry(name);
+                entry.LastWriteTime = new DateTimeOffset(2025, 1, 1, 0, 0, 0, TimeSpan.Zero);
+                using var stream = entry.Open();
+                stream.Write(Encoding.UTF8.GetBytes(content));
+            }
+        }
+
+        return buffer.ToArray();
+    }
+}
