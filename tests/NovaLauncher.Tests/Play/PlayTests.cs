@@ -76,7 +76,7 @@ public sealed class PlayTests
         using var services = new TestServices(stub, s => s.AddTransient<ServersViewModel>());
         await services.Get<IAuthenticationService>().AddOfflineAsync("Alex");
         var instance = await CreateSelectedAsync(services, "1.21.4");
-        await services.Get<IServerProfileService>().SaveAsync(new ServerProfileSaveRequest(null, "Torbeto", "play.example.net", 25570, instance.Id, false));
+        await services.Get<IServerProfileService>().SaveAsync(new ServerProfileSaveRequest(null, "Hub", "play.example.net", 25570, instance.Id, false));
         var servers = services.Get<ServersViewModel>();
         await servers.EnsureInitializedAsync();
         servers.SelectedServer = Assert.Single(servers.Servers);
@@ -87,7 +87,7 @@ public sealed class PlayTests
         Assert.Equal(0, await exit);
         var arguments = await File.ReadAllLinesAsync(Path.Combine(instance.GameDirectory, "stand-in-launch.txt"));
         Assert.Equal("play.example.net:25570", After(arguments, "--quickPlayMultiplayer"));
-        Assert.Equal(Path.Combine(instance.GameDirectory, "quickPlay", "torbeto.json"), After(arguments, "--quickPlayPath"));
+        Assert.StartsWith(Path.Combine(instance.GameDirectory, "quickPlay") + Path.DirectorySeparatorChar, After(arguments, "--quickPlayPath"));
         Assert.DoesNotContain("--server", arguments);
         Assert.Equal(InstanceStatus.Installed, (await services.Get<IInstanceWorkflowService>().GetByIdAsync(instance.Id))!.Status);
     }

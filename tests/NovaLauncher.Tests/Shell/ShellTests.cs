@@ -60,4 +60,33 @@ public sealed class ShellTests
         services.Get<HomeViewModel>().OpenModLibrariesCommand.Execute(null);
         Assert.IsType<ModLibrariesViewModel>(shell.CurrentViewModel);
     }
+
+    [Fact]
+    public async Task Settings_SaveKeepsOtherFields_ClampsScrollLines_AndAppliesAtOnce()
+    {
+        var theme = new RecordingThemeService();
+        using var services = new TestServices(configure: s => s.AddSingleton<IThemeService>(theme));
+        var store = services.Get<ISettingsService>();
+        await store.SaveAsync(new LauncherSettings { HasCompletedFirstRun = true });
+        var localization = services.Get<NovaLauncher.App.Localization.ILocalizationService>();
+        var settings = services.Get<SettingsViewModel>();
+        try
+        {
+            await settings.LoadCommand.ExecuteAsync(null);
+            settings.SelectedLanguage = settings.Languages.Single(language => language.Code == "vi");
+            settings.SelectedThemeMode = LauncherThemeMode.Light;
+            settings.SelectedColorScheme = "graphite";
+            settings.ModLibraryScrollLines = 50;
+            await settings.SaveCommand.ExecuteAsync(null);
+
+            var saved = await store.GetAsync();
+            Assert.Equal(("vi", LauncherThemeMode.Light, "graphite", 20, true), (saved.Language, saved.ThemeMode, saved.ColorScheme, saved.ModLibraryScrollLines, saved.HasCompletedFirstRun));
+            Assert.Equal("vi", localization.CurrentLanguage);
+            Assert.Equal(["theme:Light", "scheme:graphite"], theme.Applied);
+        }
+        finally
+        {
+            localization.ApplyLanguage("en");
+        }
+    }
 }
