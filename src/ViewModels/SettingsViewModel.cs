@@ -20,10 +20,10 @@ public sealed partial class SettingsViewModel : PageViewModelBase
     private readonly IThemeService _themeService;
 
     /// <summary>
-    /// Null until LoadAsync has read the stored settings; Save stays disabled until then so the
+    /// False until LoadAsync has read the stored settings; Save stays disabled until then so the
     /// defaults shown before loading never overwrite the user's settings.
     /// </summary>
-    private LauncherSettings? _loadedSettings;
+    private bool _isLoaded;
 
     public SettingsViewModel(
         ISettingsService settingsService,
@@ -88,7 +88,7 @@ public sealed partial class SettingsViewModel : PageViewModelBase
                 ColorSchemes[0];
             ModLibraryScrollLines = settings.ModLibraryScrollLines;
 
-            _loadedSettings = settings;
+            _isLoaded = true;
             SaveCommand.NotifyCanExecuteChanged();
             StatusMessage = string.Empty;
         }
@@ -102,7 +102,7 @@ public sealed partial class SettingsViewModel : PageViewModelBase
         }
     }
 
-    private bool CanSave() => _loadedSettings is not null;
+    private bool CanSave() => _isLoaded;
 
     [RelayCommand(CanExecute = nameof(CanSave))]
     private async Task SaveAsync(CancellationToken cancellationToken)
@@ -120,7 +120,6 @@ public sealed partial class SettingsViewModel : PageViewModelBase
             };
 
             await _settingsService.SaveAsync(settings, cancellationToken).ConfigureAwait(true);
-            _loadedSettings = settings;
 
             _localizationService.ApplyLanguage(settings.Language);
             await _themeService.ApplyThemeAsync(settings.ThemeMode, cancellationToken).ConfigureAwait(true);

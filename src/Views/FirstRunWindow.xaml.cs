@@ -17,10 +17,7 @@ public partial class FirstRunWindow : Window
         // The view model raises RequestClose only after it saved the completed first run.
         _viewModel.RequestClose += OnRequestClose;
         Closed += (_, _) => _viewModel.RequestClose -= OnRequestClose;
-        SourceInitialized += (_, _) => WindowTitleBarService.Apply(this);
-        StateChanged += (_, _) => RootGrid.Margin = WindowState == WindowState.Maximized
-            ? SystemParameters.WindowResizeBorderThickness
-            : new Thickness(0);
+        WindowTitleBarService.AttachBorderless(this, RootGrid);
     }
 
     private async void OnLoaded(object sender, RoutedEventArgs e)

@@ -15,8 +15,7 @@ public partial class MainWindow : Window
         InitializeComponent();
         _viewModel = viewModel;
         DataContext = viewModel;
-        SourceInitialized += (_, _) => WindowTitleBarService.Apply(this);
-        StateChanged += (_, _) => UpdateMaximizedMargin();
+        WindowTitleBarService.AttachBorderless(this, RootGrid);
     }
 
     /// <summary>
@@ -49,16 +48,5 @@ public partial class MainWindow : Window
     private void OnDismissUpdateClick(object sender, RoutedEventArgs e)
     {
         _viewModel.LauncherUpdateStatus.Hide();
-    }
-
-    /// <summary>
-    /// A maximized borderless window extends past the screen by the resize border; the margin
-    /// keeps the content on screen.
-    /// </summary>
-    private void UpdateMaximizedMargin()
-    {
-        RootGrid.Margin = WindowState == WindowState.Maximized
-            ? SystemParameters.WindowResizeBorderThickness
-            : new Thickness(0);
     }
 }

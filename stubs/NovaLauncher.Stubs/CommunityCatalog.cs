@@ -99,8 +99,8 @@ public sealed record CurseForgeStubProject(
 
 public static class CommunityCatalog
 {
-    private static readonly DateTime EntryTime = new(2024, 1, 1, 0, 0, 0, DateTimeKind.Utc);
     private static readonly ConcurrentDictionary<string, byte[]> Built = new();
+    private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
 
     public static readonly IReadOnlyList<ModrinthStubProject> ModrinthProjects =
     [
@@ -202,9 +202,9 @@ public static class CommunityCatalog
         Built.GetOrAdd("mr:" + ModrinthStubProject.VersionId(project, version) + baseUrl, _ => project.ProjectType switch
         {
             "mod" => Jar(project.Slug, project.Title, version.VersionNumber, version.Loaders),
-            "resourcepack" => Zip(("pack.mcmeta", Json(new { pack = new { pack_format = 15, description = project.Title + " " + version.VersionNumber } })),
+            "resourcepack" => StubFiles.Zip(("pack.mcmeta", Json(new { pack = new { pack_format = 15, description = project.Title + " " + version.VersionNumber } })),
                 ("pack.png", Png(project.Slug))),
-            "shader" => Zip(("shaders/shaders.properties", Encoding.UTF8.GetBytes("version=" + version.VersionNumber + "\n")),
+            "shader" => StubFiles.Zip(("shaders/shaders.properties", Encoding.UTF8.GetBytes("version=" + version.VersionNumber + "\n")),
                 ("shaders/composite.fsh", Encoding.UTF8.GetBytes("#version 120\nvoid main() { gl_FragColor = vec4(0.5); }\n"))),
             _ => Mrpack(project, version, baseUrl)
         });
@@ -214,8 +214,8 @@ public static class CommunityCatalog
         {
             6 => Jar(project.Slug.Replace("-", string.Empty), project.Name, file.FileName.Split('-')[^1].Replace(".jar", string.Empty),
                 file.GameVersions.Select(name => name.ToLowerInvariant()).ToArray()),
-            12 => Zip(("pack.mcmeta", Json(new { pack = new { pack_format = 15, description = file.DisplayName } })), ("pack.png", Png(project.Slug))),
-            _ => Zip(
+            12 => StubFiles.Zip(("pack.mcmeta", Json(new { pack = new { pack_format = 15, description = file.DisplayName } })), ("pack.png", Png(project.Slug))),
+            _ => StubFiles.Zip(
                 ("manifest.json", Json(new
                 {
                     minecraft = new { version = "1.20.1", modLoaders = new[] { new { id = "forge-47.3.0", primary = true } } },
@@ -229,8 +229,6 @@ public static class CommunityCatalog
                 })),
                 ("overrides/config/cave.txt", Encoding.UTF8.GetBytes(file.DisplayName + "\n")))
         });
-
-    public static string Sha1(byte[] data) => Convert.ToHexStringLower(SHA1.HashData(data));
 
     public static string Sha512(byte[] data) => Convert.ToHexStringLower(SHA512.HashData(data));
 
@@ -284,7 +282,7 @@ public static class CommunityCatalog
         }
 
         entries.Add(($"{modId}/Main.class", [0xCA, 0xFE, 0xBA, 0xBE]));
-        return Zip(entries.ToArray());
+        return StubFiles.Zip(entries);
     }
 
     private static byte[] Mrpack(ModrinthStubProject project, ModrinthStubVersion version, string baseUrl)
@@ -297,13 +295,13 @@ public static class CommunityCatalog
             return new
             {
                 path = "mods/" + fileName,
-                hashes = new { sha1 = Sha1(bytes), sha512 = Sha512(bytes) },
+                hashes = new { sha1 = StubFiles.Sha1(bytes), sha512 = Sha512(bytes) },
                 env = new { client = "required", server = "required" },
                 downloads = new[] { $"{baseUrl}/files/modrinth/{versionId}/{fileName}" },
                 fileSize = bytes.Length
             };
         }).ToList();
-        return Zip(
+        return StubFiles.Zip(
             ("modrinth.index.json", Json(new
             {
                 formatVersion = 1,
@@ -317,25 +315,7 @@ public static class CommunityCatalog
             ("overrides/config/skyward.txt", Encoding.UTF8.GetBytes($"{project.Title} {version.VersionNumber}\n")));
     }
 
-    private static byte[] Zip(params (string Name, byte[] Data)[] entries)
-    {
-        using var buffer = new MemoryStream();
-        using (var archive = new ZipArchive(buffer, ZipArchiveMode.Create, leaveOpen: true))
-        {
-            foreach (var (name, data) in entries)
-            {
-                var entry = archive.CreateEntry(name);
-                entry.LastWriteTime = EntryTime;
-                using var stream = entry.Open();
-                stream.Write(data);
-            }
-        }
-
-        return buffer.ToArray();
-    }
-
-    private static byte[] Json(object value) =>
-        JsonSerializer.SerializeToUtf8Bytes(value, new JsonSerializerOptions { WriteIndented = true });
+    private static byte[] Json(object value) => JsonSerializer.SerializeToUtf8Bytes(value, JsonOptions);
 
     private static void WriteChunk(Stream png, string type, byte[] data)
     {

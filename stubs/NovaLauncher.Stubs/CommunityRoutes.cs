@@ -203,7 +203,7 @@ public static class CommunityRoutes
             {
                 new
                 {
-                    hashes = new { sha1 = CommunityCatalog.Sha1(bytes), sha512 = CommunityCatalog.Sha512(bytes) },
+                    hashes = new { sha1 = StubFiles.Sha1(bytes), sha512 = CommunityCatalog.Sha512(bytes) },
                     url = $"{baseUrl}/files/modrinth/{versionId}/{fileName}",
                     filename = fileName,
                     primary = true,
@@ -221,14 +221,11 @@ public static class CommunityRoutes
 
     private static StubResponse CurseForgeSearch(StubRequest request)
     {
-        var gameVersion = request.Query["gameVersion"];
-        var loader = CurseForgeLoaders.GetValueOrDefault(IntQuery(request, "modLoaderType", 0));
         var words = Words(request.Query["searchFilter"]);
+        var fileMatches = CurseForgeFileFilter(request);
         var matches = CurseForgeProjectsFor(request)
             .Where(project => MatchesWords(words, project.Name, project.Slug, project.Summary))
-            .Where(project => project.Files.Any(file =>
-                (string.IsNullOrEmpty(gameVersion) || file.GameVersions.Contains(gameVersion)) &&
-                (loader is null || file.GameVersions.Contains(loader))));
+            .Where(project => project.Files.Any(fileMatches));
         if (request.Query["categoryId"] is { Length: > 0 })
         {
             var categoryId = IntQuery(request, "categoryId", 0);
@@ -253,6 +250,15 @@ public static class CommunityRoutes
             data = page.Select(project => CurseForgeModJson(project, request.BaseUrl)),
             pagination = new { index, pageSize, resultCount = page.Count, totalCount = sorted.Count }
         });
+    }
+
+    /// <summary>The gameVersion and modLoaderType query filters; a missing one matches every file.</summary>
+    private static Func<CurseForgeStubFile, bool> CurseForgeFileFilter(StubRequest request)
+    {
+        var gameVersion = request.Query["gameVersion"];
+        var loader = CurseForgeLoaders.GetValueOrDefault(IntQuery(request, "modLoaderType", 0));
+        return file => (string.IsNullOrEmpty(gameVersion) || file.GameVersions.Contains(gameVersion)) &&
+                       (loader is null || file.GameVersions.Contains(loader));
     }
 
     private static IEnumerable<CurseForgeStubProject> CurseForgeProjectsFor(StubRequest request)
@@ -321,11 +327,8 @@ public static class CommunityRoutes
 
     private static object? CurseForgeFiles(StubRequest request, CurseForgeStubProject project)
     {
-        var gameVersion = request.Query["gameVersion"];
-        var loader = CurseForgeLoaders.GetValueOrDefault(IntQuery(request, "modLoaderType", 0));
         var files = project.Files
-            .Where(file => (string.IsNullOrEmpty(gameVersion) || file.GameVersions.Contains(gameVersion)) &&
-                           (loader is null || file.GameVersions.Contains(loader)))
+            .Where(CurseForgeFileFilter(request))
             .OrderByDescending(file => file.Date, StringComparer.Ordinal)
             .ToList();
         return new
@@ -344,7 +347,7 @@ public static class CommunityRoutes
             modId = project.Id,
             displayName = file.DisplayName,
             fileName = file.FileName,
-            hashes = new[] { new { value = CommunityCatalog.Sha1(bytes), algo = 1 }, new { value = CommunityCatalog.Md5(bytes), algo = 2 } },
+            hashes = new[] { new { value = StubFiles.Sha1(bytes), algo = 1 }, new { value = CommunityCatalog.Md5(bytes), algo = 2 } },
             fileDate = file.Date,
             fileLength = bytes.Length,
             downloadUrl = $"{baseUrl}/files/curseforge/{file.Id}/{file.FileName}",

@@ -3,7 +3,6 @@
 // Forge/NeoForge installer jars. Every file is made by code and tiny; the client jar holds the
 // game stand-in (GameStandIn.cs) and the installers hold the installer stand-in.
 using System.Collections.Concurrent;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 
@@ -91,9 +90,9 @@ public static class GameRoutes
             ["type"] = VersionMetadataRoutes.MinecraftVersions.Single(version => version.Id == id).Type,
             ["mainClass"] = GameStandIn.GameMainClass,
             ["javaVersion"] = new { component = "java-runtime-gamma", majorVersion = 17 },
-            ["assetIndex"] = new { id, sha1 = Sha1(assetIndex), size = assetIndex.Length, totalSize = AssetObjects.Sum(asset => asset.Content.Length), url = $"{baseUrl}/mc/indexes/{id}.json" },
+            ["assetIndex"] = new { id, sha1 = StubFiles.Sha1(assetIndex), size = assetIndex.Length, totalSize = AssetObjects.Sum(asset => asset.Content.Length), url = $"{baseUrl}/mc/indexes/{id}.json" },
             ["assets"] = id,
-            ["downloads"] = new { client = new { sha1 = Sha1(client), size = client.Length, url = $"{baseUrl}/mc/client/{id}.jar" } },
+            ["downloads"] = new { client = new { sha1 = StubFiles.Sha1(client), size = client.Length, url = $"{baseUrl}/mc/client/{id}.jar" } },
             ["libraries"] = libraries,
             [legacy ? "minecraftArguments" : "arguments"] = legacy
                 ? string.Join(' ', gameArguments)
@@ -136,7 +135,7 @@ public static class GameRoutes
             libraries = new[] { $"{loaderArtifact}:{loader}", $"net.fabricmc:intermediary:{mc}" }.Select(name =>
             {
                 var jar = Library(name.Split(':')[1], MavenFile(name));
-                return new { name, url = request.BaseUrl + LibrariesPath + "/", sha1 = Sha1(jar), size = jar.Length };
+                return new { name, url = request.BaseUrl + LibrariesPath + "/", sha1 = StubFiles.Sha1(jar), size = jar.Length };
             })
         });
     }
@@ -179,7 +178,7 @@ public static class GameRoutes
             arguments = new { game = new[] { "--launchTarget", "forgeclient" }, jvm = new[] { "-Dstandin.loader=" + loader } },
             libraries = new[] { LibraryEntry(baseUrl, library) }
         });
-        return StubResponse.Bytes(GameStandIn.Jar(
+        return StubResponse.Bytes(StubFiles.Zip(
         [
             ("META-INF/MANIFEST.MF", GameStandIn.Manifest(GameStandIn.InstallerMainClass)),
             ("standin/Installer.class", GameStandIn.ClassFile("standin/Installer.class")),
@@ -189,7 +188,7 @@ public static class GameRoutes
 
     private static StubResponse AssetObject(StubRequest request)
     {
-        var content = AssetObjects.Select(asset => Encoding.UTF8.GetBytes(asset.Content)).FirstOrDefault(bytes => Sha1(bytes) == request["hash"]);
+        var content = AssetObjects.Select(asset => Encoding.UTF8.GetBytes(asset.Content)).FirstOrDefault(bytes => StubFiles.Sha1(bytes) == request["hash"]);
         return content is not null && request["hash"].StartsWith(request["prefix"], StringComparison.Ordinal)
             ? StubResponse.Bytes(content)
             : StubResponse.NotFound(request.Path);
@@ -200,18 +199,18 @@ public static class GameRoutes
         objects = AssetObjects.ToDictionary(asset => asset.Name, asset =>
         {
             var bytes = Encoding.UTF8.GetBytes(asset.Content);
-            return new { hash = Sha1(bytes), size = bytes.Length };
+            return new { hash = StubFiles.Sha1(bytes), size = bytes.Length };
         })
     }));
 
-    private static byte[] ClientJar() => Files.GetOrAdd("client", _ => GameStandIn.Jar(
+    private static byte[] ClientJar() => Files.GetOrAdd("client", _ => StubFiles.Zip(
     [
         ("META-INF/MANIFEST.MF", GameStandIn.Manifest(GameStandIn.GameMainClass)),
         ("standin/Game.class", GameStandIn.ClassFile("standin/Game.class"))
     ]));
 
     /// <summary>A tiny jar; a natives jar holds a native library file and a META-INF folder to leave out.</summary>
-    private static byte[] Library(string artifact, string file) => Files.GetOrAdd(file, _ => GameStandIn.Jar(
+    private static byte[] Library(string artifact, string file) => Files.GetOrAdd(file, _ => StubFiles.Zip(
         file.Contains("-natives-", StringComparison.Ordinal)
             ? [("META-INF/MANIFEST.MF", GameStandIn.Manifest(null)), ("standin-" + file.Split("-natives-")[1].Replace(".jar", ".native"), Encoding.UTF8.GetBytes(file))]
             : [("META-INF/MANIFEST.MF", GameStandIn.Manifest(null)), (artifact + ".txt", Encoding.UTF8.GetBytes(file))]));
@@ -228,7 +227,7 @@ public static class GameRoutes
     {
         var segments = path.Split('/');
         var jar = Library(segments[^3], segments[^1]);
-        return new { path, sha1 = Sha1(jar), size = jar.Length, url = baseUrl + LibrariesPath + "/" + path };
+        return new { path, sha1 = StubFiles.Sha1(jar), size = jar.Length, url = baseUrl + LibrariesPath + "/" + path };
     }
 
     /// <summary>"g1.g2:artifact:version[:classifier]" → "g1/g2/artifact/version/artifact-version[-classifier].jar".</summary>
@@ -243,6 +242,4 @@ public static class GameRoutes
         var parts = name.Split(':');
         return $"{parts[1]}-{parts[2]}{(parts.Length > 3 ? "-" + parts[3] : string.Empty)}.jar";
     }
-
-    private static string Sha1(byte[] bytes) => Convert.ToHexStringLower(SHA1.HashData(bytes));
 }

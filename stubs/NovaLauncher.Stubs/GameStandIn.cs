@@ -4,7 +4,6 @@
 // {gameDir}/crash-next-launch exists it writes a crash report with an OutOfMemoryError and exits 1.
 // The installer writes the version JSON packed in its jar into {dir}/versions/{id}/{id}.json.
 using System.Diagnostics;
-using System.IO.Compression;
 
 namespace NovaLauncher.Stubs;
 
@@ -87,24 +86,6 @@ public static class GameStandIn
 
     /// <summary>A class file of the stand-ins, e.g. "standin/Game.class".</summary>
     public static byte[] ClassFile(string entryName) => Classes.Value[entryName];
-
-    /// <summary>A jar of the given entries with fixed times, so equal entries give equal bytes.</summary>
-    public static byte[] Jar(IEnumerable<(string Name, byte[] Data)> entries)
-    {
-        using var buffer = new MemoryStream();
-        using (var archive = new ZipArchive(buffer, ZipArchiveMode.Create, leaveOpen: true))
-        {
-            foreach (var (name, data) in entries)
-            {
-                var entry = archive.CreateEntry(name);
-                entry.LastWriteTime = new DateTimeOffset(2024, 1, 1, 0, 0, 0, TimeSpan.Zero);
-                using var stream = entry.Open();
-                stream.Write(data);
-            }
-        }
-
-        return buffer.ToArray();
-    }
 
     public static byte[] Manifest(string? mainClass) =>
         System.Text.Encoding.UTF8.GetBytes("Manifest-Version: 1.0\r\n" + (mainClass is null ? string.Empty : $"Main-Class: {mainClass}\r\n") + "\r\n");

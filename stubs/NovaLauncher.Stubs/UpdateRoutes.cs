@@ -1,6 +1,5 @@
 // Stand-in for the launcher's own update server: the feed naming the latest launcher build and
 // the package download (a zip of an install folder, made here in code).
-using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -38,20 +37,7 @@ public static class UpdateRoutes
     /// The install folder of build <paramref name="version" />: an executable stand-in and a
     /// version file. Fixed entry times keep the bytes (and so the checksum) the same on each call.
     /// </summary>
-    public static byte[] CreatePackage(string version)
-    {
-        using var buffer = new MemoryStream();
-        using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create))
-        {
-            foreach (var (name, content) in new[] { ("NovaLauncher.App.exe", "launcher build " + version), ("version.txt", version) })
-            {
-                var entry = zip.CreateEntry(name);
-                entry.LastWriteTime = new DateTimeOffset(2025, 1, 1, 0, 0, 0, TimeSpan.Zero);
-                using var stream = entry.Open();
-                stream.Write(Encoding.UTF8.GetBytes(content));
-            }
-        }
-
-        return buffer.ToArray();
-    }
+    private static byte[] CreatePackage(string version) => StubFiles.Zip(
+        ("NovaLauncher.App.exe", Encoding.UTF8.GetBytes("launcher build " + version)),
+        ("version.txt", Encoding.UTF8.GetBytes(version)));
 }

@@ -5,6 +5,9 @@ using NovaLauncher.App.Navigation;
 using NovaLauncher.App.Services;
 using NovaLauncher.App.ViewModels;
 using NovaLauncher.Application.Interfaces;
+using NovaLauncher.Application.Models;
+using NovaLauncher.Domain.Entities;
+using NovaLauncher.Domain.Enums;
 using NovaLauncher.Infrastructure;
 using NovaLauncher.Infrastructure.Configuration;
 using NovaLauncher.Infrastructure.Files;
@@ -69,6 +72,15 @@ internal sealed class TestServices : IDisposable
     public ServiceProvider Provider { get; }
 
     public T Get<T>() where T : notnull => Provider.GetRequiredService<T>();
+
+    /// <summary>Creates an instance and makes it the selected one.</summary>
+    public async Task<MinecraftInstance> CreateSelectedInstanceAsync(string name, string minecraftVersion, LoaderType loader = LoaderType.Vanilla, string? loaderVersion = null)
+    {
+        var instances = Get<IInstanceWorkflowService>();
+        var instance = await instances.CreateAsync(new InstanceCreateRequest(name, minecraftVersion, loader, loaderVersion, string.Empty));
+        await instances.SelectAsync(instance.Id);
+        return instance;
+    }
 
     /// <summary>
     /// View models start some loads without awaiting them; this waits for their outcome.

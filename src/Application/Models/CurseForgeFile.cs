@@ -11,7 +11,6 @@ public sealed record CurseForgeFile(
     string DisplayName,
     string FileName,
     string? DownloadUrl,
-    long FileLength,
     IReadOnlyList<string> GameVersions,
     DateTimeOffset FileDate,
     IReadOnlyList<CurseForgeFileDependency> Dependencies,

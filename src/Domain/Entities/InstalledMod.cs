@@ -4,8 +4,6 @@ public sealed class InstalledMod
 {
     public Guid Id { get; set; } = Guid.NewGuid();
 
-    public Guid InstanceId { get; set; }
-
     public string Name { get; set; } = string.Empty;
 
     public string VersionNumber { get; set; } = string.Empty;

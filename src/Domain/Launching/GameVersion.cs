@@ -62,7 +62,7 @@ public sealed record AssetIndexInfo
     public string Url { get; init; } = string.Empty;
 }
 
-public sealed record JavaVersionInfo(string? Component, int MajorVersion);
+public sealed record JavaVersionInfo(int MajorVersion);
 
 /// <summary>assets/indexes/{id}.json: object name → hash and size.</summary>
 public sealed record AssetIndexDocument(Dictionary<string, AssetObject> Objects);

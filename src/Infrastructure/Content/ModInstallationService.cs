@@ -60,7 +60,6 @@ public sealed class ModInstallationService(
             var records = await ReadAsync(instance, cancellationToken).ConfigureAwait(false);
             var mod = new InstalledMod
             {
-                InstanceId = instance.Id,
                 Name = name ?? Path.GetFileNameWithoutExtension(fileName),
                 VersionNumber = version ?? string.Empty,
                 FileName = fileName
@@ -244,7 +243,6 @@ public sealed class ModInstallationService(
         var file = version.PrimaryFile!;
         plan.Add(new PlannedMod(file.Url, file.Sha1, new InstalledMod
         {
-            InstanceId = instance.Id,
             Name = project.Title,
             VersionNumber = version.VersionNumber,
             FileName = ContentDownloads.SafeFileName(file.FileName),
@@ -289,7 +287,6 @@ public sealed class ModInstallationService(
             ?? throw new InvalidOperationException($"The author of {project.Title} does not allow downloads from other apps.");
         plan.Add(new PlannedMod(url, file.Sha1, new InstalledMod
         {
-            InstanceId = instance.Id,
             Name = project.Title,
             VersionNumber = file.DisplayName,
             FileName = ContentDownloads.SafeFileName(file.FileName),

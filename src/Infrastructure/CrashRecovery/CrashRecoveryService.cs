@@ -135,7 +135,7 @@ public sealed partial class CrashRecoveryService(IInstanceBackupService backupSe
                     var modsDirectory = Path.Combine(gameDirectory, "mods");
                     var mods = Directory.Exists(modsDirectory)
                         ? Directory.GetFiles(modsDirectory)
-                            .Where(path => path.EndsWith(".jar", StringComparison.OrdinalIgnoreCase) || path.EndsWith(".jar" + DisabledSuffix, StringComparison.OrdinalIgnoreCase))
+                            .Where(IsModJar)
                             .Order(StringComparer.OrdinalIgnoreCase)
                             .Select(path => $"{(IsEnabledJar(path) ? "enabled " : "disabled")}  {new FileInfo(path).Length,12:N0}  {Path.GetFileName(path)}")
                         : [];
@@ -236,9 +236,7 @@ public sealed partial class CrashRecoveryService(IInstanceBackupService backupSe
             return (null, null);
         }
 
-        var jars = Directory.GetFiles(modsDirectory)
-            .Where(path => path.EndsWith(".jar", StringComparison.OrdinalIgnoreCase) || path.EndsWith(".jar" + DisabledSuffix, StringComparison.OrdinalIgnoreCase))
-            .ToList();
+        var jars = Directory.GetFiles(modsDirectory).Where(IsModJar).ToList();
         var candidates = new List<(string Key, string? Name, bool IsFileName)>();
         foreach (Match match in ModFileLine().Matches(body))
         {
@@ -294,6 +292,8 @@ public sealed partial class CrashRecoveryService(IInstanceBackupService backupSe
     }
 
     private static bool IsEnabledJar(string path) => path.EndsWith(".jar", StringComparison.OrdinalIgnoreCase);
+
+    private static bool IsModJar(string path) => IsEnabledJar(path) || path.EndsWith(".jar" + DisabledSuffix, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// Renames each jar to .jar.disabled and updates the instance's installed-mods.json records

@@ -65,22 +65,8 @@ public sealed class AppDataService : IAppDataService
         catch (IOException)
         {
             // Another volume: copy, then remove the old folder.
-            CopyDirectory(legacyRoot, currentRoot);
+            FileSystemHelpers.CopyDirectory(legacyRoot, currentRoot);
             Directory.Delete(legacyRoot, recursive: true);
-        }
-    }
-
-    private static void CopyDirectory(string source, string destination)
-    {
-        Directory.CreateDirectory(destination);
-        foreach (var file in Directory.EnumerateFiles(source))
-        {
-            File.Copy(file, Path.Combine(destination, Path.GetFileName(file)), overwrite: true);
-        }
-
-        foreach (var directory in Directory.EnumerateDirectories(source))
-        {
-            CopyDirectory(directory, Path.Combine(destination, Path.GetFileName(directory)));
         }
     }
 }

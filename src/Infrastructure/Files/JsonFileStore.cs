@@ -17,19 +17,17 @@ public sealed class JsonFileStore<T>(string filePath) where T : class
 
     private readonly SemaphoreSlim _gate = new(1, 1);
 
-    public string FilePath { get; } = filePath;
-
     public async Task<T?> ReadAsync(CancellationToken cancellationToken = default)
     {
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            if (!File.Exists(FilePath))
+            if (!File.Exists(filePath))
             {
                 return null;
             }
 
-            await using var stream = File.OpenRead(FilePath);
+            await using var stream = File.OpenRead(filePath);
             return await JsonSerializer.DeserializeAsync<T>(stream, Options, cancellationToken).ConfigureAwait(false);
         }
         finally
@@ -43,14 +41,14 @@ public sealed class JsonFileStore<T>(string filePath) where T : class
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-            var temporaryPath = FilePath + ".tmp";
+            Directory.CreateDirectory(Path.GetDirectoryName(filePath)!);
+            var temporaryPath = filePath + ".tmp";
             await using (var stream = File.Create(temporaryPath))
             {
                 await JsonSerializer.SerializeAsync(stream, value, Options, cancellationToken).ConfigureAwait(false);
             }
 
-            File.Move(temporaryPath, FilePath, overwrite: true);
+            File.Move(temporaryPath, filePath, overwrite: true);
         }
         finally
         {

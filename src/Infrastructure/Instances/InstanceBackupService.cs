@@ -243,20 +243,13 @@ public sealed class InstanceBackupService(IAppDataService appDataService) : IIns
 
     private static async Task ExtractAsync(string zipPath, string destination, CancellationToken cancellationToken)
     {
-        var root = Path.GetFullPath(destination);
-        Directory.CreateDirectory(root);
-        var rootWithSeparator = Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar;
-
+        Directory.CreateDirectory(destination);
         using var archive = ZipFile.OpenRead(zipPath);
         foreach (var entry in archive.Entries)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var target = Path.GetFullPath(Path.Combine(root, entry.FullName));
-            if (!target.StartsWith(rootWithSeparator, StringComparison.OrdinalIgnoreCase))
-            {
-                throw new InvalidDataException($"The backup contains an entry outside its folder: {entry.FullName}");
-            }
-
+            var target = FileSystemHelpers.ResolveInside(destination, entry.FullName)
+                ?? throw new InvalidDataException($"The backup contains an entry outside its folder: {entry.FullName}");
             if (entry.FullName.EndsWith('/') || entry.FullName.EndsWith('\\'))
             {
                 Directory.CreateDirectory(target);
@@ -300,17 +293,7 @@ public sealed class InstanceBackupService(IAppDataService appDataService) : IIns
     {
         try
         {
-            if (!Directory.Exists(path))
-            {
-                return;
-            }
-
-            foreach (var file in Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories))
-            {
-                File.SetAttributes(file, FileAttributes.Normal);
-            }
-
-            Directory.Delete(path, recursive: true);
+            FileSystemHelpers.DeleteDirectory(path);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

@@ -9,7 +9,8 @@ namespace NovaLauncher.Infrastructure.Instances;
 /// <summary>
 /// Keeps the instance records and the launcher-wide selected instance in instances.json in the
 /// config directory. Each instance owns the folder {InstancesDirectory}/{id:N}, with its game files
-/// in the minecraft subfolder and the mods recorded for it in installed-mods.json.
+/// in the minecraft subfolder and the mods recorded for it in installed-mods.json. Reads take no
+/// lock, as the store replaces the file whole; each change holds the gate from its read to its write.
 /// </summary>
 public sealed class InstanceWorkflowService(IAppDataService appDataService, IInstanceBackupService backupService) : IInstanceWorkflowService
 {
@@ -21,60 +22,36 @@ public sealed class InstanceWorkflowService(IAppDataService appDataService, IIns
 
     public async Task<MinecraftInstance?> GetSelectedAsync(CancellationToken cancellationToken = default)
     {
-        await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
-        try
-        {
-            var document = await ReadDocumentAsync(cancellationToken).ConfigureAwait(false);
-            return document.SelectedInstanceId is { } selectedId
-                ? document.Instances.FirstOrDefault(instance => instance.Id == selectedId)
-                : null;
-        }
-        finally
-        {
-            _gate.Release();
-        }
+        var document = await ReadDocumentAsync(cancellationToken).ConfigureAwait(false);
+        return document.SelectedInstanceId is { } selectedId
+            ? document.Instances.FirstOrDefault(instance => instance.Id == selectedId)
+            : null;
     }
 
     public async Task<IReadOnlyList<InstanceSummary>> GetInstancesAsync(string searchText, LoaderType? loaderType, CancellationToken cancellationToken = default)
     {
-        await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
-        try
-        {
-            var document = await ReadDocumentAsync(cancellationToken).ConfigureAwait(false);
-            var search = searchText?.Trim() ?? string.Empty;
-            return document.Instances
-                .Where(instance => loaderType is null || instance.LoaderType == loaderType)
-                .Where(instance => search.Length == 0 || Matches(instance, search))
-                .Select(instance => new InstanceSummary(
-                    instance.Id,
-                    instance.Name,
-                    instance.MinecraftVersion,
-                    instance.LoaderType,
-                    FormatLoader(instance),
-                    instance.Status,
-                    instance.CreatedAt,
-                    instance.LastPlayedAt,
-                    instance.IsFavorite))
-                .ToList();
-        }
-        finally
-        {
-            _gate.Release();
-        }
+        var document = await ReadDocumentAsync(cancellationToken).ConfigureAwait(false);
+        var search = searchText?.Trim() ?? string.Empty;
+        return document.Instances
+            .Where(instance => loaderType is null || instance.LoaderType == loaderType)
+            .Where(instance => search.Length == 0 || Matches(instance, search))
+            .Select(instance => new InstanceSummary(
+                instance.Id,
+                instance.Name,
+                instance.MinecraftVersion,
+                instance.LoaderType,
+                FormatLoader(instance),
+                instance.Status,
+                instance.CreatedAt,
+                instance.LastPlayedAt,
+                instance.IsFavorite))
+            .ToList();
     }
 
     public async Task<MinecraftInstance?> GetByIdAsync(Guid instanceId, CancellationToken cancellationToken = default)
     {
-        await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
-        try
-        {
-            var document = await ReadDocumentAsync(cancellationToken).ConfigureAwait(false);
-            return document.Instances.FirstOrDefault(instance => instance.Id == instanceId);
-        }
-        finally
-        {
-            _gate.Release();
-        }
+        var document = await ReadDocumentAsync(cancellationToken).ConfigureAwait(false);
+        return document.Instances.FirstOrDefault(instance => instance.Id == instanceId);
     }
 
     public async Task<MinecraftInstance> CreateAsync(InstanceCreateRequest request, CancellationToken cancellationToken = default)
@@ -111,7 +88,7 @@ public sealed class InstanceWorkflowService(IAppDataService appDataService, IIns
             catch
             {
                 // The record was not saved, so the new folder would belong to nothing.
-                DeleteDirectory(instanceDirectory);
+                FileSystemHelpers.DeleteDirectory(instanceDirectory);
                 throw;
             }
 
@@ -149,29 +126,20 @@ public sealed class InstanceWorkflowService(IAppDataService appDataService, IIns
         ArgumentNullException.ThrowIfNull(request);
         ValidateUpdate(request);
 
-        await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
-        try
-        {
-            var document = await ReadDocumentAsync(cancellationToken).ConfigureAwait(false);
-            var instance = FindOrThrow(document, instanceId);
-            var targetVersion = request.MinecraftVersion.Trim();
-            var risky = IsRiskyChange(instance, targetVersion, request.LoaderType);
-            IReadOnlyList<string> incompatibleMods = risky
-                ? await ReadEnabledModNamesAsync(instanceId, cancellationToken).ConfigureAwait(false)
-                : [];
+        var instance = await GetByIdAsync(instanceId, cancellationToken).ConfigureAwait(false) ?? throw MissingInstance(instanceId);
+        var targetVersion = request.MinecraftVersion.Trim();
+        var risky = IsRiskyChange(instance, targetVersion, request.LoaderType);
+        IReadOnlyList<string> incompatibleMods = risky
+            ? await ReadEnabledModNamesAsync(instanceId, cancellationToken).ConfigureAwait(false)
+            : [];
 
-            return new InstanceUpdateAnalysis(
-                risky,
-                instance.MinecraftVersion,
-                targetVersion,
-                instance.LoaderType,
-                request.LoaderType,
-                incompatibleMods);
-        }
-        finally
-        {
-            _gate.Release();
-        }
+        return new InstanceUpdateAnalysis(
+            risky,
+            instance.MinecraftVersion,
+            targetVersion,
+            instance.LoaderType,
+            request.LoaderType,
+            incompatibleMods);
     }
 
     public async Task<MinecraftInstance> UpdateAsync(Guid instanceId, InstanceUpdateRequest request, CancellationToken cancellationToken = default)
@@ -227,7 +195,7 @@ public sealed class InstanceWorkflowService(IAppDataService appDataService, IIns
             var document = await ReadDocumentAsync(cancellationToken).ConfigureAwait(false);
             // The files go first: when a file is in use the delete fails and the record stays, so
             // the user can try again.
-            DeleteDirectory(GetInstanceDirectory(instanceId));
+            FileSystemHelpers.DeleteDirectory(GetInstanceDirectory(instanceId));
 
             var removed = document.Instances.RemoveAll(instance => instance.Id == instanceId) > 0;
             var wasSelected = document.SelectedInstanceId == instanceId;
@@ -326,22 +294,6 @@ public sealed class InstanceWorkflowService(IAppDataService appDataService, IIns
 
     private static InvalidOperationException MissingInstance(Guid instanceId) =>
         new($"The instance {instanceId:N} no longer exists.");
-
-    private static void DeleteDirectory(string path)
-    {
-        if (!Directory.Exists(path))
-        {
-            return;
-        }
-
-        // Read-only files would make the recursive delete fail.
-        foreach (var file in Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories))
-        {
-            File.SetAttributes(file, FileAttributes.Normal);
-        }
-
-        Directory.Delete(path, recursive: true);
-    }
 
     private sealed class InstanceStoreDocument
     {

@@ -174,7 +174,7 @@ public sealed partial class JavaRuntimeService : IJavaRuntimeService, IJavaRunti
     /// <summary>
     /// "1.8.0_392" is Java 8; from Java 9 on the first number is the major version.
     /// </summary>
-    public static int ParseMajorVersion(string version)
+    private static int ParseMajorVersion(string version)
     {
         var parts = version.Split('.', '_', '-', '+');
         if (!int.TryParse(parts[0], out var first))

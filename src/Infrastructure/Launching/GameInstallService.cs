@@ -38,9 +38,8 @@ public sealed class GameInstallService(
     /// Installs (or with <paramref name="repair" /> re-verifies) the game of the instance and sets its
     /// status: Installed, or NeedsRepair when the install fails. Returns the version to launch.
     /// </summary>
-    public async Task<GameVersion> InstallAsync(MinecraftInstance instance, bool repair, IProgress<InstallProgress>? progress, CancellationToken cancellationToken)
+    public async Task<GameVersion> InstallAsync(MinecraftInstance instance, bool repair, IProgress<InstallProgress> progress, CancellationToken cancellationToken)
     {
-        progress ??= new Progress<InstallProgress>();
         try
         {
             if (repair)
@@ -84,7 +83,7 @@ public sealed class GameInstallService(
     }
 
     /// <summary>The id of the version JSON an instance launches (the loader's ids follow their installers).</summary>
-    public static string GetVersionId(MinecraftInstance instance) => instance.LoaderType switch
+    private static string GetVersionId(MinecraftInstance instance) => instance.LoaderType switch
     {
         LoaderType.Fabric => $"fabric-loader-{instance.LoaderVersion}-{instance.MinecraftVersion}",
         LoaderType.Quilt => $"quilt-loader-{instance.LoaderVersion}-{instance.MinecraftVersion}",
@@ -109,8 +108,7 @@ public sealed class GameInstallService(
     /// <summary>The libraries allowed on this OS (not the natives), then the client jar.</summary>
     public IReadOnlyList<string> GetClasspath(GameVersion version) =>
     [
-        .. version.Libraries
-            .Where(library => GameRules.Allows(library.Rules, GameRules.CurrentOs))
+        .. AllowedLibraries(version)
             .Select(ArtifactFile)
             .OfType<GameFile>()
             .Select(file => file.Path)
@@ -309,9 +307,10 @@ public sealed class GameInstallService(
             return false;
         }
 
+        // Without a hash, or outside repair when the size is known, the size check above suffices.
         if (string.IsNullOrEmpty(file.Sha1) || (!verifyHash && file.Size > 0))
         {
-            return !verifyHash || string.IsNullOrEmpty(file.Sha1);
+            return true;
         }
 
         await using var stream = info.OpenRead();
@@ -319,10 +318,13 @@ public sealed class GameInstallService(
         return hash.Equals(file.Sha1, StringComparison.OrdinalIgnoreCase);
     }
 
+    private static IEnumerable<GameLibrary> AllowedLibraries(GameVersion version) =>
+        version.Libraries.Where(library => GameRules.Allows(library.Rules, GameRules.CurrentOs));
+
     private IReadOnlyList<GameFile> LibraryFiles(GameVersion version)
     {
         var files = new List<GameFile>();
-        foreach (var library in version.Libraries.Where(library => GameRules.Allows(library.Rules, GameRules.CurrentOs)))
+        foreach (var library in AllowedLibraries(version))
         {
             if (ArtifactFile(library) is { } artifact)
             {
@@ -376,7 +378,7 @@ public sealed class GameInstallService(
     {
         var nativesDirectory = GetNativesDirectory(version);
         var root = Path.GetFullPath(nativesDirectory) + Path.DirectorySeparatorChar;
-        foreach (var library in version.Libraries.Where(library => GameRules.Allows(library.Rules, GameRules.CurrentOs)))
+        foreach (var library in AllowedLibraries(version))
         {
             if (NativesFile(library) is not { } natives)
             {

@@ -7,7 +7,7 @@ namespace NovaLauncher.Infrastructure.Launching;
 /// <summary>Reads version JSONs and merges a loader profile with the version it inherits from.</summary>
 public static class GameVersionJson
 {
-    public static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web)
+    private static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web)
     {
         Converters = { new GameArgumentConverter() }
     };
@@ -75,20 +75,7 @@ public static class GameVersionJson
             return new GameArgument(values, rules);
         }
 
-        public override void Write(Utf8JsonWriter writer, GameArgument value, JsonSerializerOptions options)
-        {
-            if (value.Rules is null && value.Values.Count == 1)
-            {
-                writer.WriteStringValue(value.Values[0]);
-                return;
-            }
-
-            writer.WriteStartObject();
-            writer.WritePropertyName("rules");
-            JsonSerializer.Serialize(writer, value.Rules ?? [], options);
-            writer.WritePropertyName("value");
-            JsonSerializer.Serialize(writer, value.Values, options);
-            writer.WriteEndObject();
-        }
+        public override void Write(Utf8JsonWriter writer, GameArgument value, JsonSerializerOptions options) =>
+            throw new NotSupportedException("Version JSON arguments are not written.");
     }
 }

@@ -35,7 +35,6 @@ public sealed class CommunityModpackInstallationService(
             ?? throw new InvalidOperationException($"{project.Title} has no downloadable modpack version.");
         var entry = ToPendingEntry(version);
         entry.Name = project.Title;
-        entry.Source = CommunityProjectSource.Modrinth;
         entry.ProjectId = project.ProjectId;
         var loader = version.Loaders.Select(ParseLoader).FirstOrDefault(type => type != LoaderType.Vanilla);
         return await InstallNewAsync(entry, version.GameVersions.FirstOrDefault(), loader, progress, cancellationToken).ConfigureAwait(false);
@@ -162,7 +161,7 @@ public sealed class CommunityModpackInstallationService(
                 entry.Version,
                 cached.Exists ? cached.Length : 0,
                 canDiscard,
-                entry.IsLegacyInstance));
+                IsLegacyInstance: false));
         }
 
         return result;
@@ -274,7 +273,7 @@ public sealed class CommunityModpackInstallationService(
     {
         var instance = await instanceWorkflowService.GetByIdAsync(entry.InstanceId, cancellationToken).ConfigureAwait(false);
         var saves = instance is null ? null : Path.Combine(instance.GameDirectory, "saves");
-        return entry.CanDiscard && (saves is null || !Directory.Exists(saves) || !Directory.EnumerateDirectories(saves).Any());
+        return saves is null || !Directory.Exists(saves) || !Directory.EnumerateDirectories(saves).Any();
     }
 
     private async Task<PendingEntry> FindPendingAsync(Guid id, CancellationToken cancellationToken) =>
@@ -359,9 +358,5 @@ public sealed class CommunityModpackInstallationService(
         public string FileName { get; set; } = string.Empty;
 
         public string? Sha1 { get; set; }
-
-        public bool CanDiscard { get; set; } = true;
-
-        public bool IsLegacyInstance { get; set; }
     }
 }

@@ -52,7 +52,7 @@ public static class NbtSerializer
         File.Move(temporaryPath, path, overwrite: true);
     }
 
-    public static Dictionary<string, object> Read(Stream stream)
+    private static Dictionary<string, object> Read(Stream stream)
     {
         using var reader = new BinaryReader(stream, Encoding.UTF8, leaveOpen: true);
         if (reader.ReadByte() != CompoundTag)
@@ -64,7 +64,7 @@ public static class NbtSerializer
         return (Dictionary<string, object>)ReadPayload(reader, CompoundTag, 0);
     }
 
-    public static void Write(Stream stream, Dictionary<string, object> root)
+    private static void Write(Stream stream, Dictionary<string, object> root)
     {
         using var writer = new BinaryWriter(stream, Encoding.UTF8, leaveOpen: true);
         writer.Write(CompoundTag);

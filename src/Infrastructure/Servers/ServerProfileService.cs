@@ -25,20 +25,8 @@ public sealed partial class ServerProfileService(IAppDataService appDataService,
     private readonly JsonFileStore<List<ServerProfileRecord>> _store = new(Path.Combine(appDataService.Paths.ConfigDirectory, "servers.json"));
     private readonly SemaphoreSlim _gate = new(1, 1);
 
-    public async Task<IReadOnlyList<ServerProfileSummary>> GetServersAsync(Guid? instanceId, bool includeGlobal, CancellationToken cancellationToken = default)
-    {
-        var records = await ReadAsync(cancellationToken).ConfigureAwait(false);
-        var visible = Visible(records, instanceId, includeGlobal)
-            .OrderByDescending(record => record.IsFavorite)
-            .ThenBy(record => record.Name, StringComparer.CurrentCultureIgnoreCase);
-        var summaries = new List<ServerProfileSummary>();
-        foreach (var record in visible)
-        {
-            summaries.Add(await ToSummaryAsync(record, cancellationToken).ConfigureAwait(false));
-        }
-
-        return summaries;
-    }
+    public async Task<IReadOnlyList<ServerProfileSummary>> GetServersAsync(Guid? instanceId, bool includeGlobal, CancellationToken cancellationToken = default) =>
+        await ToSummariesAsync(await GetOrderedAsync(instanceId, includeGlobal, cancellationToken).ConfigureAwait(false), cancellationToken).ConfigureAwait(false);
 
     public async Task<ServerProfileSummary> SaveAsync(ServerProfileSaveRequest request, CancellationToken cancellationToken = default)
     {
@@ -72,7 +60,7 @@ public sealed partial class ServerProfileService(IAppDataService appDataService,
             record.IsFavorite = request.IsFavorite;
             return record;
         }, cancellationToken).ConfigureAwait(false);
-        return await ToSummaryAsync(record, cancellationToken).ConfigureAwait(false);
+        return (await ToSummariesAsync([record], cancellationToken).ConfigureAwait(false))[0];
     }
 
     public async Task<ServerProfileSummary> ToggleFavoriteAsync(Guid serverId, CancellationToken cancellationToken = default)
@@ -83,7 +71,7 @@ public sealed partial class ServerProfileService(IAppDataService appDataService,
             record.IsFavorite = !record.IsFavorite;
             return record;
         }, cancellationToken).ConfigureAwait(false);
-        return await ToSummaryAsync(record, cancellationToken).ConfigureAwait(false);
+        return (await ToSummariesAsync([record], cancellationToken).ConfigureAwait(false))[0];
     }
 
     public async Task DeleteAsync(Guid serverId, CancellationToken cancellationToken = default) =>
@@ -111,7 +99,7 @@ public sealed partial class ServerProfileService(IAppDataService appDataService,
     public async Task<ServerSyncResult> SyncInstanceServersAsync(MinecraftInstance instance, CancellationToken cancellationToken = default)
     {
         var gameDirectory = RequireGameDirectory(instance);
-        var servers = await GetServersAsync(instance.Id, true, cancellationToken).ConfigureAwait(false);
+        var servers = await GetOrderedAsync(instance.Id, true, cancellationToken).ConfigureAwait(false);
         var entries = servers
             .Select(server => (object)new Dictionary<string, object>
             {
@@ -385,16 +373,30 @@ public sealed partial class ServerProfileService(IAppDataService appDataService,
             ? includeGlobal || instanceId is null
             : instanceId is not null && record.InstanceId == instanceId);
 
-    private async Task<ServerProfileSummary> ToSummaryAsync(ServerProfileRecord record, CancellationToken cancellationToken)
-    {
-        var display = GlobalDisplay;
-        if (record.InstanceId is { } instanceId)
-        {
-            var instance = await instanceWorkflowService.GetByIdAsync(instanceId, cancellationToken).ConfigureAwait(false);
-            display = instance?.Name ?? "Removed instance";
-        }
+    private async Task<List<ServerProfileRecord>> GetOrderedAsync(Guid? instanceId, bool includeGlobal, CancellationToken cancellationToken) =>
+        Visible(await ReadAsync(cancellationToken).ConfigureAwait(false), instanceId, includeGlobal)
+            .OrderByDescending(record => record.IsFavorite)
+            .ThenBy(record => record.Name, StringComparer.CurrentCultureIgnoreCase)
+            .ToList();
 
-        return new ServerProfileSummary(record.Id, record.Name, record.Address, record.Port, record.InstanceId, display, record.LastPingAt, record.IsFavorite);
+    /// <summary>The instance names are read once for all the records.</summary>
+    private async Task<IReadOnlyList<ServerProfileSummary>> ToSummariesAsync(IReadOnlyList<ServerProfileRecord> records, CancellationToken cancellationToken)
+    {
+        var instanceNames = records.Any(record => record.InstanceId is not null)
+            ? (await instanceWorkflowService.GetInstancesAsync(string.Empty, null, cancellationToken).ConfigureAwait(false))
+                .ToDictionary(instance => instance.Id, instance => instance.Name)
+            : new Dictionary<Guid, string>();
+        return records
+            .Select(record => new ServerProfileSummary(
+                record.Id,
+                record.Name,
+                record.Address,
+                record.Port,
+                record.InstanceId,
+                record.InstanceId is { } instanceId ? instanceNames.GetValueOrDefault(instanceId, "Removed instance") : GlobalDisplay,
+                record.LastPingAt,
+                record.IsFavorite))
+            .ToList();
     }
 
     private async Task StorePingTimesAsync(IReadOnlyCollection<ServerProfileStatusResult> results) =>

@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO.Compression;
+using NovaLauncher.Infrastructure.Files;
 
 namespace NovaLauncher.Infrastructure.Updates;
 
@@ -11,7 +12,7 @@ namespace NovaLauncher.Infrastructure.Updates;
 /// </summary>
 public static class LauncherUpdateApplicator
 {
-    public const string ApplyUpdateFlag = "--apply-update";
+    private const string ApplyUpdateFlag = "--apply-update";
 
     private static readonly TimeSpan ExitWait = TimeSpan.FromMinutes(2);
     private static readonly TimeSpan DefaultHealthWait = TimeSpan.FromSeconds(60);
@@ -114,7 +115,7 @@ public static class LauncherUpdateApplicator
             Directory.Delete(backupDirectory, recursive: true);
         }
 
-        CopyDirectory(installDirectory, backupDirectory);
+        FileSystemHelpers.CopyDirectory(installDirectory, backupDirectory);
         Log(logPath, $"Backed up the install folder to {backupDirectory}.");
 
         Process? newBuild = null;
@@ -147,7 +148,7 @@ public static class LauncherUpdateApplicator
         }
 
         Directory.Delete(installDirectory, recursive: true);
-        CopyDirectory(backupDirectory, installDirectory);
+        FileSystemHelpers.CopyDirectory(backupDirectory, installDirectory);
         Log(logPath, "Restored the previous build.");
         Start(executablePath, installDirectory, null, logPath)?.Dispose();
     }
@@ -220,20 +221,6 @@ public static class LauncherUpdateApplicator
         catch (Exception exception) when (exception is InvalidOperationException or Win32Exception)
         {
             // It exited in the meantime.
-        }
-    }
-
-    private static void CopyDirectory(string source, string destination)
-    {
-        Directory.CreateDirectory(destination);
-        foreach (var file in Directory.EnumerateFiles(source))
-        {
-            File.Copy(file, Path.Combine(destination, Path.GetFileName(file)), overwrite: true);
-        }
-
-        foreach (var directory in Directory.EnumerateDirectories(source))
-        {
-            CopyDirectory(directory, Path.Combine(destination, Path.GetFileName(directory)));
         }
     }
 

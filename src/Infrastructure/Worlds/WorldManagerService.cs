@@ -2,6 +2,7 @@ using System.IO.Compression;
 using NovaLauncher.Application.Interfaces;
 using NovaLauncher.Application.Models;
 using NovaLauncher.Domain.Entities;
+using NovaLauncher.Infrastructure.Files;
 using NovaLauncher.Infrastructure.Nbt;
 
 namespace NovaLauncher.Infrastructure.Worlds;
@@ -62,7 +63,6 @@ public sealed class WorldManagerService : IWorldManagerService
 
             Directory.CreateDirectory(savesDirectory);
             var workDirectory = Path.Combine(savesDirectory, ".import-" + Guid.NewGuid().ToString("N"));
-            var root = Path.GetFullPath(workDirectory) + Path.DirectorySeparatorChar;
             var fileCount = 0;
             try
             {
@@ -77,12 +77,8 @@ public sealed class WorldManagerService : IWorldManagerService
                         continue;
                     }
 
-                    var target = Path.GetFullPath(Path.Combine(workDirectory, relative));
-                    if (!target.StartsWith(root, StringComparison.OrdinalIgnoreCase))
-                    {
-                        throw new InvalidDataException($"The zip contains an entry outside its world folder: {entry.FullName}");
-                    }
-
+                    var target = FileSystemHelpers.ResolveInside(workDirectory, relative)
+                        ?? throw new InvalidDataException($"The zip contains an entry outside its world folder: {entry.FullName}");
                     progress.Report(new InstallProgress("Extracting world", relative, index, entries.Count));
                     if (relative.EndsWith('/'))
                     {
@@ -107,7 +103,7 @@ public sealed class WorldManagerService : IWorldManagerService
             }
             finally
             {
-                DeleteDirectory(workDirectory);
+                FileSystemHelpers.DeleteDirectory(workDirectory);
             }
         }, cancellationToken);
 
@@ -155,7 +151,7 @@ public sealed class WorldManagerService : IWorldManagerService
         }, cancellationToken);
 
     public Task DeleteWorldAsync(MinecraftInstance instance, string folderName, CancellationToken cancellationToken = default) =>
-        Task.Run(() => DeleteDirectory(GetWorldDirectory(instance, folderName)), cancellationToken);
+        Task.Run(() => FileSystemHelpers.DeleteDirectory(GetWorldDirectory(instance, folderName)), cancellationToken);
 
     private static InstalledWorldSummary ReadWorld(string directory)
     {
@@ -222,20 +218,5 @@ public sealed class WorldManagerService : IWorldManagerService
 
         var directory = Path.Combine(GetSavesDirectory(instance), folderName);
         return Directory.Exists(directory) ? directory : throw new DirectoryNotFoundException($"The world '{folderName}' no longer exists.");
-    }
-
-    private static void DeleteDirectory(string path)
-    {
-        if (!Directory.Exists(path))
-        {
-            return;
-        }
-
-        foreach (var file in Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories))
-        {
-            File.SetAttributes(file, FileAttributes.Normal);
-        }
-
-        Directory.Delete(path, recursive: true);
     }
 }

@@ -5,7 +5,7 @@ namespace NovaLauncher.App.Views.Pages;
 public partial class SettingsPage : UserControl
 {
     /// <summary>
-    /// No code-behind logic; the page is defined entirely in markup.
+    /// The page is defined in markup; it only loads the saved settings when it is shown.
     /// </summary>
     public SettingsPage()
     {

@@ -15,7 +15,7 @@ public sealed class CommunityTests
     public async Task Mods_SearchMergesBothHostsForTheInstance_AndFiltersByCategory()
     {
         using var stub = StubServer.Start();
-        using var services = Services(stub);
+        using var services = new TestServices(stub);
         var page = await ModsPageAsync(services);
 
         await page.SearchCommand.ExecuteAsync(null);
@@ -42,7 +42,7 @@ public sealed class CommunityTests
     public async Task Details_ShowModrinthProjectTranslatedToVietnamese_AndCurseForgeProject()
     {
         using var stub = StubServer.Start();
-        using var services = Services(stub);
+        using var services = new TestServices(stub);
         var page = await ModsPageAsync(services);
         await page.SearchCommand.ExecuteAsync(null);
         var localization = services.Get<ILocalizationService>();
@@ -137,15 +137,9 @@ public sealed class CommunityTests
         }
     }
 
-    private static TestServices Services(StubServer stub) => new(stub, services => services
-        .AddTransient<ModsViewModel>()
-        .AddTransient<ModLibraryItemDetailsViewModel>());
-
     private static async Task<ModsViewModel> ModsPageAsync(TestServices services)
     {
-        var instances = services.Get<IInstanceWorkflowService>();
-        var instance = await instances.CreateAsync(new InstanceCreateRequest("Modded", "1.20.1", LoaderType.Fabric, "0.16.10", string.Empty));
-        await instances.SelectAsync(instance.Id);
+        await services.CreateSelectedInstanceAsync("Modded", "1.20.1", LoaderType.Fabric, "0.16.10");
         var page = services.Get<ModsViewModel>();
         await page.EnsureInitializedAsync();
         return page;

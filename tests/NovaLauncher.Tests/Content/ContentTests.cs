@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using Microsoft.Extensions.DependencyInjection;
 using NovaLauncher.App.ViewModels;
 using NovaLauncher.Application.Interfaces;
 using NovaLauncher.Application.Models;
@@ -16,8 +15,8 @@ public sealed class ContentTests
     public async Task Mods_InstallWithDependency_ImportJar_Update_Disable_Remove()
     {
         using var stub = StubServer.Start();
-        using var services = Services(stub);
-        var instance = await CreateSelectedAsync(services, LoaderType.Fabric);
+        using var services = new TestServices(stub);
+        var instance = await services.CreateSelectedInstanceAsync("Test", "1.20.1", LoaderType.Fabric, "1.0");
         var page = services.Get<ModsViewModel>();
         await page.EnsureInitializedAsync();
         var mods = Path.Combine(instance.GameDirectory, "mods");
@@ -69,8 +68,8 @@ public sealed class ContentTests
     public async Task Mods_UpdateKeepsDisabledState_CurseForgeChoosesNewestFile_IncompatibleProjectFails()
     {
         using var stub = StubServer.Start();
-        using var services = Services(stub);
-        var forge = await CreateSelectedAsync(services, LoaderType.Forge);
+        using var services = new TestServices(stub);
+        var forge = await services.CreateSelectedInstanceAsync("Test", "1.20.1", LoaderType.Forge, "1.0");
         var installer = services.Get<IModInstallationService>();
         var progress = new Progress<InstallProgress>();
 
@@ -94,8 +93,8 @@ public sealed class ContentTests
     public async Task ResourcePacks_InstallFromBothCatalogs_AndUpdate()
     {
         using var stub = StubServer.Start();
-        using var services = Services(stub);
-        var instance = await CreateSelectedAsync(services, LoaderType.Vanilla);
+        using var services = new TestServices(stub);
+        var instance = await services.CreateSelectedInstanceAsync("Test", "1.20.1");
         var page = services.Get<ResourcePacksViewModel>();
         await page.EnsureInitializedAsync();
 
@@ -120,8 +119,8 @@ public sealed class ContentTests
     public async Task ShaderPacks_Install_AndUpdateAll()
     {
         using var stub = StubServer.Start();
-        using var services = Services(stub);
-        var instance = await CreateSelectedAsync(services, LoaderType.Fabric);
+        using var services = new TestServices(stub);
+        var instance = await services.CreateSelectedInstanceAsync("Test", "1.20.1", LoaderType.Fabric, "1.0");
         var page = services.Get<ShaderPacksViewModel>();
         await page.EnsureInitializedAsync();
 
@@ -137,19 +136,6 @@ public sealed class ContentTests
         await page.UpdateAllCommand.ExecuteAsync(null);
         Assert.Equal(("soft-shadows-1.1.zip", "1.1"), (page.InstalledShaderPacks.Single().FileName, page.InstalledShaderPacks.Single().VersionNumber));
         Assert.Equal(["soft-shadows-1.1.zip"], Directory.GetFiles(Path.Combine(instance.GameDirectory, "shaderpacks")).Select(Path.GetFileName));
-    }
-
-    private static TestServices Services(StubServer stub) => new(stub, services => services
-        .AddTransient<ModsViewModel>()
-        .AddTransient<ResourcePacksViewModel>()
-        .AddTransient<ShaderPacksViewModel>());
-
-    private static async Task<MinecraftInstance> CreateSelectedAsync(TestServices services, LoaderType loader)
-    {
-        var instances = services.Get<IInstanceWorkflowService>();
-        var instance = await instances.CreateAsync(new InstanceCreateRequest("Test", "1.20.1", loader, loader == LoaderType.Vanilla ? null : "1.0", string.Empty));
-        await instances.SelectAsync(instance.Id);
-        return instance;
     }
 
     private static string WriteJar(string folder, string fileName, string entryName, string content)

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using Microsoft.Extensions.DependencyInjection;
 using NovaLauncher.App.ViewModels;
 using NovaLauncher.Domain.Enums;
 using NovaLauncher.Infrastructure.Downloads;
@@ -14,7 +13,7 @@ public sealed class DownloadsTests
     public async Task Queue_ListsDownloads_PausesResumesCancelsRetries_AndClearsFinished()
     {
         using var stub = StubServer.Start();
-        using var services = new TestServices(stub, s => s.AddTransient<DownloadsViewModel>());
+        using var services = new TestServices(stub);
         var queue = services.Get<DownloadQueueService>();
         var page = services.Get<DownloadsViewModel>();
         var target = Path.Combine(services.Root, "files");

@@ -66,9 +66,7 @@ public sealed class ModpacksTests
     {
         using var stub = StubServer.Start();
         using var services = Services(stub);
-        var instances = services.Get<IInstanceWorkflowService>();
-        var instance = await instances.CreateAsync(new InstanceCreateRequest("Mine", "1.20.1", LoaderType.Fabric, "0.16.10", string.Empty));
-        await instances.SelectAsync(instance.Id);
+        var instance = await services.CreateSelectedInstanceAsync("Mine", "1.20.1", LoaderType.Fabric, "0.16.10");
         Directory.CreateDirectory(Path.Combine(instance.GameDirectory, "config"));
         File.WriteAllText(Path.Combine(instance.GameDirectory, "config", "skyward.txt"), "mine");
         var packPath = Path.Combine(services.Root, "skyward.mrpack");

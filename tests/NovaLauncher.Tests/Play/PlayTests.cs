@@ -3,7 +3,6 @@ using NovaLauncher.App.Services;
 using NovaLauncher.App.ViewModels;
 using NovaLauncher.Application.Interfaces;
 using NovaLauncher.Application.Models;
-using NovaLauncher.Domain.Entities;
 using NovaLauncher.Domain.Enums;
 using NovaLauncher.Domain.Launching;
 using NovaLauncher.Infrastructure.Launching;
@@ -73,9 +72,9 @@ public sealed class PlayTests
     public async Task ServersJoin_InstallsAndPassesTheQuickPlayServer()
     {
         using var stub = StubServer.Start();
-        using var services = new TestServices(stub, s => s.AddTransient<ServersViewModel>());
+        using var services = new TestServices(stub);
         await services.Get<IAuthenticationService>().AddOfflineAsync("Alex");
-        var instance = await CreateSelectedAsync(services, "1.21.4");
+        var instance = await services.CreateSelectedInstanceAsync("Test 1.21.4", "1.21.4");
         await services.Get<IServerProfileService>().SaveAsync(new ServerProfileSaveRequest(null, "Hub", "play.example.net", 25570, instance.Id, false));
         var servers = services.Get<ServersViewModel>();
         await servers.EnsureInitializedAsync();
@@ -98,7 +97,7 @@ public sealed class PlayTests
         using var stub = StubServer.Start();
         using var services = new TestServices(stub);
         await services.Get<IAuthenticationService>().AddOfflineAsync("Notch");
-        var instance = await CreateSelectedAsync(services, "1.12.2");
+        var instance = await services.CreateSelectedInstanceAsync("Test 1.12.2", "1.12.2");
 
         var exit = NextExitAsync(services);
         await services.Get<IPlayWorkflowService>().LaunchSelectedAsync(new Progress<LaunchProgress>(), new MinecraftLaunchOptions(null, "mc.example.net"));
@@ -118,7 +117,7 @@ public sealed class PlayTests
         var window = new RecordingWindowService();
         using var services = new TestServices(stub, s => s.AddSingleton<ILauncherWindowService>(window));
         await services.Get<IAuthenticationService>().AddOfflineAsync("Steve");
-        var instance = await CreateSelectedAsync(services, "1.21.4");
+        var instance = await services.CreateSelectedInstanceAsync("Test 1.21.4", "1.21.4");
         var home = services.Get<HomeViewModel>();
         await home.RefreshHomeBackgroundCommand.ExecuteAsync(null);
         await File.WriteAllTextAsync(Path.Combine(instance.GameDirectory, "crash-next-launch"), "");
@@ -150,14 +149,6 @@ public sealed class PlayTests
         Assert.Equal(
             "-Djava.library.path=/n --x ${unknown}",
             GameRules.Substitute("-Djava.library.path=${natives_directory} --x ${unknown}", new Dictionary<string, string> { ["natives_directory"] = "/n" }));
-    }
-
-    private static async Task<MinecraftInstance> CreateSelectedAsync(TestServices services, string version)
-    {
-        var instances = services.Get<IInstanceWorkflowService>();
-        var instance = await instances.CreateAsync(new InstanceCreateRequest("Test " + version, version, LoaderType.Vanilla, null, ""));
-        await instances.SelectAsync(instance.Id);
-        return instance;
     }
 
     /// <summary>The exit code of the next game that exits (after Home's own handler has run).</summary>

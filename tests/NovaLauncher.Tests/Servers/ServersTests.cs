@@ -3,8 +3,6 @@ using System.Net.Sockets;
 using Microsoft.Extensions.DependencyInjection;
 using NovaLauncher.App.ViewModels;
 using NovaLauncher.Application.Interfaces;
-using NovaLauncher.Application.Models;
-using NovaLauncher.Domain.Enums;
 using NovaLauncher.Infrastructure.Nbt;
 using NovaLauncher.Stubs;
 
@@ -21,9 +19,7 @@ public sealed class ServersTests
             p.GetRequiredService<IInstanceWorkflowService>(),
             p.GetRequiredService<IServerProfileService>(),
             p.GetService<IPlayWorkflowService>()!)));
-        var instances = services.Get<IInstanceWorkflowService>();
-        var instance = await instances.CreateAsync(new InstanceCreateRequest("Survival", "1.21.1", LoaderType.Vanilla, null, string.Empty));
-        await instances.SelectAsync(instance.Id);
+        var instance = await services.CreateSelectedInstanceAsync("Survival", "1.21.1");
         var servers = services.Get<ServersViewModel>();
         await servers.EnsureInitializedAsync();
 

@@ -118,9 +118,6 @@ public sealed class UpdateTests : IDisposable
 
     private TestServices Services(Action<LauncherOptions>? options = null) => new(_stub, services =>
     {
-        services.AddSingleton<LauncherSelfUpdateService>();
-        services.AddSingleton<LauncherUpdateCompletionService>();
-        services.AddSingleton<LauncherUpdateService>();
         if (options is not null)
         {
             services.PostConfigure(options);

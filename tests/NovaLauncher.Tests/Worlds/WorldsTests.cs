@@ -1,10 +1,8 @@
 using System.IO.Compression;
-using Microsoft.Extensions.DependencyInjection;
 using NovaLauncher.App.ViewModels;
 using NovaLauncher.Application.Interfaces;
 using NovaLauncher.Application.Models;
 using NovaLauncher.Domain.Entities;
-using NovaLauncher.Domain.Enums;
 using NovaLauncher.Infrastructure.Nbt;
 
 namespace NovaLauncher.Tests.Worlds;
@@ -14,8 +12,8 @@ public sealed class WorldsTests
     [Fact]
     public async Task Worlds_ListsByLevelName_ImportsIntoANewFolder_AndDeletes()
     {
-        using var services = new TestServices(configure: s => s.AddTransient<WorldsViewModel>());
-        var instance = await CreateSelectedInstanceAsync(services);
+        using var services = new TestServices();
+        var instance = await services.CreateSelectedInstanceAsync("Survival", "1.21.1");
         WriteWorld(instance, "Island", "Sunny Island");
         var worlds = services.Get<WorldsViewModel>();
         await worlds.EnsureInitializedAsync();
@@ -44,20 +42,12 @@ public sealed class WorldsTests
     public async Task Import_RejectsEntriesOutsideTheWorld()
     {
         using var services = new TestServices();
-        var instance = await CreateSelectedInstanceAsync(services);
+        var instance = await services.CreateSelectedInstanceAsync("Survival", "1.21.1");
         var slip = Path.Combine(services.Root, "slip.zip");
         WriteZip(slip, ("World/level.dat", [1]), ("World/../../escape.txt", [2]));
         await Assert.ThrowsAsync<InvalidDataException>(() => services.Get<IWorldManagerService>().ImportWorldArchiveAsync(instance, slip, new Progress<InstallProgress>()));
         Assert.False(File.Exists(Path.Combine(instance.GameDirectory, "escape.txt")));
         Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(instance.GameDirectory, "saves")));
-    }
-
-    private static async Task<MinecraftInstance> CreateSelectedInstanceAsync(TestServices services)
-    {
-        var instances = services.Get<IInstanceWorkflowService>();
-        var instance = await instances.CreateAsync(new InstanceCreateRequest("Survival", "1.21.1", LoaderType.Vanilla, null, string.Empty));
-        await instances.SelectAsync(instance.Id);
-        return instance;
     }
 
     private static void WriteWorld(MinecraftInstance instance, string folder, string levelName)
