@@ -10,7 +10,7 @@ namespace NovaLauncher.Tests.Accounts;
 public sealed class AccountsTests
 {
     [Fact]
-    public async Task Accounts_AddsOffline_SignsInWithMicrosoft_SetsDefault_AndRemoves()
+    public void Accounts_AddsOffline_SignsInWithMicrosoft_SetsDefault_AndRemoves() => AsyncContext.Run(async () =>
     {
         using var stub = StubServer.Start();
         using var services = new TestServices(stub);
@@ -59,10 +59,10 @@ public sealed class AccountsTests
         Assert.Equal(offline.Id, left.Id);
         Assert.True(left.IsDefault);
         Assert.False(page.IsRemoveConfirmationPending);
-    }
+    });
 
     [Fact]
-    public async Task AddOffline_RejectsInvalidAndDuplicateNames()
+    public void AddOffline_RejectsInvalidAndDuplicateNames() => AsyncContext.Run(async () =>
     {
         using var services = new TestServices();
         var page = services.Get<AccountsViewModel>();
@@ -78,10 +78,10 @@ public sealed class AccountsTests
         await page.AddOfflineCommand.ExecuteAsync(null);
         Assert.Contains("already exists", page.StatusMessage);
         Assert.Single(page.Accounts);
-    }
+    });
 
     [Fact]
-    public async Task SignIn_WithoutClientId_SaysNotConfigured()
+    public void SignIn_WithoutClientId_SaysNotConfigured() => AsyncContext.Run(async () =>
     {
         using var services = new TestServices();
         var page = services.Get<AccountsViewModel>();
@@ -91,10 +91,10 @@ public sealed class AccountsTests
         Assert.Contains("Microsoft sign-in is not configured.", page.StatusMessage);
         Assert.False(page.IsSigningIn);
         Assert.Empty(page.Accounts);
-    }
+    });
 
     [Fact]
-    public async Task LaunchAccount_RefreshesAnExpiredToken_AndSignsOutWhenTheRefreshIsRefused()
+    public void LaunchAccount_RefreshesAnExpiredToken_AndSignsOutWhenTheRefreshIsRefused() => AsyncContext.Run(async () =>
     {
         using var stub = StubServer.Start();
         using var services = new TestServices(stub);
@@ -119,5 +119,5 @@ public sealed class AccountsTests
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => authentication.GetLaunchAccountAsync(null));
         Assert.Contains("sign in again", error.Message);
         Assert.False(Assert.Single(await authentication.GetAccountsAsync()).IsValid);
-    }
+    });
 }

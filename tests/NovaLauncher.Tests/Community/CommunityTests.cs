@@ -39,7 +39,7 @@ public sealed class CommunityTests
     }
 
     [Fact]
-    public async Task Details_ShowModrinthProjectTranslatedToVietnamese_AndCurseForgeProject()
+    public void Details_ShowModrinthProjectTranslatedToVietnamese_AndCurseForgeProject() => AsyncContext.Run(async () =>
     {
         using var stub = StubServer.Start();
         using var services = new TestServices(stub);
@@ -71,7 +71,7 @@ public sealed class CommunityTests
         {
             localization.ApplyLanguage("en");
         }
-    }
+    });
 
     [Fact]
     public async Task Search_PagesThroughTheMergedListWithoutGapsOrRepeats()

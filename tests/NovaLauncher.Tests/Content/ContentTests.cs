@@ -12,7 +12,7 @@ namespace NovaLauncher.Tests.Content;
 public sealed class ContentTests
 {
     [Fact]
-    public async Task Mods_InstallWithDependency_ImportJar_Update_Disable_Remove()
+    public void Mods_InstallWithDependency_ImportJar_Update_Disable_Remove() => AsyncContext.Run(async () =>
     {
         using var stub = StubServer.Start();
         using var services = new TestServices(stub);
@@ -62,7 +62,7 @@ public sealed class ContentTests
         await page.RemoveInstalledCommand.ExecuteAsync(null);
         Assert.DoesNotContain(page.InstalledMods, mod => mod.Name == "Cool Mod");
         Assert.False(File.Exists(Path.Combine(mods, "cool.jar")));
-    }
+    });
 
     [Fact]
     public async Task Mods_UpdateKeepsDisabledState_CurseForgeChoosesNewestFile_IncompatibleProjectFails()
@@ -90,7 +90,7 @@ public sealed class ContentTests
     }
 
     [Fact]
-    public async Task ResourcePacks_InstallFromBothCatalogs_AndUpdate()
+    public void ResourcePacks_InstallFromBothCatalogs_AndUpdate() => AsyncContext.Run(async () =>
     {
         using var stub = StubServer.Start();
         using var services = new TestServices(stub);
@@ -113,10 +113,10 @@ public sealed class ContentTests
         await page.UpdateSelectedCommand.ExecuteAsync(null);
         Assert.Equal(["crispy-textures-2.0.zip", "faithful-lite-1.20.1.zip"], page.InstalledResourcePacks.Select(pack => pack.FileName).Order());
         Assert.False(File.Exists(Path.Combine(instance.GameDirectory, "resourcepacks", "crispy-textures-1.0.zip")));
-    }
+    });
 
     [Fact]
-    public async Task ShaderPacks_Install_AndUpdateAll()
+    public void ShaderPacks_Install_AndUpdateAll() => AsyncContext.Run(async () =>
     {
         using var stub = StubServer.Start();
         using var services = new TestServices(stub);
@@ -136,7 +136,7 @@ public sealed class ContentTests
         await page.UpdateAllCommand.ExecuteAsync(null);
         Assert.Equal(("soft-shadows-1.1.zip", "1.1"), (page.InstalledShaderPacks.Single().FileName, page.InstalledShaderPacks.Single().VersionNumber));
         Assert.Equal(["soft-shadows-1.1.zip"], Directory.GetFiles(Path.Combine(instance.GameDirectory, "shaderpacks")).Select(Path.GetFileName));
-    }
+    });
 
     private static string WriteJar(string folder, string fileName, string entryName, string content)
     {

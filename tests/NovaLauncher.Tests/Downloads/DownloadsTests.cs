@@ -10,7 +10,7 @@ namespace NovaLauncher.Tests.Downloads;
 public sealed class DownloadsTests
 {
     [Fact]
-    public async Task Queue_ListsDownloads_PausesResumesCancelsRetries_AndClearsFinished()
+    public void Queue_ListsDownloads_PausesResumesCancelsRetries_AndClearsFinished() => AsyncContext.Run(async () =>
     {
         using var stub = StubServer.Start();
         using var services = new TestServices(stub);
@@ -61,7 +61,7 @@ public sealed class DownloadsTests
         await page.RefreshCommand.ExecuteAsync(null);
         await page.ClearFinishedCommand.ExecuteAsync(null);
         Assert.Empty(page.Downloads);
-    }
+    });
 
     [Fact]
     public async Task DownloadAsync_RejectsAFileWhoseHashDoesNotMatch()

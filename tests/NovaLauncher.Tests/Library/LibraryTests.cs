@@ -11,7 +11,7 @@ namespace NovaLauncher.Tests.Library;
 public sealed class LibraryTests
 {
     [Fact]
-    public async Task Library_CreatesFindsSelectsChangesLoaderWithRestorePoint_AndDeletes()
+    public void Library_CreatesFindsSelectsChangesLoaderWithRestorePoint_AndDeletes() => AsyncContext.Run(async () =>
     {
         using var stub = StubServer.Start();
         using var services = new TestServices(stub);
@@ -76,10 +76,10 @@ public sealed class LibraryTests
         Assert.Null(await instances.GetByIdAsync(skyblock.Id));
         Assert.False(Directory.Exists(changed.GameDirectory));
         Assert.Equal("Creative", Assert.Single(library.Instances).Name);
-    }
+    });
 
     [Fact]
-    public async Task Library_FallsBackToBuiltInVersions_WhenTheCatalogIsUnreachable()
+    public void Library_FallsBackToBuiltInVersions_WhenTheCatalogIsUnreachable() => AsyncContext.Run(async () =>
     {
         int closedPort;
         using (var stopped = StubServer.Start())
@@ -94,7 +94,7 @@ public sealed class LibraryTests
 
         Assert.Equal(["1.21.1", "1.20.1", "1.19.4", "1.18.2", "1.16.5", "1.12.2"], library.MinecraftVersions.Select(version => version.Id));
         Assert.Equal("1.21.1", library.NewMinecraftVersion);
-    }
+    });
 
     [Fact]
     public async Task CreateAsync_RejectsABlankName()

@@ -9,7 +9,7 @@ namespace NovaLauncher.Tests.ModLibraries;
 public sealed class InstanceToolsTests
 {
     [Fact]
-    public async Task InstanceTools_RenameBackUpRestoreRecoverAndDelete()
+    public void InstanceTools_RenameBackUpRestoreRecoverAndDelete() => AsyncContext.Run(async () =>
     {
         using var stub = StubServer.Start();
         using var services = new TestServices(stub);
@@ -58,5 +58,5 @@ public sealed class InstanceToolsTests
         await page.ConfirmDeleteSelectedInstanceCommand.ExecuteAsync(null);
         Assert.Null(await instances.GetByIdAsync(created.Id));
         Assert.Empty(page.Library.Instances);
-    }
+    });
 }

@@ -13,7 +13,7 @@ namespace NovaLauncher.Tests.Play;
 public sealed class PlayTests
 {
     [Fact]
-    public async Task Home_InstallsNewVanilla_PlaysWithTheAccount_AndRepairsADeletedLibrary()
+    public void Home_InstallsNewVanilla_PlaysWithTheAccount_AndRepairsADeletedLibrary() => AsyncContext.Run(async () =>
     {
         using var stub = StubServer.Start();
         var window = new RecordingWindowService();
@@ -66,10 +66,10 @@ public sealed class PlayTests
         Assert.True(File.Exists(common));
         Assert.Equal("Vanilla 1.21.4 is repaired.", home.StatusMessage);
         Assert.Contains(await services.Get<IInstanceBackupService>().GetManagedBackupsAsync(instance.Id), backup => backup.Reason == "before repair");
-    }
+    });
 
     [Fact]
-    public async Task ServersJoin_InstallsAndPassesTheQuickPlayServer()
+    public void ServersJoin_InstallsAndPassesTheQuickPlayServer() => AsyncContext.Run(async () =>
     {
         using var stub = StubServer.Start();
         using var services = new TestServices(stub);
@@ -89,7 +89,7 @@ public sealed class PlayTests
         Assert.StartsWith(Path.Combine(instance.GameDirectory, "quickPlay") + Path.DirectorySeparatorChar, After(arguments, "--quickPlayPath"));
         Assert.DoesNotContain("--server", arguments);
         Assert.Equal(InstanceStatus.Installed, (await services.Get<IInstanceWorkflowService>().GetByIdAsync(instance.Id))!.Status);
-    }
+    });
 
     [Fact]
     public async Task LegacyVersion_ExtractsNatives_AndJoinsWithServerArguments()
@@ -111,7 +111,7 @@ public sealed class PlayTests
     }
 
     [Fact]
-    public async Task CrashingGame_LeavesItsReportForCrashRecovery_AndBringsTheLauncherBack()
+    public void CrashingGame_LeavesItsReportForCrashRecovery_AndBringsTheLauncherBack() => AsyncContext.Run(async () =>
     {
         using var stub = StubServer.Start();
         var window = new RecordingWindowService();
@@ -132,7 +132,7 @@ public sealed class PlayTests
         var state = await services.Get<ICrashRecoveryService>().GetStateAsync(instance);
         Assert.NotNull(state.Report);
         Assert.Contains("memory", state.Report.Summary);
-    }
+    });
 
     [Fact]
     public void Rules_DecideByOsAndFeatures_AndPlaceholdersAreSubstituted()

@@ -11,7 +11,7 @@ namespace NovaLauncher.Tests.Servers;
 public sealed class ServersTests
 {
     [Fact]
-    public async Task Servers_AddFavoritePingSyncImportAndDelete_ThroughViewModel()
+    public void Servers_AddFavoritePingSyncImportAndDelete_ThroughViewModel() => AsyncContext.Run(async () =>
     {
         using var minecraft = MinecraftServerStub.Start("§aWelcome §lhome", 3, 20);
         var closedPort = ClosedPort();
@@ -69,7 +69,7 @@ public sealed class ServersTests
         await servers.DeleteSelectedCommand.ExecuteAsync(null);
         Assert.Equal("Deleted server Hub.", servers.StatusMessage);
         Assert.Equal(["Home", "Attic"], servers.Servers.Select(server => server.Name));
-    }
+    });
 
     private static int ClosedPort()
     {

@@ -11,7 +11,7 @@ namespace NovaLauncher.Tests.Shell;
 public sealed class FirstRunTests
 {
     [Fact]
-    public async Task Analysis_FillsSummaries_AndCompleteSavesFirstRunFieldsOnly()
+    public void Analysis_FillsSummaries_AndCompleteSavesFirstRunFieldsOnly() => AsyncContext.Run(async () =>
     {
         using var services = new TestServices();
         var paths = services.Get<IAppDataService>().Paths;
@@ -46,5 +46,5 @@ public sealed class FirstRunTests
         Assert.NotNull(saved.FirstRunCompletedAt);
         Assert.Equal("emerald", saved.ColorScheme);
         Assert.Equal(7, saved.ModLibraryScrollLines);
-    }
+    });
 }

@@ -9,7 +9,7 @@ namespace NovaLauncher.Tests.Shell;
 public sealed class ShellTests
 {
     [Fact]
-    public async Task InitializeAsync_AppliesSavedSettings_OpensHome_AndBackReturns()
+    public void InitializeAsync_AppliesSavedSettings_OpensHome_AndBackReturns() => AsyncContext.Run(async () =>
     {
         var theme = new RecordingThemeService();
         using var services = new TestServices(configure: s => s.AddSingleton<IThemeService>(theme));
@@ -41,10 +41,10 @@ public sealed class ShellTests
         {
             services.Get<NovaLauncher.App.Localization.ILocalizationService>().ApplyLanguage("en");
         }
-    }
+    });
 
     [Fact]
-    public async Task EverySidebarPage_AndTheModLibrariesPage_Open()
+    public void EverySidebarPage_AndTheModLibrariesPage_Open() => AsyncContext.Run(async () =>
     {
         using var services = new TestServices(configure: s => s.AddSingleton<IThemeService>(new RecordingThemeService()));
         var shell = services.Get<MainWindowViewModel>();
@@ -59,10 +59,10 @@ public sealed class ShellTests
         shell.HomeCommand.Execute(null);
         services.Get<HomeViewModel>().OpenModLibrariesCommand.Execute(null);
         Assert.IsType<ModLibrariesViewModel>(shell.CurrentViewModel);
-    }
+    });
 
     [Fact]
-    public async Task Settings_SaveKeepsOtherFields_ClampsScrollLines_AndAppliesAtOnce()
+    public void Settings_SaveKeepsOtherFields_ClampsScrollLines_AndAppliesAtOnce() => AsyncContext.Run(async () =>
     {
         var theme = new RecordingThemeService();
         using var services = new TestServices(configure: s => s.AddSingleton<IThemeService>(theme));
@@ -88,5 +88,5 @@ public sealed class ShellTests
         {
             localization.ApplyLanguage("en");
         }
-    }
+    });
 }

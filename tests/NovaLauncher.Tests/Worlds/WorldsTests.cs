@@ -10,7 +10,7 @@ namespace NovaLauncher.Tests.Worlds;
 public sealed class WorldsTests
 {
     [Fact]
-    public async Task Worlds_ListsByLevelName_ImportsIntoANewFolder_AndDeletes()
+    public void Worlds_ListsByLevelName_ImportsIntoANewFolder_AndDeletes() => AsyncContext.Run(async () =>
     {
         using var services = new TestServices();
         var instance = await services.CreateSelectedInstanceAsync("Survival", "1.21.1");
@@ -36,7 +36,7 @@ public sealed class WorldsTests
         await worlds.DeleteSelectedCommand.ExecuteAsync(null);
         Assert.Equal("Deleted world Island (2).", worlds.StatusMessage);
         Assert.Equal("Island", Assert.Single(worlds.Worlds).FolderName);
-    }
+    });
 
     [Fact]
     public async Task Import_RejectsEntriesOutsideTheWorld()
