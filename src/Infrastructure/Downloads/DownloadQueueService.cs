@@ -152,7 +152,8 @@ public sealed class DownloadQueueService(HttpClient httpClient, ILogger<Download
         entry.ErrorMessage = null;
         entry.Status = DownloadStatus.Queued;
         RaiseQueueChanged();
-        _ = Task.Run(() => RunAsync(entry, entry.Transfer.Token));
+        // Started here rather than on the thread pool, so downloads take free slots in the order they were queued.
+        _ = RunAsync(entry, entry.Transfer.Token);
     }
 
     private async Task RunAsync(Entry entry, CancellationToken cancellationToken)

@@ -53,6 +53,8 @@ public sealed class InstanceToolsTests
         await page.DisableSuspectedModCommand.ExecuteAsync(null);
         Assert.True(File.Exists(Path.Combine(mods, "heavymod-1.0.jar.disabled")));
 
+        // The delete button does nothing while the library reloads; the page waits as a user would.
+        await TestServices.WaitUntilAsync(() => page.Library.DeleteSelectedConfigurationCommand.CanExecute(null));
         page.DeleteSelectedInstanceCommand.Execute(null);
         Assert.True(page.Library.IsDeleteConfirmationPending);
         await page.ConfirmDeleteSelectedInstanceCommand.ExecuteAsync(null);
