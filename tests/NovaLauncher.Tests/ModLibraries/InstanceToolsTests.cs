@@ -24,6 +24,8 @@ public sealed class InstanceToolsTests
 
         await page.InitializeActiveCategoryAsync();
         await TestServices.WaitUntilAsync(() => page.Library.SelectedInstance?.Id == created.Id && page.Library.EditInstanceName == "Survival");
+        // Shortly after the page opens it chooses the selected instance again and reloads; the test waits for that as a user would.
+        await TestServices.WaitUntilAsync(() => page.ChooseInstanceCommand.ExecutionTask is { IsCompleted: true });
 
         page.Library.EditInstanceName = "Hardcore";
         await page.RenameSelectedInstanceCommand.ExecuteAsync(null);
@@ -53,8 +55,6 @@ public sealed class InstanceToolsTests
         await page.DisableSuspectedModCommand.ExecuteAsync(null);
         Assert.True(File.Exists(Path.Combine(mods, "heavymod-1.0.jar.disabled")));
 
-        // The delete button does nothing while the library reloads; the page waits as a user would.
-        await TestServices.WaitUntilAsync(() => page.Library.DeleteSelectedConfigurationCommand.CanExecute(null));
         page.DeleteSelectedInstanceCommand.Execute(null);
         Assert.True(page.Library.IsDeleteConfirmationPending);
         await page.ConfirmDeleteSelectedInstanceCommand.ExecuteAsync(null);
