@@ -363,7 +363,7 @@ public sealed class ModpackService(
             }
 
             CopyDirectory(Path.Combine(restorePoint, "files"), instance.GameDirectory);
-            DeleteDirectory(backupDirectory);
+            FileSystemHelpers.DeleteDirectory(backupDirectory);
             CopyDirectory(Path.Combine(restorePoint, "backup"), backupDirectory);
             entries.Add(saved);
             await WriteEntriesAsync(folder, entries).ConfigureAwait(false);
@@ -572,22 +572,14 @@ public sealed class ModpackService(
             }
         }
 
-        DeleteDirectory(backupDirectory);
+        FileSystemHelpers.DeleteDirectory(backupDirectory);
         return (restored, deleted);
     }
 
     /// <summary>The full path of a pack path under <paramref name="root" />; paths leading outside are refused.</summary>
-    private static string ResolveInside(string root, string relative)
-    {
-        var fullRoot = Path.GetFullPath(root);
-        var path = Path.GetFullPath(Path.Combine(fullRoot, relative.Replace('\\', '/').TrimStart('/')));
-        if (!path.StartsWith(Path.TrimEndingDirectorySeparator(fullRoot) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
-        {
-            throw new InvalidDataException("The modpack names a file outside the instance: " + relative);
-        }
-
-        return path;
-    }
+    private static string ResolveInside(string root, string relative) =>
+        FileSystemHelpers.ResolveInside(root, relative.Replace('\\', '/').TrimStart('/'))
+        ?? throw new InvalidDataException("The modpack names a file outside the instance: " + relative);
 
     private static void CopyFile(string source, string destination)
     {
@@ -595,24 +587,12 @@ public sealed class ModpackService(
         File.Copy(source, destination, overwrite: true);
     }
 
+    /// <summary>A pack may have no backup or no files of its own, so a missing folder copies nothing.</summary>
     private static void CopyDirectory(string source, string destination)
     {
-        if (!Directory.Exists(source))
+        if (Directory.Exists(source))
         {
-            return;
-        }
-
-        foreach (var file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
-        {
-            CopyFile(file, Path.Combine(destination, Path.GetRelativePath(source, file)));
-        }
-    }
-
-    private static void DeleteDirectory(string path)
-    {
-        if (Directory.Exists(path))
-        {
-            Directory.Delete(path, recursive: true);
+            FileSystemHelpers.CopyDirectory(source, destination);
         }
     }
 
