@@ -1,4 +1,7 @@
 using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using NovaLauncher.Application.Interfaces;
@@ -18,6 +21,10 @@ public sealed partial class AccountsViewModel : PageViewModelBase
         : base("Accounts", "Minecraft accounts stored by the launcher.")
     {
         _authenticationService = authenticationService;
+
+        // Loading starts without being awaited; RefreshAsync catches its own errors and reports
+        // them in StatusMessage, so none escape here.
+        _ = RefreshAsync();
     }
 
     public ObservableCollection<AccountSummaryViewModel> Accounts { get; } = [];
@@ -53,25 +60,25 @@ public sealed partial class AccountsViewModel : PageViewModelBase
     private string removeConfirmationMessage = string.Empty;
 
     [RelayCommand]
-    private async Task RefreshAsync(CancellationToken cancellationToken)
+    private async Task RefreshAsync(CancellationToken cancellationToken = default)
     {
         IsBusy = true;
-        StatusMessage = "Loading accounts...";
+        StatusMessage = Localize("Loading accounts...", "Đang tải tài khoản...");
         try
         {
             // The account selected before stays selected; otherwise the default one is.
             await LoadAsync(SelectedAccount?.Id, cancellationToken).ConfigureAwait(true);
             StatusMessage = Accounts.Count == 0
-                ? "No accounts yet."
-                : $"{Accounts.Count} account(s).";
+                ? Localize("No accounts yet.", "Chưa có tài khoản.")
+                : string.Format(CultureInfo.CurrentCulture, Localize("{0} account(s).", "{0} tài khoản."), Accounts.Count);
         }
         catch (OperationCanceledException)
         {
-            StatusMessage = "Loading accounts was canceled.";
+            StatusMessage = Localize("Loading accounts was canceled.", "Đã hủy tải tài khoản.");
         }
         catch (Exception ex)
         {
-            StatusMessage = $"Accounts could not be loaded: {ex.Message}";
+            StatusMessage = Localize("Accounts could not be loaded: ", "Không thể tải tài khoản: ") + ex.Message;
         }
         finally
         {
@@ -86,18 +93,18 @@ public sealed partial class AccountsViewModel : PageViewModelBase
             var account = await _authenticationService.AddOfflineAsync(NewOfflineName, cancellationToken).ConfigureAwait(true);
             NewOfflineName = string.Empty;
             await LoadAsync(account.Id, cancellationToken).ConfigureAwait(true);
-            return $"Added offline account {account.Username}.";
-        }, "Could not add the offline account: ");
+            return Localize("Added offline account ", "Đã thêm tài khoản offline ") + account.Username + ".";
+        }, Localize("Could not add the offline account: ", "Không thể thêm tài khoản offline: "));
 
     /// <summary>
     /// Shows the device code and waits until it is entered in a browser (or the sign-in is
-    /// canceled with SignInCancelCommand). The page opens the link; this opens nothing.
+    /// canceled with SignInCancelCommand). OpenDeviceCodeLinkCommand opens the link.
     /// </summary>
     [RelayCommand(IncludeCancelCommand = true)]
     private async Task SignInAsync(CancellationToken cancellationToken)
     {
         IsSigningIn = true;
-        StatusMessage = "Starting Microsoft sign-in...";
+        StatusMessage = Localize("Starting Microsoft sign-in...", "Đang bắt đầu đăng nhập Microsoft...");
         try
         {
             var account = await _authenticationService.SignInWithMicrosoftAsync(code =>
@@ -105,19 +112,21 @@ public sealed partial class AccountsViewModel : PageViewModelBase
                 DeviceCodeMessage = code.Message;
                 DeviceCodeUserCode = code.UserCode;
                 DeviceCodeUrl = code.VerificationUri;
-                StatusMessage = "Waiting for the code to be entered in the browser...";
+                StatusMessage = Localize(
+                    "Waiting for the code to be entered in the browser...",
+                    "Đang chờ nhập mã trong trình duyệt...");
                 return Task.CompletedTask;
             }, cancellationToken).ConfigureAwait(true);
             await LoadAsync(account.Id, cancellationToken).ConfigureAwait(true);
-            StatusMessage = $"Signed in as {account.Username}.";
+            StatusMessage = Localize("Signed in as ", "Đã đăng nhập với tên ") + account.Username + ".";
         }
         catch (OperationCanceledException)
         {
-            StatusMessage = "Sign-in was canceled.";
+            StatusMessage = Localize("Sign-in was canceled.", "Đã hủy đăng nhập.");
         }
         catch (Exception ex)
         {
-            StatusMessage = "Sign-in failed: " + ex.Message;
+            StatusMessage = Localize("Sign-in failed: ", "Đăng nhập thất bại: ") + ex.Message;
         }
         finally
         {
@@ -126,12 +135,44 @@ public sealed partial class AccountsViewModel : PageViewModelBase
         }
     }
 
+    /// <summary>
+    /// Opens the sign-in page of the device code in the user's browser.
+    /// </summary>
+    [RelayCommand]
+    private void OpenDeviceCodeLink()
+    {
+        if (string.IsNullOrEmpty(DeviceCodeUrl))
+        {
+            return;
+        }
+
+        try
+        {
+            // UseShellExecute is needed to open a web address with the user's browser.
+            Process.Start(new ProcessStartInfo
+            {
+                FileName = DeviceCodeUrl,
+                UseShellExecute = true
+            })?.Dispose();
+        }
+        catch (Win32Exception ex)
+        {
+            StatusMessage = string.Format(
+                CultureInfo.CurrentCulture,
+                Localize(
+                    "The browser could not be opened ({0}); open {1} yourself.",
+                    "Không thể mở trình duyệt ({0}); hãy tự mở {1}."),
+                ex.Message,
+                DeviceCodeUrl);
+        }
+    }
+
     [RelayCommand]
     private Task SetDefaultAsync(CancellationToken cancellationToken)
     {
         if (SelectedAccount is not { } account)
         {
-            StatusMessage = "Select an account first.";
+            StatusMessage = Localize("Select an account first.", "Hãy chọn một tài khoản trước.");
             return Task.CompletedTask;
         }
 
@@ -139,8 +180,8 @@ public sealed partial class AccountsViewModel : PageViewModelBase
         {
             await _authenticationService.SetDefaultAsync(account.Id, cancellationToken).ConfigureAwait(true);
             await LoadAsync(account.Id, cancellationToken).ConfigureAwait(true);
-            return $"{account.Username} is now the default account.";
-        }, "Could not change the default account: ");
+            return account.Username + Localize(" is now the default account.", " giờ là tài khoản mặc định.");
+        }, Localize("Could not change the default account: ", "Không thể đổi tài khoản mặc định: "));
     }
 
     /// <summary>
@@ -151,12 +192,17 @@ public sealed partial class AccountsViewModel : PageViewModelBase
     {
         if (SelectedAccount is not { } account)
         {
-            StatusMessage = "Select an account first.";
+            StatusMessage = Localize("Select an account first.", "Hãy chọn một tài khoản trước.");
             return;
         }
 
         _pendingRemoveId = account.Id;
-        RemoveConfirmationMessage = $"Remove {account.Username} from the launcher? A Microsoft account must sign in again to come back.";
+        RemoveConfirmationMessage = string.Format(
+            CultureInfo.CurrentCulture,
+            Localize(
+                "Remove {0} from the launcher? A Microsoft account must sign in again to come back.",
+                "Xóa {0} khỏi launcher? Tài khoản Microsoft phải đăng nhập lại để quay lại."),
+            account.Username);
         IsRemoveConfirmationPending = true;
         StatusMessage = RemoveConfirmationMessage;
     }
@@ -169,21 +215,21 @@ public sealed partial class AccountsViewModel : PageViewModelBase
             return Task.CompletedTask;
         }
 
-        var name = Accounts.FirstOrDefault(account => account.Id == id)?.Username ?? "the account";
+        var name = Accounts.FirstOrDefault(account => account.Id == id)?.Username ?? Localize("the account", "tài khoản");
         return RunAsync(async () =>
         {
             await _authenticationService.RemoveAsync(id, cancellationToken).ConfigureAwait(true);
             ClearRemoveConfirmation();
             await LoadAsync(null, cancellationToken).ConfigureAwait(true);
-            return $"Removed {name}.";
-        }, "Could not remove the account: ");
+            return Localize("Removed ", "Đã xóa ") + name + ".";
+        }, Localize("Could not remove the account: ", "Không thể xóa tài khoản: "));
     }
 
     [RelayCommand]
     private void CancelRemove()
     {
         ClearRemoveConfirmation();
-        StatusMessage = "Remove canceled.";
+        StatusMessage = Localize("Remove canceled.", "Đã hủy xóa.");
     }
 
     partial void OnSelectedAccountChanged(AccountSummaryViewModel? value)
@@ -211,7 +257,7 @@ public sealed partial class AccountsViewModel : PageViewModelBase
         }
         catch (OperationCanceledException)
         {
-            StatusMessage = "Canceled.";
+            StatusMessage = Localize("Canceled.", "Đã hủy.");
         }
         catch (Exception ex)
         {
@@ -247,4 +293,9 @@ public sealed partial class AccountsViewModel : PageViewModelBase
             Accounts.FirstOrDefault(account => account.IsDefault) ??
             Accounts.FirstOrDefault();
     }
+
+    private static string Localize(string english, string vietnamese)
+        => CultureInfo.CurrentUICulture.Name.StartsWith("vi", StringComparison.OrdinalIgnoreCase)
+            ? vietnamese
+            : english;
 }

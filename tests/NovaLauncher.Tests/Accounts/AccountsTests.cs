@@ -15,6 +15,7 @@ public sealed class AccountsTests
         using var stub = StubServer.Start();
         using var services = new TestServices(stub);
         var page = services.Get<AccountsViewModel>();
+        await TestServices.WaitUntilAsync(() => !page.IsBusy);
 
         page.NewOfflineName = "Notch";
         await page.AddOfflineCommand.ExecuteAsync(null);
@@ -59,6 +60,11 @@ public sealed class AccountsTests
         Assert.Equal(offline.Id, left.Id);
         Assert.True(left.IsDefault);
         Assert.False(page.IsRemoveConfirmationPending);
+
+        // A page shown again loads the stored accounts by itself.
+        var reopened = services.Get<AccountsViewModel>();
+        await TestServices.WaitUntilAsync(() => !reopened.IsBusy);
+        Assert.Equal(offline.Id, Assert.Single(reopened.Accounts).Id);
     });
 
     [Fact]
@@ -66,6 +72,7 @@ public sealed class AccountsTests
     {
         using var services = new TestServices();
         var page = services.Get<AccountsViewModel>();
+        await TestServices.WaitUntilAsync(() => !page.IsBusy);
 
         page.NewOfflineName = "no spaces!";
         await page.AddOfflineCommand.ExecuteAsync(null);
@@ -85,6 +92,7 @@ public sealed class AccountsTests
     {
         using var services = new TestServices();
         var page = services.Get<AccountsViewModel>();
+        await TestServices.WaitUntilAsync(() => !page.IsBusy);
 
         await page.SignInCommand.ExecuteAsync(null);
 
