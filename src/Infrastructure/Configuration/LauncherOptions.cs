@@ -2,7 +2,7 @@ namespace NovaLauncher.Infrastructure.Configuration;
 
 /// <summary>
 /// Bound to the "Launcher" configuration section. Every outside address the launcher calls is a
-/// setting here, so a test or a developer can point it at another host.
+/// setting here, so each can be pointed at another host.
 /// </summary>
 public sealed class LauncherOptions
 {

@@ -24,7 +24,7 @@ public sealed class InstanceToolsTests
 
         await page.InitializeActiveCategoryAsync();
         await TestServices.WaitUntilAsync(() => page.Library.SelectedInstance?.Id == created.Id && page.Library.EditInstanceName == "Survival");
-        // Shortly after the page opens it chooses the selected instance again and reloads; the test waits for that as a user would.
+        // Shortly after the page opens it chooses the selected instance again and reloads.
         await TestServices.WaitUntilAsync(() => page.ChooseInstanceCommand.ExecutionTask is { IsCompleted: true });
 
         page.Library.EditInstanceName = "Hardcore";
