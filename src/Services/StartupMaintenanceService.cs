@@ -4,15 +4,12 @@ using NovaLauncher.Application.Interfaces;
 namespace NovaLauncher.App.Services;
 
 /// <summary>
-/// Start-up housekeeping: removes the executable copies left by earlier update apply hosts and log
-/// files older than two weeks.
+/// Start-up housekeeping: removes the executable copies left by earlier update apply hosts.
 /// </summary>
 public sealed class StartupMaintenanceService(
     IAppDataService appDataService,
     ILogger<StartupMaintenanceService> logger)
 {
-    private static readonly TimeSpan LogRetention = TimeSpan.FromDays(14);
-
     public Task RunAsync(CancellationToken cancellationToken = default) => Task.Run(() =>
     {
         var applyHostRoot = Path.Combine(appDataService.Paths.RootDirectory, "updates", "apply-host");
@@ -22,16 +19,6 @@ public sealed class StartupMaintenanceService(
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 TryDelete(() => Directory.Delete(directory, recursive: true), directory);
-            }
-        }
-
-        var oldest = DateTime.UtcNow - LogRetention;
-        foreach (var logFile in Directory.EnumerateFiles(appDataService.Paths.LogsDirectory, "*.log"))
-        {
-            cancellationToken.ThrowIfCancellationRequested();
-            if (File.GetLastWriteTimeUtc(logFile) < oldest)
-            {
-                TryDelete(() => File.Delete(logFile), logFile);
             }
         }
     }, cancellationToken);

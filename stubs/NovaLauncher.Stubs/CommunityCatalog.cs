@@ -232,8 +232,6 @@ public static class CommunityCatalog
 
     public static string Sha512(byte[] data) => Convert.ToHexStringLower(SHA512.HashData(data));
 
-    public static string Md5(byte[] data) => Convert.ToHexStringLower(MD5.HashData(data));
-
     /// <summary>A 4x4 PNG whose colour comes from <paramref name="name" />.</summary>
     public static byte[] Png(string name)
     {

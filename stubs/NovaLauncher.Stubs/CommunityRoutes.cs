@@ -95,9 +95,7 @@ public static class CommunityRoutes
                 categories = project.Categories.Concat(project.Loaders).ToArray(),
                 versions = project.GameVersions,
                 downloads = project.Downloads,
-                icon_url = $"{request.BaseUrl}/files/images/{project.Slug}-icon.png",
-                date_created = project.Created,
-                date_modified = project.Updated
+                icon_url = $"{request.BaseUrl}/files/images/{project.Slug}-icon.png"
             }),
             offset,
             limit,
@@ -139,8 +137,6 @@ public static class CommunityRoutes
         source_url = $"https://git.example.org/{project.Author}/{project.Slug}",
         issues_url = $"https://git.example.org/{project.Author}/{project.Slug}/issues",
         wiki_url = (string?)null,
-        published = project.Created,
-        updated = project.Updated,
         game_versions = project.GameVersions,
         loaders = project.Loaders,
         versions = project.Versions.Select(version => ModrinthStubProject.VersionId(project, version)),
@@ -150,7 +146,6 @@ public static class CommunityRoutes
             featured = index == 0,
             title,
             description = title + " in the game.",
-            created = project.Created,
             ordering = index
         })
     };
@@ -282,7 +277,7 @@ public static class CommunityRoutes
     private static object CategoryJson(int id)
     {
         var category = CommunityCatalog.CurseForgeCategories.Single(candidate => candidate.Id == id);
-        return new { id, gameId = 432, name = category.Name, slug = category.Slug, classId = category.ClassId, parentCategoryId = category.ClassId, isClass = false };
+        return new { id, gameId = 432, name = category.Name, slug = category.Slug, classId = category.ClassId };
     }
 
     private static object CurseForgeModJson(CurseForgeStubProject project, string baseUrl) => new
@@ -310,9 +305,7 @@ public static class CommunityRoutes
                     releaseType = 1,
                     modLoader
                 }));
-        }),
-        dateCreated = project.Created,
-        dateModified = project.Updated
+        })
     };
 
     private static object ImageJson(CurseForgeStubProject project, string name, string title, string baseUrl) => new
@@ -347,9 +340,8 @@ public static class CommunityRoutes
             modId = project.Id,
             displayName = file.DisplayName,
             fileName = file.FileName,
-            hashes = new[] { new { value = StubFiles.Sha1(bytes), algo = 1 }, new { value = CommunityCatalog.Md5(bytes), algo = 2 } },
+            hashes = new[] { new { value = StubFiles.Sha1(bytes), algo = 1 } },
             fileDate = file.Date,
-            fileLength = bytes.Length,
             downloadUrl = $"{baseUrl}/files/curseforge/{file.Id}/{file.FileName}",
             gameVersions = file.GameVersions,
             dependencies = Array.Empty<object>()

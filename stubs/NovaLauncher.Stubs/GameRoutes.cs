@@ -90,7 +90,7 @@ public static class GameRoutes
             ["type"] = VersionMetadataRoutes.MinecraftVersions.Single(version => version.Id == id).Type,
             ["mainClass"] = GameStandIn.GameMainClass,
             ["javaVersion"] = new { component = "java-runtime-gamma", majorVersion = 17 },
-            ["assetIndex"] = new { id, sha1 = StubFiles.Sha1(assetIndex), size = assetIndex.Length, totalSize = AssetObjects.Sum(asset => asset.Content.Length), url = $"{baseUrl}/mc/indexes/{id}.json" },
+            ["assetIndex"] = new { id, sha1 = StubFiles.Sha1(assetIndex), size = assetIndex.Length, url = $"{baseUrl}/mc/indexes/{id}.json" },
             ["assets"] = id,
             ["downloads"] = new { client = new { sha1 = StubFiles.Sha1(client), size = client.Length, url = $"{baseUrl}/mc/client/{id}.jar" } },
             ["libraries"] = libraries,

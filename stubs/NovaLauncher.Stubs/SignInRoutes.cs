@@ -147,7 +147,6 @@ public static class SignInRoutes
             return StubResponse.Json(new
             {
                 username = Guid.NewGuid().ToString(),
-                roles = Array.Empty<string>(),
                 access_token = Issue("minecraft"),
                 token_type = "Bearer",
                 expires_in = 86400
@@ -169,8 +168,7 @@ public static class SignInRoutes
                 skins = new[]
                 {
                     new { id = "stub-skin", state = "ACTIVE", url = request.BaseUrl + MinecraftServicesPath + "/textures/stubplayer", variant = "CLASSIC" }
-                },
-                capes = Array.Empty<object>()
+                }
             });
         });
     }

@@ -133,20 +133,7 @@ public static class VersionMetadataRoutes
 
         return StubResponse.Json(FabricLoaders.Select(loader => new
         {
-            loader = new
-            {
-                separator = ".",
-                build = BuildNumber(loader.Version),
-                maven = "net.fabricmc:fabric-loader:" + loader.Version,
-                version = loader.Version,
-                stable = loader.Stable
-            },
-            intermediary = new
-            {
-                maven = "net.fabricmc:intermediary:" + mc,
-                version = mc,
-                stable = true
-            }
+            loader = new { version = loader.Version, stable = loader.Stable }
         }));
     }
 
@@ -158,26 +145,7 @@ public static class VersionMetadataRoutes
             return StubResponse.Json(Array.Empty<object>());
         }
 
-        return StubResponse.Json(QuiltLoaders.Select(version => new
-        {
-            loader = new
-            {
-                separator = ".",
-                build = BuildNumber(version),
-                maven = "org.quiltmc:quilt-loader:" + version,
-                version
-            },
-            hashed = new
-            {
-                maven = "org.quiltmc:hashed:" + mc,
-                version = mc
-            },
-            intermediary = new
-            {
-                maven = "net.fabricmc:intermediary:" + mc,
-                version = mc
-            }
-        }));
+        return StubResponse.Json(QuiltLoaders.Select(version => new { loader = new { version } }));
     }
 
     private static StubResponse MavenMetadata(string groupId, string artifactId, IReadOnlyList<string> versions)
@@ -193,12 +161,5 @@ public static class VersionMetadataRoutes
                     new XElement("versions", versions.Select(version => new XElement("version", version))),
                     new XElement("lastUpdated", "20250115120000"))));
         return StubResponse.Xml(document.Declaration + Environment.NewLine + document);
-    }
-
-    /// <summary>The last number of "0.16.10" (10), as the meta services report in "build".</summary>
-    private static int BuildNumber(string version)
-    {
-        var core = version.Split('-')[0];
-        return int.TryParse(core[(core.LastIndexOf('.') + 1)..], out var build) ? build : 0;
     }
 }

@@ -10,7 +10,7 @@ public interface ICurseForgeClient
 
     /// <summary>
     /// One page of CurseForge projects (hits carry <see cref="CommunityProjectSource.CurseForge" />
-    /// and the numeric id as ProjectId). Shader packs are searched too (class 6552).
+    /// and the numeric id as ProjectId).
     /// </summary>
     Task<CommunityProjectSearchResult> SearchProjectsAsync(CommunityProjectSearchRequest request, CancellationToken cancellationToken = default);
 

@@ -2,7 +2,6 @@ namespace NovaLauncher.Application.Models;
 
 public sealed record PendingModpackInstall(
     Guid Id,
-    Guid InstanceId,
     string Name,
     CommunityProjectSource Source,
     string ProjectId,

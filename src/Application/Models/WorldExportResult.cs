@@ -1,3 +1,3 @@
 namespace NovaLauncher.Application.Models;
 
-public sealed record WorldExportResult(string FilePath, int FileCount);
+public sealed record WorldExportResult(int FileCount);

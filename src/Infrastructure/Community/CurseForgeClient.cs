@@ -187,7 +187,6 @@ public sealed class CurseForgeClient(HttpClient httpClient, IOptions<LauncherOpt
     private static int ToClassId(ModProjectType type) => type switch
     {
         ModProjectType.ResourcePack => 12,
-        ModProjectType.ShaderPack => 6552,
         ModProjectType.Modpack => 4471,
         _ => 6
     };
@@ -196,7 +195,6 @@ public sealed class CurseForgeClient(HttpClient httpClient, IOptions<LauncherOpt
     {
         6 => ModProjectType.Mod,
         12 => ModProjectType.ResourcePack,
-        6552 => ModProjectType.ShaderPack,
         4471 => ModProjectType.Modpack,
         _ => null
     };
@@ -250,7 +248,7 @@ public sealed class CurseForgeClient(HttpClient httpClient, IOptions<LauncherOpt
 
     private sealed record CategoryResponse(int Id, string? Name, string? Slug);
 
-    private sealed record FileIndexResponse(string? GameVersion, int? ModLoader);
+    private sealed record FileIndexResponse(string? GameVersion);
 
     private sealed record FileResponse(
         int Id,

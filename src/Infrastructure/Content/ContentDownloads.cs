@@ -21,6 +21,8 @@ internal static class ContentDownloads
             .OrderByDescending(file => file.FileDate)
             .FirstOrDefault();
 
+    public static bool SameText(string? left, string? right) => string.Equals(left, right, StringComparison.OrdinalIgnoreCase);
+
     /// <summary>A file name from a catalogue, refused when it would leave the target folder.</summary>
     public static string SafeFileName(string fileName)
     {
@@ -52,5 +54,25 @@ internal static class ContentDownloads
             download.DownloadedBytes,
             download.TotalBytes)));
         return downloadQueue.DownloadAsync(url, destinationPath, sha1, bytes, cancellationToken);
+    }
+
+    public static Task LockedAsync(this SemaphoreSlim gate, Func<Task> action, CancellationToken cancellationToken) =>
+        gate.LockedAsync(async () =>
+        {
+            await action().ConfigureAwait(false);
+            return true;
+        }, cancellationToken);
+
+    public static async Task<T> LockedAsync<T>(this SemaphoreSlim gate, Func<Task<T>> action, CancellationToken cancellationToken)
+    {
+        await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            return await action().ConfigureAwait(false);
+        }
+        finally
+        {
+            gate.Release();
+        }
     }
 }

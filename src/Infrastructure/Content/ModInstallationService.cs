@@ -9,6 +9,7 @@ using NovaLauncher.Domain.Entities;
 using NovaLauncher.Domain.Enums;
 using NovaLauncher.Infrastructure.Downloads;
 using NovaLauncher.Infrastructure.Files;
+using static NovaLauncher.Infrastructure.Content.ContentDownloads;
 
 namespace NovaLauncher.Infrastructure.Content;
 
@@ -31,11 +32,11 @@ public sealed class ModInstallationService(
     public async Task<IReadOnlyList<InstalledMod>> GetInstalledModsAsync(Guid instanceId, CancellationToken cancellationToken = default)
     {
         var instance = await instanceWorkflowService.GetByIdAsync(instanceId, cancellationToken).ConfigureAwait(false);
-        return instance is null ? [] : await LockedAsync(() => ReadAsync(instance, cancellationToken), cancellationToken).ConfigureAwait(false);
+        return instance is null ? [] : await _gate.LockedAsync(() => ReadAsync(instance, cancellationToken), cancellationToken).ConfigureAwait(false);
     }
 
     public Task<InstalledMod> InstallLocalFileAsync(MinecraftInstance instance, string filePath, IProgress<InstallProgress> progress, CancellationToken cancellationToken = default) =>
-        LockedAsync(async () =>
+        _gate.LockedAsync(async () =>
         {
             if (!File.Exists(filePath))
             {
@@ -71,10 +72,10 @@ public sealed class ModInstallationService(
         }, cancellationToken);
 
     public Task<IReadOnlyList<InstalledModUpdateSummary>> CheckForUpdatesAsync(MinecraftInstance instance, CancellationToken cancellationToken = default) =>
-        LockedAsync(() => CheckCoreAsync(instance, cancellationToken), cancellationToken);
+        _gate.LockedAsync(() => CheckCoreAsync(instance, cancellationToken), cancellationToken);
 
     public Task<InstalledMod> UpdateAsync(MinecraftInstance instance, Guid installedModId, IProgress<InstallProgress> progress, CancellationToken cancellationToken = default) =>
-        LockedAsync(async () =>
+        _gate.LockedAsync(async () =>
         {
             var records = await ReadAsync(instance, cancellationToken).ConfigureAwait(false);
             var mod = records.FirstOrDefault(record => record.Id == installedModId)
@@ -83,7 +84,7 @@ public sealed class ModInstallationService(
         }, cancellationToken);
 
     public Task<ModInstallResult> UpdateAllAsync(MinecraftInstance instance, IProgress<InstallProgress> progress, CancellationToken cancellationToken = default) =>
-        LockedAsync(async () =>
+        _gate.LockedAsync(async () =>
         {
             var updates = await CheckCoreAsync(instance, cancellationToken).ConfigureAwait(false);
             var updated = new List<InstalledMod>();
@@ -100,7 +101,7 @@ public sealed class ModInstallationService(
         }, cancellationToken);
 
     public Task SetEnabledAsync(Guid installedModId, bool enabled, CancellationToken cancellationToken = default) =>
-        LockedAsync(async () =>
+        _gate.LockedAsync(async () =>
         {
             var (store, records, mod) = await FindAsync(installedModId, cancellationToken).ConfigureAwait(false);
             var enabledPath = Path.Combine(Path.GetDirectoryName(mod.FilePath)!, mod.FileName);
@@ -121,7 +122,7 @@ public sealed class ModInstallationService(
         }, cancellationToken);
 
     public Task RemoveAsync(Guid installedModId, CancellationToken cancellationToken = default) =>
-        LockedAsync(async () =>
+        _gate.LockedAsync(async () =>
         {
             var (store, records, mod) = await FindAsync(installedModId, cancellationToken).ConfigureAwait(false);
             DeleteFiles(mod, keepPath: null);
@@ -130,7 +131,7 @@ public sealed class ModInstallationService(
         }, cancellationToken);
 
     public Task<ModInstallResult> InstallFromCurseForgeAsync(MinecraftInstance instance, string projectId, string projectTitle, IProgress<InstallProgress> progress, CancellationToken cancellationToken = default) =>
-        LockedAsync(async () =>
+        _gate.LockedAsync(async () =>
         {
             if (!int.TryParse(projectId, NumberStyles.None, CultureInfo.InvariantCulture, out var modId))
             {
@@ -144,7 +145,7 @@ public sealed class ModInstallationService(
         }, cancellationToken);
 
     public Task<ModInstallResult> InstallFromModrinthAsync(MinecraftInstance instance, string slug, IProgress<InstallProgress> progress, CancellationToken cancellationToken = default) =>
-        LockedAsync(async () =>
+        _gate.LockedAsync(async () =>
         {
             var records = await ReadAsync(instance, cancellationToken).ConfigureAwait(false);
             var plan = new List<PlannedMod>();
@@ -459,28 +460,6 @@ public sealed class ModInstallationService(
         Store(instance).WriteAsync(records, CancellationToken.None);
 
     private static string ModsDirectory(MinecraftInstance instance) => Path.Combine(instance.GameDirectory, "mods");
-
-    private static bool SameText(string? left, string? right) => string.Equals(left, right, StringComparison.OrdinalIgnoreCase);
-
-    private Task LockedAsync(Func<Task> action, CancellationToken cancellationToken) =>
-        LockedAsync(async () =>
-        {
-            await action().ConfigureAwait(false);
-            return true;
-        }, cancellationToken);
-
-    private async Task<T> LockedAsync<T>(Func<Task<T>> action, CancellationToken cancellationToken)
-    {
-        await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
-        try
-        {
-            return await action().ConfigureAwait(false);
-        }
-        finally
-        {
-            _gate.Release();
-        }
-    }
 
     private sealed record PlannedMod(string Url, string? Sha1, InstalledMod Mod);
 }

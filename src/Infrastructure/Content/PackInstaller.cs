@@ -4,6 +4,7 @@ using NovaLauncher.Application.Models;
 using NovaLauncher.Domain.Entities;
 using NovaLauncher.Infrastructure.Downloads;
 using NovaLauncher.Infrastructure.Files;
+using static NovaLauncher.Infrastructure.Content.ContentDownloads;
 
 namespace NovaLauncher.Infrastructure.Content;
 
@@ -23,7 +24,7 @@ internal sealed class PackInstaller(
 
     /// <summary>The recorded packs still on disk, then the untracked .zip files and folders as local packs.</summary>
     public Task<List<InstalledResourcePackSummary>> ListAsync(MinecraftInstance instance, CancellationToken cancellationToken) =>
-        LockedAsync(async () =>
+        _gate.LockedAsync(async () =>
         {
             var folder = PackDirectory(instance);
             var packs = (await ReadAsync(instance, cancellationToken).ConfigureAwait(false))
@@ -46,16 +47,16 @@ internal sealed class PackInstaller(
 
     /// <summary>Each catalogue pack whose newest compatible version differs from the installed one.</summary>
     public Task<List<(InstalledResourcePackSummary Pack, string LatestId, string LatestNumber)>> CheckAsync(MinecraftInstance instance, CancellationToken cancellationToken) =>
-        LockedAsync(() => CheckCoreAsync(instance, cancellationToken), cancellationToken);
+        _gate.LockedAsync(() => CheckCoreAsync(instance, cancellationToken), cancellationToken);
 
     public Task<InstalledResourcePackSummary> InstallFromModrinthAsync(MinecraftInstance instance, string slug, IProgress<InstallProgress> progress, CancellationToken cancellationToken) =>
-        LockedAsync(() => InstallModrinthCoreAsync(instance, slug, progress, cancellationToken), cancellationToken);
+        _gate.LockedAsync(() => InstallModrinthCoreAsync(instance, slug, progress, cancellationToken), cancellationToken);
 
     public Task<InstalledResourcePackSummary> InstallFromCurseForgeAsync(MinecraftInstance instance, string projectId, string title, IProgress<InstallProgress> progress, CancellationToken cancellationToken) =>
-        LockedAsync(() => InstallCurseForgeCoreAsync(instance, projectId, title, progress, cancellationToken), cancellationToken);
+        _gate.LockedAsync(() => InstallCurseForgeCoreAsync(instance, projectId, title, progress, cancellationToken), cancellationToken);
 
     public Task<InstalledResourcePackSummary> UpdateAsync(MinecraftInstance instance, string fileName, IProgress<InstallProgress> progress, CancellationToken cancellationToken) =>
-        LockedAsync(async () =>
+        _gate.LockedAsync(async () =>
         {
             var pack = (await ReadAsync(instance, cancellationToken).ConfigureAwait(false)).FirstOrDefault(record => SameText(record.FileName, fileName))
                 ?? throw new InvalidOperationException($"{fileName} was not installed from Modrinth or CurseForge.");
@@ -63,7 +64,7 @@ internal sealed class PackInstaller(
         }, cancellationToken);
 
     public Task<List<InstalledResourcePackSummary>> UpdateAllAsync(MinecraftInstance instance, IProgress<InstallProgress> progress, CancellationToken cancellationToken) =>
-        LockedAsync(async () =>
+        _gate.LockedAsync(async () =>
         {
             var updated = new List<InstalledResourcePackSummary>();
             foreach (var (pack, _, _) in await CheckCoreAsync(instance, cancellationToken).ConfigureAwait(false))
@@ -195,19 +196,4 @@ internal sealed class PackInstaller(
 
     private async Task<List<InstalledResourcePackSummary>> ReadAsync(MinecraftInstance instance, CancellationToken cancellationToken) =>
         await Store(instance).ReadAsync(cancellationToken).ConfigureAwait(false) ?? [];
-
-    private static bool SameText(string? left, string? right) => string.Equals(left, right, StringComparison.OrdinalIgnoreCase);
-
-    private async Task<T> LockedAsync<T>(Func<Task<T>> action, CancellationToken cancellationToken)
-    {
-        await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
-        try
-        {
-            return await action().ConfigureAwait(false);
-        }
-        finally
-        {
-            _gate.Release();
-        }
-    }
 }

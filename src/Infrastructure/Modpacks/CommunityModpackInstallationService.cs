@@ -154,7 +154,6 @@ public sealed class CommunityModpackInstallationService(
             var canDiscard = await CanDiscardAsync(entry, cancellationToken).ConfigureAwait(false);
             result.Add(new PendingModpackInstall(
                 entry.Id,
-                entry.InstanceId,
                 entry.Name,
                 entry.Source,
                 entry.ProjectId,

@@ -17,7 +17,8 @@ public sealed class NbtList(byte elementType, List<object> items)
 /// <summary>
 /// Reads and writes Minecraft's binary NBT (big-endian, Java edition). Tags map to CLR values:
 /// byte, short, int, long, float, double, byte[], string, <see cref="NbtList" />,
-/// Dictionary&lt;string, object&gt; (compound), int[] and long[].
+/// Dictionary&lt;string, object&gt; (compound), int[] and long[]. Writing, for servers.dat, takes
+/// compounds, lists and strings and does not compress.
 /// </summary>
 public static class NbtSerializer
 {
@@ -40,13 +41,12 @@ public static class NbtSerializer
         }
     }
 
-    public static void WriteFile(string path, Dictionary<string, object> root, bool gzip)
+    public static void WriteFile(string path, Dictionary<string, object> root)
     {
         var temporaryPath = path + ".tmp";
         using (var file = File.Create(temporaryPath))
-        using (var output = gzip ? new GZipStream(file, CompressionLevel.Optimal) : (Stream)file)
         {
-            Write(output, root);
+            Write(file, root);
         }
 
         File.Move(temporaryPath, path, overwrite: true);
@@ -134,9 +134,6 @@ public static class NbtSerializer
         Span<byte> buffer = stackalloc byte[8];
         switch (value)
         {
-            case byte b:
-                writer.Write(b);
-                break;
             case short s:
                 BinaryPrimitives.WriteInt16BigEndian(buffer, s);
                 writer.Write(buffer[..2]);
@@ -144,22 +141,6 @@ public static class NbtSerializer
             case int i:
                 BinaryPrimitives.WriteInt32BigEndian(buffer, i);
                 writer.Write(buffer[..4]);
-                break;
-            case long l:
-                BinaryPrimitives.WriteInt64BigEndian(buffer, l);
-                writer.Write(buffer);
-                break;
-            case float f:
-                BinaryPrimitives.WriteSingleBigEndian(buffer, f);
-                writer.Write(buffer[..4]);
-                break;
-            case double d:
-                BinaryPrimitives.WriteDoubleBigEndian(buffer, d);
-                writer.Write(buffer);
-                break;
-            case byte[] bytes:
-                WritePayload(writer, bytes.Length);
-                writer.Write(bytes);
                 break;
             case string text:
                 WriteString(writer, text);
@@ -183,22 +164,6 @@ public static class NbtSerializer
 
                 writer.Write(EndTag);
                 break;
-            case int[] ints:
-                WritePayload(writer, ints.Length);
-                foreach (var item in ints)
-                {
-                    WritePayload(writer, item);
-                }
-
-                break;
-            case long[] longs:
-                WritePayload(writer, longs.Length);
-                foreach (var item in longs)
-                {
-                    WritePayload(writer, item);
-                }
-
-                break;
             default:
                 throw new ArgumentException($"The value type {value.GetType().Name} has no NBT tag.");
         }
@@ -206,18 +171,9 @@ public static class NbtSerializer
 
     private static byte TypeOf(object value) => value switch
     {
-        byte => 1,
-        short => 2,
-        int => 3,
-        long => 4,
-        float => 5,
-        double => 6,
-        byte[] => 7,
         string => 8,
         NbtList => 9,
         Dictionary<string, object> => CompoundTag,
-        int[] => 11,
-        long[] => 12,
         _ => throw new ArgumentException($"The value type {value.GetType().Name} has no NBT tag.")
     };
 

@@ -109,7 +109,7 @@ public sealed partial class ServerProfileService(IAppDataService appDataService,
             .ToList();
         Directory.CreateDirectory(gameDirectory);
         var path = Path.Combine(gameDirectory, "servers.dat");
-        NbtSerializer.WriteFile(path, new Dictionary<string, object> { ["servers"] = new NbtList(10, entries) }, gzip: false);
+        NbtSerializer.WriteFile(path, new Dictionary<string, object> { ["servers"] = new NbtList(10, entries) });
         return new ServerSyncResult(entries.Count, path);
     }
 

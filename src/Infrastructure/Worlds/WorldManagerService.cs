@@ -147,7 +147,7 @@ public sealed class WorldManagerService : IWorldManagerService
             }
 
             progress.Report(new InstallProgress("World exported", null, files.Count, files.Count, 100));
-            return new WorldExportResult(fullDestination, files.Count);
+            return new WorldExportResult(files.Count);
         }, cancellationToken);
 
     public Task DeleteWorldAsync(MinecraftInstance instance, string folderName, CancellationToken cancellationToken = default) =>

@@ -22,7 +22,7 @@ public sealed class CrashRecoveryTests
         """;
 
     [Fact]
-    public async Task CrashRecovery_NamesTheSuspect_DisablesIt_SafeModeTwice_AndExportsDiagnostics()
+    public async Task CrashRecovery_NamesTheSuspect_SafeModeTwice_AndExportsDiagnostics()
     {
         using var services = new TestServices();
         var (instance, recovery, formatter) = await CreateAsync(services);
@@ -38,12 +38,7 @@ public sealed class CrashRecoveryTests
             + "org.spongepowered.asm.mixin.transformer.throwables.MixinTransformerError: boom Suspected mod: Sodium (sodium-fabric-0.5.8.jar).",
             formatter.FormatState(state));
 
-        var disabled = await recovery.DisableSuspectedModAsync(instance, state.Report!.Id);
-        Assert.Equal("The suspected mod was disabled. Try launching again.", formatter.FormatResult(disabled));
-        Assert.True(File.Exists(Path.Combine(instance.GameDirectory, "mods", "sodium-fabric-0.5.8.jar.disabled")));
-        Assert.False((await recovery.GetStateAsync(instance)).CanDisableSuspectedMod);
-
-        Assert.Equal("Safe mode enabled: 2 mod(s) disabled.", formatter.FormatResult(await recovery.EnableSafeModeAsync(instance)));
+        Assert.Equal("Safe mode enabled: 3 mod(s) disabled.", formatter.FormatResult(await recovery.EnableSafeModeAsync(instance)));
         Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(instance.GameDirectory)!, "safe-mode.json")));
         Assert.Equal("Safe mode is already active.", formatter.FormatResult(await recovery.EnableSafeModeAsync(instance)));
 

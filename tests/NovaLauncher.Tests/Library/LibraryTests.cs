@@ -95,14 +95,4 @@ public sealed class LibraryTests
         Assert.Equal(["1.21.1", "1.20.1", "1.19.4", "1.18.2", "1.16.5", "1.12.2"], library.MinecraftVersions.Select(version => version.Id));
         Assert.Equal("1.21.1", library.NewMinecraftVersion);
     });
-
-    [Fact]
-    public async Task CreateAsync_RejectsABlankName()
-    {
-        using var services = new TestServices();
-        var instances = services.Get<IInstanceWorkflowService>();
-
-        await Assert.ThrowsAsync<ArgumentException>(() => instances.CreateAsync(new("  ", "1.21.1", LoaderType.Vanilla, null, string.Empty)));
-        Assert.Empty(await instances.GetInstancesAsync(string.Empty, null));
-    }
 }

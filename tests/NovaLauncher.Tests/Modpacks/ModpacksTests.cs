@@ -128,7 +128,7 @@ public sealed class ModpacksTests
         var skyward = page.PendingInstalls.Single(item => item.Source == CommunityProjectSource.Modrinth);
         var cave = page.PendingInstalls.Single(item => item.Source == CommunityProjectSource.CurseForge);
         Assert.Equal(("Skyward Pack", "SkyW4rdP", "1.1.0", true, false), (skyward.Name, skyward.ProjectId, skyward.Version, skyward.CanDiscard, skyward.IsLegacyInstance));
-        Assert.Equal(skyward.InstanceId, (await instances.GetSelectedAsync())!.Id);
+        var skywardInstanceId = (await instances.GetSelectedAsync())!.Id;
         Assert.Contains("failure:Skyward Pack:True", services.Get<RecordingNotifications>().Calls.Last());
 
         File.Delete(cache);
@@ -137,7 +137,7 @@ public sealed class ModpacksTests
         Assert.Equal(cave, Assert.Single(page.PendingInstalls));
         Assert.Equal(2, (await instances.GetInstancesAsync(string.Empty, null)).Count);
         var instance = (await instances.GetSelectedAsync())!;
-        Assert.Equal((skyward.InstanceId, LoaderType.Fabric), (instance.Id, instance.LoaderType));
+        Assert.Equal((skywardInstanceId, LoaderType.Fabric), (instance.Id, instance.LoaderType));
         Assert.Equal("Skyward Pack", Assert.Single(page.Modpacks).Name);
 
         page.SelectedPendingInstall = cave;
@@ -145,7 +145,7 @@ public sealed class ModpacksTests
         Assert.True(page.IsPendingDeleteConfirmation);
         await page.DiscardPendingCommand.ExecuteAsync(null);
         Assert.Empty(page.PendingInstalls);
-        Assert.Null(await instances.GetByIdAsync(cave.InstanceId));
+        Assert.Equal(skywardInstanceId, Assert.Single(await instances.GetInstancesAsync(string.Empty, null)).Id);
         Assert.Single(Directory.GetFiles(cache));
     }
 

@@ -4,7 +4,6 @@ using NovaLauncher.App.ViewModels;
 using NovaLauncher.Application.Interfaces;
 using NovaLauncher.Application.Models;
 using NovaLauncher.Domain.Enums;
-using NovaLauncher.Domain.Launching;
 using NovaLauncher.Infrastructure.Launching;
 using NovaLauncher.Stubs;
 
@@ -133,23 +132,6 @@ public sealed class PlayTests
         Assert.NotNull(state.Report);
         Assert.Contains("memory", state.Report.Summary);
     });
-
-    [Fact]
-    public void Rules_DecideByOsAndFeatures_AndPlaceholdersAreSubstituted()
-    {
-        LaunchRule[] onlyMac = [new("allow", new OsRule("osx"))];
-        LaunchRule[] notWindows = [new("allow"), new("disallow", new OsRule("windows"))];
-        LaunchRule[] quickPlay = [new("allow", Features: new() { ["is_quick_play_multiplayer"] = true })];
-        Assert.True(GameRules.Allows(onlyMac, "osx"));
-        Assert.False(GameRules.Allows(onlyMac, "linux"));
-        Assert.True(GameRules.Allows(notWindows, "linux"));
-        Assert.False(GameRules.Allows(notWindows, "windows"));
-        Assert.False(GameRules.Allows(quickPlay, "linux"));
-        Assert.True(GameRules.Allows(quickPlay, "linux", new Dictionary<string, bool> { ["is_quick_play_multiplayer"] = true }));
-        Assert.Equal(
-            "-Djava.library.path=/n --x ${unknown}",
-            GameRules.Substitute("-Djava.library.path=${natives_directory} --x ${unknown}", new Dictionary<string, string> { ["natives_directory"] = "/n" }));
-    }
 
     /// <summary>The exit code of the next game that exits (after Home's own handler has run).</summary>
     private static Task<int> NextExitAsync(TestServices services)

@@ -1,8 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
-using Microsoft.Extensions.DependencyInjection;
 using NovaLauncher.App.ViewModels;
-using NovaLauncher.Application.Interfaces;
 using NovaLauncher.Infrastructure.Nbt;
 using NovaLauncher.Stubs;
 
@@ -15,10 +13,7 @@ public sealed class ServersTests
     {
         using var minecraft = MinecraftServerStub.Start("§aWelcome §lhome", 3, 20);
         var closedPort = ClosedPort();
-        using var services = new TestServices(configure: s => s.AddTransient(p => new ServersViewModel(
-            p.GetRequiredService<IInstanceWorkflowService>(),
-            p.GetRequiredService<IServerProfileService>(),
-            p.GetService<IPlayWorkflowService>()!)));
+        using var services = new TestServices();
         var instance = await services.CreateSelectedInstanceAsync("Survival", "1.21.1");
         var servers = services.Get<ServersViewModel>();
         await servers.EnsureInitializedAsync();
@@ -57,8 +52,8 @@ public sealed class ServersTests
             synced.Items.Cast<Dictionary<string, object>>().Select(entry => $"{entry["name"]}={entry["ip"]}"));
 
         // servers.dat as the game leaves it: one known server and one added in game.
-        synced.Items.Add(new Dictionary<string, object> { ["name"] = "Hub", ["ip"] = "play.example.net", ["acceptTextures"] = (byte)1 });
-        NbtSerializer.WriteFile(datPath, new Dictionary<string, object> { ["servers"] = new NbtList(10, synced.Items.Skip(1).ToList()) }, gzip: false);
+        synced.Items.Add(new Dictionary<string, object> { ["name"] = "Hub", ["ip"] = "play.example.net" });
+        NbtSerializer.WriteFile(datPath, new Dictionary<string, object> { ["servers"] = new NbtList(10, synced.Items.Skip(1).ToList()) });
         await servers.ImportInstanceCommand.ExecuteAsync(null);
         Assert.Equal("Imported 1 server(s), skipped 1 duplicate(s).", servers.StatusMessage);
         var hub = servers.Servers.Single(server => server.Name == "Hub");

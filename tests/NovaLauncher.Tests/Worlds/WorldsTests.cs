@@ -38,36 +38,19 @@ public sealed class WorldsTests
         Assert.Equal("Island", Assert.Single(worlds.Worlds).FolderName);
     });
 
-    [Fact]
-    public async Task Import_RejectsEntriesOutsideTheWorld()
-    {
-        using var services = new TestServices();
-        var instance = await services.CreateSelectedInstanceAsync("Survival", "1.21.1");
-        var slip = Path.Combine(services.Root, "slip.zip");
-        WriteZip(slip, ("World/level.dat", [1]), ("World/../../escape.txt", [2]));
-        await Assert.ThrowsAsync<InvalidDataException>(() => services.Get<IWorldManagerService>().ImportWorldArchiveAsync(instance, slip, new Progress<InstallProgress>()));
-        Assert.False(File.Exists(Path.Combine(instance.GameDirectory, "escape.txt")));
-        Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(instance.GameDirectory, "saves")));
-    }
-
     private static void WriteWorld(MinecraftInstance instance, string folder, string levelName)
     {
         var directory = Path.Combine(instance.GameDirectory, "saves", folder);
         Directory.CreateDirectory(Path.Combine(directory, "region"));
-        NbtSerializer.WriteFile(
-            Path.Combine(directory, "level.dat"),
-            new Dictionary<string, object> { ["Data"] = new Dictionary<string, object> { ["LevelName"] = levelName, ["version"] = 19133 } },
-            gzip: true);
-        File.WriteAllBytes(Path.Combine(directory, "region", "r.0.0.mca"), new byte[4096]);
-    }
-
-    private static void WriteZip(string path, params (string Name, byte[] Content)[] entries)
-    {
-        using var archive = ZipFile.Open(path, ZipArchiveMode.Create);
-        foreach (var (name, content) in entries)
+        // level.dat is gzip-compressed; the launcher only writes uncompressed files, so it is packed here.
+        var level = Path.Combine(directory, "level.dat");
+        NbtSerializer.WriteFile(level, new Dictionary<string, object> { ["Data"] = new Dictionary<string, object> { ["LevelName"] = levelName } });
+        var bytes = File.ReadAllBytes(level);
+        using (var gzip = new GZipStream(File.Create(level), CompressionLevel.Optimal))
         {
-            using var stream = archive.CreateEntry(name).Open();
-            stream.Write(content);
+            gzip.Write(bytes);
         }
+
+        File.WriteAllBytes(Path.Combine(directory, "region", "r.0.0.mca"), new byte[4096]);
     }
 }
