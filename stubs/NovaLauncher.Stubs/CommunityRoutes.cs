@@ -294,18 +294,8 @@ public static class CommunityRoutes
         logo = ImageJson(project, project.Slug + "-icon", project.Name, baseUrl),
         screenshots = project.ScreenshotTitles.Select((title, index) => ImageJson(project, $"{project.Slug}-{index + 1}", title, baseUrl)),
         latestFilesIndexes = project.Files.OrderByDescending(file => file.Date, StringComparer.Ordinal).SelectMany(file =>
-        {
-            var loaders = file.GameVersions.Where(CurseForgeLoaders.ContainsValue).Select(name => (int?)CurseForgeLoaders.First(pair => pair.Value == name).Key).ToList();
-            return file.GameVersions.Where(version => char.IsDigit(version[0]))
-                .SelectMany(version => (loaders.Count == 0 ? [null] : loaders).Select(modLoader => new
-                {
-                    gameVersion = version,
-                    fileId = file.Id,
-                    filename = file.FileName,
-                    releaseType = 1,
-                    modLoader
-                }));
-        })
+            file.GameVersions.Where(version => char.IsDigit(version[0]))
+                .Select(version => new { gameVersion = version, fileId = file.Id, filename = file.FileName, releaseType = 1 }))
     };
 
     private static object ImageJson(CurseForgeStubProject project, string name, string title, string baseUrl) => new
