@@ -30,14 +30,18 @@ using System.Text.Json;
 
 namespace NovaLauncher.Stubs;
 
-/// <summary><paramref name="Requires" />: required project ids; <paramref name="Bundles" />: version ids a modpack lists.</summary>
+/// <summary>
+/// <paramref name="Requires" />: required project ids; <paramref name="Bundles" />: version ids a modpack lists;
+/// <paramref name="LoaderVersion" />: the build of its first loader that a modpack asks for.
+/// </summary>
 public sealed record ModrinthStubVersion(
     string VersionNumber,
     string[] GameVersions,
     string[] Loaders,
     string Published,
     string[]? Requires = null,
-    string[]? Bundles = null);
+    string[]? Bundles = null,
+    string? LoaderVersion = null);
 
 public sealed record ModrinthStubProject(
     string Id,
@@ -71,14 +75,18 @@ public sealed record ModrinthStubProject(
     };
 }
 
-/// <summary><paramref name="PackFiles" />: the (project, file) pairs a modpack's manifest lists.</summary>
+/// <summary>
+/// <paramref name="PackFiles" />: the (project, file) pairs a modpack's manifest lists;
+/// <paramref name="LoaderVersion" />: the build of the loader in its game versions that a modpack asks for.
+/// </summary>
 public sealed record CurseForgeStubFile(
     int Id,
     string DisplayName,
     string FileName,
     string[] GameVersions,
     string Date,
-    (int ProjectId, int FileId)[]? PackFiles = null);
+    (int ProjectId, int FileId)[]? PackFiles = null,
+    string? LoaderVersion = null);
 
 public sealed record CurseForgeStubProject(
     int Id,
@@ -138,8 +146,8 @@ public static class CommunityCatalog
         new("SkyW4rdP", "skyward-pack", "Skyward Pack", "modpack", "A light modpack for sky island adventure with friends.", "cloudcrew",
             ["adventure", "multiplayer"], 300_000, "2024-04-01T10:00:00Z", "2024-06-20T10:00:00Z", ["Sky islands"],
             [
-                new("1.0.0", ["1.20.1"], ["fabric"], "2024-04-01T10:00:00Z", Bundles: ["fastrender-1.0.0", "corelib-2.0.0"]),
-                new("1.1.0", ["1.20.1"], ["fabric"], "2024-06-20T10:00:00Z", Bundles: ["fastrender-1.1.0", "corelib-2.0.0"])
+                new("1.0.0", ["1.20.1"], ["fabric"], "2024-04-01T10:00:00Z", Bundles: ["fastrender-1.0.0", "corelib-2.0.0"], LoaderVersion: "0.16.10"),
+                new("1.1.0", ["1.20.1"], ["fabric"], "2024-06-20T10:00:00Z", Bundles: ["fastrender-1.1.0", "corelib-2.0.0"], LoaderVersion: "0.16.10")
             ])
     ];
 
@@ -166,8 +174,8 @@ public static class CommunityCatalog
         new(3001, "cave-pack", "Cave Pack", 4471, "A modpack for cave adventure.", "cavefolk", [4475],
             150_000, "2024-01-15T10:00:00Z", "2024-05-10T10:00:00Z", ["Cave camp"],
             [
-                new(7001, "Cave Pack 1.0.0", "cave-pack-1.0.0.zip", ["1.20.1", "Forge"], "2024-01-15T10:00:00Z", [(1001, 5001)]),
-                new(7002, "Cave Pack 1.1.0", "cave-pack-1.1.0.zip", ["1.20.1", "Forge"], "2024-05-10T10:00:00Z", [(1001, 5002)])
+                new(7001, "Cave Pack 1.0.0", "cave-pack-1.0.0.zip", ["1.20.1", "Forge"], "2024-01-15T10:00:00Z", [(1001, 5001)], "47.3.0"),
+                new(7002, "Cave Pack 1.1.0", "cave-pack-1.1.0.zip", ["1.20.1", "Forge"], "2024-05-10T10:00:00Z", [(1001, 5002)], "47.3.0")
             ])
     ];
 
@@ -218,7 +226,11 @@ public static class CommunityCatalog
             _ => StubFiles.Zip(
                 ("manifest.json", Json(new
                 {
-                    minecraft = new { version = "1.20.1", modLoaders = new[] { new { id = "forge-47.3.0", primary = true } } },
+                    minecraft = new
+                    {
+                        version = file.GameVersions.First(name => char.IsDigit(name[0])),
+                        modLoaders = new[] { new { id = file.GameVersions.First(name => char.IsLetter(name[0])).ToLowerInvariant() + "-" + file.LoaderVersion, primary = true } }
+                    },
                     manifestType = "minecraftModpack",
                     manifestVersion = 1,
                     name = project.Name,
@@ -310,7 +322,11 @@ public static class CommunityCatalog
                 name = project.Title,
                 summary = project.Description,
                 files,
-                dependencies = new Dictionary<string, string> { ["minecraft"] = "1.20.1", ["fabric-loader"] = "0.16.10" }
+                dependencies = new Dictionary<string, string>
+                {
+                    ["minecraft"] = version.GameVersions[0],
+                    [version.Loaders[0] is "fabric" or "quilt" ? version.Loaders[0] + "-loader" : version.Loaders[0]] = version.LoaderVersion!
+                }
             })),
             ("overrides/config/skyward.txt", Encoding.UTF8.GetBytes($"{project.Title} {version.VersionNumber}\n")));
     }

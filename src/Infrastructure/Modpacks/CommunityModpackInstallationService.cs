@@ -17,6 +17,7 @@ namespace NovaLauncher.Infrastructure.Modpacks;
 public sealed class CommunityModpackInstallationService(
     IAppDataService appDataService,
     IInstanceWorkflowService instanceWorkflowService,
+    IInstanceBackupService backupService,
     ModpackService modpackService,
     DownloadQueueService downloadQueue,
     IModrinthClient modrinthClient,
@@ -82,8 +83,9 @@ public sealed class CommunityModpackInstallationService(
     }
 
     /// <summary>
-    /// Replaces the pack's files with another version. A restore point of the current files is
-    /// made first; a failed or cancelled change is put back from it.
+    /// Replaces the pack's files with another version. The worlds are backed up and a restore point
+    /// of the current files is made first; a failed or cancelled change is put back from it, a
+    /// successful one deletes it and names the world backup as its restore point.
     /// </summary>
     public async Task<ModpackVersionApplyResult> ApplyVersionAsync(Guid modpackId, string sourceVersionId, IProgress<InstallProgress> progress, CancellationToken cancellationToken = default)
     {
@@ -114,7 +116,9 @@ public sealed class CommunityModpackInstallationService(
         }
 
         var packPath = await DownloadPackAsync(target, progress, cancellationToken).ConfigureAwait(false);
+        var backup = await backupService.CreateWorldBackupAsync(instance, "before modpack version change", cancellationToken).ConfigureAwait(false);
         var restorePoint = await modpackService.CreateRestorePointAsync(modpackId, cancellationToken).ConfigureAwait(false);
+        ModpackImportResult result;
         try
         {
             await modpackService.RollbackImportAsync(modpackId, cancellationToken).ConfigureAwait(false);
@@ -128,15 +132,17 @@ public sealed class CommunityModpackInstallationService(
                 LastUpdatedAt = DateTimeOffset.UtcNow,
                 CreatedAt = modpack.CreatedAt
             };
-            var result = await modpackService.ImportAsync(packPath, instance, curseForge, source, progress, cancellationToken).ConfigureAwait(false);
+            result = await modpackService.ImportAsync(packPath, instance, curseForge, source, newInstance: false, progress, cancellationToken).ConfigureAwait(false);
             await MatchInstanceAsync(instance, packPath, curseForge, CancellationToken.None).ConfigureAwait(false);
-            return new ModpackVersionApplyResult(modpack.Version, result.Modpack.Version, restorePoint);
         }
         catch
         {
             await modpackService.RestoreAsync(restorePoint, CancellationToken.None).ConfigureAwait(false);
             throw;
         }
+
+        FileSystemHelpers.DeleteDirectory(restorePoint);
+        return new ModpackVersionApplyResult(modpack.Version, result.Modpack.Version, backup?.FilePath ?? string.Empty);
     }
 
     public Task SetVersionPinnedAsync(Guid modpackId, bool isPinned, CancellationToken cancellationToken = default) =>
@@ -219,7 +225,7 @@ public sealed class CommunityModpackInstallationService(
             CurseForgeProjectId = curseForge ? entry.ProjectId : string.Empty,
             SourceVersionId = entry.SourceVersionId
         };
-        await modpackService.ImportAsync(packPath, instance, curseForge, source, progress, cancellationToken).ConfigureAwait(false);
+        await modpackService.ImportAsync(packPath, instance, curseForge, source, newInstance: true, progress, cancellationToken).ConfigureAwait(false);
         await ChangePendingAsync(entries => entries.RemoveAll(item => item.Id == entry.Id)).ConfigureAwait(false);
         var loader = instance.LoaderType == LoaderType.Vanilla || string.IsNullOrWhiteSpace(instance.LoaderVersion)
             ? instance.LoaderType.ToString()

@@ -55,20 +55,23 @@ public sealed class ModpackService(
     }
 
     public Task<ModpackImportResult> ImportMrpackAsync(string filePath, MinecraftInstance instance, IProgress<InstallProgress> progress, CancellationToken cancellationToken = default) =>
-        ImportAsync(filePath, instance, curseForge: false, null, progress, cancellationToken);
+        ImportAsync(filePath, instance, curseForge: false, null, newInstance: false, progress, cancellationToken);
 
     public Task<ModpackImportResult> ImportCurseForgeZipAsync(string filePath, MinecraftInstance instance, IProgress<InstallProgress> progress, CancellationToken cancellationToken = default) =>
-        ImportAsync(filePath, instance, curseForge: true, null, progress, cancellationToken);
+        ImportAsync(filePath, instance, curseForge: true, null, newInstance: false, progress, cancellationToken);
 
     /// <summary>
     /// Imports a pack file. <paramref name="source" /> carries what the file itself does not know:
-    /// the record id to keep, the online project and version ids and the dates.
+    /// the record id to keep, the online project and version ids and the dates. With
+    /// <paramref name="newInstance" /> the instance was made for the pack, so game files already there
+    /// were left by an interrupted run of the same install and count as created by it.
     /// </summary>
     public async Task<ModpackImportResult> ImportAsync(
         string filePath,
         MinecraftInstance instance,
         bool curseForge,
         Modpack? source,
+        bool newInstance,
         IProgress<InstallProgress> progress,
         CancellationToken cancellationToken)
     {
@@ -92,7 +95,7 @@ public sealed class ModpackService(
             LastUpdatedAt = source?.LastUpdatedAt,
             CreatedAt = source?.CreatedAt ?? DateTimeOffset.UtcNow
         };
-        var session = new ImportSession(instance.GameDirectory, GetBackupDirectory(folder, modpack.Id));
+        var session = new ImportSession(instance.GameDirectory, GetBackupDirectory(folder, modpack.Id), newInstance);
         var downloaded = new List<string>();
         var imported = new List<string>();
         try
@@ -597,7 +600,7 @@ public sealed class ModpackService(
     }
 
     /// <summary>Tracks what one import changes: files it created and files it replaced (kept in the backup folder).</summary>
-    private sealed class ImportSession(string gameDirectory, string backupDirectory)
+    private sealed class ImportSession(string gameDirectory, string backupDirectory, bool newInstance)
     {
         public string BackupDirectory { get; } = backupDirectory;
 
@@ -611,7 +614,7 @@ public sealed class ModpackService(
             var target = ResolveInside(gameDirectory, relative);
             if (!Created.Contains(relative) && !Replaced.Contains(relative))
             {
-                if (File.Exists(target))
+                if (!newInstance && File.Exists(target))
                 {
                     CopyFile(target, ResolveInside(BackupDirectory, relative));
                     Replaced.Add(relative);

@@ -52,8 +52,15 @@ public sealed class ModpacksTests
         Assert.Equal("Skyward Pack 1.1.0\n", ReadGameFile(instance, "config/skyward.txt"));
 
         blocker.Delete();
+        // A successful change backs up the worlds first and leaves no restore point of its own.
+        Directory.CreateDirectory(Path.Combine(instance.GameDirectory, "saves", "Sky"));
+        var restorePoints = Path.Combine(Path.GetDirectoryName(instance.GameDirectory)!, "modpack-restore");
+        var leftBefore = Directory.GetDirectories(restorePoints);
         await page.CheckVersionsCommand.ExecuteAsync(null);
         await page.ApplyVersionCommand.ExecuteAsync(null);
+        var backups = await services.Get<IInstanceBackupService>().GetManagedBackupsAsync(instance.Id);
+        Assert.Equal("before modpack version change", Assert.Single(backups).Reason);
+        Assert.Equal(leftBefore, Directory.GetDirectories(restorePoints));
         Assert.Equal(("1.0.0", "skyward-pack-1.1.0"), (page.SelectedModpack!.Version, page.SelectedModpack.PreviousSourceVersionId));
         Assert.Contains("corelib-2.0.0.jar", Files(instance, "mods"));
         Assert.Contains("fastrender-1.0.0.jar", Files(instance, "mods"));
@@ -132,6 +139,9 @@ public sealed class ModpacksTests
         Assert.Contains("failure:Skyward Pack:True", services.Get<RecordingNotifications>().Calls.Last());
 
         File.Delete(cache);
+        // The launcher closed after the cut-off run wrote a jar: the resumed install owns it.
+        var mods = Directory.CreateDirectory(Path.Combine((await instances.GetByIdAsync(skyward.InstanceId))!.GameDirectory, "mods"));
+        File.WriteAllText(Path.Combine(mods.FullName, "fastrender-1.1.0.jar"), "cut off");
         page.SelectedPendingInstall = skyward;
         await page.ResumePendingCommand.ExecuteAsync(null);
         Assert.Equal(cave, Assert.Single(page.PendingInstalls));
@@ -139,6 +149,8 @@ public sealed class ModpacksTests
         var instance = (await instances.GetSelectedAsync())!;
         Assert.Equal((skyward.InstanceId, LoaderType.Fabric), (instance.Id, instance.LoaderType));
         Assert.Equal("Skyward Pack", Assert.Single(page.Modpacks).Name);
+        await page.RollbackCommand.ExecuteAsync(null);
+        Assert.Empty(Files(instance, "mods"));
 
         page.SelectedPendingInstall = cave;
         await page.DiscardPendingCommand.ExecuteAsync(null);
