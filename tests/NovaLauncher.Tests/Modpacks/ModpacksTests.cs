@@ -140,7 +140,7 @@ public sealed class ModpacksTests
 
         File.Delete(cache);
         // The launcher closed after the cut-off run wrote a jar: the resumed install owns it.
-        var mods = Directory.CreateDirectory(Path.Combine((await instances.GetByIdAsync(skyward.InstanceId))!.GameDirectory, "mods"));
+        var mods = Directory.CreateDirectory(Path.Combine((await instances.GetByIdAsync(skywardInstanceId))!.GameDirectory, "mods"));
         File.WriteAllText(Path.Combine(mods.FullName, "fastrender-1.1.0.jar"), "cut off");
         page.SelectedPendingInstall = skyward;
         await page.ResumePendingCommand.ExecuteAsync(null);
