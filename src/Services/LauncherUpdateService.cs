@@ -33,6 +33,12 @@ public sealed class LauncherUpdateService(
     /// </summary>
     public async Task CheckAndApplyAsync(CancellationToken cancellationToken = default)
     {
+        if (!feedClient.HasFeed)
+        {
+            logger.LogInformation("No launcher update feed address is set; the update check is skipped.");
+            return;
+        }
+
         status.ShowChecking();
         LauncherUpdateManifest? manifest;
         try

@@ -100,7 +100,7 @@ public sealed class WpfThemeService : IThemeService
         return Palettes.TryGetValue(NormalizeColorScheme(colorScheme), out var palette) ? palette : Palettes[DefaultColorScheme];
     }
 
-    private static string NormalizeColorScheme(string colorScheme)
+    internal static string NormalizeColorScheme(string colorScheme)
     {
         if (string.IsNullOrWhiteSpace(colorScheme))
         {

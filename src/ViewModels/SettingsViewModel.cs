@@ -82,9 +82,10 @@ public sealed partial class SettingsViewModel : PageViewModelBase
                 Languages.FirstOrDefault(language => string.Equals(language.Code, settings.Language, StringComparison.OrdinalIgnoreCase)) ??
                 Languages.FirstOrDefault();
             SelectedThemeMode = settings.ThemeMode;
-            // An unknown stored name shows the default palette, as the theme service applies it.
+            // An old stored name shows its current palette and an unknown one the default, as the theme service applies them.
+            var colorScheme = Themes.WpfThemeService.NormalizeColorScheme(settings.ColorScheme);
             SelectedColorScheme =
-                ColorSchemes.FirstOrDefault(scheme => string.Equals(scheme, settings.ColorScheme?.Trim(), StringComparison.OrdinalIgnoreCase)) ??
+                ColorSchemes.FirstOrDefault(scheme => string.Equals(scheme, colorScheme, StringComparison.OrdinalIgnoreCase)) ??
                 ColorSchemes[0];
             ModLibraryScrollLines = settings.ModLibraryScrollLines;
 

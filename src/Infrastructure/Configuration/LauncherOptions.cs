@@ -38,7 +38,10 @@ public sealed class LauncherOptions
 
     public string MinecraftServicesUrl { get; set; } = "https://api.minecraftservices.com";
 
-    public string UpdateFeedUrl { get; set; } = "https://updates.novalauncher.app/launcher/latest.json";
+    /// <summary>
+    /// The launcher update feed; without one the update check is skipped and logged.
+    /// </summary>
+    public string UpdateFeedUrl { get; set; } = string.Empty;
 
     public string TranslationUrl { get; set; } = "https://libretranslate.com/translate";
 }

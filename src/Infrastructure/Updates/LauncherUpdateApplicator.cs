@@ -147,7 +147,17 @@ public static class LauncherUpdateApplicator
             newBuild?.Dispose();
         }
 
-        Directory.Delete(installDirectory, recursive: true);
+        // Only the contents go: the folder is the apply host's working directory, which Windows does not delete.
+        foreach (var directory in Directory.EnumerateDirectories(installDirectory))
+        {
+            Directory.Delete(directory, recursive: true);
+        }
+
+        foreach (var file in Directory.EnumerateFiles(installDirectory))
+        {
+            File.Delete(file);
+        }
+
         FileSystemHelpers.CopyDirectory(backupDirectory, installDirectory);
         Log(logPath, "Restored the previous build.");
         Start(executablePath, installDirectory, null, logPath)?.Dispose();

@@ -20,6 +20,8 @@ public sealed class LauncherUpdateFeedClient(HttpClient httpClient, IOptions<Lau
 
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 
+    public bool HasFeed => !string.IsNullOrWhiteSpace(options.Value.UpdateFeedUrl);
+
     public static bool IsDiskFull(IOException exception) =>
         exception.HResult is DiskFullHResult or HandleDiskFullHResult or NoSpaceErrno;
 

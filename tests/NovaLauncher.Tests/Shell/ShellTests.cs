@@ -67,12 +67,14 @@ public sealed class ShellTests
         var theme = new RecordingThemeService();
         using var services = new TestServices(configure: s => s.AddSingleton<IThemeService>(theme));
         var store = services.Get<ISettingsService>();
-        await store.SaveAsync(new LauncherSettings { HasCompletedFirstRun = true });
+        await store.SaveAsync(new LauncherSettings { HasCompletedFirstRun = true, ColorScheme = "sakura" });
         var localization = services.Get<NovaLauncher.App.Localization.ILocalizationService>();
         var settings = services.Get<SettingsViewModel>();
         try
         {
             await settings.LoadCommand.ExecuteAsync(null);
+            // The theme service applies "rose" for the older "sakura".
+            Assert.Equal("rose", settings.SelectedColorScheme);
             settings.SelectedLanguage = settings.Languages.Single(language => language.Code == "vi");
             settings.SelectedThemeMode = LauncherThemeMode.Light;
             settings.SelectedColorScheme = "graphite";

@@ -94,10 +94,14 @@ public sealed class UpdateTests : IDisposable
         var (install, backup, health, log) = PrepareInstall();
         var launches = Path.Combine(_temp, "launches.txt");
         var executable = Script("launch.sh", $"echo \"start $1\" >> '{launches}'");
+        // Windows cannot delete the apply host's working directory, so the folder itself must stay (a new one loses this mode).
+        var mode = UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute | UnixFileMode.OtherExecute;
+        File.SetUnixFileMode(install, mode);
 
         LauncherUpdateApplicator.TryRunApplyMode(Arguments(executable, install, backup, health, log), TimeSpan.FromSeconds(1));
 
         Assert.Equal("old", File.ReadAllText(Path.Combine(install, "launcher.txt")));
+        Assert.Equal(mode, File.GetUnixFileMode(install));
         Assert.False(Directory.Exists(Path.Combine(install, "plugins")));
         Assert.False(File.Exists(health));
         // The new build with the flag, then the restored old build without it.
