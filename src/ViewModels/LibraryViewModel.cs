@@ -45,6 +45,7 @@ public sealed partial class LibraryViewModel : PageViewModelBase
     private Guid? pendingChangeInstanceId;
     private InstanceUpdateRequest? pendingChangeRequest;
     private Task? _initializationTask;
+    private readonly Dictionary<ObservableCollection<LoaderVersionOption>, object> _latestLoaderLoads = new();
 
     public LibraryViewModel(
         IInstanceWorkflowService instanceWorkflowService,
@@ -773,8 +774,9 @@ public sealed partial class LibraryViewModel : PageViewModelBase
         CancellationToken cancellationToken)
     {
         // Cleared first so an earlier list for another loader or version never remains while the
-        // new one loads.
+        // new one loads. Only the newest load of a list fills it and picks its default.
         target.Clear();
+        var load = _latestLoaderLoads[target] = new object();
 
         if (!RequiresLoaderVersion(loaderType))
         {
@@ -797,6 +799,10 @@ public sealed partial class LibraryViewModel : PageViewModelBase
             var versions = await _modLoaderCatalogService
                 .GetCompatibleVersionsAsync(minecraftVersion, loaderType, cancellationToken)
                 .ConfigureAwait(true);
+            if (_latestLoaderLoads[target] != load)
+            {
+                return;
+            }
 
             foreach (var version in versions)
             {
@@ -817,6 +823,11 @@ public sealed partial class LibraryViewModel : PageViewModelBase
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
+            if (_latestLoaderLoads[target] != load)
+            {
+                return;
+            }
+
             // When the catalog fails, the preferred version is kept as free text so an existing
             // instance's stored loader version is not lost.
             setSelectedVersion(preferredVersion ?? string.Empty);

@@ -26,6 +26,7 @@ public sealed partial class ModLibrariesViewModel : PageViewModelBase
     private CancellationTokenSource? _instanceSelectionCancellation;
     private Guid? _lastAutoSelectedInstanceId;
     private bool _isRefreshingWorkspace;
+    private bool _workspaceRefreshed;
     private readonly Dictionary<int, DateTimeOffset> _lastCommunityRefreshAt = new();
     private readonly HashSet<int> _initializedTabs = new();
     private readonly Dictionary<IAsyncRelayCommand, CancellationTokenSource> _searchDebounces = new();
@@ -312,6 +313,7 @@ public sealed partial class ModLibrariesViewModel : PageViewModelBase
             // Clears the per-tab and refresh-time caches, so every tab reloads the first time it
             // is shown and the current tab is force-refreshed below.
             _initializedTabs.Clear();
+            _workspaceRefreshed = true;
             _lastCommunityRefreshAt.Clear();
             await EnsureTabInitializedAsync(SelectedTabIndex, forceRefresh: true, CancellationToken.None).ConfigureAwait(true);
             await RefreshActiveCategoryAsync().ConfigureAwait(true);
@@ -358,6 +360,9 @@ public sealed partial class ModLibrariesViewModel : PageViewModelBase
             return;
         }
 
+        // After a workspace refresh a tab reloads, as its first load may belong to the previous
+        // instance.
+        forceRefresh |= _workspaceRefreshed;
         try
         {
             switch (tabIndex)

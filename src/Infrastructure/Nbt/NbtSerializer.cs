@@ -235,16 +235,37 @@ public static class NbtSerializer
         return bytes.Length == count ? bytes : throw new EndOfStreamException("The NBT data ends early.");
     }
 
-    // NBT strings are "modified UTF-8"; plain UTF-8 reads every ordinary name and address.
+    /// <summary>
+    /// NBT strings are Java's modified UTF-8: each UTF-16 unit on its own, so a character outside
+    /// the Basic Multilingual Plane is a surrogate pair of three bytes each, and U+0000 is two bytes.
+    /// </summary>
     private static string ReadString(BinaryReader reader)
     {
         var length = (ushort)BinaryPrimitives.ReadInt16BigEndian(ReadExact(reader, 2));
-        return Encoding.UTF8.GetString(ReadExact(reader, length));
+        var bytes = ReadExact(reader, length);
+        var text = new StringBuilder(length);
+        var index = 0;
+        while (index < bytes.Length)
+        {
+            int lead = bytes[index++];
+            text.Append((char)(lead < 0x80 ? lead
+                : lead < 0xE0 ? (lead & 0x1F) << 6 | Next()
+                : (lead & 0x0F) << 12 | Next() << 6 | Next()));
+        }
+
+        return text.ToString();
+
+        int Next() => bytes.ElementAtOrDefault(index++) & 0x3F;
     }
 
     private static void WriteString(BinaryWriter writer, string text)
     {
-        var bytes = Encoding.UTF8.GetBytes(text);
+        var bytes = text.SelectMany(character => character is > '\0' and < '\u0080'
+                ? new[] { (byte)character }
+                : character < '\u0800'
+                    ? new[] { (byte)(0xC0 | character >> 6), (byte)(0x80 | character & 0x3F) }
+                    : new[] { (byte)(0xE0 | character >> 12), (byte)(0x80 | character >> 6 & 0x3F), (byte)(0x80 | character & 0x3F) })
+            .ToArray();
         if (bytes.Length > ushort.MaxValue)
         {
             throw new ArgumentException("An NBT string is limited to 65535 bytes.");

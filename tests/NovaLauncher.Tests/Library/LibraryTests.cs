@@ -22,10 +22,15 @@ public sealed class LibraryTests
         Assert.DoesNotContain(library.MinecraftVersions, version => version.ReleaseType == "snapshot");
 
         library.NewInstanceName = "Skyblock";
+        // Quick changes start overlapping loads: only the newest (Fabric) fills the list and picks the default.
+        library.NewLoaderType = LoaderType.Forge;
         library.NewMinecraftVersion = "1.20.1";
         library.NewLoaderType = LoaderType.Fabric;
         await TestServices.WaitUntilAsync(() => library.NewLoaderVersion == "0.16.10");
         await library.CreateInstanceCommand.ExecuteAsync(null);
+        Assert.Equal(
+            VersionMetadataRoutes.FabricLoaders.Select(loader => loader.Version),
+            library.NewLoaderVersions.Select(option => option.Version));
         library.NewInstanceName = "Creative";
         library.NewLoaderType = LoaderType.Vanilla;
         await library.CreateInstanceCommand.ExecuteAsync(null);

@@ -26,6 +26,10 @@ public sealed class InstanceToolsTests
         await TestServices.WaitUntilAsync(() => page.Library.SelectedInstance?.Id == created.Id && page.Library.EditInstanceName == "Survival");
         // Shortly after the page opens it chooses the selected instance again and reloads; the test waits for that as a user would.
         await TestServices.WaitUntilAsync(() => page.ChooseInstanceCommand.ExecutionTask is { IsCompleted: true });
+        // Resource packs are shown once for Survival, then the page goes back to Modpacks.
+        page.SelectedTabIndex = 2;
+        await TestServices.WaitUntilAsync(() => page.ResourcePacks.SelectedInstanceName == "Survival" && page.ResourcePacks.SearchCommand.ExecutionTask is { IsCompleted: true });
+        page.SelectedTabIndex = 0;
 
         page.Library.EditInstanceName = "Hardcore";
         await page.RenameSelectedInstanceCommand.ExecuteAsync(null);
@@ -60,5 +64,8 @@ public sealed class InstanceToolsTests
         await page.ConfirmDeleteSelectedInstanceCommand.ExecuteAsync(null);
         Assert.Null(await instances.GetByIdAsync(created.Id));
         Assert.Empty(page.Library.Instances);
+        // A tab shown again after the workspace changed reloads for the current instance, here none.
+        page.SelectedTabIndex = 2;
+        await TestServices.WaitUntilAsync(() => page.ResourcePacks.SelectedInstanceName == "No instance selected");
     });
 }

@@ -57,17 +57,19 @@ public sealed class ServersTests
             synced.Items.Cast<Dictionary<string, object>>().Select(entry => $"{entry["name"]}={entry["ip"]}"));
 
         // servers.dat as the game leaves it: one known server and one added in game.
-        synced.Items.Add(new Dictionary<string, object> { ["name"] = "Hub", ["ip"] = "play.example.net", ["acceptTextures"] = (byte)1 });
+        synced.Items.Add(new Dictionary<string, object> { ["name"] = "Hub 🎮", ["ip"] = "play.example.net", ["acceptTextures"] = (byte)1 });
         NbtSerializer.WriteFile(datPath, new Dictionary<string, object> { ["servers"] = new NbtList(10, synced.Items.Skip(1).ToList()) }, gzip: false);
+        // The game's modified UTF-8: the emoji as a surrogate pair of three bytes each.
+        Assert.Contains("ED-A0-BC-ED-BE-AE", BitConverter.ToString(File.ReadAllBytes(datPath)));
         await servers.ImportInstanceCommand.ExecuteAsync(null);
         Assert.Equal("Imported 1 server(s), skipped 1 duplicate(s).", servers.StatusMessage);
-        var hub = servers.Servers.Single(server => server.Name == "Hub");
+        var hub = servers.Servers.Single(server => server.Name == "Hub 🎮");
         Assert.Equal((25565, (Guid?)instance.Id), (hub.Port, hub.InstanceId));
 
         servers.SelectedServer = hub;
         await servers.DeleteSelectedCommand.ExecuteAsync(null);
         await servers.DeleteSelectedCommand.ExecuteAsync(null);
-        Assert.Equal("Deleted server Hub.", servers.StatusMessage);
+        Assert.Equal("Deleted server Hub 🎮.", servers.StatusMessage);
         Assert.Equal(["Home", "Attic"], servers.Servers.Select(server => server.Name));
     });
 
