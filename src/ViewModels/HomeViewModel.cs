@@ -162,10 +162,10 @@ public sealed partial class HomeViewModel : PageViewModelBase
                 ? null
                 : Profiles.FirstOrDefault(profile => profile.Id == selectedInstance.Id);
 
-            // A version picked earlier stays picked while it is still offered; otherwise the
-            // selected profile's own entry is shown.
+            // A "(New Vanilla)" version picked earlier stays picked while it is still offered;
+            // otherwise the selected profile's own entry is shown.
             SelectedVersion =
-                (previousVersion is null ? null : Versions.FirstOrDefault(version => version.Matches(previousVersion))) ??
+                (previousVersion is { IsInstance: false } ? Versions.FirstOrDefault(version => version.Matches(previousVersion)) : null) ??
                 FindProfileVersion(SelectedProfile);
 
             SelectedAccount =
@@ -334,10 +334,10 @@ public sealed partial class HomeViewModel : PageViewModelBase
                     new InstanceCreateRequest($"Vanilla {newVersion.MinecraftVersion}", newVersion.MinecraftVersion, LoaderType.Vanilla, null, string.Empty),
                     cancellationToken)
                 .ConfigureAwait(true);
-            await _instanceWorkflowService.SelectAsync(created.Id, cancellationToken).ConfigureAwait(true);
-            await RefreshHomeBackgroundAsync(cancellationToken).ConfigureAwait(true);
-            // The new profile's own entry replaces the "(New Vanilla)" one, so the next click does
-            // not create another profile.
+            // Not canceled once the profile exists: its own entry replaces the "(New Vanilla)" one,
+            // so the next click does not create another profile.
+            await _instanceWorkflowService.SelectAsync(created.Id, CancellationToken.None).ConfigureAwait(true);
+            await RefreshHomeBackgroundAsync(CancellationToken.None).ConfigureAwait(true);
             SelectedVersion = FindProfileVersion(SelectedProfile);
             instanceId = created.Id;
         }
@@ -352,12 +352,14 @@ public sealed partial class HomeViewModel : PageViewModelBase
             ?? throw new InvalidOperationException("The profile no longer exists.");
     }
 
-    private void OnGameExited(object? sender, int exitCode)
+    private void OnGameExited(object? sender, (int ExitCode, bool HasCrashReport) exit)
     {
         ShowWindowAfterGame();
-        _gameExitMessage = exitCode == 0
+        _gameExitMessage = exit.ExitCode == 0
             ? "The game has closed."
-            : $"The game exited with code {exitCode}. Crash recovery in the instance tools shows the crash report.";
+            : exit.HasCrashReport
+                ? $"The game exited with code {exit.ExitCode}. Crash recovery in the instance tools shows the crash report."
+                : $"The game exited with code {exit.ExitCode}.";
         StatusMessage = _gameExitMessage;
     }
 

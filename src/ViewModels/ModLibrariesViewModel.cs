@@ -177,6 +177,15 @@ public sealed partial class ModLibrariesViewModel : PageViewModelBase
         }
 
         await Library.EnsureInitializedAsync(cancellationToken).ConfigureAwait(true);
+        // A profile selected elsewhere (Home, Library) since the page was last shown is followed.
+        if (await _instanceWorkflowService.GetSelectedAsync(cancellationToken).ConfigureAwait(true) is { } saved &&
+            saved.Id != Library.SelectedInstance?.Id)
+        {
+            _lastAutoSelectedInstanceId = saved.Id;
+            await RefreshWorkspaceCoreAsync(saved.Id).ConfigureAwait(true);
+            await RefreshManagedBackupsAsync(CancellationToken.None).ConfigureAwait(true);
+        }
+
         await EnsureTabInitializedAsync(SelectedTabIndex, forceRefresh: false, cancellationToken).ConfigureAwait(true);
         await RefreshActiveCategoryAsync(cancellationToken).ConfigureAwait(true);
     }

@@ -22,6 +22,13 @@ public static class GameRoutes
 
     private static readonly ConcurrentDictionary<string, byte[]> Files = new();
 
+    private static readonly string[] GameArguments =
+    [
+        "--username", "${auth_player_name}", "--version", "${version_name}", "--gameDir", "${game_directory}",
+        "--assetsDir", "${assets_root}", "--assetIndex", "${assets_index_name}", "--uuid", "${auth_uuid}",
+        "--accessToken", "${auth_access_token}", "--userType", "${user_type}", "--versionType", "${version_type}"
+    ];
+
     public static void Register(RouteTable routes)
     {
         routes
@@ -49,9 +56,9 @@ public static class GameRoutes
     /// Versions from 1.13 on have "arguments" with rules and Quick Play features; older ones have
     /// "minecraftArguments" and a natives library to extract.
     /// </summary>
-    private static object VersionJson(string baseUrl, string id)
+    internal static object VersionJson(string baseUrl, string id)
     {
-        var legacy = string.CompareOrdinal(VersionMetadataRoutes.MinecraftVersions.Single(version => version.Id == id).ReleaseTime, "2018") < 0;
+        var legacy = IsLegacy(id);
         var libraries = new List<object> { LibraryEntry(baseUrl, "org.standin:common:1.0") };
         if (legacy)
         {
@@ -78,12 +85,6 @@ public static class GameRoutes
 
         var assetIndex = AssetIndex();
         var client = ClientJar();
-        string[] gameArguments =
-        [
-            "--username", "${auth_player_name}", "--version", "${version_name}", "--gameDir", "${game_directory}",
-            "--assetsDir", "${assets_root}", "--assetIndex", "${assets_index_name}", "--uuid", "${auth_uuid}",
-            "--accessToken", "${auth_access_token}", "--userType", "${user_type}", "--versionType", "${version_type}"
-        ];
         return new Dictionary<string, object?>
         {
             ["id"] = id,
@@ -95,10 +96,10 @@ public static class GameRoutes
             ["downloads"] = new { client = new { sha1 = StubFiles.Sha1(client), size = client.Length, url = $"{baseUrl}/mc/client/{id}.jar" } },
             ["libraries"] = libraries,
             [legacy ? "minecraftArguments" : "arguments"] = legacy
-                ? string.Join(' ', gameArguments)
+                ? string.Join(' ', GameArguments)
                 : new
                 {
-                    game = gameArguments.Cast<object>().Concat(
+                    game = GameArguments.Cast<object>().Concat(
                     [
                         new { rules = new[] { new { action = "allow", features = new Dictionary<string, bool> { ["has_quick_plays_support"] = true } } }, value = new[] { "--quickPlayPath", "${quickPlayPath}" } },
                         new { rules = new[] { new { action = "allow", features = new Dictionary<string, bool> { ["is_quick_play_multiplayer"] = true } } }, value = new[] { "--quickPlayMultiplayer", "${quickPlayMultiplayer}" } },
@@ -166,17 +167,25 @@ public static class GameRoutes
         return Installer(request.BaseUrl, "neoforge-" + version, mc, $"net.neoforged:neoforge:{version}:universal", "neoforge-" + version);
     }
 
-    /// <summary>The installer stand-in with the loader's version JSON packed beside it, as in the real installers.</summary>
+    private static bool IsLegacy(string id) =>
+        string.CompareOrdinal(VersionMetadataRoutes.MinecraftVersions.Single(version => version.Id == id).ReleaseTime, "2018") < 0;
+
+    /// <summary>
+    /// The installer stand-in with the loader's version JSON packed beside it, as in the real installers.
+    /// Before 1.13 that JSON has the whole game command line in "minecraftArguments", as Forge wrote it then.
+    /// </summary>
     private static StubResponse Installer(string baseUrl, string id, string mc, string library, string loader)
     {
-        var versionJson = JsonSerializer.SerializeToUtf8Bytes(new
+        var versionJson = JsonSerializer.SerializeToUtf8Bytes(new Dictionary<string, object>
         {
-            id,
-            inheritsFrom = mc,
-            type = "release",
-            mainClass = GameStandIn.GameMainClass,
-            arguments = new { game = new[] { "--launchTarget", "forgeclient" }, jvm = new[] { "-Dstandin.loader=" + loader } },
-            libraries = new[] { LibraryEntry(baseUrl, library) }
+            ["id"] = id,
+            ["inheritsFrom"] = mc,
+            ["type"] = "release",
+            ["mainClass"] = GameStandIn.GameMainClass,
+            [IsLegacy(mc) ? "minecraftArguments" : "arguments"] = IsLegacy(mc)
+                ? string.Join(' ', GameArguments) + " --tweakClass net.minecraftforge.fml.common.launcher.FMLTweaker"
+                : new { game = new[] { "--launchTarget", "forgeclient" }, jvm = new[] { "-Dstandin.loader=" + loader } },
+            ["libraries"] = new[] { LibraryEntry(baseUrl, library) }
         });
         return StubResponse.Bytes(StubFiles.Zip(
         [

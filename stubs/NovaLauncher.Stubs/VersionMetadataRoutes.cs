@@ -117,6 +117,7 @@ public static class VersionMetadataRoutes
                 id = version.Id,
                 type = version.Type,
                 url = $"{request.BaseUrl}/mc/versions/{version.Id}.json",
+                sha1 = StubFiles.Sha1(StubResponse.Json(GameRoutes.VersionJson(request.BaseUrl, version.Id)).Body),
                 time = version.ReleaseTime,
                 releaseTime = version.ReleaseTime
             })

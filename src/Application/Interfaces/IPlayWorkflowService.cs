@@ -4,8 +4,11 @@ namespace NovaLauncher.Application.Interfaces;
 
 public interface IPlayWorkflowService
 {
-    /// <summary>Raised with the exit code when a game started by <see cref="LaunchSelectedAsync" /> exits.</summary>
-    event EventHandler<int>? GameExited;
+    /// <summary>
+    /// Raised with the exit code, and whether the game left a crash report, when a game started by
+    /// <see cref="LaunchSelectedAsync" /> exits.
+    /// </summary>
+    event EventHandler<(int ExitCode, bool HasCrashReport)>? GameExited;
 
     Task InstallSelectedAsync(IProgress<InstallProgress> progress, CancellationToken cancellationToken = default);
 

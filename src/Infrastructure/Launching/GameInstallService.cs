@@ -189,7 +189,7 @@ public sealed class GameInstallService(
                         ? $"{options.Value.ForgeMavenUrl.TrimEnd('/')}/net/minecraftforge/forge/{mc}-{loaderVersion}/forge-{mc}-{loaderVersion}-installer.jar"
                         : $"{options.Value.NeoForgeMavenUrl.TrimEnd('/')}/net/neoforged/neoforge/{loaderVersion}/neoforge-{loaderVersion}-installer.jar";
                     var installer = Path.Combine(SharedDirectory, "installers", Path.GetFileName(installerUrl));
-                    await EnsureFilesAsync("Loader", [new GameFile(installer, installerUrl, null, 0)], true, progress, cancellationToken).ConfigureAwait(false);
+                    await EnsureFilesAsync("Loader", [new GameFile(installer, installerUrl, null, 0)], repair, progress, cancellationToken).ConfigureAwait(false);
                     var java = await ResolveJavaAsync(instance, vanilla.JavaVersion?.MajorVersion, cancellationToken).ConfigureAwait(false);
                     await RunInstallerAsync(java.JavaPath, installer, cancellationToken).ConfigureAwait(false);
                     if (!File.Exists(path))
@@ -307,8 +307,14 @@ public sealed class GameInstallService(
             return false;
         }
 
-        // Without a hash, or outside repair when the size is known, the size check above suffices.
-        if (string.IsNullOrEmpty(file.Sha1) || (!verifyHash && file.Size > 0))
+        // Without a hash, repair fetches the file again where it has an address; otherwise, and
+        // outside repair when the size is known, the size check above suffices.
+        if (string.IsNullOrEmpty(file.Sha1))
+        {
+            return !verifyHash || string.IsNullOrEmpty(file.Url);
+        }
+
+        if (!verifyHash && file.Size > 0)
         {
             return true;
         }

@@ -27,7 +27,7 @@ public sealed class PlayWorkflowService(
     private const int MaxMemoryMegabytes = 2048;
     private const string LauncherName = "NovaLauncher";
 
-    public event EventHandler<int>? GameExited;
+    public event EventHandler<(int ExitCode, bool HasCrashReport)>? GameExited;
 
     public async Task InstallSelectedAsync(IProgress<InstallProgress> progress, CancellationToken cancellationToken = default)
     {
@@ -259,12 +259,13 @@ public sealed class PlayWorkflowService(
     private async Task WatchAsync(MinecraftInstance instance, Process process, StreamWriter log, DateTime startedAt)
     {
         var exitCode = -1;
+        FileInfo? report = null;
         try
         {
             await process.WaitForExitAsync().ConfigureAwait(false);
             exitCode = process.ExitCode;
             var reports = new DirectoryInfo(Path.Combine(instance.GameDirectory, "crash-reports"));
-            var report = exitCode == 0 || !reports.Exists
+            report = exitCode == 0 || !reports.Exists
                 ? null
                 : reports.GetFiles("*.txt").Where(file => file.LastWriteTimeUtc >= startedAt.AddSeconds(-2)).MaxBy(file => file.LastWriteTimeUtc);
             lock (log)
@@ -295,7 +296,7 @@ public sealed class PlayWorkflowService(
             process.Dispose();
         }
 
-        GameExited?.Invoke(this, exitCode);
+        GameExited?.Invoke(this, (exitCode, report is not null));
     }
 
     /// <summary>Reports on the caller's thread, so the stage tracking above sees every report in order.</summary>

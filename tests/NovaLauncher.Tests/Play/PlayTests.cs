@@ -60,12 +60,28 @@ public sealed class PlayTests
         var backups = await services.Get<IInstanceBackupService>().GetManagedBackupsAsync(instance.Id);
         Assert.Equal(2, backups.Count(backup => backup.Reason == "automatic before launch"));
 
+        // A start that fails without a crash report (no client jar) does not point to crash recovery.
         var common = Path.Combine(libraries, "common", "1.0", "common-1.0.jar");
         File.Delete(common);
+        File.Delete(Path.Combine(shared, "versions", "1.21.4", "1.21.4.jar"));
+        var failed = NextExitAsync(services);
+        await home.PlayCommand.ExecuteAsync(null);
+        Assert.Equal(1, await failed);
+        Assert.Equal("The game exited with code 1.", home.StatusMessage);
         await home.RepairCommand.ExecuteAsync(null);
         Assert.True(File.Exists(common));
         Assert.Equal("Vanilla 1.21.4 is repaired.", home.StatusMessage);
         Assert.Contains(await services.Get<IInstanceBackupService>().GetManagedBackupsAsync(instance.Id), backup => backup.Reason == "before repair");
+
+        // A profile selected elsewhere is the one Home then shows; repair fetches its damaged version JSON and loader profile again.
+        var fabric = await services.CreateSelectedInstanceAsync("Fabric 1.21.4", "1.21.4", LoaderType.Fabric, "0.16.10");
+        await home.RefreshHomeBackgroundCommand.ExecuteAsync(null);
+        Assert.Equal(fabric.Id, home.SelectedVersion!.InstanceId);
+        await home.InstallCommand.ExecuteAsync(null);
+        await File.WriteAllTextAsync(Path.Combine(shared, "versions", "1.21.4", "1.21.4.json"), "{");
+        await File.WriteAllTextAsync(Path.Combine(shared, "versions", "fabric-loader-0.16.10-1.21.4", "fabric-loader-0.16.10-1.21.4.json"), "{");
+        await home.RepairCommand.ExecuteAsync(null);
+        Assert.Equal("Fabric 1.21.4 is repaired.", home.StatusMessage);
     });
 
     [Fact]
@@ -92,18 +108,19 @@ public sealed class PlayTests
     });
 
     [Fact]
-    public async Task LegacyVersion_ExtractsNatives_AndJoinsWithServerArguments()
+    public async Task LegacyForge_ExtractsNatives_AndJoinsWithServerArguments()
     {
         using var stub = StubServer.Start();
         using var services = new TestServices(stub);
         await services.Get<IAuthenticationService>().AddOfflineAsync("Notch");
-        var instance = await services.CreateSelectedInstanceAsync("Test 1.12.2", "1.12.2");
+        var instance = await services.CreateSelectedInstanceAsync("Test 1.12.2", "1.12.2", LoaderType.Forge, "14.23.5.2860");
 
         var exit = NextExitAsync(services);
         await services.Get<IPlayWorkflowService>().LaunchSelectedAsync(new Progress<LaunchProgress>(), new MinecraftLaunchOptions(null, "mc.example.net"));
         Assert.Equal(0, await exit);
         var arguments = await File.ReadAllLinesAsync(Path.Combine(instance.GameDirectory, "stand-in-launch.txt"));
         Assert.Equal("Notch", After(arguments, "--username"));
+        Assert.Equal("net.minecraftforge.fml.common.launcher.FMLTweaker", After(arguments, "--tweakClass"));
         Assert.Equal("mc.example.net", After(arguments, "--server"));
         Assert.Equal("25565", After(arguments, "--port"));
         var natives = Path.Combine(services.Get<IAppDataService>().Paths.SharedDirectory, "versions", "1.12.2", "natives");
@@ -126,7 +143,7 @@ public sealed class PlayTests
         await home.PlayCommand.ExecuteAsync(null);
         Assert.Equal(1, await exit);
         Assert.Equal(["Hide", "Show"], window.Calls);
-        Assert.Contains("code 1", home.StatusMessage);
+        Assert.Contains("code 1. Crash recovery", home.StatusMessage);
         var report = Assert.Single(Directory.GetFiles(Path.Combine(instance.GameDirectory, "crash-reports")));
         Assert.Contains(report, await File.ReadAllTextAsync(Path.Combine(instance.GameDirectory, "logs", "launcher-output.log")));
         var state = await services.Get<ICrashRecoveryService>().GetStateAsync(instance);
@@ -156,11 +173,11 @@ public sealed class PlayTests
     {
         var exited = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
         var play = services.Get<IPlayWorkflowService>();
-        EventHandler<int>? handler = null;
-        handler = (_, code) =>
+        EventHandler<(int ExitCode, bool HasCrashReport)>? handler = null;
+        handler = (_, exit) =>
         {
             play.GameExited -= handler;
-            exited.TrySetResult(code);
+            exited.TrySetResult(exit.ExitCode);
         };
         play.GameExited += handler;
         return exited.Task.WaitAsync(TimeSpan.FromSeconds(60));
