@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using NovaLauncher.App.Services;
@@ -22,7 +23,7 @@ public sealed partial class HomeViewModel : PageViewModelBase
     private readonly INavigationService _navigationService;
     private readonly IPlayWorkflowService _playWorkflowService;
     private readonly ILauncherTaskService _launcherTaskService;
-    private readonly ILauncherWindowService? _launcherWindowService;
+    private readonly ILauncherWindowService _launcherWindowService;
 
     /// <summary>1 while the launcher window is hidden for a running game.</summary>
     private int _isHiddenForGame;
@@ -43,8 +44,7 @@ public sealed partial class HomeViewModel : PageViewModelBase
         INavigationService navigationService,
         IPlayWorkflowService playWorkflowService,
         ILauncherTaskService launcherTaskService,
-        // Optional so the view model also runs where no window exists (tests).
-        ILauncherWindowService? launcherWindowService = null)
+        ILauncherWindowService launcherWindowService)
         : base("Home", "Pick a profile, a version and an account.")
     {
         _instanceWorkflowService = instanceWorkflowService;
@@ -106,7 +106,7 @@ public sealed partial class HomeViewModel : PageViewModelBase
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            errors.Add($"Profiles could not be loaded: {ex.Message}");
+            errors.Add(Localize("Profiles could not be loaded: ", "Không thể tải hồ sơ: ") + ex.Message);
         }
 
         IReadOnlyList<MinecraftVersionOption> catalogVersions = [];
@@ -116,7 +116,7 @@ public sealed partial class HomeViewModel : PageViewModelBase
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            errors.Add($"Minecraft versions could not be loaded: {ex.Message}");
+            errors.Add(Localize("Minecraft versions could not be loaded: ", "Không thể tải phiên bản Minecraft: ") + ex.Message);
         }
 
         IReadOnlyList<MinecraftAccount> accounts = [];
@@ -126,7 +126,7 @@ public sealed partial class HomeViewModel : PageViewModelBase
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            errors.Add($"Accounts could not be loaded: {ex.Message}");
+            errors.Add(Localize("Accounts could not be loaded: ", "Không thể tải tài khoản: ") + ex.Message);
         }
 
         var previousVersion = SelectedVersion;
@@ -180,7 +180,14 @@ public sealed partial class HomeViewModel : PageViewModelBase
 
         StatusMessage = errors.Count > 0
             ? string.Join(Environment.NewLine, errors)
-            : $"{Profiles.Count} profile(s), {catalogVersions.Count} Minecraft version(s), {Accounts.Count} account(s).";
+            : string.Format(
+                CultureInfo.CurrentCulture,
+                Localize(
+                    "{0} profile(s), {1} Minecraft version(s), {2} account(s).",
+                    "{0} hồ sơ, {1} phiên bản Minecraft, {2} tài khoản."),
+                Profiles.Count,
+                catalogVersions.Count,
+                Accounts.Count);
     }
 
     partial void OnSelectedProfileChanged(HomeProfileOption? value)
@@ -235,17 +242,17 @@ public sealed partial class HomeViewModel : PageViewModelBase
     private bool CanPlay() => CanInstall() && SelectedAccount is not null;
 
     [RelayCommand(CanExecute = nameof(CanInstall))]
-    private Task InstallAsync() => RunOperationAsync("Install", async (instance, progress, cancellationToken) =>
+    private Task InstallAsync() => RunOperationAsync(Localize("Install", "Cài đặt"), async (instance, progress, cancellationToken) =>
     {
         await _playWorkflowService.InstallSelectedAsync(progress, cancellationToken).ConfigureAwait(true);
-        return $"{instance.Name} is installed.";
+        return instance.Name + Localize(" is installed.", " đã được cài đặt.");
     });
 
     [RelayCommand(CanExecute = nameof(CanRepair))]
-    private Task RepairAsync() => RunOperationAsync("Repair", async (instance, progress, cancellationToken) =>
+    private Task RepairAsync() => RunOperationAsync(Localize("Repair", "Sửa chữa"), async (instance, progress, cancellationToken) =>
     {
         await _playWorkflowService.RepairSelectedAsync(progress, cancellationToken).ConfigureAwait(true);
-        return $"{instance.Name} is repaired.";
+        return instance.Name + Localize(" is repaired.", " đã được sửa chữa.");
     });
 
     [RelayCommand(CanExecute = nameof(CanPlay))]
@@ -253,7 +260,7 @@ public sealed partial class HomeViewModel : PageViewModelBase
     {
         var accountId = SelectedAccount?.Id;
         _gameExitMessage = null;
-        await RunOperationAsync("Play", async (instance, progress, cancellationToken) =>
+        await RunOperationAsync(Localize("Play", "Chơi"), async (instance, progress, cancellationToken) =>
         {
             if (instance.Status != InstanceStatus.Installed)
             {
@@ -270,7 +277,7 @@ public sealed partial class HomeViewModel : PageViewModelBase
 
             // Hidden before the start, so a game that exits at once still finds the window hidden.
             Interlocked.Exchange(ref _isHiddenForGame, 1);
-            _launcherWindowService?.Hide();
+            _launcherWindowService.Hide();
             try
             {
                 await _playWorkflowService.LaunchSelectedAsync(launchProgress, new MinecraftLaunchOptions(AccountId: accountId), cancellationToken).ConfigureAwait(true);
@@ -281,7 +288,7 @@ public sealed partial class HomeViewModel : PageViewModelBase
                 throw;
             }
 
-            return $"{instance.Name} is running.";
+            return instance.Name + Localize(" is running.", " đang chạy.");
         }).ConfigureAwait(true);
 
         if (_gameExitMessage is { } exitMessage)
@@ -310,11 +317,11 @@ public sealed partial class HomeViewModel : PageViewModelBase
         }
         catch (OperationCanceledException)
         {
-            message = $"{title} was canceled.";
+            message = title + Localize(" was canceled.", " đã bị hủy.");
         }
         catch (Exception ex)
         {
-            message = $"{title} failed: {ex.Message}";
+            message = title + Localize(" failed: ", " thất bại: ") + ex.Message;
         }
         finally
         {
@@ -344,22 +351,27 @@ public sealed partial class HomeViewModel : PageViewModelBase
         else
         {
             instanceId = SelectedVersion?.InstanceId ?? SelectedProfile?.Id
-                ?? throw new InvalidOperationException("Pick a profile or a version first.");
+                ?? throw new InvalidOperationException(Localize("Pick a profile or a version first.", "Hãy chọn hồ sơ hoặc phiên bản trước."));
             await _instanceWorkflowService.SelectAsync(instanceId, cancellationToken).ConfigureAwait(true);
         }
 
         return await _instanceWorkflowService.GetByIdAsync(instanceId, cancellationToken).ConfigureAwait(true)
-            ?? throw new InvalidOperationException("The profile no longer exists.");
+            ?? throw new InvalidOperationException(Localize("The profile no longer exists.", "Hồ sơ không còn tồn tại."));
     }
 
     private void OnGameExited(object? sender, (int ExitCode, bool HasCrashReport) exit)
     {
         ShowWindowAfterGame();
         _gameExitMessage = exit.ExitCode == 0
-            ? "The game has closed."
-            : exit.HasCrashReport
-                ? $"The game exited with code {exit.ExitCode}. Crash recovery in the instance tools shows the crash report."
-                : $"The game exited with code {exit.ExitCode}.";
+            ? Localize("The game has closed.", "Trò chơi đã đóng.")
+            : string.Format(
+                CultureInfo.CurrentCulture,
+                exit.HasCrashReport
+                    ? Localize(
+                        "The game exited with code {0}. Crash recovery in the instance tools shows the crash report.",
+                        "Trò chơi thoát với mã {0}. Khôi phục sự cố trong công cụ hồ sơ hiển thị báo cáo sự cố.")
+                    : Localize("The game exited with code {0}.", "Trò chơi thoát với mã {0}."),
+                exit.ExitCode);
         StatusMessage = _gameExitMessage;
     }
 
@@ -367,7 +379,7 @@ public sealed partial class HomeViewModel : PageViewModelBase
     {
         if (Interlocked.Exchange(ref _isHiddenForGame, 0) == 1)
         {
-            _launcherWindowService?.Show();
+            _launcherWindowService.Show();
         }
     }
 
@@ -376,11 +388,20 @@ public sealed partial class HomeViewModel : PageViewModelBase
         try
         {
             await _instanceWorkflowService.SelectAsync(profile.Id).ConfigureAwait(true);
-            StatusMessage = $"Selected profile {profile.Name}.";
+            StatusMessage = Localize("Selected profile ", "Đã chọn hồ sơ ") + profile.Name + ".";
         }
         catch (Exception ex)
         {
-            StatusMessage = $"Profile {profile.Name} could not be selected: {ex.Message}";
+            StatusMessage = string.Format(
+                CultureInfo.CurrentCulture,
+                Localize("Profile {0} could not be selected: {1}", "Không thể chọn hồ sơ {0}: {1}"),
+                profile.Name,
+                ex.Message);
         }
     }
+
+    private static string Localize(string english, string vietnamese)
+        => CultureInfo.CurrentUICulture.Name.StartsWith("vi", StringComparison.OrdinalIgnoreCase)
+            ? vietnamese
+            : english;
 }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using NovaLauncher.App.Localization;
@@ -35,6 +36,10 @@ public sealed partial class SettingsViewModel : PageViewModelBase
         _localizationService = localizationService;
         _themeService = themeService;
         Languages = _localizationService.SupportedLanguages;
+
+        // Loading starts without being awaited; LoadAsync catches its own errors and reports them
+        // in StatusMessage, so none escape here.
+        _ = LoadAsync();
     }
 
     public IReadOnlyList<LanguageOption> Languages { get; }
@@ -71,8 +76,7 @@ public sealed partial class SettingsViewModel : PageViewModelBase
     [ObservableProperty]
     private string statusMessage = string.Empty;
 
-    [RelayCommand]
-    private async Task LoadAsync(CancellationToken cancellationToken)
+    private async Task LoadAsync(CancellationToken cancellationToken = default)
     {
         try
         {
@@ -82,7 +86,8 @@ public sealed partial class SettingsViewModel : PageViewModelBase
                 Languages.FirstOrDefault(language => string.Equals(language.Code, settings.Language, StringComparison.OrdinalIgnoreCase)) ??
                 Languages.FirstOrDefault();
             SelectedThemeMode = settings.ThemeMode;
-            // An old stored name shows its current palette and an unknown one the default, as the theme service applies them.
+            // An old stored name shows its current palette and an unknown one the default, as the
+            // theme service applies them.
             var colorScheme = Themes.WpfThemeService.NormalizeColorScheme(settings.ColorScheme);
             SelectedColorScheme =
                 ColorSchemes.FirstOrDefault(scheme => string.Equals(scheme, colorScheme, StringComparison.OrdinalIgnoreCase)) ??
@@ -95,11 +100,11 @@ public sealed partial class SettingsViewModel : PageViewModelBase
         }
         catch (OperationCanceledException)
         {
-            StatusMessage = "Loading settings was canceled.";
+            StatusMessage = Localize("Loading settings was canceled.", "Đã hủy tải cài đặt.");
         }
         catch (Exception ex)
         {
-            StatusMessage = $"Settings could not be loaded: {ex.Message}";
+            StatusMessage = Localize("Settings could not be loaded: ", "Không thể tải cài đặt: ") + ex.Message;
         }
     }
 
@@ -125,15 +130,15 @@ public sealed partial class SettingsViewModel : PageViewModelBase
             _localizationService.ApplyLanguage(settings.Language);
             await _themeService.ApplyThemeAsync(settings.ThemeMode, cancellationToken).ConfigureAwait(true);
             await _themeService.ApplyColorSchemeAsync(settings.ColorScheme, cancellationToken).ConfigureAwait(true);
-            StatusMessage = "Settings saved.";
+            StatusMessage = Localize("Settings saved.", "Đã lưu cài đặt.");
         }
         catch (OperationCanceledException)
         {
-            StatusMessage = "Saving settings was canceled.";
+            StatusMessage = Localize("Saving settings was canceled.", "Đã hủy lưu cài đặt.");
         }
         catch (Exception ex)
         {
-            StatusMessage = $"Settings could not be saved: {ex.Message}";
+            StatusMessage = Localize("Settings could not be saved: ", "Không thể lưu cài đặt: ") + ex.Message;
         }
     }
 
@@ -145,4 +150,9 @@ public sealed partial class SettingsViewModel : PageViewModelBase
             ModLibraryScrollLines = clamped;
         }
     }
+
+    private static string Localize(string english, string vietnamese)
+        => CultureInfo.CurrentUICulture.Name.StartsWith("vi", StringComparison.OrdinalIgnoreCase)
+            ? vietnamese
+            : english;
 }

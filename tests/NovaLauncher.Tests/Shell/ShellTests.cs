@@ -72,7 +72,8 @@ public sealed class ShellTests
         var settings = services.Get<SettingsViewModel>();
         try
         {
-            await settings.LoadCommand.ExecuteAsync(null);
+            // The page loads the stored settings by itself; Save waits for that.
+            await TestServices.WaitUntilAsync(() => settings.SaveCommand.CanExecute(null));
             // The theme service applies "rose" for the older "sakura".
             Assert.Equal("rose", settings.SelectedColorScheme);
             settings.SelectedLanguage = settings.Languages.Single(language => language.Code == "vi");
