@@ -88,7 +88,7 @@ public sealed class LauncherUpdateCompletionService(
     /// Trims the value, drops one leading v or V, and cuts everything from the first '-' or '+'.
     /// For example, "v1.4.0-beta+7" becomes "1.4.0".
     /// </summary>
-    private static string NormalizeVersion(string value)
+    internal static string NormalizeVersion(string value)
     {
         string normalized = value.Trim();
         if (normalized.StartsWith('v') || normalized.StartsWith('V'))

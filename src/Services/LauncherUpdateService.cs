@@ -20,7 +20,9 @@ public sealed class LauncherUpdateService(
     IAppDataService appDataService,
     ILogger<LauncherUpdateService> logger)
 {
-    /// <summary>The running build's informational version without its "+build" metadata.</summary>
+    /// <summary>
+    /// The running build's informational version without its "+build" metadata.
+    /// </summary>
     public static string CurrentVersion { get; } = ReadCurrentVersion();
 
     public string HealthFilePath => Path.Combine(UpdatesDirectory, "startup-health.txt");
@@ -134,27 +136,11 @@ public sealed class LauncherUpdateService(
 
     private static bool IsNewer(string feedVersion, string currentVersion)
     {
-        var feed = NormalizeVersion(feedVersion);
-        var current = NormalizeVersion(currentVersion);
+        var feed = LauncherUpdateCompletionService.NormalizeVersion(feedVersion);
+        var current = LauncherUpdateCompletionService.NormalizeVersion(currentVersion);
         return Version.TryParse(feed, out var feedParsed) && Version.TryParse(current, out var currentParsed)
             ? feedParsed > currentParsed
             : !feed.Equals(current, StringComparison.OrdinalIgnoreCase);
-    }
-
-    /// <summary>
-    /// As LauncherUpdateCompletionService compares versions: trimmed, one leading v or V dropped,
-    /// everything from the first '-' or '+' cut.
-    /// </summary>
-    private static string NormalizeVersion(string value)
-    {
-        var normalized = value.Trim();
-        if (normalized.StartsWith('v') || normalized.StartsWith('V'))
-        {
-            normalized = normalized[1..];
-        }
-
-        var suffixIndex = normalized.IndexOfAny(['-', '+']);
-        return suffixIndex < 0 ? normalized : normalized[..suffixIndex];
     }
 
     private static string ReadCurrentVersion()
@@ -167,7 +153,9 @@ public sealed class LauncherUpdateService(
         return metadataIndex < 0 ? version : version[..metadataIndex];
     }
 
-    /// <summary>Reports on the downloading thread, so no report can arrive after the download ended.</summary>
+    /// <summary>
+    /// Reports on the downloading thread, so no report can arrive after the download ended.
+    /// </summary>
     private sealed class InlineProgress(Action<DownloadProgress> report) : IProgress<DownloadProgress>
     {
         public void Report(DownloadProgress value) => report(value);

@@ -25,10 +25,14 @@ public sealed partial class HomeViewModel : PageViewModelBase
     private readonly ILauncherTaskService _launcherTaskService;
     private readonly ILauncherWindowService _launcherWindowService;
 
-    /// <summary>1 while the launcher window is hidden for a running game.</summary>
+    /// <summary>
+    /// 1 while the launcher window is hidden for a running game.
+    /// </summary>
     private int _isHiddenForGame;
 
-    /// <summary>Set when a game exits, so a Play that finishes later does not hide the outcome.</summary>
+    /// <summary>
+    /// Set when a game exits, so a Play that finishes later does not hide the outcome.
+    /// </summary>
     private string? _gameExitMessage;
 
     /// <summary>
@@ -301,7 +305,9 @@ public sealed partial class HomeViewModel : PageViewModelBase
     /// Makes the picked version the selected profile (creating one for a new vanilla version), runs
     /// the operation in the operation bar, then reloads the lists and shows the outcome.
     /// </summary>
-    private async Task RunOperationAsync(string title, Func<MinecraftInstance, IProgress<InstallProgress>, CancellationToken, Task<string>> operation)
+    private async Task RunOperationAsync(
+        string title,
+        Func<MinecraftInstance, IProgress<InstallProgress>, CancellationToken, Task<string>> operation)
     {
         IsBusy = true;
         string message;

@@ -65,7 +65,9 @@ public sealed record ModrinthStubProject(
         $"# {Title}\n\n{Description}\n\n![{GalleryTitles[0]}]({baseUrl}/files/images/{Slug}-1.png)\n\n" +
         $"Works with Minecraft {string.Join(", ", GameVersions)}.";
 
-    public static string VersionId(ModrinthStubProject project, ModrinthStubVersion version) => project.Slug + "-" + version.VersionNumber;
+    public static string VersionId(
+        ModrinthStubProject project,
+        ModrinthStubVersion version) => project.Slug + "-" + version.VersionNumber;
 
     public string FileName(ModrinthStubVersion version) => $"{Slug}-{version.VersionNumber}" + ProjectType switch
     {
@@ -151,7 +153,9 @@ public static class CommunityCatalog
             ])
     ];
 
-    /// <summary>CurseForge categories: (id, classId, name, slug).</summary>
+    /// <summary>
+    /// CurseForge categories: (id, classId, name, slug).
+    /// </summary>
     public static readonly IReadOnlyList<(int Id, int ClassId, string Name, string Slug)> CurseForgeCategories =
     [
         (406, 6, "World Gen", "world-gen"),
@@ -205,7 +209,9 @@ public static class CommunityCatalog
         return null;
     }
 
-    /// <summary>The bytes of a Modrinth version's file; <paramref name="baseUrl" /> goes into .mrpack download links.</summary>
+    /// <summary>
+    /// The bytes of a Modrinth version's file; <paramref name="baseUrl" /> goes into .mrpack download links.
+    /// </summary>
     public static byte[] ModrinthFile(ModrinthStubProject project, ModrinthStubVersion version, string baseUrl) =>
         Built.GetOrAdd("mr:" + ModrinthStubProject.VersionId(project, version) + baseUrl, _ => project.ProjectType switch
         {
@@ -244,7 +250,9 @@ public static class CommunityCatalog
 
     public static string Sha512(byte[] data) => Convert.ToHexStringLower(SHA512.HashData(data));
 
-    /// <summary>A 4x4 PNG whose colour comes from <paramref name="name" />.</summary>
+    /// <summary>
+    /// A 4x4 PNG whose colour comes from <paramref name="name" />.
+    /// </summary>
     public static byte[] Png(string name)
     {
         var hash = SHA1.HashData(Encoding.UTF8.GetBytes(name));

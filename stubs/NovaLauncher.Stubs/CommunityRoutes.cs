@@ -247,7 +247,9 @@ public static class CommunityRoutes
         });
     }
 
-    /// <summary>The gameVersion and modLoaderType query filters; a missing one matches every file.</summary>
+    /// <summary>
+    /// The gameVersion and modLoaderType query filters; a missing one matches every file.
+    /// </summary>
     private static Func<CurseForgeStubFile, bool> CurseForgeFileFilter(StubRequest request)
     {
         var gameVersion = request.Query["gameVersion"];
@@ -397,12 +399,16 @@ public static class CommunityRoutes
         return StubResponse.Json(new { translatedText = translated });
     }
 
-    private static StubResponse WithModrinthProject(StubRequest request, Func<ModrinthStubProject, StubResponse> answer) =>
+    private static StubResponse WithModrinthProject(
+        StubRequest request,
+        Func<ModrinthStubProject, StubResponse> answer) =>
         CommunityCatalog.ModrinthProjects.FirstOrDefault(project => project.Id == request["id"] || project.Slug == request["id"]) is { } found
             ? answer(found)
             : StubResponse.Json(new { error = "not_found", description = "the requested project does not exist" }, 404);
 
-    private static StubResponse WithCurseForgeProject(StubRequest request, Func<CurseForgeStubProject, object?> answer) => WithKey(request, _ =>
+    private static StubResponse WithCurseForgeProject(
+        StubRequest request,
+        Func<CurseForgeStubProject, object?> answer) => WithKey(request, _ =>
     {
         var project = CommunityCatalog.CurseForgeProjects.FirstOrDefault(candidate => candidate.Id.ToString(CultureInfo.InvariantCulture) == request["id"]);
         return project is not null && answer(project) is { } body ? StubResponse.Json(body) : StubResponse.NotFound(request.Path);

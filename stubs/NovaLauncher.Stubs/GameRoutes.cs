@@ -13,7 +13,9 @@ public static class GameRoutes
     public const string AssetsPath = "/assets";
     private const string LibrariesPath = "/libraries";
 
-    /// <summary>The two asset objects of every version: name → content.</summary>
+    /// <summary>
+    /// The two asset objects of every version: name → content.
+    /// </summary>
     private static readonly (string Name, string Content)[] AssetObjects =
     [
         ("minecraft/lang/en_us.json", "{\"stand-in\":\"English\"}"),
@@ -45,7 +47,11 @@ public static class GameRoutes
             .MapGet(VersionMetadataRoutes.NeoForgeMavenPath + "/net/neoforged/neoforge/{version}/{file}", NeoForgeInstaller);
     }
 
-    private static StubResponse WithVersion(StubRequest request, string routeValue, string extension, Func<string, StubResponse> answer)
+    private static StubResponse WithVersion(
+        StubRequest request,
+        string routeValue,
+        string extension,
+        Func<string, StubResponse> answer)
     {
         var file = request[routeValue];
         var id = file.EndsWith(extension, StringComparison.Ordinal) ? file[..^extension.Length] : string.Empty;
@@ -118,7 +124,11 @@ public static class GameRoutes
         };
     }
 
-    private static StubResponse LoaderProfile(StubRequest request, string loaderName, string loaderArtifact, IEnumerable<string> loaders)
+    private static StubResponse LoaderProfile(
+        StubRequest request,
+        string loaderName,
+        string loaderArtifact,
+        IEnumerable<string> loaders)
     {
         var (mc, loader) = (request["mc"], request["loader"]);
         if (!loaders.Contains(loader) || !VersionMetadataRoutes.MinecraftVersions.Any(version => version.Id == mc))
@@ -218,7 +228,9 @@ public static class GameRoutes
         ("standin/Game.class", GameStandIn.ClassFile("standin/Game.class"))
     ]));
 
-    /// <summary>A tiny jar; a natives jar holds a native library file and a META-INF folder to leave out.</summary>
+    /// <summary>
+    /// A tiny jar; a natives jar holds a native library file and a META-INF folder to leave out.
+    /// </summary>
     private static byte[] Library(string artifact, string file) => Files.GetOrAdd(file, _ => StubFiles.Zip(
         file.Contains("-natives-", StringComparison.Ordinal)
             ? [("META-INF/MANIFEST.MF", GameStandIn.Manifest(null)), ("standin-" + file.Split("-natives-")[1].Replace(".jar", ".native"), Encoding.UTF8.GetBytes(file))]
@@ -239,7 +251,9 @@ public static class GameRoutes
         return new { path, sha1 = StubFiles.Sha1(jar), size = jar.Length, url = baseUrl + LibrariesPath + "/" + path };
     }
 
-    /// <summary>"g1.g2:artifact:version[:classifier]" → "g1/g2/artifact/version/artifact-version[-classifier].jar".</summary>
+    /// <summary>
+    /// "g1.g2:artifact:version[:classifier]" → "g1/g2/artifact/version/artifact-version[-classifier].jar".
+    /// </summary>
     private static string MavenPath(string name)
     {
         var parts = name.Split(':');

@@ -84,7 +84,9 @@ public static class GameStandIn
 
     private static readonly Lazy<Dictionary<string, byte[]>> Classes = new(Compile);
 
-    /// <summary>A class file of the stand-ins, e.g. "standin/Game.class".</summary>
+    /// <summary>
+    /// A class file of the stand-ins, e.g. "standin/Game.class".
+    /// </summary>
     public static byte[] ClassFile(string entryName) => Classes.Value[entryName];
 
     public static byte[] Manifest(string? mainClass) =>

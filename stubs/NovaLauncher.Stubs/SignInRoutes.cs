@@ -31,7 +31,9 @@ public static class SignInRoutes
             return token;
         }
 
-        bool Has(string? token, string kind) => token is not null && tokens.TryGetValue(token, out var issued) && issued == kind;
+        bool Has(
+            string? token,
+            string kind) => token is not null && tokens.TryGetValue(token, out var issued) && issued == kind;
         StubResponse MicrosoftTokens() => StubResponse.Json(new
         {
             token_type = "Bearer",
@@ -192,7 +194,9 @@ public static class SignInRoutes
         }
     }
 
-    /// <summary>The string at a path of property names (or array indexes), or null.</summary>
+    /// <summary>
+    /// The string at a path of property names (or array indexes), or null.
+    /// </summary>
     private static string? Get(JsonElement element, params string[] path)
     {
         foreach (var step in path)

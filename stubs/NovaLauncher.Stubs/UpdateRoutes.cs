@@ -9,7 +9,9 @@ public static class UpdateRoutes
 {
     public const string FeedPath = "/launcher/latest.json";
 
-    /// <summary>The version the feed offers; tests set a newer one to serve an update.</summary>
+    /// <summary>
+    /// The version the feed offers; tests set a newer one to serve an update.
+    /// </summary>
     public static string LatestVersion { get; set; } = "1.0.0";
 
     public static void Register(RouteTable routes)

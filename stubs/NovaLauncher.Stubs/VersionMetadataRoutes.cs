@@ -13,7 +13,9 @@ public static class VersionMetadataRoutes
     public const string ForgeMavenPath = "/forge";
     public const string NeoForgeMavenPath = "/neoforge";
 
-    /// <summary>Manifest entries, newest first as in the real manifest.</summary>
+    /// <summary>
+    /// Manifest entries, newest first as in the real manifest.
+    /// </summary>
     public static readonly IReadOnlyList<(string Id, string Type, string ReleaseTime)> MinecraftVersions =
     [
         ("25w03a", "snapshot", "2025-01-15T12:00:00+00:00"),
@@ -31,7 +33,9 @@ public static class VersionMetadataRoutes
         ("b1.7.3", "old_beta", "2011-07-08T00:00:00+00:00")
     ];
 
-    /// <summary>Fabric loader builds, newest first; <c>Stable</c> as the Fabric meta reports it.</summary>
+    /// <summary>
+    /// Fabric loader builds, newest first; <c>Stable</c> as the Fabric meta reports it.
+    /// </summary>
     public static readonly IReadOnlyList<(string Version, bool Stable)> FabricLoaders =
     [
         ("0.16.11-beta.1", false),
@@ -41,7 +45,9 @@ public static class VersionMetadataRoutes
         ("0.15.11", true)
     ];
 
-    /// <summary>Quilt loader builds, newest first (Quilt meta has no stable flag).</summary>
+    /// <summary>
+    /// Quilt loader builds, newest first (Quilt meta has no stable flag).
+    /// </summary>
     public static readonly IReadOnlyList<string> QuiltLoaders =
     [
         "0.28.0-beta.3",
@@ -50,7 +56,9 @@ public static class VersionMetadataRoutes
         "0.26.4"
     ];
 
-    /// <summary>Forge artifact versions "{mc}-{forge}", oldest first as in the maven metadata.</summary>
+    /// <summary>
+    /// Forge artifact versions "{mc}-{forge}", oldest first as in the maven metadata.
+    /// </summary>
     public static readonly IReadOnlyList<string> ForgeVersions =
     [
         "1.12.2-14.23.5.2859",
@@ -71,7 +79,9 @@ public static class VersionMetadataRoutes
         "1.21.4-54.1.0"
     ];
 
-    /// <summary>NeoForge versions "{minor}.{patch}.{build}" for Minecraft 1.{minor}.{patch}, oldest first.</summary>
+    /// <summary>
+    /// NeoForge versions "{minor}.{patch}.{build}" for Minecraft 1.{minor}.{patch}, oldest first.
+    /// </summary>
     public static readonly IReadOnlyList<string> NeoForgeVersions =
     [
         "20.2.86",
@@ -86,7 +96,9 @@ public static class VersionMetadataRoutes
         "21.4.75"
     ];
 
-    /// <summary>Minecraft versions that Fabric and Quilt have loaders for (the others get an empty list).</summary>
+    /// <summary>
+    /// Minecraft versions that Fabric and Quilt have loaders for (the others get an empty list).
+    /// </summary>
     private static bool HasIntermediaryMappings(string minecraftVersion) =>
         MinecraftVersions.Any(version => version.Id == minecraftVersion && version.Type is "release" or "snapshot") &&
         minecraftVersion != "1.12.2";

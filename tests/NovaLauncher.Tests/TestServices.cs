@@ -73,8 +73,14 @@ internal sealed class TestServices : IDisposable
 
     public T Get<T>() where T : notnull => Provider.GetRequiredService<T>();
 
-    /// <summary>Creates an instance and makes it the selected one.</summary>
-    public async Task<MinecraftInstance> CreateSelectedInstanceAsync(string name, string minecraftVersion, LoaderType loader = LoaderType.Vanilla, string? loaderVersion = null)
+    /// <summary>
+    /// Creates an instance and makes it the selected one.
+    /// </summary>
+    public async Task<MinecraftInstance> CreateSelectedInstanceAsync(
+        string name,
+        string minecraftVersion,
+        LoaderType loader = LoaderType.Vanilla,
+        string? loaderVersion = null)
     {
         var instances = Get<IInstanceWorkflowService>();
         var instance = await instances.CreateAsync(new InstanceCreateRequest(name, minecraftVersion, loader, loaderVersion, string.Empty));
@@ -115,7 +121,9 @@ internal sealed class RecordingThemeService : IThemeService
 {
     public List<string> Applied { get; } = [];
 
-    public Task ApplyThemeAsync(NovaLauncher.Application.Models.LauncherThemeMode themeMode, CancellationToken cancellationToken = default)
+    public Task ApplyThemeAsync(
+        NovaLauncher.Application.Models.LauncherThemeMode themeMode,
+        CancellationToken cancellationToken = default)
     {
         Applied.Add("theme:" + themeMode);
         return Task.CompletedTask;

@@ -9,7 +9,9 @@ public interface IAuthenticationService
 
     Task<MinecraftAccount> AddOfflineAsync(string username, CancellationToken cancellationToken = default);
 
-    Task<MinecraftAccount> SignInWithMicrosoftAsync(Func<DeviceCodeInfo, Task> showCode, CancellationToken cancellationToken = default);
+    Task<MinecraftAccount> SignInWithMicrosoftAsync(
+        Func<DeviceCodeInfo, Task> showCode,
+        CancellationToken cancellationToken = default);
 
     Task SetDefaultAsync(Guid id, CancellationToken cancellationToken = default);
 

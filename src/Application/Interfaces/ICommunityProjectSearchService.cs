@@ -4,5 +4,7 @@ namespace NovaLauncher.Application.Interfaces;
 
 public interface ICommunityProjectSearchService
 {
-    Task<CommunityProjectSearchResult> SearchAsync(CommunityProjectSearchRequest request, CancellationToken cancellationToken = default);
+    Task<CommunityProjectSearchResult> SearchAsync(
+        CommunityProjectSearchRequest request,
+        CancellationToken cancellationToken = default);
 }

@@ -5,11 +5,19 @@ namespace NovaLauncher.Application.Interfaces;
 
 public interface IInstanceBackupService
 {
-    Task<IReadOnlyList<ManagedInstanceBackup>> GetManagedBackupsAsync(Guid instanceId, CancellationToken cancellationToken = default);
+    Task<IReadOnlyList<ManagedInstanceBackup>> GetManagedBackupsAsync(
+        Guid instanceId,
+        CancellationToken cancellationToken = default);
 
-    Task<ManagedInstanceBackup?> CreateWorldBackupAsync(MinecraftInstance instance, string reason, CancellationToken cancellationToken = default);
+    Task<ManagedInstanceBackup?> CreateWorldBackupAsync(
+        MinecraftInstance instance,
+        string reason,
+        CancellationToken cancellationToken = default);
 
     string GetBackupDirectory(Guid instanceId);
 
-    Task RestoreManagedBackupAsync(ManagedInstanceBackup backup, MinecraftInstance instance, CancellationToken cancellationToken = default);
+    Task RestoreManagedBackupAsync(
+        ManagedInstanceBackup backup,
+        MinecraftInstance instance,
+        CancellationToken cancellationToken = default);
 }

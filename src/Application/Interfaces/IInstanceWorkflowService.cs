@@ -8,15 +8,24 @@ public interface IInstanceWorkflowService
 {
     Task<MinecraftInstance?> GetSelectedAsync(CancellationToken cancellationToken = default);
 
-    Task<IReadOnlyList<InstanceSummary>> GetInstancesAsync(string searchText, LoaderType? loaderType, CancellationToken cancellationToken = default);
+    Task<IReadOnlyList<InstanceSummary>> GetInstancesAsync(
+        string searchText,
+        LoaderType? loaderType,
+        CancellationToken cancellationToken = default);
 
     Task<MinecraftInstance> CreateAsync(InstanceCreateRequest request, CancellationToken cancellationToken = default);
 
     Task SelectAsync(Guid instanceId, CancellationToken cancellationToken = default);
 
-    Task<InstanceUpdateAnalysis> AnalyzeUpdateAsync(Guid instanceId, InstanceUpdateRequest request, CancellationToken cancellationToken = default);
+    Task<InstanceUpdateAnalysis> AnalyzeUpdateAsync(
+        Guid instanceId,
+        InstanceUpdateRequest request,
+        CancellationToken cancellationToken = default);
 
-    Task<MinecraftInstance> UpdateAsync(Guid instanceId, InstanceUpdateRequest request, CancellationToken cancellationToken = default);
+    Task<MinecraftInstance> UpdateAsync(
+        Guid instanceId,
+        InstanceUpdateRequest request,
+        CancellationToken cancellationToken = default);
 
     Task DeleteConfigurationAsync(Guid instanceId, CancellationToken cancellationToken = default);
 
@@ -24,6 +33,8 @@ public interface IInstanceWorkflowService
 
     Task SetStatusAsync(Guid instanceId, InstanceStatus status, CancellationToken cancellationToken = default);
 
-    /// <summary>Records now as the instance's LastPlayedAt.</summary>
+    /// <summary>
+    /// Records now as the instance's LastPlayedAt.
+    /// </summary>
     Task MarkPlayedAsync(Guid instanceId, CancellationToken cancellationToken = default);
 }

@@ -4,5 +4,7 @@ namespace NovaLauncher.Application.Interfaces;
 
 public interface IMinecraftVersionCatalogService
 {
-    Task<IReadOnlyList<MinecraftVersionOption>> GetVersionsAsync(bool includeSnapshots, CancellationToken cancellationToken = default);
+    Task<IReadOnlyList<MinecraftVersionOption>> GetVersionsAsync(
+        bool includeSnapshots,
+        CancellationToken cancellationToken = default);
 }

@@ -5,5 +5,8 @@ namespace NovaLauncher.Application.Interfaces;
 
 public interface IModLoaderCatalogService
 {
-    Task<IEnumerable<ModLoaderVersionOption>> GetCompatibleVersionsAsync(string minecraftVersion, LoaderType loaderType, CancellationToken cancellationToken = default);
+    Task<IEnumerable<ModLoaderVersionOption>> GetCompatibleVersionsAsync(
+        string minecraftVersion,
+        LoaderType loaderType,
+        CancellationToken cancellationToken = default);
 }

@@ -4,12 +4,18 @@ namespace NovaLauncher.Application.Interfaces;
 
 public interface IModrinthClient
 {
-    Task<ModrinthSearchResult> SearchProjectsAsync(ModrinthSearchRequest request, CancellationToken cancellationToken = default);
+    Task<ModrinthSearchResult> SearchProjectsAsync(
+        ModrinthSearchRequest request,
+        CancellationToken cancellationToken = default);
 
     Task<ModrinthProjectDetails> GetProjectAsync(string projectId, CancellationToken cancellationToken = default);
 
-    /// <summary>Every version of the project, newest first.</summary>
-    Task<IReadOnlyList<ModrinthProjectVersion>> GetProjectVersionsAsync(string projectId, CancellationToken cancellationToken = default);
+    /// <summary>
+    /// Every version of the project, newest first.
+    /// </summary>
+    Task<IReadOnlyList<ModrinthProjectVersion>> GetProjectVersionsAsync(
+        string projectId,
+        CancellationToken cancellationToken = default);
 
     /// <summary>
     /// The versions for a Minecraft version and a loader ("fabric", "forge", "iris", "minecraft"

@@ -12,9 +12,16 @@ public interface IPlayWorkflowService
 
     Task InstallSelectedAsync(IProgress<InstallProgress> progress, CancellationToken cancellationToken = default);
 
-    /// <summary>Backs up the worlds, then re-verifies every game file and downloads the missing or damaged ones.</summary>
+    /// <summary>
+    /// Backs up the worlds, then re-verifies every game file and downloads the missing or damaged ones.
+    /// </summary>
     Task RepairSelectedAsync(IProgress<InstallProgress> progress, CancellationToken cancellationToken = default);
 
-    /// <summary>Installs the selected instance if needed and starts it; returns once the game process runs.</summary>
-    Task LaunchSelectedAsync(IProgress<LaunchProgress> progress, MinecraftLaunchOptions options, CancellationToken cancellationToken = default);
+    /// <summary>
+    /// Installs the selected instance if needed and starts it; returns once the game process runs.
+    /// </summary>
+    Task LaunchSelectedAsync(
+        IProgress<LaunchProgress> progress,
+        MinecraftLaunchOptions options,
+        CancellationToken cancellationToken = default);
 }

@@ -1,3 +1,8 @@
 namespace NovaLauncher.Application.Models;
 
-public sealed record InstalledWorldSummary(string FolderName, string Name, string DirectoryPath, long SizeBytes, DateTimeOffset LastModifiedAt);
+public sealed record InstalledWorldSummary(
+    string FolderName,
+    string Name,
+    string DirectoryPath,
+    long SizeBytes,
+    DateTimeOffset LastModifiedAt);

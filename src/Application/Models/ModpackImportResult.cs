@@ -2,4 +2,7 @@ using NovaLauncher.Domain.Entities;
 
 namespace NovaLauncher.Application.Models;
 
-public sealed record ModpackImportResult(Modpack Modpack, IReadOnlyList<string> ImportedFiles, IReadOnlyList<string> DownloadedFiles);
+public sealed record ModpackImportResult(
+    Modpack Modpack,
+    IReadOnlyList<string> ImportedFiles,
+    IReadOnlyList<string> DownloadedFiles);

@@ -1,3 +1,6 @@
 namespace NovaLauncher.Application.Models;
 
-public sealed record ModpackRollbackResult(Guid ModpackId, IReadOnlyList<string> RestoredFiles, IReadOnlyList<string> DeletedFiles);
+public sealed record ModpackRollbackResult(
+    Guid ModpackId,
+    IReadOnlyList<string> RestoredFiles,
+    IReadOnlyList<string> DeletedFiles);

@@ -1,3 +1,7 @@
 namespace NovaLauncher.Application.Models;
 
-public sealed record PendingLauncherUpdate(string Version, string CurrentVersion, string ReleaseNotes, string ReleaseNotesUrl);
+public sealed record PendingLauncherUpdate(
+    string Version,
+    string CurrentVersion,
+    string ReleaseNotes,
+    string ReleaseNotesUrl);

@@ -22,9 +22,13 @@ public sealed class MinecraftAccount
 
     public DateTimeOffset? TokenExpiresAt { get; set; }
 
-    /// <summary>The Minecraft access token given to the game (Microsoft accounts only).</summary>
+    /// <summary>
+    /// The Minecraft access token given to the game (Microsoft accounts only).
+    /// </summary>
     public string? AccessToken { get; set; }
 
-    /// <summary>The Microsoft refresh token that renews <see cref="AccessToken" />.</summary>
+    /// <summary>
+    /// The Microsoft refresh token that renews <see cref="AccessToken" />.
+    /// </summary>
     public string? RefreshToken { get; set; }
 }

@@ -10,7 +10,9 @@ public sealed record GameLibrary
 
     public LibraryDownloads? Downloads { get; init; }
 
-    /// <summary>Maven repository base url (loader profiles); the file path comes from the name.</summary>
+    /// <summary>
+    /// Maven repository base url (loader profiles); the file path comes from the name.
+    /// </summary>
     public string? Url { get; init; }
 
     public string? Sha1 { get; init; }
@@ -19,7 +21,9 @@ public sealed record GameLibrary
 
     public List<LaunchRule>? Rules { get; init; }
 
-    /// <summary>OS name (windows, linux, osx) → classifier, e.g. "natives-windows-${arch}".</summary>
+    /// <summary>
+    /// OS name (windows, linux, osx) → classifier, e.g. "natives-windows-${arch}".
+    /// </summary>
     public Dictionary<string, string>? Natives { get; init; }
 
     public LibraryExtract? Extract { get; init; }
@@ -34,7 +38,9 @@ public sealed record LibraryDownloads
 
 public sealed record LibraryExtract(List<string>? Exclude);
 
-/// <summary>"allow" or "disallow" when the OS and the features match.</summary>
+/// <summary>
+/// "allow" or "disallow" when the OS and the features match.
+/// </summary>
 public sealed record LaunchRule(string Action, OsRule? Os = null, Dictionary<string, bool>? Features = null);
 
 public sealed record OsRule(string? Name = null, string? Arch = null, string? Version = null);

@@ -14,7 +14,9 @@ public sealed record GameVersion
 
     public string? MainClass { get; init; }
 
-    /// <summary>The game arguments of versions before 1.13, one space-separated string.</summary>
+    /// <summary>
+    /// The game arguments of versions before 1.13, one space-separated string.
+    /// </summary>
     public string? MinecraftArguments { get; init; }
 
     public GameArguments? Arguments { get; init; }
@@ -37,7 +39,9 @@ public sealed record GameArguments
     public List<GameArgument> Jvm { get; init; } = [];
 }
 
-/// <summary>One entry of arguments.game/jvm: a plain string, or values that apply when the rules allow.</summary>
+/// <summary>
+/// One entry of arguments.game/jvm: a plain string, or values that apply when the rules allow.
+/// </summary>
 public sealed record GameArgument(IReadOnlyList<string> Values, IReadOnlyList<LaunchRule>? Rules = null);
 
 public sealed record DownloadInfo
@@ -64,7 +68,9 @@ public sealed record AssetIndexInfo
 
 public sealed record JavaVersionInfo(int MajorVersion);
 
-/// <summary>assets/indexes/{id}.json: object name → hash and size.</summary>
+/// <summary>
+/// assets/indexes/{id}.json: object name → hash and size.
+/// </summary>
 public sealed record AssetIndexDocument(Dictionary<string, AssetObject> Objects);
 
 public sealed record AssetObject(string Hash, long Size);

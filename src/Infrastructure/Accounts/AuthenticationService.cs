@@ -65,7 +65,9 @@ public sealed partial class AuthenticationService(
         }, cancellationToken).ConfigureAwait(false);
     }
 
-    public async Task<MinecraftAccount> SignInWithMicrosoftAsync(Func<DeviceCodeInfo, Task> showCode, CancellationToken cancellationToken = default)
+    public async Task<MinecraftAccount> SignInWithMicrosoftAsync(
+        Func<DeviceCodeInfo, Task> showCode,
+        CancellationToken cancellationToken = default)
     {
         var clientId = RequireClientId();
         var authority = options.Value.MicrosoftAuthorityUrl.TrimEnd('/');
@@ -138,7 +140,9 @@ public sealed partial class AuthenticationService(
             return removed is not null;
         }, cancellationToken);
 
-    public async Task<MinecraftAccount> GetLaunchAccountAsync(Guid? accountId, CancellationToken cancellationToken = default)
+    public async Task<MinecraftAccount> GetLaunchAccountAsync(
+        Guid? accountId,
+        CancellationToken cancellationToken = default)
     {
         var accounts = await GetAccountsAsync(cancellationToken).ConfigureAwait(false);
         var account = accountId is { } id
@@ -190,7 +194,10 @@ public sealed partial class AuthenticationService(
         return await SaveSignedInAsync(renewed, cancellationToken).ConfigureAwait(false);
     }
 
-    private async Task<MinecraftAccount> SignInToMinecraftAsync(string microsoftToken, string? refreshToken, CancellationToken cancellationToken)
+    private async Task<MinecraftAccount> SignInToMinecraftAsync(
+        string microsoftToken,
+        string? refreshToken,
+        CancellationToken cancellationToken)
     {
         var settings = options.Value;
         var xbox = await PostJsonAsync(settings.XboxUserAuthUrl, new
@@ -295,20 +302,28 @@ public sealed partial class AuthenticationService(
             ? throw new InvalidOperationException("Microsoft sign-in is not configured.")
             : options.Value.MicrosoftClientId;
 
-    private async Task<(HttpStatusCode Status, JsonElement Body)> PostFormAsync(string url, Dictionary<string, string> fields, CancellationToken cancellationToken)
+    private async Task<(HttpStatusCode Status, JsonElement Body)> PostFormAsync(
+        string url,
+        Dictionary<string, string> fields,
+        CancellationToken cancellationToken)
     {
         using var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = new FormUrlEncodedContent(fields) };
         return await SendAsync(request, cancellationToken).ConfigureAwait(false);
     }
 
-    private async Task<(HttpStatusCode Status, JsonElement Body)> PostJsonAsync(string url, object body, CancellationToken cancellationToken)
+    private async Task<(HttpStatusCode Status, JsonElement Body)> PostJsonAsync(
+        string url,
+        object body,
+        CancellationToken cancellationToken)
     {
         // The Xbox services expect the property names exactly as written (PascalCase).
         using var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = JsonContent.Create(body, options: PlainJson) };
         return await SendAsync(request, cancellationToken).ConfigureAwait(false);
     }
 
-    private async Task<(HttpStatusCode Status, JsonElement Body)> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+    private async Task<(HttpStatusCode Status, JsonElement Body)> SendAsync(
+        HttpRequestMessage request,
+        CancellationToken cancellationToken)
     {
         request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
         using var response = await httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);

@@ -16,7 +16,9 @@ public sealed class CommunityProjectSearchService(
     ICurseForgeClient curseForgeClient,
     IOptions<LauncherOptions> options) : ICommunityProjectSearchService
 {
-    public async Task<CommunityProjectSearchResult> SearchAsync(CommunityProjectSearchRequest request, CancellationToken cancellationToken = default)
+    public async Task<CommunityProjectSearchResult> SearchAsync(
+        CommunityProjectSearchRequest request,
+        CancellationToken cancellationToken = default)
     {
         var offset = Math.Max(0, request.Offset);
         var limit = Math.Max(1, request.Limit);
@@ -80,7 +82,11 @@ public sealed class CommunityProjectSearchService(
     /// The host and host-local index of each merged position in [offset, offset + limit): pairs
     /// alternate while both hosts have hits, then the longer list continues alone.
     /// </summary>
-    private static IEnumerable<(CommunityProjectSource Source, int Index)> MergedPositions(int offset, int limit, int modrinthTotal, int curseForgeTotal)
+    private static IEnumerable<(CommunityProjectSource Source, int Index)> MergedPositions(
+        int offset,
+        int limit,
+        int modrinthTotal,
+        int curseForgeTotal)
     {
         var paired = Math.Min(modrinthTotal, curseForgeTotal);
         for (var position = offset; position < offset + limit && position < modrinthTotal + curseForgeTotal; position++)
@@ -112,7 +118,11 @@ public sealed class CommunityProjectSearchService(
         return await fetch(indexes[0], indexes.Count).ConfigureAwait(false) ?? page;
     }
 
-    private async Task<HostPage?> SearchModrinthAsync(CommunityProjectSearchRequest request, int offset, int limit, CancellationToken cancellationToken)
+    private async Task<HostPage?> SearchModrinthAsync(
+        CommunityProjectSearchRequest request,
+        int offset,
+        int limit,
+        CancellationToken cancellationToken)
     {
         var result = await modrinthClient.SearchProjectsAsync(
                 new ModrinthSearchRequest(
@@ -142,14 +152,20 @@ public sealed class CommunityProjectSearchService(
         return new HostPage(offset, hits, result.TotalHits);
     }
 
-    private async Task<HostPage?> SearchCurseForgeAsync(CommunityProjectSearchRequest request, int offset, int limit, CancellationToken cancellationToken)
+    private async Task<HostPage?> SearchCurseForgeAsync(
+        CommunityProjectSearchRequest request,
+        int offset,
+        int limit,
+        CancellationToken cancellationToken)
     {
         var result = await curseForgeClient.SearchProjectsAsync(request with { Offset = offset, Limit = limit }, cancellationToken)
             .ConfigureAwait(false);
         return new HostPage(offset, result.Hits, result.TotalHits);
     }
 
-    private static async Task<(HostPage? Page, Exception? Error)> CatchAsync(Task<HostPage?> search, CancellationToken cancellationToken)
+    private static async Task<(HostPage? Page, Exception? Error)> CatchAsync(
+        Task<HostPage?> search,
+        CancellationToken cancellationToken)
     {
         try
         {

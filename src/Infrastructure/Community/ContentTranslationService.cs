@@ -11,7 +11,10 @@ namespace NovaLauncher.Infrastructure.Community;
 /// </summary>
 public sealed class ContentTranslationService(HttpClient httpClient, IOptions<LauncherOptions> options) : IContentTranslationService
 {
-    public async Task<string> TranslateAsync(string text, string targetLanguage, CancellationToken cancellationToken = default)
+    public async Task<string> TranslateAsync(
+        string text,
+        string targetLanguage,
+        CancellationToken cancellationToken = default)
     {
         using var response = await httpClient.PostAsJsonAsync(
                 options.Value.TranslationUrl,

@@ -20,7 +20,9 @@ public sealed class CurseForgeClient(HttpClient httpClient, IOptions<LauncherOpt
 
     private string BaseUrl => options.Value.CurseForgeApiUrl.TrimEnd('/');
 
-    public async Task<CurseForgeProjectSummary> GetProjectAsync(int modId, CancellationToken cancellationToken = default)
+    public async Task<CurseForgeProjectSummary> GetProjectAsync(
+        int modId,
+        CancellationToken cancellationToken = default)
     {
         var mod = (await GetAsync<DataResponse<ModResponse>>($"{BaseUrl}/mods/{modId}", cancellationToken).ConfigureAwait(false)).Data;
         string? body;
@@ -48,7 +50,9 @@ public sealed class CurseForgeClient(HttpClient httpClient, IOptions<LauncherOpt
             (mod.Screenshots ?? []).Select(image => new CurseForgeProjectImage(image.Title, image.Description, image.Url, image.ThumbnailUrl)).ToList());
     }
 
-    public async Task<CommunityProjectSearchResult> SearchProjectsAsync(CommunityProjectSearchRequest request, CancellationToken cancellationToken = default)
+    public async Task<CommunityProjectSearchResult> SearchProjectsAsync(
+        CommunityProjectSearchRequest request,
+        CancellationToken cancellationToken = default)
     {
         var classId = ToClassId(request.ProjectType);
         var url = $"{BaseUrl}/mods/search?gameId={MinecraftGameId}&classId={classId}" +
@@ -208,7 +212,9 @@ public sealed class CurseForgeClient(HttpClient httpClient, IOptions<LauncherOpt
         _ => null
     };
 
-    /// <summary>CurseForge sort fields: 2 popularity, 3 last updated, 6 total downloads, 11 released date.</summary>
+    /// <summary>
+    /// CurseForge sort fields: 2 popularity, 3 last updated, 6 total downloads, 11 released date.
+    /// </summary>
     private static int ToSortField(string? sort) => sort switch
     {
         "downloads" => 6,

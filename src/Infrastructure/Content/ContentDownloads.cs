@@ -3,11 +3,18 @@ using NovaLauncher.Infrastructure.Downloads;
 
 namespace NovaLauncher.Infrastructure.Content;
 
-/// <summary>Steps shared by the mod, resource pack and shader pack installers.</summary>
+/// <summary>
+/// Steps shared by the mod, resource pack and shader pack installers.
+/// </summary>
 internal static class ContentDownloads
 {
-    /// <summary>The newest version with a file for the Minecraft version (and the loader, when given).</summary>
-    public static ModrinthProjectVersion? NewestCompatible(IEnumerable<ModrinthProjectVersion> versions, string minecraftVersion, string? loader) =>
+    /// <summary>
+    /// The newest version with a file for the Minecraft version (and the loader, when given).
+    /// </summary>
+    public static ModrinthProjectVersion? NewestCompatible(
+        IEnumerable<ModrinthProjectVersion> versions,
+        string minecraftVersion,
+        string? loader) =>
         versions
             .Where(version => version.PrimaryFile is not null
                 && version.GameVersions.Contains(minecraftVersion, StringComparer.OrdinalIgnoreCase)
@@ -21,9 +28,13 @@ internal static class ContentDownloads
             .OrderByDescending(file => file.FileDate)
             .FirstOrDefault();
 
-    public static bool SameText(string? left, string? right) => string.Equals(left, right, StringComparison.OrdinalIgnoreCase);
+    public static bool SameText(
+        string? left,
+        string? right) => string.Equals(left, right, StringComparison.OrdinalIgnoreCase);
 
-    /// <summary>A file name from a catalogue, refused when it would leave the target folder.</summary>
+    /// <summary>
+    /// A file name from a catalogue, refused when it would leave the target folder.
+    /// </summary>
     public static string SafeFileName(string fileName)
     {
         var name = Path.GetFileName(fileName);
@@ -32,7 +43,9 @@ internal static class ContentDownloads
             : name;
     }
 
-    /// <summary>Downloads one file of <paramref name="steps" /> through the queue, reporting it as step <paramref name="step" />.</summary>
+    /// <summary>
+    /// Downloads one file of <paramref name="steps" /> through the queue, reporting it as step <paramref name="step" />.
+    /// </summary>
     public static Task DownloadAsync(
         DownloadQueueService downloadQueue,
         string url,
@@ -63,7 +76,10 @@ internal static class ContentDownloads
             return true;
         }, cancellationToken);
 
-    public static async Task<T> LockedAsync<T>(this SemaphoreSlim gate, Func<Task<T>> action, CancellationToken cancellationToken)
+    public static async Task<T> LockedAsync<T>(
+        this SemaphoreSlim gate,
+        Func<Task<T>> action,
+        CancellationToken cancellationToken)
     {
         await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try

@@ -29,13 +29,19 @@ public sealed class ModInstallationService(
     private const string DisabledSuffix = ".disabled";
     private readonly SemaphoreSlim _gate = new(1, 1);
 
-    public async Task<IReadOnlyList<InstalledMod>> GetInstalledModsAsync(Guid instanceId, CancellationToken cancellationToken = default)
+    public async Task<IReadOnlyList<InstalledMod>> GetInstalledModsAsync(
+        Guid instanceId,
+        CancellationToken cancellationToken = default)
     {
         var instance = await instanceWorkflowService.GetByIdAsync(instanceId, cancellationToken).ConfigureAwait(false);
         return instance is null ? [] : await _gate.LockedAsync(() => ReadAsync(instance, cancellationToken), cancellationToken).ConfigureAwait(false);
     }
 
-    public Task<InstalledMod> InstallLocalFileAsync(MinecraftInstance instance, string filePath, IProgress<InstallProgress> progress, CancellationToken cancellationToken = default) =>
+    public Task<InstalledMod> InstallLocalFileAsync(
+        MinecraftInstance instance,
+        string filePath,
+        IProgress<InstallProgress> progress,
+        CancellationToken cancellationToken = default) =>
         _gate.LockedAsync(async () =>
         {
             if (!File.Exists(filePath))
@@ -71,10 +77,16 @@ public sealed class ModInstallationService(
             return mod;
         }, cancellationToken);
 
-    public Task<IReadOnlyList<InstalledModUpdateSummary>> CheckForUpdatesAsync(MinecraftInstance instance, CancellationToken cancellationToken = default) =>
+    public Task<IReadOnlyList<InstalledModUpdateSummary>> CheckForUpdatesAsync(
+        MinecraftInstance instance,
+        CancellationToken cancellationToken = default) =>
         _gate.LockedAsync(() => CheckCoreAsync(instance, cancellationToken), cancellationToken);
 
-    public Task<InstalledMod> UpdateAsync(MinecraftInstance instance, Guid installedModId, IProgress<InstallProgress> progress, CancellationToken cancellationToken = default) =>
+    public Task<InstalledMod> UpdateAsync(
+        MinecraftInstance instance,
+        Guid installedModId,
+        IProgress<InstallProgress> progress,
+        CancellationToken cancellationToken = default) =>
         _gate.LockedAsync(async () =>
         {
             var records = await ReadAsync(instance, cancellationToken).ConfigureAwait(false);
@@ -83,7 +95,10 @@ public sealed class ModInstallationService(
             return await UpdateCoreAsync(instance, records, mod, progress, cancellationToken).ConfigureAwait(false);
         }, cancellationToken);
 
-    public Task<ModInstallResult> UpdateAllAsync(MinecraftInstance instance, IProgress<InstallProgress> progress, CancellationToken cancellationToken = default) =>
+    public Task<ModInstallResult> UpdateAllAsync(
+        MinecraftInstance instance,
+        IProgress<InstallProgress> progress,
+        CancellationToken cancellationToken = default) =>
         _gate.LockedAsync(async () =>
         {
             var updates = await CheckCoreAsync(instance, cancellationToken).ConfigureAwait(false);
@@ -130,7 +145,12 @@ public sealed class ModInstallationService(
             await store.WriteAsync(records, CancellationToken.None).ConfigureAwait(false);
         }, cancellationToken);
 
-    public Task<ModInstallResult> InstallFromCurseForgeAsync(MinecraftInstance instance, string projectId, string projectTitle, IProgress<InstallProgress> progress, CancellationToken cancellationToken = default) =>
+    public Task<ModInstallResult> InstallFromCurseForgeAsync(
+        MinecraftInstance instance,
+        string projectId,
+        string projectTitle,
+        IProgress<InstallProgress> progress,
+        CancellationToken cancellationToken = default) =>
         _gate.LockedAsync(async () =>
         {
             if (!int.TryParse(projectId, NumberStyles.None, CultureInfo.InvariantCulture, out var modId))
@@ -144,7 +164,11 @@ public sealed class ModInstallationService(
             return new ModInstallResult(await InstallPlanAsync(instance, records, plan, progress, cancellationToken).ConfigureAwait(false));
         }, cancellationToken);
 
-    public Task<ModInstallResult> InstallFromModrinthAsync(MinecraftInstance instance, string slug, IProgress<InstallProgress> progress, CancellationToken cancellationToken = default) =>
+    public Task<ModInstallResult> InstallFromModrinthAsync(
+        MinecraftInstance instance,
+        string slug,
+        IProgress<InstallProgress> progress,
+        CancellationToken cancellationToken = default) =>
         _gate.LockedAsync(async () =>
         {
             var records = await ReadAsync(instance, cancellationToken).ConfigureAwait(false);
@@ -153,7 +177,9 @@ public sealed class ModInstallationService(
             return new ModInstallResult(await InstallPlanAsync(instance, records, plan, progress, cancellationToken).ConfigureAwait(false));
         }, cancellationToken);
 
-    private async Task<IReadOnlyList<InstalledModUpdateSummary>> CheckCoreAsync(MinecraftInstance instance, CancellationToken cancellationToken)
+    private async Task<IReadOnlyList<InstalledModUpdateSummary>> CheckCoreAsync(
+        MinecraftInstance instance,
+        CancellationToken cancellationToken)
     {
         var updates = new List<InstalledModUpdateSummary>();
         foreach (var mod in await ReadAsync(instance, cancellationToken).ConfigureAwait(false))
@@ -188,7 +214,12 @@ public sealed class ModInstallationService(
         return updates;
     }
 
-    private async Task<InstalledMod> UpdateCoreAsync(MinecraftInstance instance, List<InstalledMod> records, InstalledMod mod, IProgress<InstallProgress> progress, CancellationToken cancellationToken)
+    private async Task<InstalledMod> UpdateCoreAsync(
+        MinecraftInstance instance,
+        List<InstalledMod> records,
+        InstalledMod mod,
+        IProgress<InstallProgress> progress,
+        CancellationToken cancellationToken)
     {
         var plan = new List<PlannedMod>();
         if (!string.IsNullOrWhiteSpace(mod.ModrinthProjectId))
@@ -363,14 +394,20 @@ public sealed class ModInstallationService(
         }
     }
 
-    private async Task<ModrinthProjectVersion?> NewestModrinthAsync(MinecraftInstance instance, string projectId, CancellationToken cancellationToken)
+    private async Task<ModrinthProjectVersion?> NewestModrinthAsync(
+        MinecraftInstance instance,
+        string projectId,
+        CancellationToken cancellationToken)
     {
         var loader = RequireLoader(instance);
         var versions = await modrinthClient.GetProjectVersionsAsync(projectId, instance.MinecraftVersion, loader, cancellationToken).ConfigureAwait(false);
         return ContentDownloads.NewestCompatible(versions, instance.MinecraftVersion, loader);
     }
 
-    private async Task<CurseForgeFile?> NewestCurseForgeAsync(MinecraftInstance instance, int modId, CancellationToken cancellationToken)
+    private async Task<CurseForgeFile?> NewestCurseForgeAsync(
+        MinecraftInstance instance,
+        int modId,
+        CancellationToken cancellationToken)
     {
         RequireLoader(instance);
         var files = await curseForgeClient.GetFilesAsync(modId, instance.MinecraftVersion, instance.LoaderType, cancellationToken).ConfigureAwait(false);
@@ -382,7 +419,9 @@ public sealed class ModInstallationService(
             ? throw new InvalidOperationException("Mods need a Fabric, Forge, NeoForge or Quilt instance.")
             : instance.LoaderType.ToString().ToLowerInvariant();
 
-    /// <summary>Name and version from fabric.mod.json or (neo)forge mods.toml; null when the jar has none.</summary>
+    /// <summary>
+    /// Name and version from fabric.mod.json or (neo)forge mods.toml; null when the jar has none.
+    /// </summary>
     private static (string? Name, string? Version) ReadJarMetadata(string jarPath)
     {
         ZipArchive archive;
@@ -431,7 +470,9 @@ public sealed class ModInstallationService(
     private static string? Usable(string? value) =>
         string.IsNullOrWhiteSpace(value) || value.Contains("${", StringComparison.Ordinal) ? null : value.Trim();
 
-    private async Task<(JsonFileStore<List<InstalledMod>> Store, List<InstalledMod> Records, InstalledMod Mod)> FindAsync(Guid installedModId, CancellationToken cancellationToken)
+    private async Task<(JsonFileStore<List<InstalledMod>> Store, List<InstalledMod> Records, InstalledMod Mod)> FindAsync(
+        Guid installedModId,
+        CancellationToken cancellationToken)
     {
         var instancesDirectory = appDataService.Paths.InstancesDirectory;
         var files = Directory.Exists(instancesDirectory)
@@ -453,7 +494,9 @@ public sealed class ModInstallationService(
     private static JsonFileStore<List<InstalledMod>> Store(MinecraftInstance instance) =>
         new(Path.Combine(Path.GetDirectoryName(instance.GameDirectory)!, RecordsFileName));
 
-    private static async Task<List<InstalledMod>> ReadAsync(MinecraftInstance instance, CancellationToken cancellationToken) =>
+    private static async Task<List<InstalledMod>> ReadAsync(
+        MinecraftInstance instance,
+        CancellationToken cancellationToken) =>
         await Store(instance).ReadAsync(cancellationToken).ConfigureAwait(false) ?? [];
 
     private static Task WriteAsync(MinecraftInstance instance, List<InstalledMod> records) =>

@@ -22,8 +22,12 @@ internal sealed class PackInstaller(
 {
     private readonly SemaphoreSlim _gate = new(1, 1);
 
-    /// <summary>The recorded packs still on disk, then the untracked .zip files and folders as local packs.</summary>
-    public Task<List<InstalledResourcePackSummary>> ListAsync(MinecraftInstance instance, CancellationToken cancellationToken) =>
+    /// <summary>
+    /// The recorded packs still on disk, then the untracked .zip files and folders as local packs.
+    /// </summary>
+    public Task<List<InstalledResourcePackSummary>> ListAsync(
+        MinecraftInstance instance,
+        CancellationToken cancellationToken) =>
         _gate.LockedAsync(async () =>
         {
             var folder = PackDirectory(instance);
@@ -45,17 +49,34 @@ internal sealed class PackInstaller(
             return packs;
         }, cancellationToken);
 
-    /// <summary>Each catalogue pack whose newest compatible version differs from the installed one.</summary>
-    public Task<List<(InstalledResourcePackSummary Pack, string LatestId, string LatestNumber)>> CheckAsync(MinecraftInstance instance, CancellationToken cancellationToken) =>
+    /// <summary>
+    /// Each catalogue pack whose newest compatible version differs from the installed one.
+    /// </summary>
+    public Task<List<(InstalledResourcePackSummary Pack, string LatestId, string LatestNumber)>> CheckAsync(
+        MinecraftInstance instance,
+        CancellationToken cancellationToken) =>
         _gate.LockedAsync(() => CheckCoreAsync(instance, cancellationToken), cancellationToken);
 
-    public Task<InstalledResourcePackSummary> InstallFromModrinthAsync(MinecraftInstance instance, string slug, IProgress<InstallProgress> progress, CancellationToken cancellationToken) =>
+    public Task<InstalledResourcePackSummary> InstallFromModrinthAsync(
+        MinecraftInstance instance,
+        string slug,
+        IProgress<InstallProgress> progress,
+        CancellationToken cancellationToken) =>
         _gate.LockedAsync(() => InstallModrinthCoreAsync(instance, slug, progress, cancellationToken), cancellationToken);
 
-    public Task<InstalledResourcePackSummary> InstallFromCurseForgeAsync(MinecraftInstance instance, string projectId, string title, IProgress<InstallProgress> progress, CancellationToken cancellationToken) =>
+    public Task<InstalledResourcePackSummary> InstallFromCurseForgeAsync(
+        MinecraftInstance instance,
+        string projectId,
+        string title,
+        IProgress<InstallProgress> progress,
+        CancellationToken cancellationToken) =>
         _gate.LockedAsync(() => InstallCurseForgeCoreAsync(instance, projectId, title, progress, cancellationToken), cancellationToken);
 
-    public Task<InstalledResourcePackSummary> UpdateAsync(MinecraftInstance instance, string fileName, IProgress<InstallProgress> progress, CancellationToken cancellationToken) =>
+    public Task<InstalledResourcePackSummary> UpdateAsync(
+        MinecraftInstance instance,
+        string fileName,
+        IProgress<InstallProgress> progress,
+        CancellationToken cancellationToken) =>
         _gate.LockedAsync(async () =>
         {
             var pack = (await ReadAsync(instance, cancellationToken).ConfigureAwait(false)).FirstOrDefault(record => SameText(record.FileName, fileName))
@@ -63,7 +84,10 @@ internal sealed class PackInstaller(
             return await UpdateCoreAsync(instance, pack, progress, cancellationToken).ConfigureAwait(false);
         }, cancellationToken);
 
-    public Task<List<InstalledResourcePackSummary>> UpdateAllAsync(MinecraftInstance instance, IProgress<InstallProgress> progress, CancellationToken cancellationToken) =>
+    public Task<List<InstalledResourcePackSummary>> UpdateAllAsync(
+        MinecraftInstance instance,
+        IProgress<InstallProgress> progress,
+        CancellationToken cancellationToken) =>
         _gate.LockedAsync(async () =>
         {
             var updated = new List<InstalledResourcePackSummary>();
@@ -75,7 +99,9 @@ internal sealed class PackInstaller(
             return updated;
         }, cancellationToken);
 
-    private async Task<List<(InstalledResourcePackSummary Pack, string LatestId, string LatestNumber)>> CheckCoreAsync(MinecraftInstance instance, CancellationToken cancellationToken)
+    private async Task<List<(InstalledResourcePackSummary Pack, string LatestId, string LatestNumber)>> CheckCoreAsync(
+        MinecraftInstance instance,
+        CancellationToken cancellationToken)
     {
         var updates = new List<(InstalledResourcePackSummary, string, string)>();
         foreach (var pack in await ReadAsync(instance, cancellationToken).ConfigureAwait(false))
@@ -101,7 +127,11 @@ internal sealed class PackInstaller(
         return updates;
     }
 
-    private async Task<InstalledResourcePackSummary> UpdateCoreAsync(MinecraftInstance instance, InstalledResourcePackSummary pack, IProgress<InstallProgress> progress, CancellationToken cancellationToken)
+    private async Task<InstalledResourcePackSummary> UpdateCoreAsync(
+        MinecraftInstance instance,
+        InstalledResourcePackSummary pack,
+        IProgress<InstallProgress> progress,
+        CancellationToken cancellationToken)
     {
         if (!string.IsNullOrWhiteSpace(pack.ModrinthProjectId))
         {
@@ -116,7 +146,11 @@ internal sealed class PackInstaller(
         throw new InvalidOperationException($"{pack.FileName} was not installed from a catalogue.");
     }
 
-    private async Task<InstalledResourcePackSummary> InstallModrinthCoreAsync(MinecraftInstance instance, string slug, IProgress<InstallProgress> progress, CancellationToken cancellationToken)
+    private async Task<InstalledResourcePackSummary> InstallModrinthCoreAsync(
+        MinecraftInstance instance,
+        string slug,
+        IProgress<InstallProgress> progress,
+        CancellationToken cancellationToken)
     {
         var project = await modrinthClient.GetProjectAsync(slug, cancellationToken).ConfigureAwait(false);
         var version = await NewestModrinthAsync(instance, project.ProjectId, cancellationToken).ConfigureAwait(false)
@@ -127,7 +161,12 @@ internal sealed class PackInstaller(
         return await PlaceAsync(instance, pack, file.Url, file.Sha1, progress, cancellationToken).ConfigureAwait(false);
     }
 
-    private async Task<InstalledResourcePackSummary> InstallCurseForgeCoreAsync(MinecraftInstance instance, string projectId, string title, IProgress<InstallProgress> progress, CancellationToken cancellationToken)
+    private async Task<InstalledResourcePackSummary> InstallCurseForgeCoreAsync(
+        MinecraftInstance instance,
+        string projectId,
+        string title,
+        IProgress<InstallProgress> progress,
+        CancellationToken cancellationToken)
     {
         if (curseForgeClient is null || !int.TryParse(projectId, NumberStyles.None, CultureInfo.InvariantCulture, out var modId))
         {
@@ -142,7 +181,9 @@ internal sealed class PackInstaller(
         return await PlaceAsync(instance, pack, url, file.Sha1, progress, cancellationToken).ConfigureAwait(false);
     }
 
-    /// <summary>Downloads the pack, then replaces the record (and file) of the same project or file name.</summary>
+    /// <summary>
+    /// Downloads the pack, then replaces the record (and file) of the same project or file name.
+    /// </summary>
     private async Task<InstalledResourcePackSummary> PlaceAsync(
         MinecraftInstance instance,
         InstalledResourcePackSummary pack,
@@ -175,13 +216,19 @@ internal sealed class PackInstaller(
         (pack.ModrinthProjectId is not null && SameText(record.ModrinthProjectId, pack.ModrinthProjectId))
         || (pack.CurseForgeProjectId is not null && record.CurseForgeProjectId == pack.CurseForgeProjectId);
 
-    private async Task<ModrinthProjectVersion?> NewestModrinthAsync(MinecraftInstance instance, string projectId, CancellationToken cancellationToken)
+    private async Task<ModrinthProjectVersion?> NewestModrinthAsync(
+        MinecraftInstance instance,
+        string projectId,
+        CancellationToken cancellationToken)
     {
         var versions = await modrinthClient.GetProjectVersionsAsync(projectId, instance.MinecraftVersion, null, cancellationToken).ConfigureAwait(false);
         return ContentDownloads.NewestCompatible(versions, instance.MinecraftVersion, null);
     }
 
-    private async Task<CurseForgeFile?> NewestCurseForgeAsync(MinecraftInstance instance, int modId, CancellationToken cancellationToken)
+    private async Task<CurseForgeFile?> NewestCurseForgeAsync(
+        MinecraftInstance instance,
+        int modId,
+        CancellationToken cancellationToken)
     {
         var files = await curseForgeClient!.GetFilesAsync(modId, instance.MinecraftVersion, null, cancellationToken).ConfigureAwait(false);
         return ContentDownloads.NewestCompatible(files, instance.MinecraftVersion);
@@ -194,6 +241,8 @@ internal sealed class PackInstaller(
     private JsonFileStore<List<InstalledResourcePackSummary>> Store(MinecraftInstance instance) =>
         new(Path.Combine(Path.GetDirectoryName(instance.GameDirectory)!, recordsFileName));
 
-    private async Task<List<InstalledResourcePackSummary>> ReadAsync(MinecraftInstance instance, CancellationToken cancellationToken) =>
+    private async Task<List<InstalledResourcePackSummary>> ReadAsync(
+        MinecraftInstance instance,
+        CancellationToken cancellationToken) =>
         await Store(instance).ReadAsync(cancellationToken).ConfigureAwait(false) ?? [];
 }

@@ -21,7 +21,9 @@ public sealed partial class CrashRecoveryService(IInstanceBackupService backupSe
     private const string DisabledSuffix = ".disabled";
     private const string SafeModeFileName = "safe-mode.json";
 
-    /// <summary>Checked in order against the report text before its system details; the first match gives the summary.</summary>
+    /// <summary>
+    /// Checked in order against the report text before its system details; the first match gives the summary.
+    /// </summary>
     private static readonly (string Summary, string[] Markers)[] Classifications =
     [
         ("The JVM spent too much time collecting garbage. Lower Xms, increase Xmx carefully, or reduce heavy mods/resource packs.", ["GC overhead limit exceeded"]),
@@ -40,7 +42,9 @@ public sealed partial class CrashRecoveryService(IInstanceBackupService backupSe
 
     private static readonly string[] CrashLogMarkers = ["Game crashed", "Crash report saved to", "A fatal error has been detected"];
 
-    public async Task<CrashRecoveryState> GetStateAsync(MinecraftInstance instance, CancellationToken cancellationToken = default)
+    public async Task<CrashRecoveryState> GetStateAsync(
+        MinecraftInstance instance,
+        CancellationToken cancellationToken = default)
     {
         var report = await Task.Run(() => AnalyzeLatestReport(instance), cancellationToken).ConfigureAwait(false);
         var backups = await backupService.GetManagedBackupsAsync(instance.Id, cancellationToken).ConfigureAwait(false);
@@ -54,7 +58,10 @@ public sealed partial class CrashRecoveryService(IInstanceBackupService backupSe
         return new CrashRecoveryState(report.Info, suspect, canDisable, backups.Count);
     }
 
-    public async Task<CrashRecoveryResult> DisableSuspectedModAsync(MinecraftInstance instance, Guid reportId, CancellationToken cancellationToken = default)
+    public async Task<CrashRecoveryResult> DisableSuspectedModAsync(
+        MinecraftInstance instance,
+        Guid reportId,
+        CancellationToken cancellationToken = default)
     {
         var report = await Task.Run(() => AnalyzeLatestReport(instance), cancellationToken).ConfigureAwait(false);
         if (report is null || report.Info.Id != reportId)
@@ -76,7 +83,9 @@ public sealed partial class CrashRecoveryService(IInstanceBackupService backupSe
     /// Disables every enabled mod jar and records them in {instance folder}/safe-mode.json. With no
     /// enabled jar left, safe mode is already active and nothing changes.
     /// </summary>
-    public async Task<CrashRecoveryResult> EnableSafeModeAsync(MinecraftInstance instance, CancellationToken cancellationToken = default)
+    public async Task<CrashRecoveryResult> EnableSafeModeAsync(
+        MinecraftInstance instance,
+        CancellationToken cancellationToken = default)
     {
         var modsDirectory = Path.Combine(RequireGameDirectory(instance), "mods");
         var jars = Directory.Exists(modsDirectory) ? Directory.GetFiles(modsDirectory, "*.jar") : [];
@@ -94,7 +103,9 @@ public sealed partial class CrashRecoveryService(IInstanceBackupService backupSe
         return new CrashRecoveryResult("safe-mode", jars.Length, null, $"Safe mode enabled: {jars.Length} mod(s) disabled.");
     }
 
-    public async Task<CrashRecoveryResult> RestoreLatestBackupAsync(MinecraftInstance instance, CancellationToken cancellationToken = default)
+    public async Task<CrashRecoveryResult> RestoreLatestBackupAsync(
+        MinecraftInstance instance,
+        CancellationToken cancellationToken = default)
     {
         var backups = await backupService.GetManagedBackupsAsync(instance.Id, cancellationToken).ConfigureAwait(false);
         var latest = backups.OrderByDescending(backup => backup.CreatedAt).FirstOrDefault()
@@ -103,8 +114,13 @@ public sealed partial class CrashRecoveryService(IInstanceBackupService backupSe
         return new CrashRecoveryResult("restore-latest-backup", 0, null, $"Restored the backup from {latest.CreatedAt.LocalDateTime:g}.");
     }
 
-    /// <summary>Zips the latest report, logs/latest.log, the mod list and a summary of the instance.</summary>
-    public Task<CrashRecoveryResult> ExportDiagnosticsAsync(MinecraftInstance instance, string outputPath, CancellationToken cancellationToken = default) =>
+    /// <summary>
+    /// Zips the latest report, logs/latest.log, the mod list and a summary of the instance.
+    /// </summary>
+    public Task<CrashRecoveryResult> ExportDiagnosticsAsync(
+        MinecraftInstance instance,
+        string outputPath,
+        CancellationToken cancellationToken = default) =>
         Task.Run(() =>
         {
             var gameDirectory = RequireGameDirectory(instance);
@@ -299,7 +315,10 @@ public sealed partial class CrashRecoveryService(IInstanceBackupService backupSe
     /// Renames each jar to .jar.disabled and updates the instance's installed-mods.json records
     /// of those files, so the mods list shows them as disabled.
     /// </summary>
-    private static async Task DisableJarsAsync(MinecraftInstance instance, IReadOnlyList<string> jars, CancellationToken cancellationToken)
+    private static async Task DisableJarsAsync(
+        MinecraftInstance instance,
+        IReadOnlyList<string> jars,
+        CancellationToken cancellationToken)
     {
         var renamed = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (var jar in jars)

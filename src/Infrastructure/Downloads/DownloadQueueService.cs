@@ -43,7 +43,9 @@ public sealed class DownloadQueueService(HttpClient httpClient, ILogger<Download
         await entry.Completion.Task.ConfigureAwait(false);
     }
 
-    public Task<IReadOnlyList<DownloadQueueItem>> GetRecentAsync(int count, CancellationToken cancellationToken = default)
+    public Task<IReadOnlyList<DownloadQueueItem>> GetRecentAsync(
+        int count,
+        CancellationToken cancellationToken = default)
     {
         lock (_gate)
         {
@@ -278,7 +280,12 @@ public sealed class DownloadQueueService(HttpClient httpClient, ILogger<Download
 
     private static TaskCompletionSource NewCompletion() => new(TaskCreationOptions.RunContinuationsAsynchronously);
 
-    private sealed class Entry(Guid id, string url, string destinationPath, string? sha1, IProgress<DownloadProgress>? progress)
+    private sealed class Entry(
+        Guid id,
+        string url,
+        string destinationPath,
+        string? sha1,
+        IProgress<DownloadProgress>? progress)
     {
         public Guid Id { get; } = id;
         public string Url { get; } = url;

@@ -5,7 +5,9 @@ namespace NovaLauncher.Infrastructure.Files;
 /// </summary>
 internal static class FileSystemHelpers
 {
-    /// <summary>Deletes a folder and everything in it; a missing folder is left as it is.</summary>
+    /// <summary>
+    /// Deletes a folder and everything in it; a missing folder is left as it is.
+    /// </summary>
     public static void DeleteDirectory(string path)
     {
         if (!Directory.Exists(path))

@@ -21,7 +21,9 @@ public sealed class InstanceBackupService(IAppDataService appDataService) : IIns
     public string GetBackupDirectory(Guid instanceId) =>
         Path.Combine(appDataService.Paths.RootDirectory, "backups", instanceId.ToString("N"));
 
-    public async Task<IReadOnlyList<ManagedInstanceBackup>> GetManagedBackupsAsync(Guid instanceId, CancellationToken cancellationToken = default)
+    public async Task<IReadOnlyList<ManagedInstanceBackup>> GetManagedBackupsAsync(
+        Guid instanceId,
+        CancellationToken cancellationToken = default)
     {
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
@@ -68,7 +70,10 @@ public sealed class InstanceBackupService(IAppDataService appDataService) : IIns
         }
     }
 
-    public async Task<ManagedInstanceBackup?> CreateWorldBackupAsync(MinecraftInstance instance, string reason, CancellationToken cancellationToken = default)
+    public async Task<ManagedInstanceBackup?> CreateWorldBackupAsync(
+        MinecraftInstance instance,
+        string reason,
+        CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(instance);
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
@@ -87,7 +92,10 @@ public sealed class InstanceBackupService(IAppDataService appDataService) : IIns
     /// zip replaces the same-named folder in saves, other worlds stay. The current worlds are
     /// backed up first with the reason "before restore".
     /// </summary>
-    public async Task RestoreManagedBackupAsync(ManagedInstanceBackup backup, MinecraftInstance instance, CancellationToken cancellationToken = default)
+    public async Task RestoreManagedBackupAsync(
+        ManagedInstanceBackup backup,
+        MinecraftInstance instance,
+        CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(backup);
         ArgumentNullException.ThrowIfNull(instance);
@@ -147,7 +155,10 @@ public sealed class InstanceBackupService(IAppDataService appDataService) : IIns
         }
     }
 
-    private async Task<ManagedInstanceBackup?> CreateWorldBackupCoreAsync(MinecraftInstance instance, string reason, CancellationToken cancellationToken)
+    private async Task<ManagedInstanceBackup?> CreateWorldBackupCoreAsync(
+        MinecraftInstance instance,
+        string reason,
+        CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
         if (string.IsNullOrWhiteSpace(instance.GameDirectory))
@@ -205,7 +216,11 @@ public sealed class InstanceBackupService(IAppDataService appDataService) : IIns
         return new ManagedInstanceBackup(filePath, storedReason, new FileInfo(filePath).Length, createdAt);
     }
 
-    private static async Task WriteZipAsync(string zipPath, string savesDirectory, string[] worlds, CancellationToken cancellationToken)
+    private static async Task WriteZipAsync(
+        string zipPath,
+        string savesDirectory,
+        string[] worlds,
+        CancellationToken cancellationToken)
     {
         await using var output = new FileStream(zipPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920, useAsync: true);
         using var archive = new ZipArchive(output, ZipArchiveMode.Create);
@@ -267,7 +282,9 @@ public sealed class InstanceBackupService(IAppDataService appDataService) : IIns
         }
     }
 
-    private static async Task<List<BackupIndexEntry>> ReadIndexAsync(string directory, CancellationToken cancellationToken)
+    private static async Task<List<BackupIndexEntry>> ReadIndexAsync(
+        string directory,
+        CancellationToken cancellationToken)
     {
         var entries = await new JsonFileStore<List<BackupIndexEntry>>(Path.Combine(directory, IndexFileName))
             .ReadAsync(cancellationToken)

@@ -28,7 +28,10 @@ public sealed class InstanceWorkflowService(IAppDataService appDataService, IIns
             : null;
     }
 
-    public async Task<IReadOnlyList<InstanceSummary>> GetInstancesAsync(string searchText, LoaderType? loaderType, CancellationToken cancellationToken = default)
+    public async Task<IReadOnlyList<InstanceSummary>> GetInstancesAsync(
+        string searchText,
+        LoaderType? loaderType,
+        CancellationToken cancellationToken = default)
     {
         var document = await ReadDocumentAsync(cancellationToken).ConfigureAwait(false);
         var search = searchText?.Trim() ?? string.Empty;
@@ -54,7 +57,9 @@ public sealed class InstanceWorkflowService(IAppDataService appDataService, IIns
         return document.Instances.FirstOrDefault(instance => instance.Id == instanceId);
     }
 
-    public async Task<MinecraftInstance> CreateAsync(InstanceCreateRequest request, CancellationToken cancellationToken = default)
+    public async Task<MinecraftInstance> CreateAsync(
+        InstanceCreateRequest request,
+        CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(request);
         var name = RequireText(request.Name, "Enter a name for the instance.");
@@ -121,7 +126,10 @@ public sealed class InstanceWorkflowService(IAppDataService appDataService, IIns
         }
     }
 
-    public async Task<InstanceUpdateAnalysis> AnalyzeUpdateAsync(Guid instanceId, InstanceUpdateRequest request, CancellationToken cancellationToken = default)
+    public async Task<InstanceUpdateAnalysis> AnalyzeUpdateAsync(
+        Guid instanceId,
+        InstanceUpdateRequest request,
+        CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(request);
         ValidateUpdate(request);
@@ -142,7 +150,10 @@ public sealed class InstanceWorkflowService(IAppDataService appDataService, IIns
             incompatibleMods);
     }
 
-    public async Task<MinecraftInstance> UpdateAsync(Guid instanceId, InstanceUpdateRequest request, CancellationToken cancellationToken = default)
+    public async Task<MinecraftInstance> UpdateAsync(
+        Guid instanceId,
+        InstanceUpdateRequest request,
+        CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(request);
         ValidateUpdate(request);
@@ -221,7 +232,10 @@ public sealed class InstanceWorkflowService(IAppDataService appDataService, IIns
     public Task MarkPlayedAsync(Guid instanceId, CancellationToken cancellationToken = default) =>
         ChangeAsync(instanceId, instance => instance.LastPlayedAt = DateTimeOffset.UtcNow, cancellationToken);
 
-    private async Task ChangeAsync(Guid instanceId, Action<MinecraftInstance> change, CancellationToken cancellationToken)
+    private async Task ChangeAsync(
+        Guid instanceId,
+        Action<MinecraftInstance> change,
+        CancellationToken cancellationToken)
     {
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
@@ -243,7 +257,9 @@ public sealed class InstanceWorkflowService(IAppDataService appDataService, IIns
         return document;
     }
 
-    private async Task<IReadOnlyList<string>> ReadEnabledModNamesAsync(Guid instanceId, CancellationToken cancellationToken)
+    private async Task<IReadOnlyList<string>> ReadEnabledModNamesAsync(
+        Guid instanceId,
+        CancellationToken cancellationToken)
     {
         var store = new JsonFileStore<List<InstalledMod>>(Path.Combine(GetInstanceDirectory(instanceId), InstalledModsFileName));
         var mods = await store.ReadAsync(cancellationToken).ConfigureAwait(false) ?? [];

@@ -38,7 +38,11 @@ public sealed class GameInstallService(
     /// Installs (or with <paramref name="repair" /> re-verifies) the game of the instance and sets its
     /// status: Installed, or NeedsRepair when the install fails. Returns the version to launch.
     /// </summary>
-    public async Task<GameVersion> InstallAsync(MinecraftInstance instance, bool repair, IProgress<InstallProgress> progress, CancellationToken cancellationToken)
+    public async Task<GameVersion> InstallAsync(
+        MinecraftInstance instance,
+        bool repair,
+        IProgress<InstallProgress> progress,
+        CancellationToken cancellationToken)
     {
         try
         {
@@ -61,8 +65,12 @@ public sealed class GameInstallService(
         }
     }
 
-    /// <summary>The installed version to launch, or null when its version JSONs are missing.</summary>
-    public async Task<GameVersion?> TryLoadInstalledAsync(MinecraftInstance instance, CancellationToken cancellationToken)
+    /// <summary>
+    /// The installed version to launch, or null when its version JSONs are missing.
+    /// </summary>
+    public async Task<GameVersion?> TryLoadInstalledAsync(
+        MinecraftInstance instance,
+        CancellationToken cancellationToken)
     {
         var path = VersionJsonPath(GetVersionId(instance));
         if (!File.Exists(path))
@@ -82,7 +90,9 @@ public sealed class GameInstallService(
             : null;
     }
 
-    /// <summary>The id of the version JSON an instance launches (the loader's ids follow their installers).</summary>
+    /// <summary>
+    /// The id of the version JSON an instance launches (the loader's ids follow their installers).
+    /// </summary>
     private static string GetVersionId(MinecraftInstance instance) => instance.LoaderType switch
     {
         LoaderType.Fabric => $"fabric-loader-{instance.LoaderVersion}-{instance.MinecraftVersion}",
@@ -92,8 +102,13 @@ public sealed class GameInstallService(
         _ => instance.MinecraftVersion
     };
 
-    /// <summary>The instance's Java runtime, else one of the wanted major version, else the default.</summary>
-    public async Task<JavaRuntime> ResolveJavaAsync(MinecraftInstance instance, int? majorVersion, CancellationToken cancellationToken)
+    /// <summary>
+    /// The instance's Java runtime, else one of the wanted major version, else the default.
+    /// </summary>
+    public async Task<JavaRuntime> ResolveJavaAsync(
+        MinecraftInstance instance,
+        int? majorVersion,
+        CancellationToken cancellationToken)
     {
         var runtimes = (await javaRuntimeRepository.GetAllAsync(cancellationToken).ConfigureAwait(false))
             .Where(runtime => File.Exists(runtime.JavaPath))
@@ -105,7 +120,9 @@ public sealed class GameInstallService(
             ?? throw new InvalidOperationException("No Java runtime was found. Install Java, then detect it again in the launcher.");
     }
 
-    /// <summary>The libraries allowed on this OS (not the natives), then the client jar.</summary>
+    /// <summary>
+    /// The libraries allowed on this OS (not the natives), then the client jar.
+    /// </summary>
     public IReadOnlyList<string> GetClasspath(GameVersion version) =>
     [
         .. AllowedLibraries(version)
@@ -119,7 +136,11 @@ public sealed class GameInstallService(
     public string GetNativesDirectory(GameVersion version) =>
         Path.Combine(SharedDirectory, "versions", version.InheritsFrom ?? version.Id, "natives");
 
-    private async Task<GameVersion> InstallCoreAsync(MinecraftInstance instance, bool repair, IProgress<InstallProgress> progress, CancellationToken cancellationToken)
+    private async Task<GameVersion> InstallCoreAsync(
+        MinecraftInstance instance,
+        bool repair,
+        IProgress<InstallProgress> progress,
+        CancellationToken cancellationToken)
     {
         var vanillaId = instance.MinecraftVersion;
         progress.Report(new InstallProgress("Version", vanillaId + ".json", 0, 1));
@@ -153,7 +174,9 @@ public sealed class GameInstallService(
         return version;
     }
 
-    private async Task<(string Url, string? Sha1)> FindManifestEntryAsync(string versionId, CancellationToken cancellationToken)
+    private async Task<(string Url, string? Sha1)> FindManifestEntryAsync(
+        string versionId,
+        CancellationToken cancellationToken)
     {
         await using var stream = await httpClient.GetStreamAsync(options.Value.VersionManifestUrl, cancellationToken).ConfigureAwait(false);
         using var manifest = await JsonDocument.ParseAsync(stream, cancellationToken: cancellationToken).ConfigureAwait(false);
@@ -168,7 +191,12 @@ public sealed class GameInstallService(
         throw new InvalidOperationException($"Minecraft {versionId} is not in the version manifest.");
     }
 
-    private async Task<GameVersion> InstallLoaderAsync(MinecraftInstance instance, GameVersion vanilla, bool repair, IProgress<InstallProgress> progress, CancellationToken cancellationToken)
+    private async Task<GameVersion> InstallLoaderAsync(
+        MinecraftInstance instance,
+        GameVersion vanilla,
+        bool repair,
+        IProgress<InstallProgress> progress,
+        CancellationToken cancellationToken)
     {
         var loaderVersion = instance.LoaderVersion
             ?? throw new InvalidOperationException($"Choose a {instance.LoaderType} version for {instance.Name}.");
@@ -204,7 +232,9 @@ public sealed class GameInstallService(
         return await GameVersionJson.ReadAsync<GameVersion>(path, cancellationToken).ConfigureAwait(false);
     }
 
-    /// <summary>Runs "java -jar installer.jar --installClient {shared folder}", as the installers expect.</summary>
+    /// <summary>
+    /// Runs "java -jar installer.jar --installClient {shared folder}", as the installers expect.
+    /// </summary>
     private async Task RunInstallerAsync(string javaPath, string installerPath, CancellationToken cancellationToken)
     {
         // The installers refuse a folder without a launcher profile file.
@@ -248,7 +278,11 @@ public sealed class GameInstallService(
         }
     }
 
-    private async Task EnsureAssetsAsync(GameVersion version, bool repair, IProgress<InstallProgress> progress, CancellationToken cancellationToken)
+    private async Task EnsureAssetsAsync(
+        GameVersion version,
+        bool repair,
+        IProgress<InstallProgress> progress,
+        CancellationToken cancellationToken)
     {
         if (version.AssetIndex is not { } index)
         {
@@ -274,7 +308,12 @@ public sealed class GameInstallService(
     /// Downloads each file that is missing or invalid. A file of the expected size counts as valid;
     /// with <paramref name="verifyHash" /> (repair) its SHA-1 is checked too.
     /// </summary>
-    private async Task EnsureFilesAsync(string stage, IReadOnlyList<GameFile> files, bool verifyHash, IProgress<InstallProgress> progress, CancellationToken cancellationToken)
+    private async Task EnsureFilesAsync(
+        string stage,
+        IReadOnlyList<GameFile> files,
+        bool verifyHash,
+        IProgress<InstallProgress> progress,
+        CancellationToken cancellationToken)
     {
         var unique = files.DistinctBy(file => file.Path).ToList();
         var completed = 0;
@@ -379,7 +418,9 @@ public sealed class GameInstallService(
             download?.Size ?? 0);
     }
 
-    /// <summary>Unpacks the natives jars of old versions into versions/{id}/natives, leaving out the excluded entries.</summary>
+    /// <summary>
+    /// Unpacks the natives jars of old versions into versions/{id}/natives, leaving out the excluded entries.
+    /// </summary>
     private void ExtractNatives(GameVersion version, bool replace)
     {
         var nativesDirectory = GetNativesDirectory(version);

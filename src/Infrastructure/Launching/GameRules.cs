@@ -10,7 +10,9 @@ namespace NovaLauncher.Infrastructure.Launching;
 /// </summary>
 public static partial class GameRules
 {
-    /// <summary>The OS name version JSONs use: windows, osx or linux.</summary>
+    /// <summary>
+    /// The OS name version JSONs use: windows, osx or linux.
+    /// </summary>
     public static string CurrentOs =>
         OperatingSystem.IsWindows() ? "windows" : OperatingSystem.IsMacOS() ? "osx" : "linux";
 
@@ -25,7 +27,10 @@ public static partial class GameRules
     /// No rules allow; otherwise the last matching rule decides, and nothing matching disallows.
     /// A rule matches when its OS fields and every feature it names match.
     /// </summary>
-    public static bool Allows(IReadOnlyList<LaunchRule>? rules, string osName, IReadOnlyDictionary<string, bool>? features = null)
+    public static bool Allows(
+        IReadOnlyList<LaunchRule>? rules,
+        string osName,
+        IReadOnlyDictionary<string, bool>? features = null)
     {
         if (rules is null || rules.Count == 0)
         {
@@ -41,11 +46,15 @@ public static partial class GameRules
         return allowed;
     }
 
-    /// <summary>Replaces each ${name} whose name has a value; unknown placeholders stay as they are.</summary>
+    /// <summary>
+    /// Replaces each ${name} whose name has a value; unknown placeholders stay as they are.
+    /// </summary>
     public static string Substitute(string text, IReadOnlyDictionary<string, string> values) =>
         Placeholder().Replace(text, match => values.TryGetValue(match.Groups[1].Value, out var value) ? value : match.Value);
 
-    /// <summary>"group:artifact:version[:classifier][@ext]" → "group/path/artifact/version/artifact-version[-classifier].ext".</summary>
+    /// <summary>
+    /// "group:artifact:version[:classifier][@ext]" → "group/path/artifact/version/artifact-version[-classifier].ext".
+    /// </summary>
     public static string MavenPath(string name)
     {
         var extension = "jar";

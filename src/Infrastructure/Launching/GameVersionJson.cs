@@ -4,7 +4,9 @@ using NovaLauncher.Domain.Launching;
 
 namespace NovaLauncher.Infrastructure.Launching;
 
-/// <summary>Reads version JSONs and merges a loader profile with the version it inherits from.</summary>
+/// <summary>
+/// Reads version JSONs and merges a loader profile with the version it inherits from.
+/// </summary>
 public static class GameVersionJson
 {
     private static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web)
@@ -52,7 +54,9 @@ public static class GameVersionJson
         return parts.Length > 3 ? $"{parts[0]}:{parts[1]}:{parts[3]}" : string.Join(':', parts.Take(2));
     }
 
-    /// <summary>An argument is a string or { "rules": [...], "value": string or [strings] }.</summary>
+    /// <summary>
+    /// An argument is a string or { "rules": [...], "value": string or [strings] }.
+    /// </summary>
     private sealed class GameArgumentConverter : JsonConverter<GameArgument>
     {
         public override GameArgument Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)

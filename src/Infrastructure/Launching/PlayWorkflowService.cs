@@ -29,19 +29,26 @@ public sealed class PlayWorkflowService(
 
     public event EventHandler<(int ExitCode, bool HasCrashReport)>? GameExited;
 
-    public async Task InstallSelectedAsync(IProgress<InstallProgress> progress, CancellationToken cancellationToken = default)
+    public async Task InstallSelectedAsync(
+        IProgress<InstallProgress> progress,
+        CancellationToken cancellationToken = default)
     {
         var instance = await GetSelectedAsync(cancellationToken).ConfigureAwait(false);
         await installService.InstallAsync(instance, false, progress, cancellationToken).ConfigureAwait(false);
     }
 
-    public async Task RepairSelectedAsync(IProgress<InstallProgress> progress, CancellationToken cancellationToken = default)
+    public async Task RepairSelectedAsync(
+        IProgress<InstallProgress> progress,
+        CancellationToken cancellationToken = default)
     {
         var instance = await GetSelectedAsync(cancellationToken).ConfigureAwait(false);
         await installService.InstallAsync(instance, true, progress, cancellationToken).ConfigureAwait(false);
     }
 
-    public async Task LaunchSelectedAsync(IProgress<LaunchProgress> progress, MinecraftLaunchOptions options, CancellationToken cancellationToken = default)
+    public async Task LaunchSelectedAsync(
+        IProgress<LaunchProgress> progress,
+        MinecraftLaunchOptions options,
+        CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(options);
         var instance = await GetSelectedAsync(cancellationToken).ConfigureAwait(false);
@@ -81,7 +88,9 @@ public sealed class PlayWorkflowService(
         await instanceWorkflowService.GetSelectedAsync(cancellationToken).ConfigureAwait(false)
         ?? throw new InvalidOperationException("Select an instance first.");
 
-    /// <summary>Backs up the worlds and keeps only the newest automatic backups.</summary>
+    /// <summary>
+    /// Backs up the worlds and keeps only the newest automatic backups.
+    /// </summary>
     private async Task BackUpWorldsAsync(MinecraftInstance instance, CancellationToken cancellationToken)
     {
         if (await backupService.CreateWorldBackupAsync(instance, AutomaticBackupReason, cancellationToken).ConfigureAwait(false) is null)
@@ -106,7 +115,11 @@ public sealed class PlayWorkflowService(
         }
     }
 
-    private List<string> BuildArguments(MinecraftInstance instance, GameVersion version, MinecraftAccount account, MinecraftLaunchOptions options)
+    private List<string> BuildArguments(
+        MinecraftInstance instance,
+        GameVersion version,
+        MinecraftAccount account,
+        MinecraftLaunchOptions options)
     {
         var shared = appDataService.Paths.SharedDirectory;
         var nativesDirectory = installService.GetNativesDirectory(version);
@@ -186,13 +199,18 @@ public sealed class PlayWorkflowService(
         return arguments;
     }
 
-    private static IEnumerable<string> Expand(IEnumerable<GameArgument> arguments, IReadOnlyDictionary<string, bool> features, IReadOnlyDictionary<string, string> values) =>
+    private static IEnumerable<string> Expand(
+        IEnumerable<GameArgument> arguments,
+        IReadOnlyDictionary<string, bool> features,
+        IReadOnlyDictionary<string, string> values) =>
         arguments
             .Where(argument => GameRules.Allows(argument.Rules, GameRules.CurrentOs, features))
             .SelectMany(argument => argument.Values)
             .Select(value => GameRules.Substitute(value, values));
 
-    /// <summary>"host", "host:port" or "[v6]:port"; the port defaults to 25565.</summary>
+    /// <summary>
+    /// "host", "host:port" or "[v6]:port"; the port defaults to 25565.
+    /// </summary>
     private static (string Host, int Port)? ParseServer(string? endpoint)
     {
         endpoint = endpoint?.Trim();
@@ -299,7 +317,9 @@ public sealed class PlayWorkflowService(
         GameExited?.Invoke(this, (exitCode, report is not null));
     }
 
-    /// <summary>Reports on the caller's thread, so the stage tracking above sees every report in order.</summary>
+    /// <summary>
+    /// Reports on the caller's thread, so the stage tracking above sees every report in order.
+    /// </summary>
     private sealed class InlineProgress<T>(Action<T> report) : IProgress<T>
     {
         public void Report(T value) => report(value);

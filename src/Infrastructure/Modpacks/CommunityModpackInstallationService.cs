@@ -28,7 +28,10 @@ public sealed class CommunityModpackInstallationService(
 
     private string CacheDirectory => Path.Combine(appDataService.Paths.SharedDirectory, "modpack-cache");
 
-    public async Task<CommunityModpackInstallResult> InstallFromModrinthAsync(string slug, IProgress<InstallProgress> progress, CancellationToken cancellationToken = default)
+    public async Task<CommunityModpackInstallResult> InstallFromModrinthAsync(
+        string slug,
+        IProgress<InstallProgress> progress,
+        CancellationToken cancellationToken = default)
     {
         var project = await modrinthClient.GetProjectAsync(slug, cancellationToken).ConfigureAwait(false);
         var versions = await modrinthClient.GetProjectVersionsAsync(project.ProjectId, cancellationToken).ConfigureAwait(false);
@@ -41,7 +44,11 @@ public sealed class CommunityModpackInstallationService(
         return await InstallNewAsync(entry, version.GameVersions.FirstOrDefault(), loader, progress, cancellationToken).ConfigureAwait(false);
     }
 
-    public async Task<CommunityModpackInstallResult> InstallFromCurseForgeAsync(string projectId, string projectTitle, IProgress<InstallProgress> progress, CancellationToken cancellationToken = default)
+    public async Task<CommunityModpackInstallResult> InstallFromCurseForgeAsync(
+        string projectId,
+        string projectTitle,
+        IProgress<InstallProgress> progress,
+        CancellationToken cancellationToken = default)
     {
         var files = await curseForgeClient.GetFilesAsync(ParseCurseForgeId(projectId), cancellationToken: cancellationToken).ConfigureAwait(false);
         var file = files.FirstOrDefault(candidate => !string.IsNullOrWhiteSpace(candidate.DownloadUrl))
@@ -54,7 +61,9 @@ public sealed class CommunityModpackInstallationService(
         return await InstallNewAsync(entry, minecraftVersion, loader, progress, cancellationToken).ConfigureAwait(false);
     }
 
-    public async Task<IReadOnlyList<ModpackVersionOption>> GetAvailableVersionsAsync(Guid modpackId, CancellationToken cancellationToken = default)
+    public async Task<IReadOnlyList<ModpackVersionOption>> GetAvailableVersionsAsync(
+        Guid modpackId,
+        CancellationToken cancellationToken = default)
     {
         var (modpack, instance) = await modpackService.GetAsync(modpackId, cancellationToken).ConfigureAwait(false);
         if (!string.IsNullOrWhiteSpace(modpack.ModrinthProjectId))
@@ -87,7 +96,11 @@ public sealed class CommunityModpackInstallationService(
     /// of the current files is made first; a failed or cancelled change is put back from it, a
     /// successful one deletes it and names the world backup as its restore point.
     /// </summary>
-    public async Task<ModpackVersionApplyResult> ApplyVersionAsync(Guid modpackId, string sourceVersionId, IProgress<InstallProgress> progress, CancellationToken cancellationToken = default)
+    public async Task<ModpackVersionApplyResult> ApplyVersionAsync(
+        Guid modpackId,
+        string sourceVersionId,
+        IProgress<InstallProgress> progress,
+        CancellationToken cancellationToken = default)
     {
         var (modpack, instance) = await modpackService.GetAsync(modpackId, cancellationToken).ConfigureAwait(false);
         if (modpack.IsVersionPinned)
@@ -172,7 +185,10 @@ public sealed class CommunityModpackInstallationService(
         return result;
     }
 
-    public async Task<CommunityModpackInstallResult> ResumePendingInstallAsync(Guid pendingInstallId, IProgress<InstallProgress> progress, CancellationToken cancellationToken = default)
+    public async Task<CommunityModpackInstallResult> ResumePendingInstallAsync(
+        Guid pendingInstallId,
+        IProgress<InstallProgress> progress,
+        CancellationToken cancellationToken = default)
     {
         var entry = await FindPendingAsync(pendingInstallId, cancellationToken).ConfigureAwait(false);
         var instance = await instanceWorkflowService.GetByIdAsync(entry.InstanceId, cancellationToken).ConfigureAwait(false)
@@ -181,7 +197,9 @@ public sealed class CommunityModpackInstallationService(
         return await CompleteAsync(entry, instance, progress, cancellationToken).ConfigureAwait(false);
     }
 
-    /// <summary>Removes the entry and its half-made instance; the shared pack download is kept.</summary>
+    /// <summary>
+    /// Removes the entry and its half-made instance; the shared pack download is kept.
+    /// </summary>
     public async Task DiscardPendingInstallAsync(Guid pendingInstallId, CancellationToken cancellationToken = default)
     {
         var entry = await FindPendingAsync(pendingInstallId, cancellationToken).ConfigureAwait(false);
@@ -213,7 +231,11 @@ public sealed class CommunityModpackInstallationService(
         return await CompleteAsync(entry, instance, progress, cancellationToken).ConfigureAwait(false);
     }
 
-    private async Task<CommunityModpackInstallResult> CompleteAsync(PendingEntry entry, MinecraftInstance instance, IProgress<InstallProgress> progress, CancellationToken cancellationToken)
+    private async Task<CommunityModpackInstallResult> CompleteAsync(
+        PendingEntry entry,
+        MinecraftInstance instance,
+        IProgress<InstallProgress> progress,
+        CancellationToken cancellationToken)
     {
         var curseForge = entry.Source == CommunityProjectSource.CurseForge;
         var packPath = await DownloadPackAsync(entry, progress, cancellationToken).ConfigureAwait(false);
@@ -232,8 +254,14 @@ public sealed class CommunityModpackInstallationService(
         return new CommunityModpackInstallResult(instance.Id, instance.Name, instance.MinecraftVersion, loader);
     }
 
-    /// <summary>Gives the instance the Minecraft version and loader the pack file asks for.</summary>
-    private async Task<MinecraftInstance> MatchInstanceAsync(MinecraftInstance instance, string packPath, bool curseForge, CancellationToken cancellationToken)
+    /// <summary>
+    /// Gives the instance the Minecraft version and loader the pack file asks for.
+    /// </summary>
+    private async Task<MinecraftInstance> MatchInstanceAsync(
+        MinecraftInstance instance,
+        string packPath,
+        bool curseForge,
+        CancellationToken cancellationToken)
     {
         var (minecraftVersion, loader, loaderVersion) = ModpackService.ReadRequirements(packPath, curseForge);
         minecraftVersion = string.IsNullOrWhiteSpace(minecraftVersion) ? instance.MinecraftVersion : minecraftVersion;
@@ -249,8 +277,13 @@ public sealed class CommunityModpackInstallationService(
             .ConfigureAwait(false);
     }
 
-    /// <summary>Downloads the pack file into the shared cache unless a whole copy is already there.</summary>
-    private async Task<string> DownloadPackAsync(PendingEntry entry, IProgress<InstallProgress> progress, CancellationToken cancellationToken)
+    /// <summary>
+    /// Downloads the pack file into the shared cache unless a whole copy is already there.
+    /// </summary>
+    private async Task<string> DownloadPackAsync(
+        PendingEntry entry,
+        IProgress<InstallProgress> progress,
+        CancellationToken cancellationToken)
     {
         var path = GetCachePath(entry);
         if (File.Exists(path) && (string.IsNullOrWhiteSpace(entry.Sha1) || await HashMatchesAsync(path, entry.Sha1, cancellationToken).ConfigureAwait(false)))
@@ -273,7 +306,9 @@ public sealed class CommunityModpackInstallationService(
     private string GetCachePath(PendingEntry entry) =>
         Path.Combine(CacheDirectory, $"{entry.Source}-{entry.SourceVersionId}-{Path.GetFileName(entry.FileName)}".ToLowerInvariant());
 
-    /// <summary>An unfinished install whose instance already holds worlds is not deleted, to keep the player's data.</summary>
+    /// <summary>
+    /// An unfinished install whose instance already holds worlds is not deleted, to keep the player's data.
+    /// </summary>
     private async Task<bool> CanDiscardAsync(PendingEntry entry, CancellationToken cancellationToken)
     {
         var instance = await instanceWorkflowService.GetByIdAsync(entry.InstanceId, cancellationToken).ConfigureAwait(false);

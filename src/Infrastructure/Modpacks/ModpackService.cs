@@ -42,7 +42,9 @@ public sealed class ModpackService(
 
     private readonly SemaphoreSlim _gate = new(1, 1);
 
-    public async Task<IReadOnlyList<Modpack>> GetImportedModpacksAsync(Guid instanceId, CancellationToken cancellationToken = default)
+    public async Task<IReadOnlyList<Modpack>> GetImportedModpacksAsync(
+        Guid instanceId,
+        CancellationToken cancellationToken = default)
     {
         var instance = await instanceWorkflowService.GetByIdAsync(instanceId, cancellationToken).ConfigureAwait(false);
         if (instance is null)
@@ -54,10 +56,18 @@ public sealed class ModpackService(
         return entries.Select(entry => entry.Modpack).OrderBy(modpack => modpack.CreatedAt).ToList();
     }
 
-    public Task<ModpackImportResult> ImportMrpackAsync(string filePath, MinecraftInstance instance, IProgress<InstallProgress> progress, CancellationToken cancellationToken = default) =>
+    public Task<ModpackImportResult> ImportMrpackAsync(
+        string filePath,
+        MinecraftInstance instance,
+        IProgress<InstallProgress> progress,
+        CancellationToken cancellationToken = default) =>
         ImportAsync(filePath, instance, curseForge: false, null, newInstance: false, progress, cancellationToken);
 
-    public Task<ModpackImportResult> ImportCurseForgeZipAsync(string filePath, MinecraftInstance instance, IProgress<InstallProgress> progress, CancellationToken cancellationToken = default) =>
+    public Task<ModpackImportResult> ImportCurseForgeZipAsync(
+        string filePath,
+        MinecraftInstance instance,
+        IProgress<InstallProgress> progress,
+        CancellationToken cancellationToken = default) =>
         ImportAsync(filePath, instance, curseForge: true, null, newInstance: false, progress, cancellationToken);
 
     /// <summary>
@@ -136,8 +146,12 @@ public sealed class ModpackService(
         return new ModpackImportResult(modpack, imported, downloaded);
     }
 
-    /// <summary>The Minecraft version and loader a pack file asks for.</summary>
-    public static (string MinecraftVersion, LoaderType LoaderType, string? LoaderVersion) ReadRequirements(string filePath, bool curseForge)
+    /// <summary>
+    /// The Minecraft version and loader a pack file asks for.
+    /// </summary>
+    public static (string MinecraftVersion, LoaderType LoaderType, string? LoaderVersion) ReadRequirements(
+        string filePath,
+        bool curseForge)
     {
         using var archive = ZipFile.OpenRead(filePath);
         if (curseForge)
@@ -163,7 +177,11 @@ public sealed class ModpackService(
         return (minecraftVersion, LoaderType.Vanilla, null);
     }
 
-    public async Task<ModpackExportResult> ExportMrpackAsync(MinecraftInstance instance, string outputPath, IProgress<InstallProgress> progress, CancellationToken cancellationToken = default)
+    public async Task<ModpackExportResult> ExportMrpackAsync(
+        MinecraftInstance instance,
+        string outputPath,
+        IProgress<InstallProgress> progress,
+        CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(instance);
         if (string.IsNullOrWhiteSpace(outputPath))
@@ -251,7 +269,9 @@ public sealed class ModpackService(
         return new ModpackExportResult(output, overrides.Count, indexed.Count);
     }
 
-    public async Task<ModpackRollbackResult> RollbackImportAsync(Guid modpackId, CancellationToken cancellationToken = default)
+    public async Task<ModpackRollbackResult> RollbackImportAsync(
+        Guid modpackId,
+        CancellationToken cancellationToken = default)
     {
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
@@ -268,7 +288,9 @@ public sealed class ModpackService(
         }
     }
 
-    public Task<Modpack> UpdateMetadataAsync(ModpackMetadataUpdateRequest request, CancellationToken cancellationToken = default)
+    public Task<Modpack> UpdateMetadataAsync(
+        ModpackMetadataUpdateRequest request,
+        CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(request);
         if (string.IsNullOrWhiteSpace(request.Name))
@@ -284,7 +306,9 @@ public sealed class ModpackService(
         }, cancellationToken);
     }
 
-    public async Task<(Modpack Modpack, MinecraftInstance Instance)> GetAsync(Guid modpackId, CancellationToken cancellationToken = default)
+    public async Task<(Modpack Modpack, MinecraftInstance Instance)> GetAsync(
+        Guid modpackId,
+        CancellationToken cancellationToken = default)
     {
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
@@ -298,7 +322,10 @@ public sealed class ModpackService(
         }
     }
 
-    public async Task<Modpack> ChangeAsync(Guid modpackId, Action<Modpack> change, CancellationToken cancellationToken = default)
+    public async Task<Modpack> ChangeAsync(
+        Guid modpackId,
+        Action<Modpack> change,
+        CancellationToken cancellationToken = default)
     {
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
@@ -344,7 +371,9 @@ public sealed class ModpackService(
         }
     }
 
-    /// <summary>Puts the pack back as it was when the restore point was made.</summary>
+    /// <summary>
+    /// Puts the pack back as it was when the restore point was made.
+    /// </summary>
     public async Task RestoreAsync(string restorePoint, CancellationToken cancellationToken = default)
     {
         var saved = await new JsonFileStore<ModpackEntry>(Path.Combine(restorePoint, "record.json")).ReadAsync(cancellationToken).ConfigureAwait(false)
@@ -449,7 +478,9 @@ public sealed class ModpackService(
         ExtractOverrides(overrides, session, imported, files.Count, total, progress, cancellationToken);
     }
 
-    private static List<(ZipArchiveEntry Entry, string Relative)> FindOverrides(ZipArchive archive, params string[] prefixes) =>
+    private static List<(ZipArchiveEntry Entry, string Relative)> FindOverrides(
+        ZipArchive archive,
+        params string[] prefixes) =>
         prefixes
             .SelectMany(prefix => archive.Entries
                 .Select(entry => (Entry: entry, Name: entry.FullName.Replace('\\', '/')))
@@ -476,7 +507,11 @@ public sealed class ModpackService(
         }
     }
 
-    private async Task<MrpackFile?> FindModrinthFileAsync(string versionId, string path, string relative, CancellationToken cancellationToken)
+    private async Task<MrpackFile?> FindModrinthFileAsync(
+        string versionId,
+        string path,
+        string relative,
+        CancellationToken cancellationToken)
     {
         string sha1;
         string sha512;
@@ -505,7 +540,9 @@ public sealed class ModpackService(
             : new MrpackFile(relative, new() { ["sha1"] = sha1, ["sha512"] = sha512 }, null, [remote.Url], new FileInfo(path).Length);
     }
 
-    private async Task<(string Folder, List<ModpackEntry> Entries, ModpackEntry Entry, MinecraftInstance Instance)> FindAsync(Guid modpackId, CancellationToken cancellationToken)
+    private async Task<(string Folder, List<ModpackEntry> Entries, ModpackEntry Entry, MinecraftInstance Instance)> FindAsync(
+        Guid modpackId,
+        CancellationToken cancellationToken)
     {
         var instancesDirectory = appDataService.Paths.InstancesDirectory;
         var folders = Directory.Exists(instancesDirectory) ? Directory.GetDirectories(instancesDirectory) : [];
@@ -523,7 +560,9 @@ public sealed class ModpackService(
         throw new InvalidOperationException("The modpack is no longer recorded for any instance.");
     }
 
-    private static async Task<List<ModpackEntry>> ReadEntriesAsync(string folder, CancellationToken cancellationToken) =>
+    private static async Task<List<ModpackEntry>> ReadEntriesAsync(
+        string folder,
+        CancellationToken cancellationToken) =>
         await new JsonFileStore<List<ModpackEntry>>(Path.Combine(folder, RecordsFileName)).ReadAsync(cancellationToken).ConfigureAwait(false) ?? [];
 
     // Once the files are changed the record has to follow, so the write is not cancelled.
@@ -545,7 +584,11 @@ public sealed class ModpackService(
     private static string GetBackupDirectory(string folder, Guid modpackId) =>
         Path.Combine(folder, "modpack-backups", modpackId.ToString("N"));
 
-    private static (List<string> Restored, List<string> Deleted) RestoreFiles(string gameDirectory, string backupDirectory, IEnumerable<string> created, IEnumerable<string> replaced)
+    private static (List<string> Restored, List<string> Deleted) RestoreFiles(
+        string gameDirectory,
+        string backupDirectory,
+        IEnumerable<string> created,
+        IEnumerable<string> replaced)
     {
         var deleted = new List<string>();
         foreach (var relative in created)
@@ -579,7 +622,9 @@ public sealed class ModpackService(
         return (restored, deleted);
     }
 
-    /// <summary>The full path of a pack path under <paramref name="root" />; paths leading outside are refused.</summary>
+    /// <summary>
+    /// The full path of a pack path under <paramref name="root" />; paths leading outside are refused.
+    /// </summary>
     private static string ResolveInside(string root, string relative) =>
         FileSystemHelpers.ResolveInside(root, relative.Replace('\\', '/').TrimStart('/'))
         ?? throw new InvalidDataException("The modpack names a file outside the instance: " + relative);
@@ -590,7 +635,9 @@ public sealed class ModpackService(
         File.Copy(source, destination, overwrite: true);
     }
 
-    /// <summary>A pack may have no backup or no files of its own, so a missing folder copies nothing.</summary>
+    /// <summary>
+    /// A pack may have no backup or no files of its own, so a missing folder copies nothing.
+    /// </summary>
     private static void CopyDirectory(string source, string destination)
     {
         if (Directory.Exists(source))
@@ -599,7 +646,9 @@ public sealed class ModpackService(
         }
     }
 
-    /// <summary>Tracks what one import changes: files it created and files it replaced (kept in the backup folder).</summary>
+    /// <summary>
+    /// Tracks what one import changes: files it created and files it replaced (kept in the backup folder).
+    /// </summary>
     private sealed class ImportSession(string gameDirectory, string backupDirectory, bool newInstance)
     {
         public string BackupDirectory { get; } = backupDirectory;
@@ -648,9 +697,20 @@ public sealed class ModpackService(
         List<MrpackFile>? Files,
         Dictionary<string, string>? Dependencies);
 
-    private sealed record MrpackFile(string Path, Dictionary<string, string>? Hashes, Dictionary<string, string>? Env, List<string>? Downloads, long FileSize);
+    private sealed record MrpackFile(
+        string Path,
+        Dictionary<string, string>? Hashes,
+        Dictionary<string, string>? Env,
+        List<string>? Downloads,
+        long FileSize);
 
-    private sealed record CurseForgeManifest(CurseForgeMinecraft? Minecraft, string? Name, string? Version, string? Author, List<CurseForgeManifestFile>? Files, string? Overrides);
+    private sealed record CurseForgeManifest(
+        CurseForgeMinecraft? Minecraft,
+        string? Name,
+        string? Version,
+        string? Author,
+        List<CurseForgeManifestFile>? Files,
+        string? Overrides);
 
     private sealed record CurseForgeMinecraft(string? Version, List<CurseForgeModLoader>? ModLoaders);
 

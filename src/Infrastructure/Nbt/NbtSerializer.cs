@@ -25,7 +25,9 @@ public static class NbtSerializer
     private const byte EndTag = 0;
     private const byte CompoundTag = 10;
 
-    /// <summary>Reads the root compound of a file, gzip-compressed (level.dat) or not (servers.dat).</summary>
+    /// <summary>
+    /// Reads the root compound of a file, gzip-compressed (level.dat) or not (servers.dat).
+    /// </summary>
     public static Dictionary<string, object> ReadFile(string path)
     {
         var bytes = File.ReadAllBytes(path);

@@ -25,10 +25,15 @@ public sealed partial class ServerProfileService(IAppDataService appDataService,
     private readonly JsonFileStore<List<ServerProfileRecord>> _store = new(Path.Combine(appDataService.Paths.ConfigDirectory, "servers.json"));
     private readonly SemaphoreSlim _gate = new(1, 1);
 
-    public async Task<IReadOnlyList<ServerProfileSummary>> GetServersAsync(Guid? instanceId, bool includeGlobal, CancellationToken cancellationToken = default) =>
+    public async Task<IReadOnlyList<ServerProfileSummary>> GetServersAsync(
+        Guid? instanceId,
+        bool includeGlobal,
+        CancellationToken cancellationToken = default) =>
         await ToSummariesAsync(await GetOrderedAsync(instanceId, includeGlobal, cancellationToken).ConfigureAwait(false), cancellationToken).ConfigureAwait(false);
 
-    public async Task<ServerProfileSummary> SaveAsync(ServerProfileSaveRequest request, CancellationToken cancellationToken = default)
+    public async Task<ServerProfileSummary> SaveAsync(
+        ServerProfileSaveRequest request,
+        CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(request);
         var name = string.IsNullOrWhiteSpace(request.Name) ? throw new ArgumentException("Enter a name for the server.") : request.Name.Trim();
@@ -63,7 +68,9 @@ public sealed partial class ServerProfileService(IAppDataService appDataService,
         return (await ToSummariesAsync([record], cancellationToken).ConfigureAwait(false))[0];
     }
 
-    public async Task<ServerProfileSummary> ToggleFavoriteAsync(Guid serverId, CancellationToken cancellationToken = default)
+    public async Task<ServerProfileSummary> ToggleFavoriteAsync(
+        Guid serverId,
+        CancellationToken cancellationToken = default)
     {
         var record = await UpdateAsync(records =>
         {
@@ -77,7 +84,10 @@ public sealed partial class ServerProfileService(IAppDataService appDataService,
     public async Task DeleteAsync(Guid serverId, CancellationToken cancellationToken = default) =>
         await UpdateAsync(records => records.RemoveAll(item => item.Id == serverId), cancellationToken).ConfigureAwait(false);
 
-    public async Task<ServerProfileStatusResult> PingAsync(Guid serverId, TimeSpan timeout, CancellationToken cancellationToken = default)
+    public async Task<ServerProfileStatusResult> PingAsync(
+        Guid serverId,
+        TimeSpan timeout,
+        CancellationToken cancellationToken = default)
     {
         var records = await ReadAsync(cancellationToken).ConfigureAwait(false);
         var record = records.FirstOrDefault(item => item.Id == serverId) ?? throw MissingServer(serverId);
@@ -86,7 +96,11 @@ public sealed partial class ServerProfileService(IAppDataService appDataService,
         return result;
     }
 
-    public async Task<IReadOnlyList<ServerProfileStatusResult>> PingAllAsync(Guid? instanceId, bool includeGlobal, TimeSpan timeout, CancellationToken cancellationToken = default)
+    public async Task<IReadOnlyList<ServerProfileStatusResult>> PingAllAsync(
+        Guid? instanceId,
+        bool includeGlobal,
+        TimeSpan timeout,
+        CancellationToken cancellationToken = default)
     {
         var records = Visible(await ReadAsync(cancellationToken).ConfigureAwait(false), instanceId, includeGlobal).ToList();
         var results = await Task.WhenAll(records.Select(async record =>
@@ -96,7 +110,9 @@ public sealed partial class ServerProfileService(IAppDataService appDataService,
         return results;
     }
 
-    public async Task<ServerSyncResult> SyncInstanceServersAsync(MinecraftInstance instance, CancellationToken cancellationToken = default)
+    public async Task<ServerSyncResult> SyncInstanceServersAsync(
+        MinecraftInstance instance,
+        CancellationToken cancellationToken = default)
     {
         var gameDirectory = RequireGameDirectory(instance);
         var servers = await GetOrderedAsync(instance.Id, true, cancellationToken).ConfigureAwait(false);
@@ -113,7 +129,9 @@ public sealed partial class ServerProfileService(IAppDataService appDataService,
         return new ServerSyncResult(entries.Count, path);
     }
 
-    public async Task<ServerImportResult> ImportFromInstanceAsync(MinecraftInstance instance, CancellationToken cancellationToken = default)
+    public async Task<ServerImportResult> ImportFromInstanceAsync(
+        MinecraftInstance instance,
+        CancellationToken cancellationToken = default)
     {
         var path = Path.Combine(RequireGameDirectory(instance), "servers.dat");
         if (!File.Exists(path))
@@ -159,7 +177,11 @@ public sealed partial class ServerProfileService(IAppDataService appDataService,
     /// One Server List Ping: handshake (next state 1), status request, JSON status, then a
     /// ping/pong for the latency. Any failure or the timeout gives an offline status.
     /// </summary>
-    private static async Task<MinecraftServerStatus> PingEndpointAsync(string address, int port, TimeSpan timeout, CancellationToken cancellationToken)
+    private static async Task<MinecraftServerStatus> PingEndpointAsync(
+        string address,
+        int port,
+        TimeSpan timeout,
+        CancellationToken cancellationToken)
     {
         using var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         timeoutSource.CancelAfter(timeout);
@@ -246,7 +268,9 @@ public sealed partial class ServerProfileService(IAppDataService appDataService,
     private static int? ReadInt(JsonElement element, string name) =>
         element.ValueKind == JsonValueKind.Object && element.TryGetProperty(name, out var value) && value.TryGetInt32(out var number) ? number : null;
 
-    /// <summary>A description is a string or a chat component ({ text, extra: [...] }); only its text is kept.</summary>
+    /// <summary>
+    /// A description is a string or a chat component ({ text, extra: [...] }); only its text is kept.
+    /// </summary>
     private static string FlattenText(JsonElement element) => element.ValueKind switch
     {
         JsonValueKind.String => element.GetString() ?? string.Empty,
@@ -262,7 +286,10 @@ public sealed partial class ServerProfileService(IAppDataService appDataService,
     [GeneratedRegex("§.?")]
     private static partial Regex FormattingCode();
 
-    private static async Task SendPacketAsync(NetworkStream stream, IReadOnlyCollection<byte> body, CancellationToken token)
+    private static async Task SendPacketAsync(
+        NetworkStream stream,
+        IReadOnlyCollection<byte> body,
+        CancellationToken token)
     {
         var packet = new List<byte>();
         WriteVarInt(packet, body.Count);
@@ -339,7 +366,9 @@ public sealed partial class ServerProfileService(IAppDataService appDataService,
         buffer.AddRange(bytes);
     }
 
-    /// <summary>"host", "host:port", "[ipv6]" or "[ipv6]:port"; a bare IPv6 address keeps the default port.</summary>
+    /// <summary>
+    /// "host", "host:port", "[ipv6]" or "[ipv6]:port"; a bare IPv6 address keeps the default port.
+    /// </summary>
     private static bool TryParseEndpoint(string ip, out string host, out int port)
     {
         host = ip;
@@ -368,19 +397,29 @@ public sealed partial class ServerProfileService(IAppDataService appDataService,
     private static string FormatHost(string address) =>
         address.Contains(':') && !address.StartsWith('[') ? $"[{address}]" : address;
 
-    private static IEnumerable<ServerProfileRecord> Visible(IEnumerable<ServerProfileRecord> records, Guid? instanceId, bool includeGlobal) =>
+    private static IEnumerable<ServerProfileRecord> Visible(
+        IEnumerable<ServerProfileRecord> records,
+        Guid? instanceId,
+        bool includeGlobal) =>
         records.Where(record => record.InstanceId is null
             ? includeGlobal || instanceId is null
             : instanceId is not null && record.InstanceId == instanceId);
 
-    private async Task<List<ServerProfileRecord>> GetOrderedAsync(Guid? instanceId, bool includeGlobal, CancellationToken cancellationToken) =>
+    private async Task<List<ServerProfileRecord>> GetOrderedAsync(
+        Guid? instanceId,
+        bool includeGlobal,
+        CancellationToken cancellationToken) =>
         Visible(await ReadAsync(cancellationToken).ConfigureAwait(false), instanceId, includeGlobal)
             .OrderByDescending(record => record.IsFavorite)
             .ThenBy(record => record.Name, StringComparer.CurrentCultureIgnoreCase)
             .ToList();
 
-    /// <summary>The instance names are read once for all the records.</summary>
-    private async Task<IReadOnlyList<ServerProfileSummary>> ToSummariesAsync(IReadOnlyList<ServerProfileRecord> records, CancellationToken cancellationToken)
+    /// <summary>
+    /// The instance names are read once for all the records.
+    /// </summary>
+    private async Task<IReadOnlyList<ServerProfileSummary>> ToSummariesAsync(
+        IReadOnlyList<ServerProfileRecord> records,
+        CancellationToken cancellationToken)
     {
         var instanceNames = records.Any(record => record.InstanceId is not null)
             ? (await instanceWorkflowService.GetInstancesAsync(string.Empty, null, cancellationToken).ConfigureAwait(false))

@@ -147,7 +147,8 @@ public static class LauncherUpdateApplicator
             newBuild?.Dispose();
         }
 
-        // Only the contents go: the folder is the apply host's working directory, which Windows does not delete.
+        // Only the contents go: the folder is the apply host's working directory, which Windows
+        // does not delete.
         foreach (var directory in Directory.EnumerateDirectories(installDirectory))
         {
             Directory.Delete(directory, recursive: true);

@@ -16,7 +16,9 @@ public sealed class WorldManagerService : IWorldManagerService
 {
     private const string LevelFileName = "level.dat";
 
-    public Task<IReadOnlyList<InstalledWorldSummary>> GetWorldsAsync(MinecraftInstance instance, CancellationToken cancellationToken = default) =>
+    public Task<IReadOnlyList<InstalledWorldSummary>> GetWorldsAsync(
+        MinecraftInstance instance,
+        CancellationToken cancellationToken = default) =>
         Task.Run<IReadOnlyList<InstalledWorldSummary>>(() =>
         {
             var savesDirectory = GetSavesDirectory(instance);
@@ -36,7 +38,11 @@ public sealed class WorldManagerService : IWorldManagerService
                 .ToList();
         }, cancellationToken);
 
-    public Task<WorldImportResult> ImportWorldArchiveAsync(MinecraftInstance instance, string archivePath, IProgress<InstallProgress> progress, CancellationToken cancellationToken = default) =>
+    public Task<WorldImportResult> ImportWorldArchiveAsync(
+        MinecraftInstance instance,
+        string archivePath,
+        IProgress<InstallProgress> progress,
+        CancellationToken cancellationToken = default) =>
         Task.Run(async () =>
         {
             if (string.IsNullOrWhiteSpace(archivePath) || !File.Exists(archivePath))
@@ -107,7 +113,12 @@ public sealed class WorldManagerService : IWorldManagerService
             }
         }, cancellationToken);
 
-    public Task<WorldExportResult> ExportWorldAsync(MinecraftInstance instance, string folderName, string destinationPath, IProgress<InstallProgress> progress, CancellationToken cancellationToken = default) =>
+    public Task<WorldExportResult> ExportWorldAsync(
+        MinecraftInstance instance,
+        string folderName,
+        string destinationPath,
+        IProgress<InstallProgress> progress,
+        CancellationToken cancellationToken = default) =>
         Task.Run(async () =>
         {
             var worldDirectory = GetWorldDirectory(instance, folderName);
@@ -150,7 +161,10 @@ public sealed class WorldManagerService : IWorldManagerService
             return new WorldExportResult(files.Count);
         }, cancellationToken);
 
-    public Task DeleteWorldAsync(MinecraftInstance instance, string folderName, CancellationToken cancellationToken = default) =>
+    public Task DeleteWorldAsync(
+        MinecraftInstance instance,
+        string folderName,
+        CancellationToken cancellationToken = default) =>
         Task.Run(() => FileSystemHelpers.DeleteDirectory(GetWorldDirectory(instance, folderName)), cancellationToken);
 
     private static InstalledWorldSummary ReadWorld(string directory)

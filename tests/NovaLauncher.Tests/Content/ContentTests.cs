@@ -148,8 +148,15 @@ public sealed class ContentTests
         return path;
     }
 
-    /// <summary>Turns the single recorded pack into an install of <paramref name="version" /> (file and record).</summary>
-    private static async Task MakeOlderPackAsync(MinecraftInstance instance, string folder, string recordsFile, string slug, string version)
+    /// <summary>
+    /// Turns the single recorded pack into an install of <paramref name="version" /> (file and record).
+    /// </summary>
+    private static async Task MakeOlderPackAsync(
+        MinecraftInstance instance,
+        string folder,
+        string recordsFile,
+        string slug,
+        string version)
     {
         var store = new JsonFileStore<List<InstalledResourcePackSummary>>(Path.Combine(Path.GetDirectoryName(instance.GameDirectory)!, recordsFile));
         var records = (await store.ReadAsync())!;

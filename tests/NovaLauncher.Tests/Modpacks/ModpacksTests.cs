@@ -191,16 +191,26 @@ public sealed class ModpacksTests
         File.ReadAllText(Path.Combine(instance.GameDirectory, relative));
 }
 
-/// <summary>Records the alerts; the real service opens WPF windows.</summary>
+/// <summary>
+/// Records the alerts; the real service opens WPF windows.
+/// </summary>
 internal sealed class RecordingNotifications : ILauncherNotificationService
 {
     public List<string> Calls { get; } = [];
 
-    public void ShowModpackInstallSuccess(string modpackName, string instanceName) => Calls.Add($"success:{modpackName}:{instanceName}");
+    public void ShowModpackInstallSuccess(
+        string modpackName,
+        string instanceName) => Calls.Add($"success:{modpackName}:{instanceName}");
 
-    public void ShowModpackInstallFailure(string modpackName, string errorMessage, bool canResume = false) => Calls.Add($"failure:{modpackName}:{canResume}");
+    public void ShowModpackInstallFailure(
+        string modpackName,
+        string errorMessage,
+        bool canResume = false) => Calls.Add($"failure:{modpackName}:{canResume}");
 
-    public void ShowLauncherUpdateSuccess(string? previousVersion, string version, string? releaseNotes) => Calls.Add("update:" + version);
+    public void ShowLauncherUpdateSuccess(
+        string? previousVersion,
+        string version,
+        string? releaseNotes) => Calls.Add("update:" + version);
 
     public void ShowLauncherCrash(string errorMessage) => Calls.Add("crash");
 }

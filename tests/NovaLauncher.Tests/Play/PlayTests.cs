@@ -150,7 +150,9 @@ public sealed class PlayTests
         Assert.Contains("memory", state.Report.Summary);
     });
 
-    /// <summary>The exit code of the next game that exits (after Home's own handler has run).</summary>
+    /// <summary>
+    /// The exit code of the next game that exits (after Home's own handler has run).
+    /// </summary>
     private static Task<int> NextExitAsync(TestServices services)
     {
         var exited = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
