@@ -25,6 +25,8 @@ public sealed class WpfThemeService : IThemeService
         ["graphite"] = new ThemePalette("#15171B", "#0E1116", "#20242B", "#2C323B", "#F4F6F8", "#D2D8E0", "#9AA3AD", "#3C4653", "#94A3B8", "#394454", "#E2E8F0", "#282F39", "#4A5565", "#173B2D", "#4A3710", "#4B1F24", "#F87171")
     };
 
+    internal static IEnumerable<string> ColorSchemes => Palettes.Keys;
+
     public LauncherThemeMode CurrentTheme { get; private set; }
     public string CurrentAccentColor { get; private set; } = DefaultAccentColor;
     public string CurrentColorScheme { get; private set; } = DefaultColorScheme;

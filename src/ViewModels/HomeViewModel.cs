@@ -246,18 +246,20 @@ public sealed partial class HomeViewModel : PageViewModelBase
     private bool CanPlay() => CanInstall() && SelectedAccount is not null;
 
     [RelayCommand(CanExecute = nameof(CanInstall))]
-    private Task InstallAsync() => RunOperationAsync(Localize("Install", "Cài đặt"), async (instance, progress, cancellationToken) =>
-    {
-        await _playWorkflowService.InstallSelectedAsync(progress, cancellationToken).ConfigureAwait(true);
-        return instance.Name + Localize(" is installed.", " đã được cài đặt.");
-    });
+    private Task InstallAsync() =>
+        RunOperationAsync(Localize("Install", "Cài đặt"), async (instance, progress, cancellationToken) =>
+        {
+            await _playWorkflowService.InstallSelectedAsync(progress, cancellationToken).ConfigureAwait(true);
+            return instance.Name + Localize(" is installed.", " đã được cài đặt.");
+        });
 
     [RelayCommand(CanExecute = nameof(CanRepair))]
-    private Task RepairAsync() => RunOperationAsync(Localize("Repair", "Sửa chữa"), async (instance, progress, cancellationToken) =>
-    {
-        await _playWorkflowService.RepairSelectedAsync(progress, cancellationToken).ConfigureAwait(true);
-        return instance.Name + Localize(" is repaired.", " đã được sửa chữa.");
-    });
+    private Task RepairAsync() =>
+        RunOperationAsync(Localize("Repair", "Sửa chữa"), async (instance, progress, cancellationToken) =>
+        {
+            await _playWorkflowService.RepairSelectedAsync(progress, cancellationToken).ConfigureAwait(true);
+            return instance.Name + Localize(" is repaired.", " đã được sửa chữa.");
+        });
 
     [RelayCommand(CanExecute = nameof(CanPlay))]
     private async Task PlayAsync()

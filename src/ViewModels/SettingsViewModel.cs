@@ -49,17 +49,7 @@ public sealed partial class SettingsViewModel : PageViewModelBase
     /// <summary>
     /// The palette names known to the theme service.
     /// </summary>
-    public IReadOnlyList<string> ColorSchemes { get; } =
-    [
-        "hutao",
-        "windows-blue",
-        "discord",
-        "emerald",
-        "ocean",
-        "amber",
-        "rose",
-        "graphite"
-    ];
+    public IReadOnlyList<string> ColorSchemes { get; } = [.. Themes.WpfThemeService.ColorSchemes];
 
     [ObservableProperty]
     private LanguageOption? selectedLanguage;

@@ -145,8 +145,7 @@ public static class CommunityRoutes
             url = $"{baseUrl}/files/images/{project.Slug}-{index + 1}.png",
             featured = index == 0,
             title,
-            description = title + " in the game.",
-            ordering = index
+            description = title + " in the game."
         })
     };
 
@@ -190,9 +189,7 @@ public static class CommunityRoutes
             version_type = "release",
             game_versions = version.GameVersions,
             loaders = version.Loaders,
-            featured = false,
             date_published = version.Published,
-            downloads = project.Downloads / project.Versions.Length,
             changelog = $"{project.Title} {version.VersionNumber}.",
             files = new[]
             {

@@ -119,19 +119,12 @@ public static class VersionMetadataRoutes
     {
         return StubResponse.Json(new
         {
-            latest = new
-            {
-                release = MinecraftVersions.First(version => version.Type == "release").Id,
-                snapshot = MinecraftVersions.First(version => version.Type == "snapshot").Id
-            },
             versions = MinecraftVersions.Select(version => new
             {
                 id = version.Id,
                 type = version.Type,
                 url = $"{request.BaseUrl}/mc/versions/{version.Id}.json",
-                sha1 = StubFiles.Sha1(StubResponse.Json(GameRoutes.VersionJson(request.BaseUrl, version.Id)).Body),
-                time = version.ReleaseTime,
-                releaseTime = version.ReleaseTime
+                sha1 = StubFiles.Sha1(StubResponse.Json(GameRoutes.VersionJson(request.BaseUrl, version.Id)).Body)
             })
         });
     }

@@ -34,7 +34,8 @@ public sealed partial class AuthenticationService(
     private readonly JsonFileStore<List<MinecraftAccount>> _store = new(Path.Combine(appDataService.Paths.ConfigDirectory, "accounts.json"));
     private readonly SemaphoreSlim _gate = new(1, 1);
 
-    public async Task<IReadOnlyList<MinecraftAccount>> GetAccountsAsync(CancellationToken cancellationToken = default) =>
+    public async Task<IReadOnlyList<MinecraftAccount>> GetAccountsAsync(
+        CancellationToken cancellationToken = default) =>
         await _store.ReadAsync(cancellationToken).ConfigureAwait(false) ?? [];
 
     public async Task<MinecraftAccount> AddOfflineAsync(string username, CancellationToken cancellationToken = default)

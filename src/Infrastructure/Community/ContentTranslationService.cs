@@ -9,7 +9,9 @@ namespace NovaLauncher.Infrastructure.Community;
 /// Translates through a LibreTranslate-compatible service at <see cref="LauncherOptions.TranslationUrl" />.
 /// Throws when the service fails or answers without a translation.
 /// </summary>
-public sealed class ContentTranslationService(HttpClient httpClient, IOptions<LauncherOptions> options) : IContentTranslationService
+public sealed class ContentTranslationService(
+    HttpClient httpClient,
+    IOptions<LauncherOptions> options) : IContentTranslationService
 {
     public async Task<string> TranslateAsync(
         string text,

@@ -8,7 +8,9 @@ namespace NovaLauncher.Infrastructure.Content;
 /// <summary>
 /// Shader packs from Modrinth in {GameDirectory}/shaderpacks, recorded in installed-shaderpacks.json.
 /// </summary>
-public sealed class ShaderPackInstallationService(IModrinthClient modrinthClient, DownloadQueueService downloadQueue) : IShaderPackInstallationService
+public sealed class ShaderPackInstallationService(
+    IModrinthClient modrinthClient,
+    DownloadQueueService downloadQueue) : IShaderPackInstallationService
 {
     private readonly PackInstaller _installer = new(modrinthClient, null, downloadQueue, "shaderpacks", "installed-shaderpacks.json");
 

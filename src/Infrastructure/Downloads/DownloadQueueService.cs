@@ -12,7 +12,9 @@ namespace NovaLauncher.Infrastructure.Downloads;
 /// can pause, resume, cancel and retry it. At most four transfers run at once; a paused transfer
 /// keeps its ".part" file and continues from there with a range request.
 /// </summary>
-public sealed class DownloadQueueService(HttpClient httpClient, ILogger<DownloadQueueService> logger) : IDownloadQueueService
+public sealed class DownloadQueueService(
+    HttpClient httpClient,
+    ILogger<DownloadQueueService> logger) : IDownloadQueueService
 {
     private readonly SemaphoreSlim _slots = new(4, 4);
     private readonly object _gate = new();

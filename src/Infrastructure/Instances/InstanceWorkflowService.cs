@@ -12,7 +12,9 @@ namespace NovaLauncher.Infrastructure.Instances;
 /// in the minecraft subfolder and the mods recorded for it in installed-mods.json. Reads take no
 /// lock, as the store replaces the file whole; each change holds the gate from its read to its write.
 /// </summary>
-public sealed class InstanceWorkflowService(IAppDataService appDataService, IInstanceBackupService backupService) : IInstanceWorkflowService
+public sealed class InstanceWorkflowService(
+    IAppDataService appDataService,
+    IInstanceBackupService backupService) : IInstanceWorkflowService
 {
     private const string GameFolderName = "minecraft";
     private const string InstalledModsFileName = "installed-mods.json";

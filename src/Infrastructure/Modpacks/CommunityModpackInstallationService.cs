@@ -164,7 +164,8 @@ public sealed class CommunityModpackInstallationService(
     public async Task<bool> HasPendingInstallAsync(Guid instanceId, CancellationToken cancellationToken = default) =>
         (await ReadPendingAsync(cancellationToken).ConfigureAwait(false)).Any(entry => entry.InstanceId == instanceId);
 
-    public async Task<IReadOnlyList<PendingModpackInstall>> GetPendingInstallsAsync(CancellationToken cancellationToken = default)
+    public async Task<IReadOnlyList<PendingModpackInstall>> GetPendingInstallsAsync(
+        CancellationToken cancellationToken = default)
     {
         var result = new List<PendingModpackInstall>();
         foreach (var entry in await ReadPendingAsync(cancellationToken).ConfigureAwait(false))

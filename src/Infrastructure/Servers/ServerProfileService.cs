@@ -17,7 +17,9 @@ namespace NovaLauncher.Infrastructure.Servers;
 /// pings them with the Server List Ping protocol, and mirrors them into an instance's
 /// servers.dat (uncompressed NBT: { servers: [ { name, ip } ] }).
 /// </summary>
-public sealed partial class ServerProfileService(IAppDataService appDataService, IInstanceWorkflowService instanceWorkflowService) : IServerProfileService
+public sealed partial class ServerProfileService(
+    IAppDataService appDataService,
+    IInstanceWorkflowService instanceWorkflowService) : IServerProfileService
 {
     private const int DefaultPort = 25565;
     private const string GlobalDisplay = "All instances";
