@@ -106,23 +106,21 @@ public sealed partial class LauncherTaskService : ObservableObject, ILauncherTas
     }
 
     /// <summary>
-    /// Does nothing when idle. The source is read under the lock, but Cancel is called outside it.
+    /// Does nothing when idle. The source is read and canceled under the lock, so RunAsync, which
+    /// clears it under the lock before disposing it, never leaves it disposed here.
     /// </summary>
     public void Cancel()
     {
-        CancellationTokenSource? operationCancellation;
         lock (_operationGate)
         {
-            operationCancellation = _operationCancellation;
-        }
+            if (_operationCancellation is null)
+            {
+                return;
+            }
 
-        if (operationCancellation is null)
-        {
-            return;
+            OperationMessage = "Cancel requested...";
+            _operationCancellation.Cancel();
         }
-
-        OperationMessage = "Cancel requested...";
-        operationCancellation.Cancel();
     }
 
     partial void OnIsOperationRunningChanged(bool value)

@@ -57,8 +57,14 @@ public sealed class WpfThemeService : IThemeService
             dictionaries.Add(new System.Windows.ResourceDictionary { Source = new Uri(themePath, UriKind.Relative) });
             CurrentTheme = themeMode;
             // Reapplies the current scheme's brushes, which override the base dictionary just
-            // loaded; without this the new dictionary's values would show through.
-            ApplyPalette(GetPalette(CurrentColorScheme));
+            // loaded; without this the new dictionary's values would show through. A custom accent
+            // is applied again over the palette's own.
+            var palette = GetPalette(CurrentColorScheme);
+            ApplyPalette(palette);
+            if (CurrentAccentColor != NormalizeColor(palette.Accent, DefaultAccentColor))
+            {
+                ApplyAccentResources(CurrentAccentColor);
+            }
         });
 
         return Task.CompletedTask;

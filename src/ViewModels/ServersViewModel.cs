@@ -16,6 +16,7 @@ public sealed partial class ServersViewModel : PageViewModelBase
     private readonly List<ServerProfileViewModel> _allServers = [];
     private MinecraftInstance? _selectedInstance;
     private Task? _initializationTask;
+    private bool _isLoaded;
 
     public ServersViewModel(
         IInstanceWorkflowService instanceWorkflowService,
@@ -68,14 +69,15 @@ public sealed partial class ServersViewModel : PageViewModelBase
 
     public Task EnsureInitializedAsync(CancellationToken cancellationToken = default)
     {
-        if (_initializationTask is { IsCanceled: true } or { IsFaulted: true })
+        if (_initializationTask is { IsCompleted: true } && !_isLoaded)
         {
             _initializationTask = null;
         }
 
-        // A finished task is reused so repeated page visits don't reload; a canceled or faulted
-        // one was cleared above so the next visit retries. Concurrent callers share the same
-        // in-flight refresh.
+        // A task that loaded the page is reused so repeated page visits don't reload; one that
+        // finished without loading (the refresh reports a failure or cancel in its status) was
+        // cleared above so the next visit retries. Concurrent callers share the same in-flight
+        // refresh.
         return _initializationTask ??= RefreshAsync(cancellationToken);
     }
 
@@ -192,7 +194,7 @@ public sealed partial class ServersViewModel : PageViewModelBase
         }
     }
 
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanClearForm))]
     private async Task RefreshAsync(CancellationToken cancellationToken)
     {
         IsBusy = true;
@@ -205,6 +207,7 @@ public sealed partial class ServersViewModel : PageViewModelBase
             // Runs after RefreshServersAsync because its status message uses the count of loaded
             // servers.
             ApplySelectedInstanceState();
+            _isLoaded = true;
         }
         catch (Exception exception)
         {
@@ -568,6 +571,7 @@ public sealed partial class ServersViewModel : PageViewModelBase
     /// </summary>
     private void NotifyCommandStateChanged()
     {
+        RefreshCommand.NotifyCanExecuteChanged();
         SaveCommand.NotifyCanExecuteChanged();
         ClearFormCommand.NotifyCanExecuteChanged();
         ToggleFavoriteCommand.NotifyCanExecuteChanged();

@@ -18,6 +18,7 @@ public sealed partial class WorldsViewModel : PageViewModelBase
     private MinecraftInstance? _selectedInstance;
     private CancellationTokenSource? _activeOperationCancellation;
     private Task? _initializationTask;
+    private bool _isLoaded;
 
     [ObservableProperty]
     private InstalledWorldViewModel? selectedWorld;
@@ -65,9 +66,10 @@ public sealed partial class WorldsViewModel : PageViewModelBase
 
     public Task EnsureInitializedAsync(CancellationToken cancellationToken = default)
     {
-        // A canceled or faulted initialization is dropped so the next call retries. A task that is
-        // running or finished is shared, so repeated calls refresh only once.
-        if (_initializationTask is { IsCanceled: true } or { IsFaulted: true })
+        // A refresh reports a failure or cancel in its status and completes, so an initialization
+        // that finished without loading is dropped and the next call retries. A task that is
+        // running or loaded the page is shared, so repeated calls refresh only once.
+        if (_initializationTask is { IsCompleted: true } && !_isLoaded)
         {
             _initializationTask = null;
         }
@@ -107,7 +109,7 @@ public sealed partial class WorldsViewModel : PageViewModelBase
 
     public bool CanDeleteSelected => CanUseWorldActions && SelectedWorld is not null;
 
-    public bool CanCancelOperation => IsBusy;
+    public bool CanCancelOperation => _activeOperationCancellation is not null;
 
     /// <summary>
     /// World actions need both an idle page and a selected instance. Browsing for a zip needs only
@@ -117,7 +119,7 @@ public sealed partial class WorldsViewModel : PageViewModelBase
 
     private bool HasWorldSearchQuery => !string.IsNullOrWhiteSpace(WorldSearchQuery);
 
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanBrowseImport))]
     private async Task RefreshAsync(CancellationToken cancellationToken)
     {
         IsBusy = true;
@@ -132,6 +134,7 @@ public sealed partial class WorldsViewModel : PageViewModelBase
             // Instance state is applied after the reload because the status text uses the loaded
             // world count.
             ApplySelectedInstanceState();
+            _isLoaded = true;
         }
         catch (Exception exception)
         {
@@ -305,9 +308,11 @@ public sealed partial class WorldsViewModel : PageViewModelBase
             ProgressMessage = StatusMessage;
             // Any pending delete confirmation is dropped once an import or export succeeds.
             IsDeleteConfirmationPending = false;
-            // The reload uses the operation token, so a cancel that arrives while the list reloads
-            // is reported as canceled. The action's status message stays the same.
-            await RefreshWorldsAsync(operation.Token).ConfigureAwait(true);
+            // The action is done, so its operation ends before the reload, which runs on the
+            // command's token: Cancel is disabled and the action's status message stays.
+            EndOperation(operation);
+            NotifyCommandStateChanged();
+            await RefreshWorldsAsync(cancellationToken).ConfigureAwait(true);
         }
         catch (OperationCanceledException)
         {
@@ -458,6 +463,7 @@ public sealed partial class WorldsViewModel : PageViewModelBase
     /// </summary>
     private void NotifyCommandStateChanged()
     {
+        RefreshCommand.NotifyCanExecuteChanged();
         BrowseImportCommand.NotifyCanExecuteChanged();
         ImportCommand.NotifyCanExecuteChanged();
         ExportSelectedCommand.NotifyCanExecuteChanged();

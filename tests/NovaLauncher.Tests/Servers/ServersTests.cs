@@ -16,7 +16,10 @@ public sealed class ServersTests
         using var services = new TestServices();
         var instance = await services.CreateSelectedInstanceAsync("Survival", "1.21.1");
         var servers = services.Get<ServersViewModel>();
+        // A canceled first load is retried on the next visit.
+        await servers.EnsureInitializedAsync(new CancellationToken(true));
         await servers.EnsureInitializedAsync();
+        Assert.Equal("Survival", servers.SelectedInstanceName);
 
         servers.ServerName = "Home";
         servers.ServerAddress = "127.0.0.1";

@@ -16,6 +16,8 @@ public sealed class WorldsTests
         var instance = await services.CreateSelectedInstanceAsync("Survival", "1.21.1");
         WriteWorld(instance, "Island", "Sunny Island");
         var worlds = services.Get<WorldsViewModel>();
+        // A canceled first load is retried on the next visit.
+        await worlds.EnsureInitializedAsync(new CancellationToken(true));
         await worlds.EnsureInitializedAsync();
         var island = Assert.Single(worlds.Worlds);
         Assert.Equal("Sunny Island", island.DisplayName);
@@ -26,7 +28,9 @@ public sealed class WorldsTests
         Assert.Equal(2, exported.FileCount);
 
         worlds.ImportArchivePath = zip;
-        await worlds.ImportCommand.ExecuteAsync(null);
+        var import = worlds.ImportCommand.ExecuteAsync(null);
+        Assert.False(worlds.RefreshCommand.CanExecute(null));
+        await import;
         Assert.Equal("Imported world Island (2) (2 file(s)).", worlds.StatusMessage);
         Assert.Equal(2, worlds.Worlds.Count);
         Assert.All(worlds.Worlds, world => Assert.Equal("Sunny Island", world.Name));
