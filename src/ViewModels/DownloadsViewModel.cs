@@ -28,7 +28,7 @@ public sealed class DownloadsViewModel : PageViewModelBase
         _downloadQueueService.QueueChanged += OnQueueChanged;
         _localizationService.LanguageChanged += OnLanguageChanged;
 
-        RefreshCommand = new CommunityToolkit.Mvvm.Input.AsyncRelayCommand(RefreshAsync);
+        RefreshCommand = new CommunityToolkit.Mvvm.Input.AsyncRelayCommand(token => RefreshAsync(false, token));
         RetrySelectedCommand = new CommunityToolkit.Mvvm.Input.AsyncRelayCommand(RetrySelectedAsync, CanRetrySelected);
         PauseSelectedCommand = new CommunityToolkit.Mvvm.Input.AsyncRelayCommand(PauseSelectedAsync, CanPauseSelected);
         ResumeSelectedCommand = new CommunityToolkit.Mvvm.Input.AsyncRelayCommand(ResumeSelectedAsync, CanResumeSelected);
@@ -121,7 +121,11 @@ public sealed class DownloadsViewModel : PageViewModelBase
         }
     }
 
-    private async Task RefreshAsync(CancellationToken cancellationToken = default)
+    /// <summary>
+    /// With <paramref name="keepStatus" /> the list is rebuilt under the status an action or an
+    /// earlier refresh left.
+    /// </summary>
+    private async Task RefreshAsync(bool keepStatus = false, CancellationToken cancellationToken = default)
     {
         try
         {
@@ -141,9 +145,13 @@ public sealed class DownloadsViewModel : PageViewModelBase
 
             SelectedDownload = Downloads.FirstOrDefault(download => download.Id == selectedId)
                 ?? Downloads.FirstOrDefault();
-            StatusMessage = Downloads.Count == 0
-                ? Text("DownloadsNoneTracked")
-                : Format("DownloadsRefreshedFormat", DateTimeOffset.Now.ToString("HH:mm:ss"));
+            if (!keepStatus)
+            {
+                StatusMessage = Downloads.Count == 0
+                    ? Text("DownloadsNoneTracked")
+                    : Format("DownloadsRefreshedFormat", DateTimeOffset.Now.ToString("HH:mm:ss"));
+            }
+
             // The summary values are computed from Downloads and raise no notifications of their
             // own, so they must be announced after every rebuild.
             NotifySummaryChanged();
@@ -184,7 +192,7 @@ public sealed class DownloadsViewModel : PageViewModelBase
             // The busy flag is cleared before refreshing so the commands re-enable against the
             // rebuilt list.
             IsBusy = false;
-            await RefreshAsync().ConfigureAwait(true);
+            await RefreshAsync(keepStatus: true).ConfigureAwait(true);
         }
     }
 
@@ -206,7 +214,7 @@ public sealed class DownloadsViewModel : PageViewModelBase
             StatusMessage = Format("DownloadsPauseFailedFormat", SelectedDownload.FileName, exception.Message);
         }
 
-        await RefreshAsync().ConfigureAwait(true);
+        await RefreshAsync(keepStatus: true).ConfigureAwait(true);
     }
 
     private async Task ResumeSelectedAsync(CancellationToken cancellationToken = default)
@@ -235,7 +243,7 @@ public sealed class DownloadsViewModel : PageViewModelBase
         finally
         {
             IsBusy = false;
-            await RefreshAsync().ConfigureAwait(true);
+            await RefreshAsync(keepStatus: true).ConfigureAwait(true);
         }
     }
 
@@ -262,7 +270,7 @@ public sealed class DownloadsViewModel : PageViewModelBase
         finally
         {
             IsBusy = false;
-            await RefreshAsync().ConfigureAwait(true);
+            await RefreshAsync(keepStatus: true).ConfigureAwait(true);
         }
     }
 
@@ -282,7 +290,7 @@ public sealed class DownloadsViewModel : PageViewModelBase
         finally
         {
             IsBusy = false;
-            await RefreshAsync().ConfigureAwait(true);
+            await RefreshAsync(keepStatus: true).ConfigureAwait(true);
         }
     }
 
@@ -340,11 +348,11 @@ public sealed class DownloadsViewModel : PageViewModelBase
 
         if (dispatcher is not null && !dispatcher.CheckAccess())
         {
-            dispatcher.BeginInvoke(() => _ = RefreshAsync());
+            dispatcher.BeginInvoke(() => _ = RefreshAsync(keepStatus: true));
             return;
         }
 
-        _ = RefreshAsync();
+        _ = RefreshAsync(keepStatus: true);
     }
 
     private void OnLanguageChanged(object? sender, EventArgs e)

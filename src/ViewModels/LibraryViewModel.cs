@@ -651,9 +651,10 @@ public sealed partial class LibraryViewModel : PageViewModelBase
             // Details are read again from the service because the summary does not hold the edit
             // fields such as description and Java runtime.
             var instance = await _instanceWorkflowService.GetByIdAsync(SelectedInstance.Id, cancellationToken).ConfigureAwait(true);
-            if (instance is null)
+            if (instance is null || instance.Id != SelectedInstance?.Id)
             {
-                // An instance that no longer exists leaves the edit fields as they were.
+                // An instance that no longer exists leaves the edit fields as they were, and so
+                // does a lookup that ends after another instance was selected.
                 return;
             }
 

@@ -29,6 +29,7 @@ public sealed partial class ModpacksViewModel : PageViewModelBase
     private int _resultTotalHits;
     private bool _suppressFilterSearch;
     private Task? _initializationTask;
+    private bool _isInitializing;
 
     public event CommunityModpackInstalledEventHandler? CommunityModpackInstalled;
 
@@ -131,6 +132,7 @@ public sealed partial class ModpacksViewModel : PageViewModelBase
 
         // The token only reaches the first caller's load. Later callers join that same task and
         // cannot cancel it.
+        _isInitializing = _initializationTask is null;
         return _initializationTask ??= RefreshAsync(cancellationToken);
     }
 
@@ -237,13 +239,18 @@ public sealed partial class ModpacksViewModel : PageViewModelBase
 
     public bool CanBrowseFiles => !IsOperationInProgress;
 
-    public bool CanCancelOperation => IsOperationInProgress;
+    public bool CanCancelOperation => IsOperationInProgress || IsSearching;
 
     private bool HasImportedModpackSearchQuery => !string.IsNullOrWhiteSpace(ImportedModpackSearchQuery);
 
     [RelayCommand]
     private async Task RefreshAsync(CancellationToken cancellationToken)
     {
+        // Only the first load passes its failure on, so that EnsureInitializedAsync retries it;
+        // the refreshes after an action report failure in the status alone.
+        var isInitialization = _isInitializing;
+        _isInitializing = false;
+        var wasBusy = IsBusy;
         IsBusy = true;
 
         try
@@ -311,10 +318,18 @@ public sealed partial class ModpacksViewModel : PageViewModelBase
         catch (Exception exception)
         {
             StatusMessage = Localize("Could not refresh modpacks: " + exception.Message, "Không thể làm mới modpack: " + exception.Message);
+            if (isInitialization)
+            {
+                throw;
+            }
         }
         finally
         {
-            IsBusy = false;
+            // A refresh made inside another operation leaves the busy flag to that operation.
+            if (!wasBusy)
+            {
+                IsBusy = false;
+            }
         }
     }
 
@@ -1078,8 +1093,10 @@ public sealed partial class ModpacksViewModel : PageViewModelBase
     {
         SearchCommand.NotifyCanExecuteChanged();
         LoadMoreResultsCommand.NotifyCanExecuteChanged();
+        CancelOperationCommand.NotifyCanExecuteChanged();
         OnPropertyChanged(nameof(CanSearch));
         OnPropertyChanged(nameof(CanLoadMoreResults));
+        OnPropertyChanged(nameof(CanCancelOperation));
     }
 
     partial void OnSelectedVersionChanged(ModpackVersionOption? value)
@@ -1355,8 +1372,17 @@ public sealed partial class ModpacksViewModel : PageViewModelBase
             StatusMessage = Localize("Installed " + item.Name + ".", "Đã cài " + item.Name + ".");
             await RefreshAsync(CancellationToken.None).ConfigureAwait(true);
             // Subscribers are told about the instance only after the reload, so they see the
-            // updated lists.
-            await NotifyCommunityModpackInstalledAsync(result!.InstanceId).ConfigureAwait(true);
+            // updated lists. Their failure does not undo the install, so it is only noted.
+            try
+            {
+                await NotifyCommunityModpackInstalledAsync(result!.InstanceId).ConfigureAwait(true);
+            }
+            catch (Exception exception) when (exception is not OperationCanceledException)
+            {
+                StatusMessage += Localize(
+                    " The modpack is installed, but the library refresh failed: " + exception.Message,
+                    " Modpack đã được cài, nhưng không làm mới được thư viện: " + exception.Message);
+            }
         }
         catch (OperationCanceledException)
         {

@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using NovaLauncher.App.ViewModels;
 using NovaLauncher.Application.Interfaces;
+using NovaLauncher.Application.Models;
 using NovaLauncher.Domain.Entities;
 using NovaLauncher.Domain.Enums;
 using NovaLauncher.Infrastructure.Files;
@@ -84,6 +85,29 @@ public sealed class LibraryTests
     });
 
     [Fact]
+    public void Library_EditFieldsShowTheSelectedInstance_WhenAnEarlierLookupEndsLast() => AsyncContext.Run(async () =>
+    {
+        using var stub = StubServer.Start();
+        using var services = new TestServices(stub);
+        var instances = services.Get<IInstanceWorkflowService>();
+        var first = await instances.CreateAsync(new InstanceCreateRequest("First", "1.21.4", LoaderType.Vanilla, null, string.Empty));
+        var second = await instances.CreateAsync(new InstanceCreateRequest("Second", "1.21.4", LoaderType.Vanilla, null, string.Empty));
+        var lookups = new HeldLookups(instances);
+        var library = ActivatorUtilities.CreateInstance<LibraryViewModel>(services.Provider, lookups);
+        await library.EnsureInitializedAsync();
+        library.SelectedInstance = null;
+
+        // First's details are still on their way when Second is selected and shown.
+        lookups.HeldId = first.Id;
+        library.SelectedInstance = library.Instances.Single(instance => instance.Id == first.Id);
+        library.SelectedInstance = library.Instances.Single(instance => instance.Id == second.Id);
+        await TestServices.WaitUntilAsync(() => library.EditInstanceName == "Second");
+        lookups.Release.SetResult();
+        await lookups.Held!;
+        Assert.Equal("Second", library.EditInstanceName);
+    });
+
+    [Fact]
     public void Library_FallsBackToBuiltInVersions_WhenTheCatalogIsUnreachable() => AsyncContext.Run(async () =>
     {
         int closedPort;
@@ -100,4 +124,59 @@ public sealed class LibraryTests
         Assert.Equal(["1.21.1", "1.20.1", "1.19.4", "1.18.2", "1.16.5", "1.12.2"], library.MinecraftVersions.Select(version => version.Id));
         Assert.Equal("1.21.1", library.NewMinecraftVersion);
     });
+}
+
+/// <summary>
+/// The real instance service, except that the details of one instance wait until released, as
+/// from a slow disk.
+/// </summary>
+internal sealed class HeldLookups(IInstanceWorkflowService inner) : IInstanceWorkflowService
+{
+    public Guid HeldId { get; set; }
+
+    public TaskCompletionSource Release { get; } = new();
+
+    public Task<MinecraftInstance?>? Held { get; private set; }
+
+    public Task<MinecraftInstance?> GetByIdAsync(Guid instanceId, CancellationToken cancellationToken = default) =>
+        instanceId == HeldId ? Held = HoldAsync(instanceId, cancellationToken) : inner.GetByIdAsync(instanceId, cancellationToken);
+
+    public Task<MinecraftInstance?> GetSelectedAsync(CancellationToken cancellationToken = default) =>
+        inner.GetSelectedAsync(cancellationToken);
+
+    public Task<IReadOnlyList<InstanceSummary>> GetInstancesAsync(
+        string searchText,
+        LoaderType? loaderType,
+        CancellationToken cancellationToken = default) => inner.GetInstancesAsync(searchText, loaderType, cancellationToken);
+
+    public Task<MinecraftInstance> CreateAsync(InstanceCreateRequest request, CancellationToken cancellationToken = default) =>
+        inner.CreateAsync(request, cancellationToken);
+
+    public Task SelectAsync(Guid instanceId, CancellationToken cancellationToken = default) =>
+        inner.SelectAsync(instanceId, cancellationToken);
+
+    public Task<InstanceUpdateAnalysis> AnalyzeUpdateAsync(
+        Guid instanceId,
+        InstanceUpdateRequest request,
+        CancellationToken cancellationToken = default) => inner.AnalyzeUpdateAsync(instanceId, request, cancellationToken);
+
+    public Task<MinecraftInstance> UpdateAsync(
+        Guid instanceId,
+        InstanceUpdateRequest request,
+        CancellationToken cancellationToken = default) => inner.UpdateAsync(instanceId, request, cancellationToken);
+
+    public Task DeleteConfigurationAsync(Guid instanceId, CancellationToken cancellationToken = default) =>
+        inner.DeleteConfigurationAsync(instanceId, cancellationToken);
+
+    public Task SetStatusAsync(Guid instanceId, InstanceStatus status, CancellationToken cancellationToken = default) =>
+        inner.SetStatusAsync(instanceId, status, cancellationToken);
+
+    public Task MarkPlayedAsync(Guid instanceId, CancellationToken cancellationToken = default) =>
+        inner.MarkPlayedAsync(instanceId, cancellationToken);
+
+    private async Task<MinecraftInstance?> HoldAsync(Guid instanceId, CancellationToken cancellationToken)
+    {
+        await Release.Task;
+        return await inner.GetByIdAsync(instanceId, cancellationToken);
+    }
 }

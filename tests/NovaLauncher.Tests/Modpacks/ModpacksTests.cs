@@ -161,6 +161,19 @@ public sealed class ModpacksTests
         Assert.Single(Directory.GetFiles(cache));
     }
 
+    [Fact]
+    public async Task EnsureInitialized_LoadsAgain_AfterACanceledFirstLoad()
+    {
+        using var stub = StubServer.Start();
+        using var services = Services(stub);
+        await services.CreateSelectedInstanceAsync("Mine", "1.20.1");
+        var page = services.Get<ModpacksViewModel>();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => page.EnsureInitializedAsync(new CancellationToken(true)));
+        await page.EnsureInitializedAsync();
+        Assert.Equal("Mine", page.SelectedInstanceName);
+    }
+
     private static TestServices Services(StubServer stub) => new(stub, services => services
         .AddSingleton<RecordingNotifications>()
         .AddSingleton<ILauncherNotificationService>(provider => provider.GetRequiredService<RecordingNotifications>())
