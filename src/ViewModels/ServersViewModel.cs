@@ -16,7 +16,7 @@ public sealed partial class ServersViewModel : PageViewModelBase
     private readonly List<ServerProfileViewModel> _allServers = [];
     private MinecraftInstance? _selectedInstance;
     private Task? _initializationTask;
-    private bool _isLoaded;
+    private bool _isInitializing;
 
     public ServersViewModel(
         IInstanceWorkflowService instanceWorkflowService,
@@ -69,15 +69,15 @@ public sealed partial class ServersViewModel : PageViewModelBase
 
     public Task EnsureInitializedAsync(CancellationToken cancellationToken = default)
     {
-        if (_initializationTask is { IsCompleted: true } && !_isLoaded)
+        if (_initializationTask is { IsCanceled: true } or { IsFaulted: true })
         {
             _initializationTask = null;
         }
 
-        // A task that loaded the page is reused so repeated page visits don't reload; one that
-        // finished without loading (the refresh reports a failure or cancel in its status) was
-        // cleared above so the next visit retries. Concurrent callers share the same in-flight
-        // refresh.
+        // A finished task is reused so repeated page visits don't reload; a canceled or faulted
+        // one was cleared above so the next visit retries. Concurrent callers share the same
+        // in-flight refresh.
+        _isInitializing = _initializationTask is null;
         return _initializationTask ??= RefreshAsync(cancellationToken);
     }
 
@@ -197,6 +197,9 @@ public sealed partial class ServersViewModel : PageViewModelBase
     [RelayCommand(CanExecute = nameof(CanClearForm))]
     private async Task RefreshAsync(CancellationToken cancellationToken)
     {
+        // Only the first load passes its failure on, so that EnsureInitializedAsync retries it.
+        var isInitialization = _isInitializing;
+        _isInitializing = false;
         IsBusy = true;
         try
         {
@@ -207,11 +210,14 @@ public sealed partial class ServersViewModel : PageViewModelBase
             // Runs after RefreshServersAsync because its status message uses the count of loaded
             // servers.
             ApplySelectedInstanceState();
-            _isLoaded = true;
         }
         catch (Exception exception)
         {
             StatusMessage = "Could not refresh servers: " + exception.Message;
+            if (isInitialization)
+            {
+                throw;
+            }
         }
         finally
         {

@@ -18,7 +18,7 @@ public sealed partial class WorldsViewModel : PageViewModelBase
     private MinecraftInstance? _selectedInstance;
     private CancellationTokenSource? _activeOperationCancellation;
     private Task? _initializationTask;
-    private bool _isLoaded;
+    private bool _isInitializing;
 
     [ObservableProperty]
     private InstalledWorldViewModel? selectedWorld;
@@ -66,14 +66,14 @@ public sealed partial class WorldsViewModel : PageViewModelBase
 
     public Task EnsureInitializedAsync(CancellationToken cancellationToken = default)
     {
-        // A refresh reports a failure or cancel in its status and completes, so an initialization
-        // that finished without loading is dropped and the next call retries. A task that is
-        // running or loaded the page is shared, so repeated calls refresh only once.
-        if (_initializationTask is { IsCompleted: true } && !_isLoaded)
+        // A canceled or faulted initialization is dropped so the next call retries. A task that is
+        // running or finished is shared, so repeated calls refresh only once.
+        if (_initializationTask is { IsCanceled: true } or { IsFaulted: true })
         {
             _initializationTask = null;
         }
 
+        _isInitializing = _initializationTask is null;
         return _initializationTask ??= RefreshAsync(cancellationToken);
     }
 
@@ -122,6 +122,9 @@ public sealed partial class WorldsViewModel : PageViewModelBase
     [RelayCommand(CanExecute = nameof(CanBrowseImport))]
     private async Task RefreshAsync(CancellationToken cancellationToken)
     {
+        // Only the first load passes its failure on, so that EnsureInitializedAsync retries it.
+        var isInitialization = _isInitializing;
+        _isInitializing = false;
         IsBusy = true;
         try
         {
@@ -134,12 +137,15 @@ public sealed partial class WorldsViewModel : PageViewModelBase
             // Instance state is applied after the reload because the status text uses the loaded
             // world count.
             ApplySelectedInstanceState();
-            _isLoaded = true;
         }
         catch (Exception exception)
         {
             // A failure keeps whatever lists the reload had reached and reports the message.
             StatusMessage = "Could not refresh worlds: " + exception.Message;
+            if (isInitialization)
+            {
+                throw;
+            }
         }
         finally
         {

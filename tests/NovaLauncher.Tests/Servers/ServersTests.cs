@@ -17,7 +17,7 @@ public sealed class ServersTests
         var instance = await services.CreateSelectedInstanceAsync("Survival", "1.21.1");
         var servers = services.Get<ServersViewModel>();
         // A canceled first load is retried on the next visit.
-        await servers.EnsureInitializedAsync(new CancellationToken(true));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => servers.EnsureInitializedAsync(new CancellationToken(true)));
         await servers.EnsureInitializedAsync();
         Assert.Equal("Survival", servers.SelectedInstanceName);
 

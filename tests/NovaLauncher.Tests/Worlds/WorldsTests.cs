@@ -17,7 +17,7 @@ public sealed class WorldsTests
         WriteWorld(instance, "Island", "Sunny Island");
         var worlds = services.Get<WorldsViewModel>();
         // A canceled first load is retried on the next visit.
-        await worlds.EnsureInitializedAsync(new CancellationToken(true));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => worlds.EnsureInitializedAsync(new CancellationToken(true)));
         await worlds.EnsureInitializedAsync();
         var island = Assert.Single(worlds.Worlds);
         Assert.Equal("Sunny Island", island.DisplayName);
