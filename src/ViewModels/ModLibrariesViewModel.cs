@@ -550,6 +550,7 @@ public sealed partial class ModLibrariesViewModel : PageViewModelBase
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
+            CrashRecovery = null;
             CrashRecoveryStatus = string.Format(
                 CultureInfo.CurrentCulture,
                 Text("CrashRecoveryLoadFailedFormat"),

@@ -328,8 +328,8 @@ public sealed record ModLibraryDetailsViewModel(
         // This runs after tags are removed and before HTML decoding, so "[label](url)" becomes
         // "label (url)". An encoded bracket is decoded only later and is not turned into a link.
         text = MarkdownLinkRegex.Replace(text, "${label} (${url})");
-        text = System.Text.RegularExpressions.Regex.Replace(text, @"^\s{0,3}#{1,6}\s*", string.Empty, System.Text.RegularExpressions.RegexOptions.Multiline);
-        text = System.Text.RegularExpressions.Regex.Replace(text, @"^\s{0,3}[-*+]\s+", "- ", System.Text.RegularExpressions.RegexOptions.Multiline);
+        text = System.Text.RegularExpressions.Regex.Replace(text, @"^[ \t]{0,3}#{1,6}\s*", string.Empty, System.Text.RegularExpressions.RegexOptions.Multiline);
+        text = System.Text.RegularExpressions.Regex.Replace(text, @"^[ \t]{0,3}[-*+]\s+", "- ", System.Text.RegularExpressions.RegexOptions.Multiline);
         text = System.Net.WebUtility.HtmlDecode(text)
             .Replace("\r\n", "\n")
             .Replace("**", string.Empty)

@@ -66,6 +66,7 @@ public sealed partial class ModLibraryItemDetailsViewModel : PageViewModelBase, 
         ResetContentVersions();
         if (parameter is not ModLibraryDetailsRequest request)
         {
+            _currentRequest = null;
             Details = ModLibraryDetailsViewModel.Empty("No item selected");
             StatusMessage = "Open an item from Mod Library to view details.";
             NotifyInstallStateChanged();
@@ -117,7 +118,8 @@ public sealed partial class ModLibraryItemDetailsViewModel : PageViewModelBase, 
     [RelayCommand(CanExecute = nameof(CanInstall))]
     private async Task InstallAsync(CancellationToken cancellationToken)
     {
-        if (_currentRequest?.InstallAsync is null)
+        var request = _currentRequest;
+        if (request?.InstallAsync is null)
         {
             return;
         }
@@ -126,10 +128,17 @@ public sealed partial class ModLibraryItemDetailsViewModel : PageViewModelBase, 
         StatusMessage = "Installing...";
         try
         {
-            await _currentRequest.InstallAsync(cancellationToken).ConfigureAwait(true);
+            await request.InstallAsync(cancellationToken).ConfigureAwait(true);
+            // The page may show another item by the time the install ends; that item is left as
+            // it is. A current request for this item is never null here.
+            if (!IsCurrentRequest(request))
+            {
+                return;
+            }
+
             // Clearing InstallAsync makes the guard at the top of this method return early on any
             // later call for this request.
-            _currentRequest = _currentRequest with
+            _currentRequest = _currentRequest! with
             {
                 IsInstalled = true,
                 InstallAsync = null
@@ -328,7 +337,7 @@ public sealed partial class ModLibraryItemDetailsViewModel : PageViewModelBase, 
         }
 
         CommunityProjectSummary? bestProject = null;
-        var bestScore = int.MinValue;
+        var bestScore = 59;
         foreach (var term in terms)
         {
             var hits = await SearchLookupProjectsAsync(request, projectType, term, cancellationToken).ConfigureAwait(true);
@@ -338,9 +347,9 @@ public sealed partial class ModLibraryItemDetailsViewModel : PageViewModelBase, 
                 // from the file name can therefore still win on an exact match with a catalog
                 // term.
                 var score = ScoreProjectMatch(project, terms, request.LookupMinecraftVersion);
-                // A strict comparison keeps the earliest hit on ties. Because the starting score
-                // is int.MinValue, any hit at all becomes the best candidate, even one that
-                // matched no term.
+                // A strict comparison keeps the earliest hit on ties. The starting score of 59
+                // lies between a hit that matched no term (12 at most) and one that matched a term
+                // (61 at least), so only a matching hit becomes a candidate.
                 if (score > bestScore)
                 {
                     bestScore = score;

@@ -33,6 +33,7 @@ public sealed partial class ModsViewModel : PageViewModelBase
     private int _resultTotalHits;
     private bool _suppressFilterSearch;
     private Task? _initializationTask;
+    private bool _initialized;
 
     public ModsViewModel(
         IInstanceWorkflowService instanceWorkflowService,
@@ -58,9 +59,10 @@ public sealed partial class ModsViewModel : PageViewModelBase
 
     public Task EnsureInitializedAsync(CancellationToken cancellationToken = default)
     {
-        // A canceled or faulted initialization is discarded so the next caller retries. A task
-        // that completed or is still running is shared by every caller.
-        if (_initializationTask is { IsCanceled: true } or { IsFaulted: true })
+        // An initialization that ended without loading the page is discarded so the next caller
+        // retries; RefreshAsync reports a cancel or failure on the page instead of throwing. A
+        // task that loaded the page or is still running is shared by every caller.
+        if (_initializationTask is { IsCompleted: true } && !_initialized)
         {
             _initializationTask = null;
         }
@@ -235,6 +237,7 @@ public sealed partial class ModsViewModel : PageViewModelBase
             // method's status text counts _allInstalledMods.
             await RefreshInstalledModsAsync(cancellationToken);
             ApplySelectedInstanceState();
+            _initialized = true;
         }
         catch (Exception ex)
         {

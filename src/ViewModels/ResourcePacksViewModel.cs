@@ -31,6 +31,7 @@ public sealed partial class ResourcePacksViewModel : PageViewModelBase
     private int _resultTotalHits;
     private bool _suppressFilterSearch;
     private Task? _initializationTask;
+    private bool _initialized;
 
     public ObservableCollection<ModSearchResultViewModel> Results { get; } = [];
 
@@ -114,9 +115,10 @@ public sealed partial class ResourcePacksViewModel : PageViewModelBase
 
     public Task EnsureInitializedAsync(CancellationToken cancellationToken = default)
     {
-        // A canceled or faulted first load is dropped so the next caller retries. A running or
-        // finished task is shared, so repeated page visits start only one refresh.
-        if (_initializationTask is { IsCanceled: true } or { IsFaulted: true })
+        // A first load that ended without loading the page is dropped so the next caller retries;
+        // RefreshAsync reports a cancel or failure on the page instead of throwing. A running or
+        // loaded task is shared, so repeated page visits start only one refresh.
+        if (_initializationTask is { IsCompleted: true } && !_initialized)
         {
             _initializationTask = null;
         }
@@ -188,11 +190,13 @@ public sealed partial class ResourcePacksViewModel : PageViewModelBase
             // ConfigureAwait(true) is used throughout so the code after each await runs on the UI
             // thread. The observable collections and bound properties are changed there.
             _selectedInstance = await _instanceWorkflowService.GetSelectedAsync(cancellationToken).ConfigureAwait(true);
-            // Cached project ids and update results belong to one instance. Switching instances,
-            // including to none, throws them away before anything is shown for the new one.
+            // Cached project ids, names and update results belong to one instance. Switching
+            // instances, including to none, throws them away before anything is shown for the new
+            // one.
             if (_projectIdCacheInstanceId != _selectedInstance?.Id)
             {
                 _installedProjectIds.Clear();
+                _installedNames.Clear();
                 _availableUpdates.Clear();
                 _projectIdCacheInstanceId = _selectedInstance?.Id;
             }
@@ -201,6 +205,7 @@ public sealed partial class ResourcePacksViewModel : PageViewModelBase
             _resultTotalHits = 0;
             await RefreshInstalledResourcePacksAsync(cancellationToken).ConfigureAwait(true);
             ApplySelectedInstanceState();
+            _initialized = true;
         }
         catch (Exception exception)
         {
@@ -496,7 +501,7 @@ public sealed partial class ResourcePacksViewModel : PageViewModelBase
                     .InstallFromModrinthAsync(_selectedInstance, result.Slug, progress, operation.Token)
                     .ConfigureAwait(true);
             // The sets are filled right away so this result shows as installed even if the refresh
-            // below is canceled or fails.
+            // below fails. The refresh is not canceled with the install, which is done by now.
             _installedProjectIds.Add(result.ProjectId);
             // The title, pack name and file name are all recorded because matching search results
             // by name has to catch packs whose stored name differs from the catalogue title.
@@ -507,7 +512,7 @@ public sealed partial class ResourcePacksViewModel : PageViewModelBase
             StatusMessage = $"Installed resource pack {resolvedResult.ResourcePack.FileName} from {result.SourceLabel}.";
             ProgressPercent = 100;
             ProgressMessage = StatusMessage;
-            await RefreshInstalledResourcePacksAsync(operation.Token).ConfigureAwait(true);
+            await RefreshInstalledResourcePacksAsync(CancellationToken.None).ConfigureAwait(true);
         }
         catch (OperationCanceledException)
         {
@@ -580,14 +585,15 @@ public sealed partial class ResourcePacksViewModel : PageViewModelBase
         // vanished.
         var previousSelectedFileName = SelectedInstalledResourcePack?.FileName;
         // The lookup sets are cleared and rebuilt from disk, so packs removed outside the launcher
-        // stop marking search results as installed.
+        // stop marking search results as installed. They are cleared only once the list is read,
+        // so a canceled or failed read keeps what an install just added.
         _allInstalledResourcePacks.Clear();
         InstalledResourcePacks.Clear();
-        _installedNames.Clear();
-        _installedProjectIds.Clear();
         if (_selectedInstance is null)
         {
             SelectedInstalledResourcePack = null;
+            _installedNames.Clear();
+            _installedProjectIds.Clear();
             _availableUpdates.Clear();
             MarkInstalledResults();
             OnPropertyChanged(nameof(EmptyInstalledTitle));
@@ -598,6 +604,8 @@ public sealed partial class ResourcePacksViewModel : PageViewModelBase
         var installedResourcePacks = await _resourcePackInstallationService
             .GetInstalledResourcePacksAsync(_selectedInstance, cancellationToken)
             .ConfigureAwait(true);
+        _installedNames.Clear();
+        _installedProjectIds.Clear();
         var currentFileNames = installedResourcePacks
             .Select(pack => pack.FileName)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -781,9 +789,10 @@ public sealed partial class ResourcePacksViewModel : PageViewModelBase
 
     private static string NormalizeContentName(string value)
     {
-        // The extension is stripped so "Pack.zip" and "Pack" compare equal. If nothing is left,
-        // such as for ".zip", the raw value is kept instead. The sets compare case-insensitively.
-        var name = Path.GetFileNameWithoutExtension(value);
+        // The ".zip" extension is stripped so "Pack.zip" and "Pack" compare equal, while a dot in a
+        // title such as "Pack 1.2" stays. If nothing is left, such as for ".zip", the raw value is
+        // kept instead. The sets compare case-insensitively.
+        var name = value.EndsWith(".zip", StringComparison.OrdinalIgnoreCase) ? value[..^".zip".Length] : value;
         return (string.IsNullOrWhiteSpace(name) ? value : name).Trim();
     }
 

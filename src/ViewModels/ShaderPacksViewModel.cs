@@ -28,6 +28,7 @@ public sealed partial class ShaderPacksViewModel : PageViewModelBase
     private int _resultTotalHits;
     private bool _suppressFilterSearch;
     private Task? _initializationTask;
+    private bool _initialized;
 
     public ObservableCollection<ModSearchResultViewModel> Results { get; } = [];
     public ObservableCollection<InstalledShaderPackViewModel> InstalledShaderPacks { get; } = [];
@@ -107,10 +108,11 @@ public sealed partial class ShaderPacksViewModel : PageViewModelBase
 
     public Task EnsureInitializedAsync(CancellationToken cancellationToken = default)
     {
-        // A cancelled or faulted first load is dropped so the next call retries. A task that is
-        // still running or has completed is shared, so the page loads once however often it is
-        // shown.
-        if (_initializationTask is { IsCanceled: true } or { IsFaulted: true })
+        // A first load that ended without loading the page is dropped so the next call retries;
+        // RefreshAsync reports a cancel or failure on the page instead of throwing. A task that is
+        // still running or has loaded the page is shared, so the page loads once however often it
+        // is shown.
+        if (_initializationTask is { IsCompleted: true } && !_initialized)
         {
             _initializationTask = null;
         }
@@ -169,23 +171,27 @@ public sealed partial class ShaderPacksViewModel : PageViewModelBase
     [RelayCommand]
     private async Task RefreshAsync(CancellationToken cancellationToken)
     {
+        // The refresh has its own operation source, so Cancel stops it as it stops the others.
+        var operation = BeginOperation(cancellationToken);
         IsBusy = true;
         try
         {
-            _selectedInstance = await _instanceWorkflowService.GetSelectedAsync(cancellationToken);
-            // The project-id and update caches belong to one instance. When the selected
+            _selectedInstance = await _instanceWorkflowService.GetSelectedAsync(operation.Token);
+            // The project-id, name and update caches belong to one instance. When the selected
             // instance's id differs from the cached one, including a switch to or from no
-            // instance, both are emptied so stale data from another instance is never shown.
+            // instance, they are emptied so stale data from another instance is never shown.
             if (_projectIdCacheInstanceId != _selectedInstance?.Id)
             {
                 _installedProjectIds.Clear();
+                _installedNames.Clear();
                 _availableUpdates.Clear();
                 _projectIdCacheInstanceId = _selectedInstance?.Id;
             }
             Results.Clear();
             _resultTotalHits = 0;
-            await RefreshInstalledShaderPacksAsync(cancellationToken);
+            await RefreshInstalledShaderPacksAsync(operation.Token);
             ApplySelectedInstanceState();
+            _initialized = true;
         }
         catch (Exception ex)
         {
@@ -193,6 +199,7 @@ public sealed partial class ShaderPacksViewModel : PageViewModelBase
         }
         finally
         {
+            EndOperation(operation);
             IsBusy = false;
             NotifyCommandStateChanged();
         }
@@ -495,7 +502,8 @@ public sealed partial class ShaderPacksViewModel : PageViewModelBase
                 operation.Token);
 
             // The caches are updated at once so the result shows as installed even if the refresh
-            // below is cancelled or fails. The refresh then rebuilds both sets from disk.
+            // below fails. The refresh then rebuilds both sets from disk; it is not cancelled with
+            // the install, which is done by now.
             _installedProjectIds.Add(result.ProjectId);
             _installedNames.Add(NormalizeContentName(result.Title));
             _installedNames.Add(NormalizeContentName(installed.ShaderPack.Name));
@@ -504,7 +512,7 @@ public sealed partial class ShaderPacksViewModel : PageViewModelBase
             StatusMessage = $"Installed shader pack {installed.ShaderPack.FileName}.";
             ProgressPercent = 100;
             ProgressMessage = StatusMessage;
-            await RefreshInstalledShaderPacksAsync(operation.Token);
+            await RefreshInstalledShaderPacksAsync(CancellationToken.None);
         }
         catch (OperationCanceledException)
         {
@@ -577,14 +585,12 @@ public sealed partial class ShaderPacksViewModel : PageViewModelBase
         var previousSelectedFileName = SelectedInstalledShaderPack?.FileName;
         _allInstalledShaderPacks.Clear();
         InstalledShaderPacks.Clear();
-        _installedNames.Clear();
-        // Both name sets are rebuilt from disk. Entries added by an install survive only if the
-        // installation service lists that pack.
-        _installedProjectIds.Clear();
 
         if (_selectedInstance is null)
         {
             SelectedInstalledShaderPack = null;
+            _installedNames.Clear();
+            _installedProjectIds.Clear();
             _availableUpdates.Clear();
             MarkInstalledResults();
             OnPropertyChanged(nameof(EmptyInstalledTitle));
@@ -595,6 +601,11 @@ public sealed partial class ShaderPacksViewModel : PageViewModelBase
         var packs = await _shaderPackInstallationService.GetInstalledShaderPacksAsync(
             _selectedInstance,
             cancellationToken);
+        // Both name sets are rebuilt from disk once the list is read, so a cancelled or failed
+        // read keeps them. Entries added by an install survive only if the installation service
+        // lists that pack.
+        _installedNames.Clear();
+        _installedProjectIds.Clear();
         var currentFileNames = packs
             .Select(pack => pack.FileName)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);

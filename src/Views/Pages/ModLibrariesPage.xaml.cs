@@ -587,7 +587,8 @@ public partial class ModLibrariesPage : System.Windows.Controls.UserControl
     /// <summary>
     /// The list scrolls to the selected item first, then to the saved offset if one was saved. The
     /// offset wins when both apply. UpdateLayout forces generated containers and a correct
-    /// ScrollableHeight before the offset is clamped to it.
+    /// ScrollableHeight before the offset is clamped to it, and applies the scroll at once, so its
+    /// ScrollChanged arrives while the restore flag is still set.
     /// </summary>
     private static void RestoreListState(ListBox listBox, object? selectedItem, double offset)
     {
@@ -605,6 +606,7 @@ public partial class ModLibrariesPage : System.Windows.Controls.UserControl
         }
 
         scrollViewer.ScrollToVerticalOffset(Math.Min(offset, scrollViewer.ScrollableHeight));
+        scrollViewer.UpdateLayout();
     }
 
     /// <summary>
@@ -795,11 +797,17 @@ public partial class ModLibrariesPage : System.Windows.Controls.UserControl
     private void SmoothScrollTo(ScrollViewer scrollViewer, double targetOffset)
     {
         // The target is clamped to [0, ScrollableHeight] so easing never aims past the ends. A gap
-        // under half a unit is applied at once without starting a timer.
+        // under half a unit is applied at once without starting a timer, and a running one is
+        // stopped so it does not carry on towards its old target.
         double clampedTarget = Math.Clamp(targetOffset, 0, scrollViewer.ScrollableHeight);
         if (Math.Abs(clampedTarget - scrollViewer.VerticalOffset) < 0.5)
         {
             scrollViewer.ScrollToVerticalOffset(clampedTarget);
+            if (_smoothScrollStates.TryGetValue(scrollViewer, out SmoothScrollState? running))
+            {
+                running.Timer.Stop();
+            }
+
             return;
         }
 

@@ -74,6 +74,38 @@ public sealed class CommunityTests
     });
 
     [Fact]
+    public void Details_LocalFileMatchingNoProject_KeepsTheLocalDetails() => AsyncContext.Run(async () =>
+    {
+        using var stub = StubServer.Start();
+        using var services = new TestServices(stub);
+        var details = services.Get<ModLibraryItemDetailsViewModel>();
+
+        // "smooth" finds Fast Render by its description only; neither its title nor its slug matches.
+        details.OnNavigatedTo(new ModLibraryDetailsRequest(
+            ModLibraryDetailsViewModel.Empty("Smooth"), null, null, "Installed mod", true, Path.Combine(services.Root, "smooth-1.0.jar"),
+            LookupProjectType: ModProjectType.Mod, LookupMinecraftVersion: "1.20.1", LookupLoaderType: LoaderType.Fabric, LookupTerms: ["Smooth"]));
+        await TestServices.WaitUntilAsync(() => details.StatusMessage.EndsWith("loaded."));
+        Assert.Equal(("Local details loaded.", "Smooth"), (details.StatusMessage, details.Details.Title));
+    });
+
+    [Fact]
+    public void Details_InstallEndingAfterAnotherItemOpened_LeavesThatItemAlone() => AsyncContext.Run(async () =>
+    {
+        using var services = new TestServices();
+        var details = services.Get<ModLibraryItemDetailsViewModel>();
+        var install = new TaskCompletionSource();
+        ModLibraryDetailsRequest Item(string title, Func<CancellationToken, Task> installAsync) =>
+            new(ModLibraryDetailsViewModel.Empty(title) with { StatusLabel = "Available" }, null, null, "Community mod", false, title + ".jar", installAsync);
+
+        details.OnNavigatedTo(Item("First", _ => install.Task));
+        var installing = details.InstallCommand.ExecuteAsync(null);
+        details.OnNavigatedTo(Item("Second", _ => Task.CompletedTask));
+        install.SetResult();
+        await installing;
+        Assert.Equal(("Second", "Available", true), (details.Details.Title, details.Details.StatusLabel, details.CanInstall));
+    });
+
+    [Fact]
     public async Task Search_PagesThroughTheMergedListWithoutGapsOrRepeats()
     {
         using var stub = StubServer.Start();

@@ -116,6 +116,20 @@ public sealed class ContentTests
     });
 
     [Fact]
+    public void ResourcePacks_FirstLoadCanceled_LoadsOnTheNextVisit() => AsyncContext.Run(async () =>
+    {
+        using var stub = StubServer.Start();
+        using var services = new TestServices(stub);
+        await services.CreateSelectedInstanceAsync("Test", "1.20.1");
+        var page = services.Get<ResourcePacksViewModel>();
+
+        await page.EnsureInitializedAsync(new CancellationToken(canceled: true));
+        Assert.Equal("No instance selected", page.SelectedInstanceName);
+        await page.EnsureInitializedAsync();
+        Assert.Equal("Test", page.SelectedInstanceName);
+    });
+
+    [Fact]
     public void ShaderPacks_Install_AndUpdateAll() => AsyncContext.Run(async () =>
     {
         using var stub = StubServer.Start();
