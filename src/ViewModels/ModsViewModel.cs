@@ -33,7 +33,7 @@ public sealed partial class ModsViewModel : PageViewModelBase
     private int _resultTotalHits;
     private bool _suppressFilterSearch;
     private Task? _initializationTask;
-    private bool _initialized;
+    private bool _isInitializing;
 
     public ModsViewModel(
         IInstanceWorkflowService instanceWorkflowService,
@@ -59,16 +59,16 @@ public sealed partial class ModsViewModel : PageViewModelBase
 
     public Task EnsureInitializedAsync(CancellationToken cancellationToken = default)
     {
-        // An initialization that ended without loading the page is discarded so the next caller
-        // retries; RefreshAsync reports a cancel or failure on the page instead of throwing. A
-        // task that loaded the page or is still running is shared by every caller.
-        if (_initializationTask is { IsCompleted: true } && !_initialized)
+        // A canceled or faulted initialization is discarded so the next caller retries. A task
+        // that completed or is still running is shared by every caller.
+        if (_initializationTask is { IsCanceled: true } or { IsFaulted: true })
         {
             _initializationTask = null;
         }
 
         // Concurrent callers await the same refresh, so it runs at most once until it fails or is
         // canceled.
+        _isInitializing = _initializationTask is null;
         return _initializationTask ??= RefreshAsync(cancellationToken);
     }
 
@@ -218,6 +218,9 @@ public sealed partial class ModsViewModel : PageViewModelBase
     [RelayCommand]
     private async Task RefreshAsync(CancellationToken cancellationToken)
     {
+        // Only the first load passes its failure on, so that EnsureInitializedAsync retries it.
+        var isInitialization = _isInitializing;
+        _isInitializing = false;
         IsBusy = true;
         try
         {
@@ -237,11 +240,14 @@ public sealed partial class ModsViewModel : PageViewModelBase
             // method's status text counts _allInstalledMods.
             await RefreshInstalledModsAsync(cancellationToken);
             ApplySelectedInstanceState();
-            _initialized = true;
         }
         catch (Exception ex)
         {
             StatusMessage = "Could not refresh mods: " + ex.Message;
+            if (isInitialization)
+            {
+                throw;
+            }
         }
         finally
         {

@@ -31,7 +31,7 @@ public sealed partial class ResourcePacksViewModel : PageViewModelBase
     private int _resultTotalHits;
     private bool _suppressFilterSearch;
     private Task? _initializationTask;
-    private bool _initialized;
+    private bool _isInitializing;
 
     public ObservableCollection<ModSearchResultViewModel> Results { get; } = [];
 
@@ -115,16 +115,16 @@ public sealed partial class ResourcePacksViewModel : PageViewModelBase
 
     public Task EnsureInitializedAsync(CancellationToken cancellationToken = default)
     {
-        // A first load that ended without loading the page is dropped so the next caller retries;
-        // RefreshAsync reports a cancel or failure on the page instead of throwing. A running or
-        // loaded task is shared, so repeated page visits start only one refresh.
-        if (_initializationTask is { IsCompleted: true } && !_initialized)
+        // A canceled or faulted first load is dropped so the next caller retries. A running or
+        // finished task is shared, so repeated page visits start only one refresh.
+        if (_initializationTask is { IsCanceled: true } or { IsFaulted: true })
         {
             _initializationTask = null;
         }
 
         // The caller's token is captured only by the first caller, so later callers that await the
         // same task cannot cancel it.
+        _isInitializing = _initializationTask is null;
         return _initializationTask ??= RefreshAsync(cancellationToken);
     }
 
@@ -184,6 +184,9 @@ public sealed partial class ResourcePacksViewModel : PageViewModelBase
     [RelayCommand]
     private async Task RefreshAsync(CancellationToken cancellationToken)
     {
+        // Only the first load passes its failure on, so that EnsureInitializedAsync retries it.
+        var isInitialization = _isInitializing;
+        _isInitializing = false;
         IsBusy = true;
         try
         {
@@ -205,11 +208,14 @@ public sealed partial class ResourcePacksViewModel : PageViewModelBase
             _resultTotalHits = 0;
             await RefreshInstalledResourcePacksAsync(cancellationToken).ConfigureAwait(true);
             ApplySelectedInstanceState();
-            _initialized = true;
         }
         catch (Exception exception)
         {
             StatusMessage = "Could not refresh resource packs: " + exception.Message;
+            if (isInitialization)
+            {
+                throw;
+            }
         }
         finally
         {

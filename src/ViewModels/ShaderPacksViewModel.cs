@@ -28,7 +28,7 @@ public sealed partial class ShaderPacksViewModel : PageViewModelBase
     private int _resultTotalHits;
     private bool _suppressFilterSearch;
     private Task? _initializationTask;
-    private bool _initialized;
+    private bool _isInitializing;
 
     public ObservableCollection<ModSearchResultViewModel> Results { get; } = [];
     public ObservableCollection<InstalledShaderPackViewModel> InstalledShaderPacks { get; } = [];
@@ -108,15 +108,15 @@ public sealed partial class ShaderPacksViewModel : PageViewModelBase
 
     public Task EnsureInitializedAsync(CancellationToken cancellationToken = default)
     {
-        // A first load that ended without loading the page is dropped so the next call retries;
-        // RefreshAsync reports a cancel or failure on the page instead of throwing. A task that is
-        // still running or has loaded the page is shared, so the page loads once however often it
-        // is shown.
-        if (_initializationTask is { IsCompleted: true } && !_initialized)
+        // A cancelled or faulted first load is dropped so the next call retries. A task that is
+        // still running or has completed is shared, so the page loads once however often it is
+        // shown.
+        if (_initializationTask is { IsCanceled: true } or { IsFaulted: true })
         {
             _initializationTask = null;
         }
 
+        _isInitializing = _initializationTask is null;
         _initializationTask ??= RefreshAsync(cancellationToken);
         return _initializationTask;
     }
@@ -171,6 +171,9 @@ public sealed partial class ShaderPacksViewModel : PageViewModelBase
     [RelayCommand]
     private async Task RefreshAsync(CancellationToken cancellationToken)
     {
+        // Only the first load passes its failure on, so that EnsureInitializedAsync retries it.
+        var isInitialization = _isInitializing;
+        _isInitializing = false;
         // The refresh has its own operation source, so Cancel stops it as it stops the others.
         var operation = BeginOperation(cancellationToken);
         IsBusy = true;
@@ -191,11 +194,14 @@ public sealed partial class ShaderPacksViewModel : PageViewModelBase
             _resultTotalHits = 0;
             await RefreshInstalledShaderPacksAsync(operation.Token);
             ApplySelectedInstanceState();
-            _initialized = true;
         }
         catch (Exception ex)
         {
             StatusMessage = "Could not refresh shader packs: " + ex.Message;
+            if (isInitialization)
+            {
+                throw;
+            }
         }
         finally
         {

@@ -123,8 +123,7 @@ public sealed class ContentTests
         await services.CreateSelectedInstanceAsync("Test", "1.20.1");
         var page = services.Get<ResourcePacksViewModel>();
 
-        await page.EnsureInitializedAsync(new CancellationToken(canceled: true));
-        Assert.Equal("No instance selected", page.SelectedInstanceName);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => page.EnsureInitializedAsync(new CancellationToken(canceled: true)));
         await page.EnsureInitializedAsync();
         Assert.Equal("Test", page.SelectedInstanceName);
     });
