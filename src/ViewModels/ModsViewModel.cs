@@ -221,16 +221,21 @@ public sealed partial class ModsViewModel : PageViewModelBase
         // Only the first load passes its failure on, so that EnsureInitializedAsync retries it.
         var isInitialization = _isInitializing;
         _isInitializing = false;
+        // The refresh has its own operation source, so Cancel stops it as it stops the others.
+        var operation = BeginOperation(cancellationToken);
         IsBusy = true;
         try
         {
-            // Cached update results belong to one instance. They are cleared only when the
-            // selected instance id actually changes, so refreshing the same instance keeps them.
+            // Cached update results and lookup sets belong to one instance. They are cleared only
+            // when the selected instance id actually changes, so refreshing the same instance keeps
+            // them.
             var previousInstanceId = _selectedInstance?.Id;
-            _selectedInstance = await _instanceWorkflowService.GetSelectedAsync(cancellationToken);
+            _selectedInstance = await _instanceWorkflowService.GetSelectedAsync(operation.Token);
             if (_selectedInstance?.Id != previousInstanceId)
             {
                 _availableModUpdates.Clear();
+                _installedProjectIds.Clear();
+                _installedNames.Clear();
             }
             // Search results were filtered for the previous instance's version and loader. They
             // are dropped on every refresh, along with the hit count that drives Load More.
@@ -238,7 +243,7 @@ public sealed partial class ModsViewModel : PageViewModelBase
             _resultTotalHits = 0;
             // The installed list must be rebuilt before ApplySelectedInstanceState, because that
             // method's status text counts _allInstalledMods.
-            await RefreshInstalledModsAsync(cancellationToken);
+            await RefreshInstalledModsAsync(operation.Token);
             ApplySelectedInstanceState();
         }
         catch (Exception ex)
@@ -251,6 +256,7 @@ public sealed partial class ModsViewModel : PageViewModelBase
         }
         finally
         {
+            EndOperation(operation);
             IsBusy = false;
             NotifyCommandStateChanged();
         }
@@ -707,9 +713,8 @@ public sealed partial class ModsViewModel : PageViewModelBase
             ProgressPercent = 100;
             ProgressMessage = StatusMessage;
             IsRemoveConfirmationPending = false;
-            // The refresh uses the operation token, so cancelling during the refresh also reports
-            // as canceled, even though the action itself finished.
-            await RefreshInstalledModsAsync(operation.Token);
+            // The refresh is not canceled with the action, which is done by now.
+            await RefreshInstalledModsAsync(CancellationToken.None);
         }
         catch (OperationCanceledException)
         {
@@ -743,14 +748,14 @@ public sealed partial class ModsViewModel : PageViewModelBase
         var previousSelectedId = SelectedInstalledMod?.Id;
         _allInstalledMods.Clear();
         InstalledMods.Clear();
-        _installedProjectIds.Clear();
-        _installedNames.Clear();
 
         // With no instance there are no installed mods and no valid updates. The empty-state texts
         // are raised here because ApplyInstalledModFilter is skipped.
         if (_selectedInstance is null)
         {
             SelectedInstalledMod = null;
+            _installedProjectIds.Clear();
+            _installedNames.Clear();
             _availableModUpdates.Clear();
             MarkInstalledResults();
             OnPropertyChanged(nameof(EmptyInstalledTitle));
@@ -760,6 +765,10 @@ public sealed partial class ModsViewModel : PageViewModelBase
         }
 
         var mods = await _modInstallationService.GetInstalledModsAsync(_selectedInstance.Id, cancellationToken);
+        // The lookup sets are cleared only once the list is read, so a canceled or failed read
+        // keeps what an install just added.
+        _installedProjectIds.Clear();
+        _installedNames.Clear();
         // These ids are gathered before the loop so the stale-entry sweep can test membership
         // cheaply.
         var currentModIds = mods.Select(mod => mod.Id).ToHashSet();
@@ -983,7 +992,8 @@ public sealed partial class ModsViewModel : PageViewModelBase
     /// </summary>
     private static string NormalizeContentName(string value)
     {
-        var fromFile = System.IO.Path.GetFileNameWithoutExtension(value);
+        // Only a ".jar" extension is dropped, so a dot in a title such as "Mod 1.2" stays.
+        var fromFile = value.EndsWith(".jar", StringComparison.OrdinalIgnoreCase) ? value[..^".jar".Length] : value;
         return (string.IsNullOrWhiteSpace(fromFile) ? value : fromFile).Trim();
     }
 

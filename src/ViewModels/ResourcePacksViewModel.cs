@@ -187,12 +187,14 @@ public sealed partial class ResourcePacksViewModel : PageViewModelBase
         // Only the first load passes its failure on, so that EnsureInitializedAsync retries it.
         var isInitialization = _isInitializing;
         _isInitializing = false;
+        // The refresh has its own operation source, so Cancel stops it as it stops the others.
+        var operation = BeginOperation(cancellationToken);
         IsBusy = true;
         try
         {
             // ConfigureAwait(true) is used throughout so the code after each await runs on the UI
             // thread. The observable collections and bound properties are changed there.
-            _selectedInstance = await _instanceWorkflowService.GetSelectedAsync(cancellationToken).ConfigureAwait(true);
+            _selectedInstance = await _instanceWorkflowService.GetSelectedAsync(operation.Token).ConfigureAwait(true);
             // Cached project ids, names and update results belong to one instance. Switching
             // instances, including to none, throws them away before anything is shown for the new
             // one.
@@ -206,7 +208,7 @@ public sealed partial class ResourcePacksViewModel : PageViewModelBase
 
             Results.Clear();
             _resultTotalHits = 0;
-            await RefreshInstalledResourcePacksAsync(cancellationToken).ConfigureAwait(true);
+            await RefreshInstalledResourcePacksAsync(operation.Token).ConfigureAwait(true);
             ApplySelectedInstanceState();
         }
         catch (Exception exception)
@@ -219,6 +221,7 @@ public sealed partial class ResourcePacksViewModel : PageViewModelBase
         }
         finally
         {
+            EndOperation(operation);
             IsBusy = false;
             NotifyCommandStateChanged();
         }

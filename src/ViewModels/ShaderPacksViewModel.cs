@@ -845,9 +845,10 @@ public sealed partial class ShaderPacksViewModel : PageViewModelBase
 
     private static string NormalizeContentName(string value)
     {
-        // File names lose their extension so "pack.zip" and a title "pack" compare equal. If no
-        // base name remains, the trimmed original value is used instead.
-        var baseName = Path.GetFileNameWithoutExtension(value);
+        // File names lose their ".zip" extension so "pack.zip" and a title "pack" compare equal,
+        // while a dot in a title such as "Pack 1.2" stays. If no base name remains, the trimmed
+        // original value is used instead.
+        var baseName = value.EndsWith(".zip", StringComparison.OrdinalIgnoreCase) ? value[..^".zip".Length] : value;
         return (string.IsNullOrWhiteSpace(baseName) ? value : baseName).Trim();
     }
 
