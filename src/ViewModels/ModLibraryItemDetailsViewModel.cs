@@ -337,7 +337,7 @@ public sealed partial class ModLibraryItemDetailsViewModel : PageViewModelBase, 
         }
 
         CommunityProjectSummary? bestProject = null;
-        var bestScore = 59;
+        var bestScore = 12;
         foreach (var term in terms)
         {
             var hits = await SearchLookupProjectsAsync(request, projectType, term, cancellationToken).ConfigureAwait(true);
@@ -347,9 +347,9 @@ public sealed partial class ModLibraryItemDetailsViewModel : PageViewModelBase, 
                 // from the file name can therefore still win on an exact match with a catalog
                 // term.
                 var score = ScoreProjectMatch(project, terms, request.LookupMinecraftVersion);
-                // A strict comparison keeps the earliest hit on ties. The starting score of 59
-                // lies between a hit that matched no term (12 at most) and one that matched a term
-                // (61 at least), so only a matching hit becomes a candidate.
+                // A strict comparison keeps the earliest hit on ties. The starting score of 12 is
+                // the most a hit that matched no term can score (version and source bonuses), so
+                // only a matching hit becomes a candidate.
                 if (score > bestScore)
                 {
                     bestScore = score;
