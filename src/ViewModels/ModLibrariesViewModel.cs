@@ -1037,7 +1037,7 @@ public sealed partial class ModLibrariesViewModel : PageViewModelBase
     {
         // Reason matching ignores case and surrounding spaces. Any unknown reason falls back to a
         // format that shows the raw reason text.
-        var reason = backup.Reason.Trim().ToLowerInvariant() switch
+        var reasonKey = backup.Reason.Trim().ToLowerInvariant() switch
         {
             "automatic before launch" => "InstanceBackupReasonAutomaticBeforeLaunch",
             "manual" => "InstanceBackupReasonManual",
@@ -1047,9 +1047,9 @@ public sealed partial class ModLibrariesViewModel : PageViewModelBase
             "before modpack version change" => "InstanceBackupReasonBeforeModpackChange",
             _ => "InstanceBackupReasonOther"
         };
-        var localizedReason = reason == "InstanceBackupReasonOther"
-            ? string.Format(CultureInfo.CurrentCulture, Text(reason), backup.Reason)
-            : Text(reason);
+        var localizedReason = reasonKey == "InstanceBackupReasonOther"
+            ? string.Format(CultureInfo.CurrentCulture, Text(reasonKey), backup.Reason)
+            : Text(reasonKey);
 
         // The creation time is converted to local time and formatted with the current culture.
         return string.Format(

@@ -987,14 +987,14 @@ public sealed partial class ModsViewModel : PageViewModelBase
     }
 
     /// <summary>
-    /// The directory and extension are stripped so "Sodium.jar" and "Sodium" compare equal. If
+    /// The ".jar" extension is stripped so "Sodium.jar" and "Sodium" compare equal. If
     /// nothing remains, the trimmed input is used as is.
     /// </summary>
     private static string NormalizeContentName(string value)
     {
         // Only a ".jar" extension is dropped, so a dot in a title such as "Mod 1.2" stays.
-        var fromFile = value.EndsWith(".jar", StringComparison.OrdinalIgnoreCase) ? value[..^".jar".Length] : value;
-        return (string.IsNullOrWhiteSpace(fromFile) ? value : fromFile).Trim();
+        var withoutExtension = value.EndsWith(".jar", StringComparison.OrdinalIgnoreCase) ? value[..^".jar".Length] : value;
+        return (string.IsNullOrWhiteSpace(withoutExtension) ? value : withoutExtension).Trim();
     }
 
     /// <summary>
