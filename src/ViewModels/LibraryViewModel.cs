@@ -151,34 +151,16 @@ public sealed partial class LibraryViewModel : PageViewModelBase
         return _initializationTask;
     }
 
-    /// <summary>
-    /// Stores the value needed by the caller.
-    /// </summary>
     public ObservableCollection<InstanceSummary> Instances { get; } = [];
 
-    /// <summary>
-    /// Stores the value needed by the caller.
-    /// </summary>
     public ObservableCollection<JavaRuntimeChoice> JavaRuntimeChoices { get; } = [];
 
-    /// <summary>
-    /// Stores the value needed by the caller.
-    /// </summary>
     public ObservableCollection<MinecraftVersionOption> MinecraftVersions { get; } = [];
 
-    /// <summary>
-    /// Stores the value needed by the caller.
-    /// </summary>
     public ObservableCollection<LoaderVersionOption> NewLoaderVersions { get; } = [];
 
-    /// <summary>
-    /// Stores the value needed by the caller.
-    /// </summary>
     public ObservableCollection<LoaderVersionOption> EditLoaderVersions { get; } = [];
 
-    /// <summary>
-    /// Stores the value needed by the caller.
-    /// </summary>
     public IReadOnlyList<LoaderFilterOption> LoaderFilters { get; } = [
         AllLoadersFilter,
         new("Vanilla", LoaderType.Vanilla),
@@ -188,9 +170,6 @@ public sealed partial class LibraryViewModel : PageViewModelBase
         new("Quilt", LoaderType.Quilt)
     ];
 
-    /// <summary>
-    /// Stores the value needed by the caller.
-    /// </summary>
     public IReadOnlyList<InstanceSortOption> SortOptions { get; } = [
         NameSort,
         new("Recently played", InstanceSortMode.RecentlyPlayed),
@@ -198,9 +177,6 @@ public sealed partial class LibraryViewModel : PageViewModelBase
         new("Favorites first", InstanceSortMode.FavoritesFirst)
     ];
 
-    /// <summary>
-    /// Stores the value needed by the caller.
-    /// </summary>
     public IReadOnlyList<LoaderType> CreatableLoaderTypes { get; } = [
         LoaderType.Vanilla,
         LoaderType.Fabric,
@@ -209,33 +185,18 @@ public sealed partial class LibraryViewModel : PageViewModelBase
         LoaderType.Quilt
     ];
 
-    /// <summary>
-    /// Stores the value needed by the caller.
-    /// </summary>
     public string EmptyStateTitle => "Instance setup";
 
-    /// <summary>
-    /// Stores the value needed by the caller.
-    /// </summary>
     public string EmptyStateMessage => "Create an instance here, select it, then use Home to install, repair, and launch it.";
 
-    /// <summary>
-    /// Gets a value that indicates whether HasInstances is true for the current state.
-    /// </summary>
     public bool HasInstances => Instances.Count > 0;
 
-    /// <summary>
-    /// Gets a value indicating whether CanCreateInstance is true.
-    /// </summary>
     public bool CanCreateInstance =>
         !IsBusy &&
         !string.IsNullOrWhiteSpace(NewInstanceName) &&
         !string.IsNullOrWhiteSpace(NewMinecraftVersion) &&
         (!RequiresLoaderVersion(NewLoaderType) || !string.IsNullOrWhiteSpace(NewLoaderVersion));
 
-    /// <summary>
-    /// Gets a value indicating whether CanSaveSelectedInstance is true.
-    /// </summary>
     public bool CanSaveSelectedInstance =>
         !IsBusy &&
         SelectedInstance is not null &&
@@ -243,14 +204,8 @@ public sealed partial class LibraryViewModel : PageViewModelBase
         !string.IsNullOrWhiteSpace(EditMinecraftVersion) &&
         (!RequiresLoaderVersion(EditLoaderType) || !string.IsNullOrWhiteSpace(EditLoaderVersion));
 
-    /// <summary>
-    /// Gets a value indicating whether IsNewLoaderVersionEnabled is true.
-    /// </summary>
     public bool IsNewLoaderVersionEnabled => RequiresLoaderVersion(NewLoaderType);
 
-    /// <summary>
-    /// Gets a value indicating whether IsEditLoaderVersionEnabled is true.
-    /// </summary>
     public bool IsEditLoaderVersionEnabled => RequiresLoaderVersion(EditLoaderType);
 
     /// <summary>
@@ -258,9 +213,6 @@ public sealed partial class LibraryViewModel : PageViewModelBase
     /// </summary>
     public bool HasPendingChange => IsChangeConfirmationPending && pendingChangeInstanceId is not null && pendingChangeRequest is not null;
 
-    /// <summary>
-    /// Performs the initialize step of the current operation.
-    /// </summary>
     private async Task InitializeAsync(CancellationToken cancellationToken)
     {
         // Java choices load first so the override list is filled before any selection triggers
@@ -274,9 +226,6 @@ public sealed partial class LibraryViewModel : PageViewModelBase
         await LoadAsync(cancellationToken).ConfigureAwait(true);
     }
 
-    /// <summary>
-    /// Performs the load operation for the requested view.
-    /// </summary>
     [RelayCommand]
     private async Task LoadAsync(CancellationToken cancellationToken)
     {
@@ -506,9 +455,6 @@ public sealed partial class LibraryViewModel : PageViewModelBase
         StatusMessage = Text("SafeChangeCanceled");
     }
 
-    /// <summary>
-    /// Performs the apply-instance-update-async step of the current operation.
-    /// </summary>
     private async Task ApplyInstanceUpdateAsync(
         Guid instanceId,
         InstanceUpdateRequest request,
@@ -527,9 +473,6 @@ public sealed partial class LibraryViewModel : PageViewModelBase
         SelectedInstance = Instances.FirstOrDefault(instance => instance.Id == updated.Id);
     }
 
-    /// <summary>
-    /// Performs the mutation needed to clear change confirmation.
-    /// </summary>
     private void ClearChangeConfirmation()
     {
         pendingChangeInstanceId = null;
@@ -600,9 +543,6 @@ public sealed partial class LibraryViewModel : PageViewModelBase
         StatusMessage = "Delete cancelled.";
     }
 
-    /// <summary>
-    /// Provides the has selected instance operation.
-    /// </summary>
     private bool HasSelectedInstance()
     {
         // Busy is part of the check so selecting or deleting cannot overlap a running load or
@@ -610,17 +550,11 @@ public sealed partial class LibraryViewModel : PageViewModelBase
         return SelectedInstance is not null && !IsBusy;
     }
 
-    /// <summary>
-    /// Provides the has pending delete operation.
-    /// </summary>
     private bool HasPendingDelete()
     {
         return IsDeleteConfirmationPending && pendingDeleteInstanceId is not null && !IsBusy;
     }
 
-    /// <summary>
-    /// Performs the mutation needed to clear delete confirmation.
-    /// </summary>
     private void ClearDeleteConfirmation()
     {
         pendingDeleteInstanceId = null;
@@ -628,9 +562,6 @@ public sealed partial class LibraryViewModel : PageViewModelBase
         DeleteConfirmationMessage = "Select an instance before deleting it from the launcher.";
     }
 
-    /// <summary>
-    /// Performs the load selected instance details operation for the requested view.
-    /// </summary>
     private async Task LoadSelectedInstanceDetailsAsync(CancellationToken cancellationToken)
     {
         if (SelectedInstance is null)
@@ -675,9 +606,6 @@ public sealed partial class LibraryViewModel : PageViewModelBase
         }
     }
 
-    /// <summary>
-    /// Performs the load java runtime choices operation for the requested view.
-    /// </summary>
     private async Task LoadJavaRuntimeChoicesAsync(CancellationToken cancellationToken)
     {
         // The selection is kept by runtime id, because the choice objects are rebuilt below and
@@ -700,9 +628,6 @@ public sealed partial class LibraryViewModel : PageViewModelBase
             ?? JavaRuntimeChoices.FirstOrDefault();
     }
 
-    /// <summary>
-    /// Performs the load minecraft versions operation for the requested view.
-    /// </summary>
     private async Task LoadMinecraftVersionsAsync(CancellationToken cancellationToken)
     {
         IReadOnlyList<MinecraftVersionOption> versions;
@@ -732,9 +657,6 @@ public sealed partial class LibraryViewModel : PageViewModelBase
         }
     }
 
-    /// <summary>
-    /// Performs the load new loader versions operation for the requested view.
-    /// </summary>
     private Task LoadNewLoaderVersionsAsync(string? preferredVersion, CancellationToken cancellationToken)
     {
         return LoadLoaderVersionsAsync(
@@ -747,9 +669,6 @@ public sealed partial class LibraryViewModel : PageViewModelBase
             cancellationToken);
     }
 
-    /// <summary>
-    /// Performs the load edit loader versions operation for the requested view.
-    /// </summary>
     private Task LoadEditLoaderVersionsAsync(string? preferredVersion, CancellationToken cancellationToken)
     {
         return LoadLoaderVersionsAsync(
@@ -762,9 +681,6 @@ public sealed partial class LibraryViewModel : PageViewModelBase
             cancellationToken);
     }
 
-    /// <summary>
-    /// Performs the load loader versions operation for the requested view.
-    /// </summary>
     private async Task LoadLoaderVersionsAsync(
         string? minecraftVersion,
         LoaderType loaderType,
@@ -836,9 +752,6 @@ public sealed partial class LibraryViewModel : PageViewModelBase
         }
     }
 
-    /// <summary>
-    /// Performs the mutation needed to on language changed.
-    /// </summary>
     private void OnLanguageChanged(object? sender, EventArgs? e)
     {
         // Only vanilla status texts are refreshed; loader statuses built from catalog results stay
@@ -854,25 +767,16 @@ public sealed partial class LibraryViewModel : PageViewModelBase
         }
     }
 
-    /// <summary>
-    /// Performs the text operation.
-    /// </summary>
     private string Text(string key)
     {
         return _localizationService.GetString(key);
     }
 
-    /// <summary>
-    /// Performs the format operation.
-    /// </summary>
     private string Format(string key, params object?[] values)
     {
         return string.Format(CultureInfo.CurrentCulture, Text(key), values);
     }
 
-    /// <summary>
-    /// Performs the sort instances operation.
-    /// </summary>
     private IReadOnlyList<InstanceSummary> SortInstances(IReadOnlyList<InstanceSummary> instances)
     {
         // A null sort option falls back to name order; FavoritesFirst and Name share the default
@@ -894,17 +798,11 @@ public sealed partial class LibraryViewModel : PageViewModelBase
         };
     }
 
-    /// <summary>
-    /// Provides the requires loader version operation.
-    /// </summary>
     private static bool RequiresLoaderVersion(LoaderType loaderType)
     {
         return loaderType != LoaderType.Vanilla;
     }
 
-    /// <summary>
-    /// Performs the mutation needed to on search text changed.
-    /// </summary>
     partial void OnSearchTextChanged(string value)
     {
         // Fired without awaiting, so each keystroke starts its own reload; overlapping reloads are
@@ -912,25 +810,16 @@ public sealed partial class LibraryViewModel : PageViewModelBase
         _ = LoadAsync(CancellationToken.None);
     }
 
-    /// <summary>
-    /// Performs the mutation needed to on selected loader filter changed.
-    /// </summary>
     partial void OnSelectedLoaderFilterChanged(LoaderFilterOption? value)
     {
         _ = LoadAsync(CancellationToken.None);
     }
 
-    /// <summary>
-    /// Performs the mutation needed to on selected sort option changed.
-    /// </summary>
     partial void OnSelectedSortOptionChanged(InstanceSortOption? value)
     {
         _ = LoadAsync(CancellationToken.None);
     }
 
-    /// <summary>
-    /// Performs the mutation needed to on selected instance changed.
-    /// </summary>
     partial void OnSelectedInstanceChanged(InstanceSummary? value)
     {
         // The guard stops the two selection properties from bouncing change notifications back and
@@ -951,9 +840,6 @@ public sealed partial class LibraryViewModel : PageViewModelBase
         _ = LoadSelectedInstanceDetailsAsync(CancellationToken.None);
     }
 
-    /// <summary>
-    /// Performs the mutation needed to on selected instance id changed.
-    /// </summary>
     partial void OnSelectedInstanceIdChanged(Guid? value)
     {
         // A null id clears the summary, but a non-null id that is not in the current list leaves
@@ -980,17 +866,11 @@ public sealed partial class LibraryViewModel : PageViewModelBase
         }
     }
 
-    /// <summary>
-    /// Performs the mutation needed to on new instance name changed.
-    /// </summary>
     partial void OnNewInstanceNameChanged(string value)
     {
         CreateInstanceCommand.NotifyCanExecuteChanged();
     }
 
-    /// <summary>
-    /// Performs the mutation needed to on new minecraft version changed.
-    /// </summary>
     partial void OnNewMinecraftVersionChanged(string value)
     {
         CreateInstanceCommand.NotifyCanExecuteChanged();
@@ -999,9 +879,6 @@ public sealed partial class LibraryViewModel : PageViewModelBase
         _ = LoadNewLoaderVersionsAsync(NewLoaderVersion, CancellationToken.None);
     }
 
-    /// <summary>
-    /// Performs the mutation needed to on new loader type changed.
-    /// </summary>
     partial void OnNewLoaderTypeChanged(LoaderType value)
     {
         OnPropertyChanged(nameof(IsNewLoaderVersionEnabled));
@@ -1009,34 +886,22 @@ public sealed partial class LibraryViewModel : PageViewModelBase
         _ = LoadNewLoaderVersionsAsync(NewLoaderVersion, CancellationToken.None);
     }
 
-    /// <summary>
-    /// Performs the mutation needed to on new loader version changed.
-    /// </summary>
     partial void OnNewLoaderVersionChanged(string value)
     {
         CreateInstanceCommand.NotifyCanExecuteChanged();
     }
 
-    /// <summary>
-    /// Performs the mutation needed to on edit instance name changed.
-    /// </summary>
     partial void OnEditInstanceNameChanged(string value)
     {
         SaveSelectedCommand.NotifyCanExecuteChanged();
     }
 
-    /// <summary>
-    /// Performs the mutation needed to on edit minecraft version changed.
-    /// </summary>
     partial void OnEditMinecraftVersionChanged(string value)
     {
         SaveSelectedCommand.NotifyCanExecuteChanged();
         _ = LoadEditLoaderVersionsAsync(EditLoaderVersion, CancellationToken.None);
     }
 
-    /// <summary>
-    /// Performs the mutation needed to on edit loader type changed.
-    /// </summary>
     partial void OnEditLoaderTypeChanged(LoaderType value)
     {
         OnPropertyChanged(nameof(IsEditLoaderVersionEnabled));
@@ -1044,17 +909,11 @@ public sealed partial class LibraryViewModel : PageViewModelBase
         _ = LoadEditLoaderVersionsAsync(EditLoaderVersion, CancellationToken.None);
     }
 
-    /// <summary>
-    /// Performs the mutation needed to on edit loader version changed.
-    /// </summary>
     partial void OnEditLoaderVersionChanged(string value)
     {
         SaveSelectedCommand.NotifyCanExecuteChanged();
     }
 
-    /// <summary>
-    /// Performs the mutation needed to on is busy changed.
-    /// </summary>
     partial void OnIsBusyChanged(bool value)
     {
         // Every command's enabled state depends on IsBusy, so all of them are refreshed together.
@@ -1068,18 +927,12 @@ public sealed partial class LibraryViewModel : PageViewModelBase
         CancelProfileChangeCommand.NotifyCanExecuteChanged();
     }
 
-    /// <summary>
-    /// Performs the mutation needed to on is delete confirmation pending changed.
-    /// </summary>
     partial void OnIsDeleteConfirmationPendingChanged(bool value)
     {
         ConfirmDeleteSelectedConfigurationCommand.NotifyCanExecuteChanged();
         CancelDeleteSelectedConfigurationCommand.NotifyCanExecuteChanged();
     }
 
-    /// <summary>
-    /// Performs the mutation needed to on is change confirmation pending changed.
-    /// </summary>
     partial void OnIsChangeConfirmationPendingChanged(bool value)
     {
         // HasPendingChange is computed, so it must be raised here for bindings that show the
