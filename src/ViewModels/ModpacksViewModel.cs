@@ -1237,8 +1237,8 @@ public sealed partial class ModpacksViewModel : PageViewModelBase
     {
         // The extension is dropped so "Pack.mrpack" and "Pack" compare equal. A value that leaves
         // nothing after stripping is kept as it is.
-        var fileNameLess = Path.GetFileNameWithoutExtension(value);
-        var normalized = string.IsNullOrWhiteSpace(fileNameLess) ? value : fileNameLess;
+        var withoutExtension = Path.GetFileNameWithoutExtension(value);
+        var normalized = string.IsNullOrWhiteSpace(withoutExtension) ? value : withoutExtension;
         return normalized.Trim();
     }
 

@@ -364,7 +364,7 @@ public sealed partial class ServersViewModel : PageViewModelBase
             StatusMessage = $"Launching {_selectedInstance.Name} into {server.Endpoint}...";
             // Progress<T> created here runs its callback on the UI thread, so StatusMessage can be
             // set directly from the launch stages.
-            var progress = new Progress<LaunchProgress>(progress => StatusMessage = progress.Stage + ": " + progress.Message);
+            var progress = new Progress<LaunchProgress>(value => StatusMessage = value.Stage + ": " + value.Message);
             await _playWorkflowService.LaunchSelectedAsync(
                     progress,
                     new MinecraftLaunchOptions("quickPlay/torbeto.json", server.Endpoint),
