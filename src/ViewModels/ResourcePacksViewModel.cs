@@ -502,7 +502,7 @@ public sealed partial class ResourcePacksViewModel : PageViewModelBase
         try
         {
             var progress = new Progress<InstallProgress>(ReportProgress);
-            var resolvedResult = result.Source == CommunityProjectSource.CurseForge
+            var installResult = result.Source == CommunityProjectSource.CurseForge
                 ? await _resourcePackInstallationService
                     .InstallFromCurseForgeAsync(_selectedInstance, result.ProjectId, result.Title, progress, operation.Token)
                     .ConfigureAwait(true)
@@ -515,10 +515,10 @@ public sealed partial class ResourcePacksViewModel : PageViewModelBase
             // The title, pack name and file name are all recorded because matching search results
             // by name has to catch packs whose stored name differs from the catalogue title.
             _installedNames.Add(NormalizeContentName(result.Title));
-            _installedNames.Add(NormalizeContentName(resolvedResult.ResourcePack.Name));
-            _installedNames.Add(NormalizeContentName(resolvedResult.ResourcePack.FileName));
+            _installedNames.Add(NormalizeContentName(installResult.ResourcePack.Name));
+            _installedNames.Add(NormalizeContentName(installResult.ResourcePack.FileName));
             result.SetInstalled(true);
-            StatusMessage = $"Installed resource pack {resolvedResult.ResourcePack.FileName} from {result.SourceLabel}.";
+            StatusMessage = $"Installed resource pack {installResult.ResourcePack.FileName} from {result.SourceLabel}.";
             ProgressPercent = 100;
             ProgressMessage = StatusMessage;
             await RefreshInstalledResourcePacksAsync(CancellationToken.None).ConfigureAwait(true);

@@ -130,9 +130,8 @@ public sealed partial class WorldsViewModel : PageViewModelBase
         {
             // Awaits resume on the calling context, so the bound properties are still set from the
             // UI thread.
-            var selectedInstance = await _instanceWorkflowService.GetSelectedAsync(cancellationToken).ConfigureAwait(true);
             // The instance is stored before the reload, which reads it.
-            _selectedInstance = selectedInstance;
+            _selectedInstance = await _instanceWorkflowService.GetSelectedAsync(cancellationToken).ConfigureAwait(true);
             await RefreshWorldsAsync(cancellationToken).ConfigureAwait(true);
             // Instance state is applied after the reload because the status text uses the loaded
             // world count.

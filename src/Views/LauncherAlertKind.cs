@@ -1,10 +1,10 @@
 namespace NovaLauncher.App.Views;
 
+/// <summary>
+/// Selects the style of a launcher alert.
+/// </summary>
 public enum LauncherAlertKind
 {
-    /// <summary>
-    /// Selects the style of a launcher alert.
-    /// </summary>
     Error,
     Success,
 }
