@@ -293,9 +293,4 @@ public sealed partial class AccountsViewModel : PageViewModelBase
             Accounts.FirstOrDefault(account => account.IsDefault) ??
             Accounts.FirstOrDefault();
     }
-
-    private static string Localize(string english, string vietnamese)
-        => CultureInfo.CurrentUICulture.Name.StartsWith("vi", StringComparison.OrdinalIgnoreCase)
-            ? vietnamese
-            : english;
 }

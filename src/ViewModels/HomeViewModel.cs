@@ -407,9 +407,4 @@ public sealed partial class HomeViewModel : PageViewModelBase
                 ex.Message);
         }
     }
-
-    private static string Localize(string english, string vietnamese)
-        => CultureInfo.CurrentUICulture.Name.StartsWith("vi", StringComparison.OrdinalIgnoreCase)
-            ? vietnamese
-            : english;
 }

@@ -28,7 +28,7 @@ public sealed record InstalledWorldViewModel(
 
     public string Status => string.Format(
         CultureInfo.CurrentCulture,
-        Localize("Modified {0:g}", "Sửa đổi {0:g}"),
+        ViewModelBase.Localize("Modified {0:g}", "Sửa đổi {0:g}"),
         LastModifiedAt.ToLocalTime());
 
     /// <summary>
@@ -38,9 +38,4 @@ public sealed record InstalledWorldViewModel(
 
     public static InstalledWorldViewModel From(InstalledWorldSummary world)
         => new(world.FolderName, world.Name, world.DirectoryPath, world.SizeBytes, world.LastModifiedAt);
-
-    private static string Localize(string english, string vietnamese)
-        => CultureInfo.CurrentUICulture.Name.StartsWith("vi", StringComparison.OrdinalIgnoreCase)
-            ? vietnamese
-            : english;
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.Linq;
 
 namespace NovaLauncher.App.ViewModels;
@@ -153,13 +152,6 @@ public sealed class ModSearchResultViewModel : ViewModelBase
         OnPropertyChanged(nameof(IsInstallStatusVisible));
         OnPropertyChanged(nameof(InstallButtonText));
         OnPropertyChanged(nameof(InstallStatus));
-    }
-
-    private static string Localize(string english, string vietnamese)
-    {
-        // Any culture whose name begins with "vi" gets Vietnamese, and every other culture gets
-        // English; the culture is read on each call, so labels follow it when notifications fire.
-        return CultureInfo.CurrentUICulture.Name.StartsWith("vi", StringComparison.OrdinalIgnoreCase) ? vietnamese : english;
     }
 
     public static ModSearchResultViewModel From(NovaLauncher.Application.Models.ModrinthProjectSummary project)

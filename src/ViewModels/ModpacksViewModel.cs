@@ -1247,15 +1247,6 @@ public sealed partial class ModpacksViewModel : PageViewModelBase
         return Path.GetExtension(path).Equals(".zip", StringComparison.OrdinalIgnoreCase);
     }
 
-    private static string Localize(string english, string vietnamese)
-    {
-        // Any UI culture whose name starts with "vi" gets Vietnamese. Every other culture gets
-        // English.
-        return CultureInfo.CurrentUICulture.Name.StartsWith("vi", StringComparison.OrdinalIgnoreCase)
-            ? vietnamese
-            : english;
-    }
-
     public bool HasPendingInstalls => PendingInstalls.Count > 0;
 
     public string PendingInstallsTitle => Localize("Unfinished installations", "Bản tải dở");

@@ -997,17 +997,6 @@ public sealed partial class ModsViewModel : PageViewModelBase
         return (string.IsNullOrWhiteSpace(withoutExtension) ? value : withoutExtension).Trim();
     }
 
-    /// <summary>
-    /// Any UI culture whose name starts with "vi" gets Vietnamese. Every other culture gets
-    /// English.
-    /// </summary>
-    private static string Localize(string english, string vietnamese)
-    {
-        return System.Globalization.CultureInfo.CurrentUICulture.Name.StartsWith("vi", StringComparison.OrdinalIgnoreCase)
-            ? vietnamese
-            : english;
-    }
-
     partial void OnSelectedResultChanged(ModSearchResultViewModel? value)
     {
         InstallSelectedCommand.NotifyCanExecuteChanged();

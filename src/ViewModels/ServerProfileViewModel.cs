@@ -1,4 +1,3 @@
-using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using NovaLauncher.Application.Models;
 
@@ -115,13 +114,4 @@ public sealed partial class ServerProfileViewModel : ViewModelBase
             server.InstanceDisplay,
             server.LastPingAt,
             server.IsFavorite);
-
-    /// <summary>
-    /// Any UI culture whose name begins with "vi" gets Vietnamese; every other culture falls back
-    /// to English.
-    /// </summary>
-    private static string Localize(string english, string vietnamese)
-        => CultureInfo.CurrentUICulture.Name.StartsWith("vi", StringComparison.OrdinalIgnoreCase)
-            ? vietnamese
-            : english;
 }

@@ -632,11 +632,6 @@ public sealed partial class ServersViewModel : PageViewModelBase
         return $"{serverName} is online: {players}, {latency}.";
     }
 
-    private static string Localize(string english, string vietnamese)
-        => CultureInfo.CurrentUICulture.Name.StartsWith("vi", StringComparison.OrdinalIgnoreCase)
-            ? vietnamese
-            : english;
-
     /// <summary>
     /// Null or blank fields never match, so servers with missing status data are only found through
     /// their other fields.

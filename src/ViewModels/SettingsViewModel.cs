@@ -1,4 +1,3 @@
-using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using NovaLauncher.App.Localization;
@@ -140,9 +139,4 @@ public sealed partial class SettingsViewModel : PageViewModelBase
             ModLibraryScrollLines = clamped;
         }
     }
-
-    private static string Localize(string english, string vietnamese)
-        => CultureInfo.CurrentUICulture.Name.StartsWith("vi", StringComparison.OrdinalIgnoreCase)
-            ? vietnamese
-            : english;
 }

@@ -482,13 +482,6 @@ public sealed partial class WorldsViewModel : PageViewModelBase
     }
 
     /// <summary>
-    /// Vietnamese text is used for any UI culture whose name starts with "vi". Every other culture
-    /// gets English.
-    /// </summary>
-    private static string Localize(string english, string vietnamese) =>
-        CultureInfo.CurrentUICulture.Name.StartsWith("vi", StringComparison.OrdinalIgnoreCase) ? vietnamese : english;
-
-    /// <summary>
     /// Null or blank fields never match. Comparison ignores case.
     /// </summary>
     private static bool ContainsToken(string? value, string token) =>
