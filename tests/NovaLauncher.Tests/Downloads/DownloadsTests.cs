@@ -61,19 +61,6 @@ public sealed class DownloadsTests
         await page.RefreshCommand.ExecuteAsync(null);
         await page.ClearFinishedCommand.ExecuteAsync(null);
         Assert.Empty(page.Downloads);
-    });
-
-    [Fact]
-    public void ClearFinished_KeepsItsOutcomeInTheStatus() => AsyncContext.Run(async () =>
-    {
-        using var stub = StubServer.Start();
-        using var services = new TestServices(stub);
-        var page = services.Get<DownloadsViewModel>();
-        await services.Get<DownloadQueueService>().DownloadAsync(stub.BaseUrl + "/mc/version_manifest_v2.json", Path.Combine(services.Root, "manifest.json"));
-
-        await page.RefreshCommand.ExecuteAsync(null);
-        await page.ClearFinishedCommand.ExecuteAsync(null);
-        Assert.Empty(page.Downloads);
         Assert.Equal("Finished downloads cleared.", page.StatusMessage);
     });
 
