@@ -18,16 +18,16 @@ public sealed class StartupMaintenanceService(
             foreach (var directory in Directory.EnumerateDirectories(applyHostRoot))
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                TryDelete(() => Directory.Delete(directory, recursive: true), directory);
+                TryDelete(directory);
             }
         }
     }, cancellationToken);
 
-    private void TryDelete(Action delete, string path)
+    private void TryDelete(string path)
     {
         try
         {
-            delete();
+            Directory.Delete(path, recursive: true);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
